@@ -1,0 +1,86 @@
+namespace LunarLander.Core;
+
+/// <summary>Display data about the maneuver node.</summary>
+public sealed class NodeInfo
+{
+    public double TRel;                  // time until the node, s
+    public double Dv;                    // burn magnitude, m/s
+    public double Prograde, Radial;      // burn components, m/s
+    public double Burn;                  // burn duration, s
+    public double Pe, Ap;                // periapsis / apoapsis
+    public double? ToGo;
+    public bool BurnNow;
+    public double X, Y;                  // node position
+}
+
+/// <summary>Braking hint shown to the pilot.</summary>
+public sealed class BrakingCue
+{
+    public string? Text;
+    public bool Now;
+    public double Err;
+    public double? T;
+}
+
+/// <summary>Extra drawing for the maneuver node: its predicted path, position and burn direction.</summary>
+public sealed class Overlay
+{
+    public Prediction? NodePred;
+    public (double X, double Y)? NodeXY;
+    public double? BurnDir;
+}
+
+/// <summary>
+/// Minimap state: shown when enabled and zoomed in below <see cref="C.MinimapShowBelowView"/>; keeps the
+/// prediction from engine ignition as a ghost that lingers <see cref="C.MinimapGhostLinger"/> s after cutoff.
+/// </summary>
+public sealed class MinimapState
+{
+    public Prediction? Ghost;
+    private double _ghostTimer;
+    private bool _wasBurning;
+    public double? Fit;
+    public bool Enabled = true;
+
+    public void Toggle() => Enabled = !Enabled;
+
+    public void Reset()
+    {
+        Ghost = null;
+        _ghostTimer = 0;
+        _wasBurning = false;
+        Fit = null;
+    }
+
+    public bool Visible(Camera cam) => Enabled && cam.ViewHalf < C.MinimapShowBelowView;
+
+    public void Update(double dt, Simulation sim, Prediction? pred)
+    {
+        bool burning = sim.EngineOn && sim.Status == FlightStatus.Flying;
+        // The ghost is captured only on the rising edge of a burn, so it shows the trajectory from
+        // before ignition.
+        if (burning && !_wasBurning && pred != null) Ghost = pred;
+        // While burning the timer is held at full, and it counts down only after cutoff.
+        if (burning) _ghostTimer = C.MinimapGhostLinger;
+        else if (_ghostTimer > 0)
+        {
+            _ghostTimer -= dt;
+            if (_ghostTimer <= 0) Ghost = null;
+        }
+        _wasBurning = burning;
+    }
+}
+
+/// <summary>Close-up view state: shown when enabled and the craft's footpad span is under <see cref="C.CloseupShowBelowPx"/> on screen.</summary>
+public sealed class CloseupState
+{
+    public bool Enabled = true;
+
+    public void Toggle() => Enabled = !Enabled;
+
+    /// <summary>
+    /// The close-up shows when the 8.4 m footpad span is under 60 px on screen, which is a scale
+    /// below about 7.1 px per metre.
+    /// </summary>
+    public bool Visible(Camera cam) => Enabled && 2 * C.FootpadHalfSpan * cam.Scale < C.CloseupShowBelowPx;
+}
