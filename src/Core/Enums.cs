@@ -6,6 +6,7 @@ public enum InputAction { None, Quit, Start, Restart }
 
 // --- Gamepad layers/buttons ------------------------------------------------------
 
+/// <summary>Active button layer: normal, or the chord held with RB (autopilot) or LB (planner)</summary>
 public enum PadLayer { Normal, Planner, Autopilot }
 
 public enum PadButton

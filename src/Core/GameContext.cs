@@ -66,7 +66,7 @@ public sealed class GameContext : IGuideContext
         // Runs before the status check so the mass baseline keeps following the craft even when
         // not flying; otherwise fuel spent earlier would be counted later as one large burn.
         TrackManualBurn();
-        if (sim.Status != GameStatus.Flying)
+        if (sim.Status != FlightStatus.Flying)
             return;
         _predTimer -= realDt;
         // The null test forces a first prediction while paused; after that the paused prediction
@@ -283,9 +283,6 @@ public sealed class PadHeld
     public double PanX, PanY;     // free pan request in [-1,1] per axis
 }
 
-/// <summary>Active button layer: normal, or the chord held with RB (autopilot) or LB (planner)</summary>
-public enum PadLayer { Normal, Autopilot, Planner }
-
 /// <summary>
 /// Gamepad-to-action mapper for an Xbox-layout pad. Buttons act on their press edge; holding LB or RB switches layers:
 /// normal — left stick rotates, triggers throttle, A full thrust, B cut, X zero rotation, Y SAS, d-pad warp and zoom,
@@ -364,7 +361,7 @@ public sealed class GamepadMapper
                     // zone focus: the target point on the surface
                     var terrain = sim.Terrain;
                     double r = terrain.Radius + terrain.TargetHeight;
-                    cam.FocusPoint(r * Math.Cos(terrain.TargetAngle), r * Math.Sin(terrain.TargetAngle));
+                    cam.FocusPoint(r * Math.Cos(terrain.TargetAngle), r * Math.Sin(terrain.TargetAngle), C.LandingZoneView);
                 }
                 if (play)
                 {

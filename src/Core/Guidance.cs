@@ -5,7 +5,7 @@ namespace LunarLander.Core;
 public static class Guidance
 {
     /// <summary>Orthonormal pair (radial outward, local horizontal prograde) at world position (x, y)</summary>
-    public static ((double rx, double ry) Rad, (double px, double py) Pro) LocalFrame(double x, double y)
+    public static ((double X, double Y) Rad, (double X, double Y) Pro) LocalFrame(double x, double y)
     {
         double r = M.Hypot(x, y);
         double rx = x / r, ry = y / r;

@@ -2,16 +2,6 @@ using System;
 
 namespace LunarLander.Core;
 
-/// <summary>
-/// Environment view through which guide checks and "show me" actions reach the simulation and autopilot
-/// </summary>
-public interface IGuideContext
-{
-    Simulation Sim { get; }
-    Autopilot Autopilot { get; }
-    (int Number, string Name, string Status)? AutopilotInfo();
-}
-
 /// <summary>One guide step: title, description, completion check, optional "show me" action</summary>
 public sealed class GuideStep
 {
