@@ -80,7 +80,7 @@ public sealed class AutoLand3D : Program3D
     {
         if (Phase == "align") return "align plane: " + _nodeProg.Status(sim);
         if (Phase == "deorbit") return "deorbit: " + _nodeProg.Status(sim);
-        if (Phase == "coast") return "coast to braking" + (TimeToIgnition(sim) is double ti ? ", ignition in " + Fmt.N(ti) + " s" : "");
+        if (Phase == "coast") return "coast to braking" + (TimeToIgnition(sim) is double ti ? ", ignition in " + Fmt.N(ti, 0) + " s" : "");
         if (Phase == "braking") return "braking " + _brakeStatus;
         return _touchdown.Status(sim);
     }
@@ -146,7 +146,7 @@ public sealed class AutoLand3D : Program3D
             double err = Autopilot3DInfo.Steer(sim, BrakeDirection(sim, _trim), -sim.LocalUp);
             sim.Throttle = err < (30 * Math.PI / 180) ? _trim : 0;
             double vH = sim.HorizontalVelocity.Length;
-            _brakeStatus = Fmt.N(vH) + " m/s across, stop " + Fmt.SN(_err ?? 0) + " m short";
+            _brakeStatus = Fmt.N(vH, 0) + " m/s across, stop " + Fmt.SN(_err ?? 0, 0) + " m short";
             // Below 25 m/s across or 150 m up, the touchdown guidance takes over.
             if (vH < 25 || sim.AltitudeTerrain() < 150) Phase = "approach";
             return false;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LunarLander.Core;
-using LunarLander.Sim;
 
 namespace LunarLander.Core3D;
 

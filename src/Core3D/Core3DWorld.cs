@@ -32,7 +32,7 @@ public static class MoonFrame
     }
 
     // the local horizon basis at a point: east and north unit vectors
-    public static (Vec3d east, Vec3d north) Tangents(Vec3d up)
+    public static (Vec3d East, Vec3d North) Tangents(Vec3d up)
     {
         var n = up.Normalized();
         var east = Vec3d.UnitY.Cross(n);

@@ -472,7 +472,7 @@ public sealed class TargetOrbit
 {
     public double Altitude, Inclination, Node;       // metres, radians: [0, π], [0, 2π)
 
-    public TargetOrbit(double altitude, double inclination, double node)
+    public TargetOrbit(double altitude, double inclination = 0, double node = 0)
     { Altitude = altitude; Inclination = inclination; Node = node; }
 
     public double Radius => MoonFrame.Radius + Altitude;

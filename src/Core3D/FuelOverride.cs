@@ -67,7 +67,7 @@ public static class FuelOverride
     public static FuelNeed ForPlan(Sim3D sim, TargetOrbit tg)
     {
         Craft3D c = sim.Craft;
-        if (sim.Status != SimStatus.Flying) return new FuelNeed(0, 0, 0, c.Mass, 0, "not flying");
+        if (sim.Status != FlightStatus.Flying) return new FuelNeed(0, 0, 0, c.Mass, 0, "not flying");
         double dvBefore = 0;
         var r = c.Pos;
         var v = c.Vel;

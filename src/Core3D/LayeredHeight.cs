@@ -46,7 +46,7 @@ public sealed class LayeredHeight : IHeightSource
         dataPx = GlobalPx;
         if (Patches.Count == 0) return h;
         // Patches are sampled in degrees while this takes radians.
-        double latD = lat / M.DegToRad, lonD = lon / M.DegToRad;
+        double latD = lat / C.Deg, lonD = lon / C.Deg;
         foreach (var p in Patches)
         {
             if (p.Sample(latD, lonD, out double z, out double a))

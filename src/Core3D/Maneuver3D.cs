@@ -81,7 +81,7 @@ public static class Maneuver3D
         var outward = r.Normalized();
         var inPlane = (target - normal * target.Dot(normal)).Normalized();
         // Measured in the direction of motion, 0 to 2π, so TimeToSweep can take it directly.
-        return M.Mod(Math.Atan2(outward.Cross(inPlane).Dot(normal), outward.Dot(inPlane)), M.Tau);
+        return M.Mod(Math.Atan2(outward.Cross(inPlane).Dot(normal), outward.Dot(inPlane)), M.TwoPi);
     }
 
     // ------------------------------------------------------------------ maneuver planner
@@ -105,11 +105,11 @@ public static class Maneuver3D
         // Hyperbolic orbits have no apoapsis, and near-circular ones need no burn.
         if (el.E >= 1 || el.E < 1e-4) return null;
         double nu = Orbit3D.TrueAnomaly(c.Pos, el);
-        double tPe = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(-nu, M.Tau));
-        double tAp = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(Math.PI - nu, M.Tau));
+        double tPe = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(-nu, M.TwoPi));
+        double tAp = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(Math.PI - nu, M.TwoPi));
         // Two kilometres above the highest terrain anywhere, so a circularising burn at periapsis
         // never leaves the orbit touching ground.
-        double rSurf = M.MoonRadius + sim.Heights.MaxHeight + 2000;
+        double rSurf = C.MoonRadius + sim.Heights.MaxHeight + 2000;
         double t = el.Periapsis > rSurf && tPe < tAp ? tPe : tAp;
         var (pos, vel) = StateAt(sim, sim.Time + t);
         return new ManeuverNode3D(sim.Time + t, Math.Sqrt(sim.Mu / pos.Length) - vel.Length, 0, 0);
@@ -123,7 +123,7 @@ public static class Maneuver3D
         var el = Orbit3D.Elements(c.Pos, c.Vel, sim.Mu);
         if (el.E >= 1) return null;
         var normal = el.Normal;
-        double rPe = M.MoonRadius + sim.SiteHeight + peAlt;
+        double rPe = C.MoonRadius + sim.SiteHeight + peAlt;
         // Looks past half an orbit plus a minute so there is time to burn before the pass.
         double tSite = NextPass(sim, 60 + 0.5 * el.Period).Time;
         ManeuverNode3D? node = null;
@@ -133,7 +133,7 @@ public static class Maneuver3D
             var inPlane = (site - normal * site.Dot(normal)).Normalized();
             // The periapsis direction sits lead metres of ground arc back from the site along the
             // orbit.
-            var peDir = Quatd.AxisAngle(normal, -lead / M.MoonRadius).Rotate(inPlane);
+            var peDir = Quatd.AxisAngle(normal, -lead / C.MoonRadius).Rotate(inPlane);
             // The burn happens opposite periapsis, half an orbit earlier.
             double tBurn = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, AngleAlong(c.Pos, c.Vel, -peDir));
             // Less than a minute away is too soon to fly, so it waits a full orbit.
@@ -163,7 +163,7 @@ public static class Maneuver3D
         if (el.E < 1 && el.E > 1e-3)
         {
             double nu = Orbit3D.TrueAnomaly(c.Pos, el);
-            double tAp = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(Math.PI - nu, M.Tau));
+            double tAp = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(Math.PI - nu, M.TwoPi));
             if (tAp > 60) return new ManeuverNode3D(sim.Time + tAp, 0, 0, 0);
         }
         return new ManeuverNode3D(sim.Time + 300, 0, 0, 0);
@@ -176,7 +176,7 @@ public static class Maneuver3D
         var at = target ?? sim.SiteInertialAt;
 
         double Angle(double t) =>
-            Math.Acos(Math.Clamp(Orbit3D.Kepler(r0, v0, t - t0, sim.Mu).Pos.Normalized().Dot(at(t)), -1, 1));
+            Math.Acos(Math.Clamp(Orbit3D.Kepler(r0, v0, t - t0, sim.Mu).r.Normalized().Dot(at(t)), -1, 1));
 
         const int n = 180;
         double best1 = tFrom, a1 = double.MaxValue;
@@ -200,7 +200,7 @@ public static class Maneuver3D
         var (pos, vel) = Orbit3D.Kepler(r0, v0, tt - t0, sim.Mu);
         var normal = pos.Cross(vel).Normalized();
         // Crossrange is the site's angle out of the orbit plane turned into ground metres.
-        double off = Math.Asin(Math.Clamp(normal.Dot(at(tt)), -1, 1)) * M.MoonRadius;
+        double off = Math.Asin(Math.Clamp(normal.Dot(at(tt)), -1, 1)) * C.MoonRadius;
         return new SitePass(tt, off, Angle(tt));
     }
 

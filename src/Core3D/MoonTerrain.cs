@@ -24,9 +24,9 @@ public static class MoonTerrain
         }
         // the catalogue's landing sites anchor the surface detail
         var offsets = new List<Vec3d>();
-        foreach (var a in LandingSites.Apollo) offsets.Add(MoonFrame.DirectionDeg(a.LatDeg, a.LonDeg));
+        foreach (var a in LandingSites.Apollo) offsets.Add(MoonFrame.DirectionDeg(a.Lat, a.Lon));
         // A flat field stands in when no height map is found, and the catalogue directions still
         // anchor detail so the surface keeps texture.
-        return new LayeredHeight(global ?? new FlatHeight(), GlobalPx, patches, detail ? new SurfaceDetail(offsets) : null);
+        return new LayeredHeight((IHeightSource)global ?? new FlatHeight(), GlobalPx, patches, detail ? new SurfaceDetail(offsets) : null);
     }
 }

@@ -35,7 +35,7 @@ public static class OrbitSetup
         var (lat, lon) = MoonFrame.LatLon(sim.SiteDir);
         var setup = new Sim3D(
             sim.Heights, sim.SiteName,
-            lat / MoonFrame.DegToRad, lon / MoonFrame.DegToRad,
+            lat / MoonFrame.Deg, lon / MoonFrame.Deg,
             "orbit", sim.Spin, sim.Mu, 0);
         var craft = setup.Craft;
         // The altitude is taken over the mean lunar radius of 1,737,400 m, so the target is

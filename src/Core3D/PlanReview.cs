@@ -84,8 +84,8 @@ public static class PlanReview
             {
                 TransferStep s = steps[k];
                 double tn = s.Node.Time;
-                var tone = s.Kind == TransferKind.Phasing ? ReviewTone.Phase
-                    : s.Kind == TransferKind.Circularize ? ReviewTone.Match : ReviewTone.Plane;
+                var tone = s.Kind == TransferKind.Plane ? ReviewTone.Plane
+                    : s.Kind == TransferKind.Circularize ? ReviewTone.Target : ReviewTone.Burn;
                 lines.Add(new ReviewLine("", ReviewTone.Text, 0));
                 line($"Burn {k + 1} of {steps.Count}: {s.Title}", tone);
                 Vec3d ground = MoonSpin.ToFixed(s.R, sim.SpinAngleAt(tn));

@@ -7,6 +7,3 @@ namespace LunarLander.Core3D;
 /// reads, and how far it is indented.
 /// </summary>
 public readonly record struct ReviewLine(string Text, ReviewTone Tone = ReviewTone.Text, int Indent = 0);
-
-/// <summary>How a review line should read.</summary>
-public enum ReviewTone { Text, Heading, Bad, Muted }

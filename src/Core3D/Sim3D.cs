@@ -276,7 +276,7 @@ public sealed class Sim3D
         ContactHeight(inertial, RocksNear(ToFixed(inertial).Normalized(), 0));
 
     /// <summary>The Moon's self-rotation angle at simulation time t (a pure fn of time: warp cannot drift it).</summary>
-    public double SpinAngleAt(double t) => Spin ? SpinAngle0 + MoonSpin.Omega * t : SpinAngle0;
+    public double SpinAngleAt(double t) => Spin ? SpinAngle0 + MoonSpin.Rate * t : SpinAngle0;
 
     public double SpinAngle => SpinAngleAt(Time);                       // self-rotation angle at the current sim time
 
@@ -622,7 +622,7 @@ public sealed class Sim3D
             WarpIndex = 0;
             // Leftover time is capped at one fixed step, so a backlog from fast warp does not run
             // at 1x.
-            Accumulator = Math.Min(Accumulator, C.Warp1xStep);    // no leftover fast steps
+            Accumulator = Math.Min(Accumulator, C.PhysicsDt);    // no leftover fast steps
             if (reason.Length > 0) Message = reason;
         }
     }
@@ -651,20 +651,20 @@ public sealed class Sim3D
         EnforceWarpLimits();
         Accumulator += realDt * Warp;                                   // warp: more scaled seconds, not more steps
 
-        int steps = (int)(Accumulator / C.Warp1xStep);
+        int steps = (int)(Accumulator / C.PhysicsDt);
         if (steps <= 0) { LastFrameSteps = 0; return; }
         // At more than 2400 steps in a frame, the coast is propagated in closed form. If that is
         // not possible, time beyond 2400 steps is discarded.
         if (steps > 2400 && CanCoastAnalytically())
         {
-            Accumulator -= steps * C.Warp1xStep;
-            AnalyticCoast(steps * C.Warp1xStep);
+            Accumulator -= steps * C.PhysicsDt;
+            AnalyticCoast(steps * C.PhysicsDt);
             LastFrameMode = "analytic";
             LastFrameSteps = steps;
             return;
         }
         if (steps > 2400) { steps = 2400; Accumulator = 0; } // the excess is dropped
-        else { Accumulator -= steps * C.Warp1xStep; }
+        else { Accumulator -= steps * C.PhysicsDt; }
         LastFrameMode = "steps";
         LastFrameSteps = steps;
         RunSteps(steps);
@@ -674,7 +674,7 @@ public sealed class Sim3D
     public void RunSteps(int n)
     {
         var craft = Craft;
-        double dt = C.Warp1xStep;
+        double dt = C.PhysicsDt;
         // contact checks only below the highest terrain plus a margin for the craft's size
         double checkAlt = MoonFrame.Radius + Heights.MaxHeight + 7.6;
         double warpCheckAlt = MoonFrame.Radius + Heights.MaxHeight + 5000; // = QuickAltitudeAboveLimit
@@ -802,8 +802,8 @@ public sealed class Sim3D
             {
                 // The unspent time is handed back in whole fixed steps, so the next frame substeps
                 // it near the ground.
-                long rest = (long)Math.Round(remaining / C.Warp1xStep, MidpointRounding.ToEven);
-                Accumulator += rest * C.Warp1xStep;
+                long rest = (long)Math.Round(remaining / C.PhysicsDt, MidpointRounding.ToEven);
+                Accumulator += rest * C.PhysicsDt;
                 break;
             }
         }

@@ -51,5 +51,5 @@ public sealed class Touchdown3D : Program3D
     }
 
     public override string Status(Sim3D sim)
-        => Phase + ", alt " + Fmt.N(sim.AltitudeTerrain()) + " m";
+        => Phase + ", alt " + Fmt.N(sim.AltitudeTerrain(), 0) + " m";
 }

@@ -1,0 +1,100 @@
+using LunarLander.Core;
+using LunarLander.Core3D;
+
+namespace LunarLander.Tests;
+
+public class Core3DTests
+{
+    // The surface the game flies over when no height data is present: flat relief with detail and boulders.
+    private static IHeightSource Load() => MoonTerrain.Load("no-height-data", out _);
+
+    /// <summary>Frames of 1/60 s as the 3D flight scene advances the sim.</summary>
+    private static void Fly(Sim3D sim, double maxTime)
+    {
+        while (sim.Status == FlightStatus.Flying && sim.Time < maxTime)
+            sim.Advance(1.0 / 60);
+    }
+
+    [Fact]
+    public void CoastingOrbitKeepsItsApsidesOverALap()
+    {
+        var sim = new Sim3D(Load(), 0, "orbit");
+        var before = Orbit3D.Elements(sim.Craft.Pos, sim.Craft.Vel, sim.Mu);
+        for (int i = 0; i < 6; i++) sim.WarpUp();
+        Assert.Equal(1000, sim.Warp);
+        Fly(sim, before.Period);
+        var after = Orbit3D.Elements(sim.Craft.Pos, sim.Craft.Vel, sim.Mu);
+        Assert.Equal(FlightStatus.Flying, sim.Status);
+        Assert.InRange(after.E, 0, 1e-4);
+        Assert.InRange(after.Periapsis - before.Periapsis, -50, 50);
+        Assert.InRange(after.Apoapsis - before.Apoapsis, -50, 50);
+        Assert.Equal(sim.Craft.Params.FuelCapacity, sim.Craft.Fuel);
+    }
+
+    [Fact]
+    public void FallingFromFinalWithTheEngineCutCrashesOnTheVerticalSpeedLimit()
+    {
+        var sim = new Sim3D(Load(), 0, "final");
+        Fly(sim, 300);
+        Assert.Equal(FlightStatus.Crashed, sim.Status);
+        var o = sim.Outcome;
+        Assert.Equal(FlightStatus.Crashed, o.Status);
+        Assert.False(o.Touchdown.Success);
+        Assert.Contains(o.Touchdown.Reasons, r => r.StartsWith("vertical speed"));
+        Assert.True(o.Touchdown.VerticalSpeed < -2);
+        Assert.Equal(0, o.Score.Total);
+    }
+
+    private static Outcome3D Landed(double score, double fuel, bool autopilot = false) => new()
+    {
+        Status = FlightStatus.Landed, Touchdown = new TouchdownResult { Success = true, VerticalSpeed = -1.2 },
+        Distance = 40, Score = new ScoreBreakdown { Total = score }, FuelLeft = fuel, AutopilotUsed = autopilot,
+    };
+
+    [Fact]
+    public void HighScoresKeepTheBestFivePerSiteAndStartAcrossASave()
+    {
+        string site = LandingSites.Apollo[0].Name;
+        var when = new DateTime(2026, 7, 20, 20, 17, 0);
+        var board = new HighScores();
+        Assert.Equal(1, board.Add(site, "orbit", ScoreEntry.From(Landed(500, 100), when)));
+        Assert.Equal(1, board.Add(site, "orbit", ScoreEntry.From(Landed(800, 50, autopilot: true), when)));
+        Assert.Equal(2, board.Add(site, "orbit", ScoreEntry.From(Landed(500, 300), when)));   // fuel breaks the tie
+        for (int i = 0; i < 3; i++) board.Add(site, "orbit", ScoreEntry.From(Landed(600 + i, 0), when));
+        Assert.Equal(0, board.Add(site, "orbit", ScoreEntry.From(Landed(100, 900), when)));
+        board.Add(site, "pdi", ScoreEntry.From(Landed(50, 10), when));
+
+        var loaded = HighScores.FromJson(board.ToJson());
+        var top = loaded.Top(site, "orbit");
+        Assert.Equal(new[] { 800.0, 602, 601, 600, 500 }, top.Select(e => e.Score));
+        Assert.Equal(300, top[4].FuelLeft);
+        Assert.Equal("autopilot", top[0].Tags);
+        Assert.Equal("2026-07-20", top[0].When[..10]);
+        Assert.Equal(-1.2, top[0].VerticalSpeed);
+        Assert.Equal(50, loaded.Best(site, "pdi")!.Score);
+        Assert.Null(loaded.Best(site, "final"));
+
+        Assert.Empty(HighScores.FromJson("{\"Sites\": [broken").Sites);
+        Assert.Empty(HighScores.FromJson("{\"Sites\": null}").Top(site, "orbit"));
+    }
+
+    [Fact]
+    public void RocksNearASiteAreTheSameOnEveryLoadAndBlockALandingOnThem()
+    {
+        var sim = new Sim3D(Load(), 0, "orbit");
+        var again = new Sim3D(Load(), 0, "orbit");
+        var rocks = sim.RocksNear(sim.SiteDir, 130);
+        var rocks2 = again.RocksNear(again.SiteDir, 130);
+        Assert.NotEmpty(rocks);
+        Assert.Equal(rocks, rocks2);
+
+        var big = rocks.OrderByDescending(r => r.Visible).First();
+        Assert.True(big.Visible > Sim3D.HazardRockHeight);
+        Assert.False(sim.ClearToLand(big.Dir, rocks));
+        Assert.True(sim.ContactHeight(sim.ToInertial(big.Dir * MoonFrame.Radius)) > sim.Heights.Height(big.Dir) + 0.3);
+        var spot = sim.ClearSpotNear(big.Dir);
+        Assert.NotNull(spot);
+        Assert.True(sim.ClearToLand(spot.Value, sim.RocksNear(spot.Value, 10)));
+        Assert.True(big.DistanceTo(spot.Value) > big.Radius);
+    }
+}
