@@ -31,6 +31,46 @@ public static class Controls
     public static string Autopilot(int n) => $"autopilot_{n}";
 
     /// <summary>
+    /// Registers every action with the keys that the HUD's help lines and the start card name.
+    /// The 2D texts give zoom no key; it takes the 3D game's = and - (and the keypad's + and -).
+    /// </summary>
+    public static void Register()
+    {
+        Keys(RotateLeft, Key.A, Key.Left);
+        Keys(RotateRight, Key.D, Key.Right);
+        Keys(ThrottleUp, Key.Shift);
+        Keys(ThrottleDown, Key.Ctrl);
+        Keys(FullThrottle, Key.Z);
+        Keys(CutThrottle, Key.X);
+        Keys(ZeroRate, Key.S);
+        Keys(Sas, Key.T);
+        Keys(WarpDown, Key.Comma);
+        Keys(WarpUp, Key.Period);
+        Keys(Pause, Key.P);
+        Keys(Restart, Key.R);
+        Keys(Quit, Key.Escape);
+        Keys(Start, Key.Space, Key.Enter, Key.KpEnter);
+        Keys(FocusShip, Key.F);
+        Keys(FocusTarget, Key.L);
+        Keys(ToggleCloseup, Key.V);
+        Keys(ToggleMap, Key.M);
+        Keys(NewNode, Key.N);
+        Keys(DeleteNode, Key.Delete);
+        Keys(NodePrograde, Key.Up);
+        Keys(NodeRetrograde, Key.Down);
+        Keys(NodeRadialOut, Key.Pageup);
+        Keys(NodeRadialIn, Key.Pagedown);
+        Keys(NodeEarlier, Key.Bracketleft);
+        Keys(NodeLater, Key.Bracketright);
+        Keys(Guide, Key.H);
+        Keys(GuideShowMe, Key.G);
+        Keys(GuideNext, Key.Tab);
+        Keys(ZoomIn, Key.Equal, Key.KpAdd);
+        Keys(ZoomOut, Key.Minus, Key.KpSubtract);
+        for (int n = 0; n <= 7; n++) Keys(Autopilot(n), Key.Key0 + n);
+    }
+
+    /// <summary>
     /// Registering an action that already exists only adds key events to it, so calling this again
     /// for the same action adds the keys once more; 0.2 is the action deadzone.
     /// </summary>

@@ -142,7 +142,7 @@ public partial class Main : Node {
             if (!sim.Paused) _ctx.Autopilot.FrameUpdate(sim);
             sim.Advance(dt);
             // Any status other than Flying ends the flight once; later frames skip this block.
-            if (sim.Status != SimStatus.Flying) {
+            if (sim.Status != FlightStatus.Flying) {
                 _ctx.State = "ended";
                 _ctx.Autopilot.Program = null;  // the autopilot has no say over a finished flight
             }

@@ -2,6 +2,7 @@ using System;
 using Godot;
 using LunarLander.Core;
 using LunarLander.Core3D;
+using LunarLander.Game;
 
 namespace LunarLander.Moon3D;
 

@@ -103,7 +103,7 @@ public partial class CockpitView : Control
         var pr = Info.Pred;
         // The impact cross is shown only while still in flight and the prediction says the path
         // reaches the surface.
-        if (pr != null && pr.Impacts && sim.Status == FlightStatus.InFlight)
+        if (pr != null && pr.Impacts && sim.Status == FlightStatus.Flying)
         {
             Vec3d ips = MoonSpin.ToInertial(pr.ImpactFixed, sim.SpinAngle);
             var s = Screen(WorldToRender(ips));
@@ -112,7 +112,7 @@ public partial class CockpitView : Control
         }
         // LPD readout beside the centre of the glass.
         var la = FlightData3D.LpdAngles(cr, ssc);
-        double lpd = la.dep, lat = la.lat;
+        double lpd = la.Down, lat = la.Right;
         // Lateral offsets under 0.5° are left out of the readout; positive values read as right,
         // negative as left.
         string latStr = Math.Abs(lat) < 0.5 ? "" : "  " + Fmt.F(Math.Abs(lat), 0) + (lat > 0 ? " R" : " L");

@@ -70,10 +70,10 @@ public partial class Explorer3D : Node3D
         GoToSite(0);
         var inv = CultureInfo.InvariantCulture;
         { string? o = Opt("--site"); if (o != null) GoToSite(Math.Clamp(int.Parse(o) - 1, 0, LandingSites.Apollo.Length - 1)); }
-        { string? o = Opt("--at"); if (o != null) { string[] p = o.Split(','); _lat = double.Parse(p[0], inv) * MoonFrame.DegToRad; _lon = double.Parse(p[1], inv) * MoonFrame.DegToRad; _site = ""; } }
+        { string? o = Opt("--at"); if (o != null) { string[] p = o.Split(','); _lat = double.Parse(p[0], inv) * MoonFrame.Deg; _lon = double.Parse(p[1], inv) * MoonFrame.Deg; _site = ""; } }
         { string? o = Opt("--alt"); if (o != null) _alt = double.Parse(o, inv); }
-        { string? o = Opt("--heading"); if (o != null) _heading = double.Parse(o, inv) * MoonFrame.DegToRad; }
-        { string? o = Opt("--pitch"); if (o != null) _pitch = double.Parse(o, inv) * MoonFrame.DegToRad; }
+        { string? o = Opt("--heading"); if (o != null) _heading = double.Parse(o, inv) * MoonFrame.Deg; }
+        { string? o = Opt("--pitch"); if (o != null) _pitch = double.Parse(o, inv) * MoonFrame.Deg; }
     }
 
     /// <summary>Sun direction fixed relative to the first landing site: 12 degrees above its
@@ -92,7 +92,7 @@ public partial class Explorer3D : Node3D
     void GoToSite(int i)
     {
         var (name, la, lo) = LandingSites.Apollo[i];
-        _lat = la * MoonFrame.DegToRad; _lon = lo * MoonFrame.DegToRad; _site = name;
+        _lat = la * MoonFrame.Deg; _lon = lo * MoonFrame.Deg; _site = name;
     }
 
     public override void _UnhandledInput(InputEvent ev)
@@ -102,7 +102,7 @@ public partial class Explorer3D : Node3D
             if (k.Keycode == Key.Escape) { GetTree().ChangeSceneToFile("res://Launcher.tscn"); return; }
             if (k.Keycode == Key.K) { _labelsOn = !_labelsOn; return; }
             // Keys 1 to 6 map to site indices 0 to 5.
-            if (k.Keycode >= Key.Key1 && k.Keycode <= Key.Key6) { GoToSite(k.Keycode - Key.Key1); return; }
+            if (k.Keycode >= Key.Key1 && k.Keycode <= Key.Key6) { GoToSite((int)(k.Keycode - Key.Key1)); return; }
         }
         else if (ev is InputEventJoypadButton jb && jb.Pressed && jb.ButtonIndex == JoyButton.Back)
             { GetTree().ChangeSceneToFile("res://Launcher.tscn"); return; }
@@ -194,7 +194,7 @@ public partial class Explorer3D : Node3D
             : "NO MOON DATA - run tools/fetch_moon_data.py (flat sphere shown)";
         _hud.Text =
             $"MOON EXPLORER - free camera\n{_site}\n" +
-            $"lat {_lat / MoonFrame.DegToRad:+0.000;-0.000} deg   lon {_lon / MoonFrame.DegToRad:+0.000;-0.000} deg\n" +
+            $"lat {_lat / MoonFrame.Deg:+0.000;-0.000} deg   lon {_lon / MoonFrame.Deg:+0.000;-0.000} deg\n" +
             $"altitude {FmtAlt(_alt)}   ground {ground:N0} m (vs 1737.4 km)\n" +
             $"chunks {_terrain.DrawnCount} drawn / {_terrain.CachedCount} cached / {_terrain.Pending} pending   {Godot.Engine.GetFramesPerSecond():0} fps\n{data}\n\n" +
             "W/S A/D move   drag look   wheel or R/F climb/descend   1-6 Apollo sites   K names   Esc menu\n" +

@@ -19,6 +19,8 @@ public partial class Flight3D : Node3D
         double pitch = Held(Key.S) - Held(Key.W), yaw = Held(Key.A) - Held(Key.D), roll = Held(Key.Q)
             - Held(Key.E);
         var pad = Pads.Read();
+        // a pad button pressed this frame, not held from the last one
+        bool Ma(PadButton b) => pad[b] && !_padPrev[b];
         // Shift/Ctrl step the throttle; Alt held turns WASD/QE into translation instead of rotation.
         double throt = Held(Key.Shift) - Held(Key.Ctrl);
         var trans = Vec3d.Zero;
@@ -181,12 +183,25 @@ public partial class Flight3D : Node3D
         if (!_info.MenuOpen && sim.Node != null)
         {
             var n = sim.Node;
-            MapNode("pro", Held(Key.Up) - Held(Key.Down), _ => n.Prograde += NodeStep * 10);
-            MapNode("rad", Held(Key.Pageup) - Held(Key.Pagedown), _ => n.Radial += NodeStep * 10);
-            MapNode("nrm", Held(Key.Home) - Held(Key.End), _ => n.Normal += NodeStep * 10);
+            MapNode("pro", Held(Key.Up) - Held(Key.Down), d => n.Prograde += NodeStep * 10 * d);
+            MapNode("rad", Held(Key.Pageup) - Held(Key.Pagedown), d => n.Radial += NodeStep * 10 * d);
+            MapNode("nrm", Held(Key.Home) - Held(Key.End), d => n.Normal += NodeStep * 10 * d);
             MapNode("time", Held(Key.Bracketright) - Held(Key.Bracketleft), d => n.Time += NodeTimeStep * d);
         }
+
+        // One node key, as the 2D ControlLogic.EditNode: while held, its clock runs and apply gets
+        // the signed step of this frame, growing as 1 + 4·hold² (5 times after 1 s); release drops it.
+        void MapNode(string key, double held, Action<double> apply)
+        {
+            if (held == 0) { _nodeHold.Remove(key); return; }
+            double hd = _nodeHold.GetValueOrDefault(key) + dt;
+            _nodeHold[key] = hd;
+            apply(held * (1 + 4 * hd * hd) * dt);
+        }
     }
+
+    // Held node keys, per second before the speed-up: NodeStep × 10 m/s of Δv (the 2D rate), NodeTimeStep s.
+    const double NodeStep = C.NodeDvRate / 10, NodeTimeStep = C.NodeTimeRate;
 
     // --- frame -------------------------------------------------------------------------------------
 
@@ -487,7 +502,7 @@ public partial class Flight3D : Node3D
     private void ApplyLighting(Sim3D sim, Vec3d upF, Vec3d craftF, Vec3d camF)
     {
         Vec3d sunDir;
-        if (_lighting == Lighting.Point) sunDir = sim.ToFixed(sim.SunInertial);
+        if (_lighting == Lighting.Realistic) sunDir = sim.ToFixed(sim.SunInertial);
         else
         {
             var horizon = upF.Cross(_heading);
@@ -538,6 +553,8 @@ public partial class Flight3D : Node3D
         // escape orbit the period isn't finite and the whole prediction is drawn.
         double coverEnd = double.IsFinite(period) ? t0 + 0.97 * period : double.PositiveInfinity;
         _ribbon.Clear();
+        var rs = new RibbonSpan { t0 = t0, span = span, craftF = craftF, camF = camF, col = col };
+        void AddRibbon(Vec3d p, double t) => AddRibbonPoint(p, t, ref rs);
         if (startAtCraft) AddRibbon(craftF, t0);   // ribbon starts at the craft
         for (int i = 0; i < pred.Points.Count; i++)
         {

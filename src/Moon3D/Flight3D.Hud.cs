@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using LunarLander.Core;
+using LunarLander.Core3D;
 using Core3D = LunarLander.Core3D;
 using G = LunarLander.Game.Gfx;
 using Gp = LunarLander.Game.Pads;
@@ -213,7 +214,7 @@ public partial class Flight3D
     {
         if (_info.PlannerOpen)
             return;
-        if (_sim.Status != Core3D.GameStatus.Flying)
+        if (_sim.Status != FlightStatus.Flying)
         {
             _sim.Message = "Orbit planner: not flying";
             return;
@@ -541,7 +542,7 @@ public partial class Flight3D
         if (tg == null || _transferAge < 0.5 || sim.Paused)
             return;
         _transferAge = 0;
-        if (sim.Status != Core3D.GameStatus.Flying || sim.EngineOn)
+        if (sim.Status != FlightStatus.Flying || sim.EngineOn)
             return;
         bool mission = _ap.Program is LunarLander.Core3D.OrbitTransfer3D || (_ap.Program is LunarLander.Core3D.Mission3D m && m.InTransfer);
         Core3D.TransferPlan plan = Core3D.Transfer3D.Plan(sim, tg, _info.TransferGuide);

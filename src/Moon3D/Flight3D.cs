@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Godot;
 using LunarLander.Core;
@@ -19,7 +20,11 @@ public partial class Flight3D : Node3D
 	bool _randomSite;
 	// kilograms over the default propellant
 	double _extraFuel;
-	public enum Lighting { FollowSun, Realistic, FullBright }
+	string _scenario = "pdi";
+	static readonly string[] Scenarios = { "pdi", "orbit", "final" };
+	public enum Lighting { Realistic, FollowSun, FullBright }
+	Lighting _lighting = Lighting.FollowSun;
+	static readonly string[] LightingNames = { "realistic", "sun follows you", "full bright" };
 	string _shotPath;
 	double _shotWait;
 	ulong _startMs;
@@ -33,9 +38,11 @@ public partial class Flight3D : Node3D
 	LmModel _lm;
 	DustView _dust;
 	FeatureLabels _labels;
+	static readonly string[] MapNames = { "orbit map", "ground track (regional)", "ground track (whole Moon)", "no map" };
 	ImmediateMesh _orbitMesh;
 	ShaderMaterial _orbitMat;
 	double _ribbonReach;
+	readonly List<(Vec3d Pos, Color Col)> _ribbon = new();
 	MeshInstance3D _beacon, _impact;
 	Label3D _targetLabel, _impactLabel;
 	Hud3DView _hud;
@@ -51,6 +58,10 @@ public partial class Flight3D : Node3D
 	(string Name, Vec3d Pos)? _customSite;
 	bool _customNoSite;
 	TransferPanelView _transferView;
+	/// <summary>
+	/// The ages start at 1e9 so they read as "long ago" and no recent flash shows at launch.
+	/// </summary>
+	double _transferAge = 1e9, _flybyAge = 1e9;
 	bool _plannerWasPaused;
 	string _plannerAtStart;
 	ManeuverNode3D _guideNode;   // the launch correction, kept while the craft waits
@@ -61,17 +72,27 @@ public partial class Flight3D : Node3D
 	GroundTrackView _track;
 	Task<RgbPixels> _mapJob;
 	Guide3DView _guideView;
+	Autopilot3D _ap = new();
+	double _infoAge = 1e9;       // since the last extra info line (NAV/MAN)
 	double _menuAge;
+	double _cueAge = 1e9;        // the ON TARGET spotlight
+	/// <summary>
+	/// Keyed by the node-editing key; a key's clock runs while it is held and is dropped on release.
+	/// </summary>
+	readonly Dictionary<string, double> _nodeHold = new(); // seconds each node key has been held
+	readonly NodeAim _nodeAim = new();         // the node display's ON TARGET memory
+	bool _rateMode = true;       // the stick commands a turn rate and holds the attitude on release
 	MeshInstance3D _nodeMarker;
 	MeshInstance3D _arrow;
 	StandardMaterial3D _arrowMat;
 	Label3D _nodeLabel;
 	// cockpit view and its head look
 	bool _cockpit;
-	double _headYaw, _headPitch;
+	double _headYaw, _headPitch, _cockpitFov = 70;   // C: the cockpit's field of view; dragging turns the head
 	const double CockpitLookDown = 0.3490658503988659;   // rad below level — see the HUD
 	TankerModel _tankerModel;
 	Label3D _tankerLabel;
+	// The optional verbs are troubleshooting, not cockpit bumps — nothing on until asked.
 	bool _dockView;
 	bool _padTranslate;
 	Minimap3DView _minimap;
@@ -80,23 +101,39 @@ public partial class Flight3D : Node3D
 	ForceArrows _forceArrows;
 	AxisGauges _axisGauges;
 	bool _axesOn;
+	static readonly string[] ForcesNames = { "off", "panel", "panel + arrows on the LM" };
 	bool _camLock;
 	bool _lookAround, _lookAroundOpt;
 	CanvasLayer _ui, _lookUi;
 	Label _lookHint;
-	int _forcesMode;   // 0 aero only, 1 + thrust, 2 + gravity
+	/// <summary>
+	/// The index matches ForcesNames, so the order of both must stay in step.
+	/// </summary>
+	int _forcesMode; // 0 off, 1 panel, 2 panel + arrows ON the craft
+	readonly Flight3DInfo _info = new();
+	readonly CabinMonitor _cabin = new();
 	CabinSound _sound;
 	Program3D _lastProgram;   // edge-detect the warning tones
-	ChaseCamera.Frame _camFrame;  // C: Track / Locked / Ship
+	static readonly string[] CamFrameNames = { "follows your track", "behind the LM", "locked to the ground" };
+	ChaseCamera.Frame _camFrame;  // O: Track / Ship / Locked
 	double _camYaw;  // radians, screen-left positive
+	/// <summary>
+	/// The default pitch is 15° in radians.
+	/// </summary>
+	double _camPitch = 0.2617993877991494, _camDist = 40; // rad / m
 	Vec3d _heading;   // the cruise nose direction on screen (tangent, E/N of the site)
 	Vec3d _camFixed;
 	bool _dragging;
 	Prediction3D _pred;
 	SitePass? _pass;
+	double _predAge = 1e9;   // since the last trajectory prediction (15 a second)
+	double _passAge = 1e9;   // since the last search for the next pass over the site (2 a second)
 	string _plannerSite;   // --plan-site: fixed handle, display ids vary with refinement
 	const string SettingsPath = "user://settings.cfg";
 	bool _invertPitch;
+	PadState _padPrev = new();
+	double _shotAt = -1;
+	int _maxFrames = -1;
 	// the outcome already entered on the high-score board
 	Outcome3D _scored;
 	int _frame;
@@ -231,7 +268,7 @@ public partial class Flight3D : Node3D
 		LoadSettings();
 		_heights = MoonScene.LoadHeights(out _realData);
 		var mapHeights = _heights;
-		_mapJob = Task.Run(() => MapView.Render(mapHeights));
+		_mapJob = Task.Run(() => MoonScene.ShadedRelief(mapHeights, 2048));
 		_sun = MoonScene.AddEnvironment(this, out _env);
 		_earthshine = MoonScene.AddEarthshine(this);
 		_fill = new DirectionalLight3D { LightEnergy = 0, ShadowEnabled = false };
@@ -321,7 +358,7 @@ public partial class Flight3D : Node3D
 		if (fo != null) _forcesMode = Math.Clamp(int.Parse(fo), 0, 2);
 		if (Array.IndexOf(args, "--axes") >= 0) _axesOn = true;
 		_lookAroundOpt = Array.IndexOf(args, "--look-around") >= 0;
-		string stick = Arg("");
+		string stick = Arg("--translate");
 		if (stick != null) { var pc = stick.Split(','); _sim.TranslateCmd = new Vec3d(double.Parse(pc[0], inv), double.Parse(pc[1], inv), double.Parse(pc[2], inv)); }
 		string camAng = Arg("--camera");
 		if (camAng != null) _camFrame = camAng switch { "ship" => ChaseCamera.Frame.Ship, "locked" => ChaseCamera.Frame.Locked, _ => ChaseCamera.Frame.Track };
@@ -341,7 +378,7 @@ public partial class Flight3D : Node3D
 		_predAge = _passAge = _infoAge = _cueAge = 1e9;
 		_pass = null;
 		_info.Reset();
-		_ap = new Autopilot3D();
+		_ap = new Autopilot3D { Flyby = _info.Flyby };   // the flyby target outlives a restart
 		_info.Sim = _sim;
 		_info.Autopilot = _ap;
 		_cabin.Reset();   // an outage under way would stay with the new sim otherwise
@@ -445,5 +482,28 @@ public partial class Flight3D : Node3D
 		_axisGauges = new AxisGauges { Visible = false };
 		AddChild(_axisGauges);
 		_impactLabel = MakeLabel(new Color(1, 0.7f, 0.35f));
+	}
+
+	// The stretch of orbit the ribbon is drawn for: its start time and span, the craft and the camera in the fixed frame, the colour.
+	struct RibbonSpan
+	{
+		public double t0, span;
+		public Vec3d craftF, camF;
+		public Color col;
+	}
+
+	// One ribbon vertex, camera-relative: fades along the span and close to the craft.
+	void AddRibbonPoint(Vec3d fixedP, double t, ref RibbonSpan s)
+	{
+		// Fraction of the span already covered, clamped to 0..1. At the span's start the alpha is
+		// 0.95, at its end 0.30; a zero span divides to infinity or NaN before the clamp.
+		float along = (float)Math.Clamp((t - s.t0) / s.span, 0.0, 1.0);
+		// Hides the ribbon right at the craft: points within 6 m are fully transparent, points 25
+		// m or more away are full strength. Example: 15.5 m away gives (15.5 − 6) / 19 = 0.5.
+		float near = (float)Math.Clamp((fixedP.DistanceTo(s.craftF) - 6.0) / 19.0, 0.0, 1.0);
+		// Stored relative to the camera, so the vertices stay small numbers when they become
+		// floats; the stored camF must match the camera used at draw time. Alpha is the along fade
+		// times the near fade.
+		_ribbon.Add((fixedP - s.camF, new Color(s.col.R, s.col.G, s.col.B, (0.95f - 0.65f * along) * near)));
 	}
 }

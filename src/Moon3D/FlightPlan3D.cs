@@ -48,7 +48,7 @@ namespace LunarLander.Moon3D
             if (sim == null) { return; }
             DrawRect(new Rect2(0, 0, W, H), Bg);
             var (latR, lonR) = sim.LatLon();
-            double clat = latR / FlightPlan3D.D2R, clon = lonR / FlightPlan3D.D2R;
+            double clat = latR / MoonFrame.Deg, clon = lonR / MoonFrame.Deg;
 
             if (Global) { _lon0 = 0; _lat0 = 0; _spanLon = 360; _spanLat = 180; } // the whole Moon
             else
@@ -88,7 +88,7 @@ namespace LunarLander.Moon3D
             // The site position is computed even when there is no site, but the marker is only
             // drawn when HasSite is true.
             var (sLat, sLon) = MoonFrame.LatLon(sim.SiteDir);
-            var sitePt = ToScreen(sLat / FlightPlan3D.D2R, sLon / FlightPlan3D.D2R);
+            var sitePt = ToScreen(sLat / MoonFrame.Deg, sLon / MoonFrame.Deg);
             if (sim.HasSite)
             {
                 DrawColoredPolygon(new[] { sitePt + new Vector2(0, -6), sitePt + new Vector2(5, 0),
@@ -99,7 +99,7 @@ namespace LunarLander.Moon3D
             if (flyby != null)
             {
                 var (fl, fo) = MoonFrame.LatLon(flyby.Dir);
-                var fp = ToScreen(fl / FlightPlan3D.D2R, fo / FlightPlan3D.D2R);
+                var fp = ToScreen(fl / MoonFrame.Deg, fo / MoonFrame.Deg);
                 var fc = Gfx.Rgb(110, 230, 255);
                 DrawArc(fp, 6, 0, Mathf.Tau, 16, fc, 2f);
                 // The name is clamped so about 100 px of it stays on the panel.
@@ -108,7 +108,7 @@ namespace LunarLander.Moon3D
             if (flying && Info.Pred != null && Info.Pred.Impacts)
             {
                 var (il, io) = MoonFrame.LatLon(Info.Pred.ImpactFixed);
-                var ip = ToScreen(il / FlightPlan3D.D2R, io / FlightPlan3D.D2R);
+                var ip = ToScreen(il / MoonFrame.Deg, io / MoonFrame.Deg);
                 const float s = 5f;
                 DrawLine(ip + new Vector2(-s, -s), ip + new Vector2(s, s), ImpactCol, 2f);
                 DrawLine(ip + new Vector2(-s, s), ip + new Vector2(s, -s), ImpactCol, 2f);
@@ -118,7 +118,7 @@ namespace LunarLander.Moon3D
             var hdg = FlightData3D.TrackHeading(sim);
             if (hdg != null)
             {
-                double rad = hdg.Value * FlightPlan3D.D2R;
+                double rad = hdg.Value * MoonFrame.Deg;
                 // Heading is in degrees clockwise from north; screen y grows downward, so north is
                 // -y.
                 var tip = craft + new Vector2((float)(12 * Math.Sin(rad)), (float)(-12 * Math.Cos(rad)));

@@ -355,7 +355,7 @@ public partial class GlobeView : Control
         Font f = Gfx.Font;
         Vector2 b = p + new Vector2(0, f.GetAscent(size));
         _overlay.DrawStringOutline(f, b, s, 0, -1, size, 4, Shadow);
-        _overlay.DrawString(f, b, s, size: size, modulate: col);
+        _overlay.DrawString(f, b, s, fontSize: size, modulate: col);
     }
 
     /// <summary>Wireframe grid: equator, four meridians and the north
@@ -427,7 +427,7 @@ public partial class GlobeView : Control
 
     /// <summary>Orbit polyline: ellipse sampled over one period (or a
     /// fixed span for hyperbolae), cut off where it meets the surface.</summary>
-    protected static List<Vec3d> Path(Vec3d r, Vec3d v, double mu, double? span)
+    protected static List<Vec3d> Path(Vec3d r, Vec3d v, double mu, double? span = null)
     {
         var el = Orbit3D.Elements(r, v, mu);
         // An explicit span wins; otherwise a non-finite period (hyperbolic) falls back to 7200 s.

@@ -56,7 +56,7 @@ public partial class NavballView : Control
 
         // pitch ladder every 30 deg + horizon
         foreach (double deg in new double[] { -60, -30, 30, 60 })
-            DrawSmallCircle(u, deg * MathUtil.Deg2Rad, deg > 0 ? SkyLine : GroundLine, 1f);
+            DrawSmallCircle(u, deg * MoonFrame.Deg, deg > 0 ? SkyLine : GroundLine, 1f);
         DrawSmallCircle(u, 0, Horizon, 2f);
 
         // heading cardinals at true horizon: N along +Lat-direction of the local frame

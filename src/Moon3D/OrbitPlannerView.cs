@@ -62,7 +62,7 @@ public partial class OrbitPlannerView : GlobeView
             double alt = double.IsFinite(cur.Apoapsis) ? 0.5 * (cur.Periapsis + cur.Apoapsis) : cur.Periapsis;
             // The seed height is snapped to the nearest height the transfer planner offers, and
             // the plane starts as the current one.
-            Target = new TargetOrbit(Nearest(alt - MoonFrame.R), 0, 0).WithNormal(cur.Normal);
+            Target = new TargetOrbit(Nearest(alt - MoonFrame.Radius), 0, 0).WithNormal(cur.Normal);
         }
         (double lat, double lon) = MoonFrame.LatLon(sim.ToFixed(craft.Pos));
         Row = 0;
@@ -96,7 +96,7 @@ public partial class OrbitPlannerView : GlobeView
 
         // What the mission can and cannot do right now; the mission row shows the reason
         // before you commit, and starting it anyway says the same sentence.
-        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, RowReview, null, Target);
+        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, 11, null, Target);
 
         // Whether the autopilot still has a job with the tanks it has, and where it
         // would have to stop for the tanker: recomputed whenever the plan changes.
@@ -106,7 +106,7 @@ public partial class OrbitPlannerView : GlobeView
             && Info.Sim.Status == FlightStatus.Flying ? Mission3D.PlanTankerStop(Info.Sim) : null;
         _tankerWhy = Info?.Sim == null || Target == null ? "not flying"
             : Info.Sim.TankerProblem() ?? (Target.Radius < Rendezvous3D.Floor(Info.Sim) ? "too low for a tanker ("
-                + Fmt.Dist(Rendezvous3D.Floor(Info.Sim) - MoonFrame.R) + " or more)" : null);
+                + Fmt.Dist(Rendezvous3D.Floor(Info.Sim) - MoonFrame.Radius) + " or more)" : null);
 
         if (Plan is { Problem: null })
         {
@@ -215,8 +215,8 @@ public partial class OrbitPlannerView : GlobeView
                 bool westward = Westward(Target.Inclination);
                 // The tilt is rounded to whole degrees and clamped to 0..90, then mirrored past
                 // 90° again if the orbit runs westward, so the direction survives the change.
-                double tilt = Math.Clamp(Math.Round(Tilt(Target.Inclination) / M.Deg2Rad)
-                    + d * (big ? 10 : 1), 0, 90) * M.Deg2Rad;
+                double tilt = Math.Clamp(Math.Round(Tilt(Target.Inclination) / MoonFrame.Deg)
+                    + d * (big ? 10 : 1), 0, 90) * MoonFrame.Deg;
                 Target.Inclination = westward ? Math.PI - tilt : tilt;
                 break;
             }
@@ -228,8 +228,8 @@ public partial class OrbitPlannerView : GlobeView
             case 3:
                 // The node is edited as a moon-fixed longitude rounded to whole degrees, then the
                 // spin angle is added back to store it in inertial terms, wrapped into 0..2π.
-                Target.Node = M.Mod(Math.Round(NodeLonFixed / M.Deg2Rad) * M.Deg2Rad
-                    + d * (big ? 10 : 1) * M.Deg2Rad + sim.SpinAngle, M.Tau);
+                Target.Node = M.Mod(Math.Round(NodeLonFixed / MoonFrame.Deg) * MoonFrame.Deg
+                    + d * (big ? 10 : 1) * MoonFrame.Deg + sim.SpinAngle, M.TwoPi);
                 break;
             case RowPreset:
                 _preset = (_preset + d + Presets.Length) % Presets.Length;
@@ -535,19 +535,19 @@ public partial class OrbitPlannerView : GlobeView
         DrawGrid();
 
         if (sim.HasSite)
-            Marker(sim.SiteDir * (MoonFrame.R + sim.SiteHeight), SiteCol, 5,
+            Marker(sim.SiteDir * (MoonFrame.Radius + sim.SiteHeight), SiteCol, 5,
                 "site: " + sim.SiteName.Split(" - ")[0]);
 
         if (Info.Flyby != null)
         {
             var fly = Info.Flyby;
-            Marker(fly.Dir * (MoonFrame.R + fly.Ground),
+            Marker(fly.Dir * (MoonFrame.Radius + fly.Ground),
                 Gfx.Rgb(110, 230, 255), 4, fly.Name);
         }
 
         var path = new List<Vec3d>();
         // 241 points, so the first and last meet and the ring closes.
-        for (int i = 0; i <= 240; i++) path.Add(to(Target.PointAt(i * M.Tau / 240)));
+        for (int i = 0; i <= 240; i++) path.Add(to(Target.PointAt(i * M.TwoPi / 240)));
         Curve(path, TargetCol, 2.5f);
 
         var ours = Path(craft.Pos, craft.Vel, sim.Mu);
@@ -696,11 +696,11 @@ public partial class OrbitPlannerView : GlobeView
         var now = Orbit3D.Elements(craft.Pos, craft.Vel, sim.Mu);
         Text(_overlay, "NOW", x, y, RowClose, CurrentCol);
         y += 18;
-        string hi = double.IsFinite(now.Apoapsis) ? Fmt.Dist(now.Apoapsis - MoonFrame.R) : "escape";
-        Row2("low / high point", Fmt.Dist(now.Periapsis - MoonFrame.R) + " / " + hi, TextCol, CurrentCol);
+        string hi = double.IsFinite(now.Apoapsis) ? Fmt.Dist(now.Apoapsis - MoonFrame.Radius) : "escape";
+        Row2("low / high point", Fmt.Dist(now.Periapsis - MoonFrame.Radius) + " / " + hi, TextCol, CurrentCol);
         var (curTilt, curNode) = TargetOrbit.Angles(now.Normal);
         Row2("tilt, direction",
-            Fmt.F(Tilt(curTilt) / M.Deg2Rad, 1) + "° " + (Westward(curTilt) ? "westward" : "eastward"),
+            Fmt.F(Tilt(curTilt) / MoonFrame.Deg, 1) + "° " + (Westward(curTilt) ? "westward" : "eastward"),
             TextCol, CurrentCol);
         Row2("crosses equator northbound", Lon(M.Wrap(curNode - sim.SpinAngle)), TextCol, CurrentCol);
         y += 8;
@@ -710,7 +710,7 @@ public partial class OrbitPlannerView : GlobeView
 
         string[] labels = { "Height (round orbit)", "Tilt to the equator", "Direction",
             "Crosses equator northbound", "Quick set" };
-        double tilt = Tilt(Target.Inclination) / M.Deg2Rad;
+        double tilt = Tilt(Target.Inclination) / MoonFrame.Deg;
         string[] vals = { Fmt.Dist(Target.Altitude),
             Fmt.F(tilt, 0) + "°" + (tilt < 0.5 ? "  (equatorial)" : tilt > 89.5 ? "  (polar)" : ""),
             Westward(Target.Inclination) ? "westward" : "eastward",
@@ -793,7 +793,7 @@ public partial class OrbitPlannerView : GlobeView
             if (sim.Tanker == null && p.Steps.Find(s => s.Kind == TransferKind.Plane) is { } turn)
             {
                 // Turning a velocity v by one degree costs about v·π/180, the small-angle rate.
-                double ms = turn.VBefore.Length * M.Deg2Rad;
+                double ms = turn.VBefore.Length * MoonFrame.Deg;
                 Text(_overlay, "    (turning the plane costs about " + Fmt.N(ms, 0)
                     + " m/s per degree at that speed)", x, y, RowClose, Dim);
                 y += 18;
@@ -835,7 +835,7 @@ public partial class OrbitPlannerView : GlobeView
         if (tanker != null && sim.Status == FlightStatus.Flying)
         {
             string extra = !sim.Docked
-                ? $"in {Fmt.Dist(tanker.Elements.A - MoonFrame.R)}, {Fmt.N(tanker.Fuel, 0)} kg"
+                ? $"in {Fmt.Dist(tanker.Elements.A - MoonFrame.Radius)}, {Fmt.N(tanker.Fuel, 0)} kg"
                     + (_stop?.Rendezvous?.Phase is { } phase ? $", catch up in {(int)phase.Laps} lap{(phase.Laps == 1 ? "" : "s")}" : "")
                 : $"docked: {Fmt.N(sim.Craft.Fuel, 0)} of {Fmt.N(sim.FuelFull, 0)} kg";
             Text(_overlay, "TANKER", x, y, RowClose, TankerCol);

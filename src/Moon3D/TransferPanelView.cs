@@ -73,7 +73,7 @@ public partial class TransferPanelView : Control
 				// Steps are in order, so the first one is always the next burn. Only that one gets
 				// the marker and full colour.
 				bool current = i == 0;
-				var col = step.Kind == TransferKind.Match ? GlobeView.PlaneCol
+				var col = step.Kind == TransferKind.Plane ? GlobeView.PlaneCol
 					: step.Kind == TransferKind.Circularize ? GlobeView.TargetCol : GlobeView.TransferCol;
 				if (!current) col = new Color(col, 0.6f);
 

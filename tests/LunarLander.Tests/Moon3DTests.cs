@@ -1,0 +1,184 @@
+using LunarLander.Core;
+using LunarLander.Core3D;
+using LunarLander.Moon3D;
+
+namespace LunarLander.Tests;
+
+public class Moon3DInfoTests
+{
+    private static Flight3DInfo Flight(string scenario) =>
+        new() { Sim = new Sim3D(new FlatHeight(), 0, scenario), Autopilot = new Autopilot3D() };
+
+    [Fact]
+    public void GuideMovesOnWhenTheStepCheckPasses()
+    {
+        var info = Flight("orbit");
+        var guide = info.Guide;
+        guide.Toggle(info.Sim);
+        Assert.Equal(0, guide.Index);            // 100 km up: from the first step
+        guide.Update(info, 1);
+        Assert.Equal(0, guide.Index);            // an info step waits for Next
+        guide.Next();
+        guide.Update(info, 1);
+        Assert.False(guide.Passed);              // still at 1x
+        while (info.Sim.Warp < 10) info.Sim.WarpUp();
+        guide.Update(info, 0.1);
+        Assert.True(guide.Passed);
+        guide.Update(info, C.GuideStepPause);
+        Assert.Equal(2, guide.Index);
+        // "Plan it for me" plans the deorbit node, which passes this step and the aiming one.
+        guide.ShowMe(info);
+        guide.Update(info, 0.1);
+        guide.Update(info, C.GuideStepPause);
+        Assert.Equal(3, guide.Index);
+        guide.Update(info, 0.1);
+        Assert.True(guide.Passed);
+        // Looking back runs no check; Next returns to where the lesson stood.
+        guide.Update(info, C.GuideStepPause);
+        guide.Back();
+        Assert.True(guide.Reviewing);
+        guide.Update(info, 0.1);
+        Assert.False(guide.Passed);
+        guide.Next();
+        Assert.False(guide.Reviewing);
+        Assert.Equal(4, guide.Index);
+    }
+
+    [Fact]
+    public void NodeInfoShowsThePostBurnOrbitAndHoldsItWhileBurning()
+    {
+        var info = Flight("orbit");
+        var sim = info.Sim;
+        var node = new ManeuverNode3D(sim.Time + 30, -20);
+        sim.Node = node;
+        var aim = new NodeAim();
+        aim.Update(sim);
+        var before = NodeInfo3D.Compute(sim, info.Autopilot, aim);
+        var (r, v) = Maneuver3D.PostBurnState(sim, node);
+        Assert.Equal(Orbit3D.Elements(r, v, sim.Mu).Periapsis - MoonFrame.Radius, before.Pe, 3);
+        Assert.InRange(before.Pe, 5_000, 15_000);
+        Assert.InRange(before.Ap, 99_000, 101_000);
+        Assert.Equal("retro", before.Way);
+        Assert.Null(before.ToGo);
+
+        // Two seconds at full throttle: the display keeps the orbit aimed before the thrust.
+        sim.Throttle = 1;
+        sim.RunSteps(240);
+        aim.Update(sim);
+        var during = NodeInfo3D.Compute(sim, info.Autopilot, aim);
+        Assert.True(aim.Burning);
+        Assert.Equal(before.Pe, during.Pe, 3);
+        Assert.NotNull(during.ToGo);
+        var (r2, v2) = Maneuver3D.PostBurnState(sim, node);
+        Assert.True(Math.Abs(Orbit3D.Elements(r2, v2, sim.Mu).Periapsis - MoonFrame.Radius - before.Pe) > 100);
+
+        sim.Node = null;
+        aim.Update(sim);
+        Assert.False(aim.Burning);
+        Assert.Null(NodeInfo3D.Compute(sim, info.Autopilot, aim));
+    }
+
+    [Fact]
+    public void ResetClearsTheFlightButKeepsPanelsAndPreferences()
+    {
+        var info = Flight("orbit");
+        var catalog = new FeatureCatalog(new LunarFeature[0]);
+        var pad = new PadState { Connected = true };
+        info.Guide.Toggle(info.Sim);
+        info.PlannerOpen = info.SetupOpen = true;
+        info.MapMode = 2;
+        info.LabelsEnabled = true;
+        info.NavballEnabled = false;
+        info.Catalog = catalog;
+        info.Pad = pad;
+        info.MenuOpen = info.HelpOpen = info.PickerOpen = info.ShotFreeze = true;
+        info.Pred = info.NodePred = info.Ghost = Trajectory3D.Predict(info.Sim);
+        info.Highlight.Add("NODE");
+        info.ScoreResult = (1, null, "orbit");
+
+        info.Reset();
+
+        Assert.True(info.PlannerOpen && info.SetupOpen && info.Guide.Enabled && info.LabelsEnabled);
+        Assert.False(info.NavballEnabled);
+        Assert.Equal(2, info.MapMode);
+        Assert.Same(catalog, info.Catalog);
+        Assert.Same(pad, info.Pad);
+        Assert.False(info.MenuOpen || info.HelpOpen || info.PickerOpen || info.ShotFreeze);
+        Assert.Null(info.Pred);
+        Assert.Null(info.NodePred);
+        Assert.Null(info.Ghost);
+        Assert.Empty(info.Highlight);
+        Assert.Null(info.ScoreResult);
+    }
+}
+
+/// <summary>
+/// The 3D flight, the orbit planner and the Moon explorer as a user starts them from the launcher,
+/// through the host as in GameTests: the screenshot prints the texts on screen.
+/// </summary>
+public class Moon3DFlightTests
+{
+    [Theory]
+    [InlineData("3d", "Altitude (terrain)")]
+    [InlineData("planner", "ORBIT PLANNER")]
+    [InlineData("setup", "CHOOSE YOUR ORBIT")]
+    [InlineData("explore", "MOON EXPLORER")]
+    public void EachLauncherModeOpensItsScreen(string mode, string screen)
+    {
+        var (code, shown) = GameTests.Run("--mode " + mode);
+        Assert.Equal(0, code);
+        Assert.Contains(screen, shown);
+    }
+
+    [Fact]
+    public void TouchdownFromFinalApproachRecordsAHighScoreThePageLists()
+    {
+        // Only a run without a screenshot writes the board; TOUCHDOWN lands after about 15,240 frames.
+        string user = GameTests.NewFolder();
+        var (flown, _) = GameTests.Run("--mode 3d --site 1 --scenario final --autopilot 2 --frames 15400", "", user, shot: false);
+        Assert.Equal(0, flown);
+        var (code, shown) = GameTests.Run("--mode scores --zone 1", "", user);
+        Assert.Equal(0, code);
+        Assert.Matches(@"final approach start\s+1st", shown);
+    }
+
+    [Fact]
+    public void SpaceOpensTheAutopilotMenu()
+    {
+        var (_, shown) = GameTests.Run("--mode 3d --scenario orbit", "wait 2\nkey Space\n");
+        Assert.Contains("PROGRAMS", shown);
+        Assert.Contains("Plan deorbit node", shown);
+    }
+
+    [Fact]
+    public void TheMenuRunsTheRowItIsGiven()
+    {
+        // Row 15 is "Plan deorbit node": Enter plans the node and closes the menu.
+        var (_, shown) = GameTests.Run("--mode 3d --scenario orbit --menu --menu-row 15", "wait 2\nkey Enter\n");
+        Assert.Contains("NODE T-", shown);
+        Assert.DoesNotContain("PROGRAMS", shown);
+    }
+
+    [Fact]
+    public void FlybyTargetOutlivesARestart()
+    {
+        var (_, shown) = GameTests.Run("--mode 3d --scenario orbit --flyby Copernicus", "wait 2\nkey R\nwait 2\nkey 9\n");
+        Assert.Contains("AUTOPILOT [9] FLYBY: turning the orbit over Copernicus", shown);
+    }
+
+    [Fact]
+    public void PlannerTargetMakesATransferPlan()
+    {
+        var (_, shown) = GameTests.Run("--mode planner --site 1 --planner --target 60,20,0");
+        Assert.Contains("BURNS", shown);
+        Assert.Contains("CIRCULARIZE at 60.0 km", shown);
+    }
+
+    [Fact]
+    public void ExplorerSiteOptionPutsTheCameraOverThatSite()
+    {
+        var (_, shown) = GameTests.Run("--mode explore --site 3");
+        Assert.Contains("Apollo 14 - Fra Mauro", shown);
+        Assert.Contains("lat -3.645 deg   lon -17.471 deg", shown);
+    }
+}
