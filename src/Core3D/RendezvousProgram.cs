@@ -123,7 +123,7 @@ public sealed class Rendezvous3DProgram : Program3D
             var a = Orbit3D.Elements(tr, tv, sim.Mu).A;
             // The closing burn is re-planned from the real predicted state onto the tanker's
             // orbit: horizontal at the vis-viva speed for its semi-major axis.
-            var want = hold.Cross(r) * Math.Sqrt(sim.Mu * (2 / r.Length - 1 / a));
+            var want = hold.Cross(r).Normalized() * Math.Sqrt(sim.Mu * (2 / r.Length - 1 / a));
             var (p, radial, n) = Maneuver3D.BurnFrame(r, v);
             var burn = new ManeuverNode3D(tEnd, (want - v).Dot(p), (want - v).Dot(radial), (want - v).Dot(n));
             _node = new ExecuteNode3D(sim, burn);

@@ -30,6 +30,8 @@ public partial class Flight3D : Node3D
             // Alt reuses the rotation keys for translation, so keyboard rotation is cleared.
             pitch = yaw = roll = 0;
         }
+        // Typing in the flyby picker's search box doesn't fly the LM.
+        if (_info.PickerOpen) { pitch = yaw = roll = throt = 0; trans = Vec3d.Zero; }
 
         // Any open overlay turns off translate mode for the pad, and the sticks fall back to
         // attitude and throttle.
@@ -180,7 +182,7 @@ public partial class Flight3D : Node3D
         }
 
         // Maneuver-node editing.
-        if (!_info.MenuOpen && sim.Node != null)
+        if (!_info.MenuOpen && !_info.PickerOpen && sim.Node != null)
         {
             var n = sim.Node;
             MapNode("pro", Held(Key.Up) - Held(Key.Down), d => n.Prograde += NodeStep * 10 * d);

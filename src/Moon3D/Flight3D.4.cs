@@ -244,8 +244,9 @@ public partial class Flight3D : Node3D
         _setup.Position = Vector2.Zero; _setup.Size = vp;
         if (_setup.Visible) _setup.QueueRedraw();
         if (_planner.Visible && _planner.Map == null) _planner.Map = _track.Map;
-        if (_plannerAtStart != null && _track.Map != null) PlannerAtStart();
         _planner.Position = Vector2.Zero; _planner.Size = vp;
+        // After the size: a --plan-site click finds the globe by it.
+        if (_plannerAtStart != null && _track.Map != null) PlannerAtStart();
         if (_planner.Visible) _planner.QueueRedraw();
         _cockpitView.Visible = _cockpit;
         _cockpitView.Position = Vector2.Zero; _cockpitView.Size = vp;

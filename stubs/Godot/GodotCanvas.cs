@@ -141,7 +141,7 @@ public partial class Viewport : Node
         control?.OnFocusChanged(true);
     }
 
-    /// <summary>Texts shown on screen now: what visible items drew last and visible labels and buttons, in tree order.</summary>
+    /// <summary>Texts shown on screen now: what visible items drew last and visible labels (3D ones too) and buttons, in tree order.</summary>
     internal List<string> ScreenTexts()
     {
         var texts = new List<string>();
@@ -149,7 +149,10 @@ public partial class Viewport : Node
         CollectTree(nodes);
         foreach (Node n in nodes)
             if (n is CanvasItem c && c.IsVisibleInTree()) texts.AddRange(c.ShownTexts());
+            else if (n is Label3D l && l.Text.Length > 0 && Shown3D(l)) texts.Add(l.Text);
         return texts;
+
+        static bool Shown3D(Node n) => n is not Node3D d || d.Visible && Shown3D(d.GetParent());
     }
 
     /// <summary>Sends an event through the tree: _Input, then the GUI, then _UnhandledInput.</summary>

@@ -259,7 +259,7 @@ public partial class ConfigFile : RefCounted
             return sb.ToString();
         }
         if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l))
-            return l is >= int.MinValue and <= int.MaxValue ? (int)l : l;
+            return l is >= int.MinValue and <= int.MaxValue ? (int)l : Variant.From(l);
         if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
         return text;
     }

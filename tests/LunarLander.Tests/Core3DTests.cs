@@ -97,4 +97,63 @@ public class Core3DTests
         Assert.True(sim.ClearToLand(spot.Value, sim.RocksNear(spot.Value, 10)));
         Assert.True(big.DistanceTo(spot.Value) > big.Radius);
     }
+
+    [Fact]
+    public void RendezvousPlansTheClosingBurnAfterThePhasingBurn()
+    {
+        // A tanker sent onto the orbit you are in drops in 20° ahead: program 12 goes straight to the phasing laps.
+        var sim = new Sim3D(new FlatHeight(), 0, "orbit");
+        var tg = new TargetOrbit(100_000).WithNormal(sim.Craft.Pos.Cross(sim.Craft.Vel));
+        Assert.Null(Rendezvous3D.SendTanker(sim, tg));
+        var ap = new Autopilot3D();
+        Assert.True(ap.Engage(sim, 12), ap.Message);
+        Assert.Equal("phasing", ap.Program.Phase);
+        var phasing = sim.Node;
+
+        // Once the phasing burn is flown, the burn back onto the tanker's orbit is planned for the end of the laps.
+        while (ReferenceEquals(sim.Node, phasing) && sim.Time < 600)
+        {
+            ap.FrameUpdate(sim);
+            sim.Advance(1.0 / 60);
+        }
+        Assert.True(ap.Active);
+        Assert.NotNull(sim.Node);
+        Assert.True(sim.Node.Time > sim.Time + 1000);
+        Assert.InRange(sim.Node.Dv, 0.5 * phasing.Dv, 2 * phasing.Dv);
+    }
+
+    [Fact]
+    public void DeorbitLowersThePeriapsisTo15KmOverTheSite()
+    {
+        var sim = new Sim3D(new FlatHeight(), 0, "orbit");
+        var ap = new Autopilot3D();
+        Assert.True(ap.Engage(sim, 5), ap.Message);
+        while (ap.Active && sim.Time < 3000)
+        {
+            ap.FrameUpdate(sim);
+            sim.Advance(1.0 / 60);
+        }
+        Assert.Contains("complete", sim.Message);
+        var el = Orbit3D.Elements(sim.Craft.Pos, sim.Craft.Vel, sim.Mu);
+        Assert.InRange(el.Periapsis - MoonFrame.Radius, 14_000, 16_000);
+        Assert.InRange(Math.Abs(Maneuver3D.NextPass(sim).Crossrange), 0, 2000);
+    }
+
+    [Fact]
+    public void HoldUprightTurnsTheEngineDownAndLeavesTheThrottle()
+    {
+        // The orbit start flies with the engine along the track: a quarter turn to upright.
+        var sim = new Sim3D(new FlatHeight(), 0, "orbit");
+        var ap = new Autopilot3D();
+        Assert.True(ap.Engage(sim, 7));
+        Assert.False(ap.ControlsThrottle);
+        for (int frame = 0; frame < 60 * 60; frame++)
+        {
+            ap.FrameUpdate(sim);
+            sim.Advance(1.0 / 60);
+        }
+        Assert.True(ap.Active);
+        Assert.InRange(sim.Craft.Up.Dot(sim.LocalUp), Math.Cos(1 * MoonFrame.Deg), 1);
+        Assert.Equal(0, sim.Throttle);
+    }
 }

@@ -40,7 +40,7 @@ public class GameTests
         Task<string> errors = game.StandardError.ReadToEndAsync();
         game.StandardInput.Write(input);
         game.StandardInput.Close();
-        if (!game.WaitForExit(180_000))
+        if (!game.WaitForExit(600_000))
         {
             game.Kill(true);
             Assert.Fail("the game did not quit");

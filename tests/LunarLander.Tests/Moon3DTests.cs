@@ -175,6 +175,13 @@ public class Moon3DFlightTests
     }
 
     [Fact]
+    public void PlannerSiteClickPutsTheSiteUnderIt()
+    {
+        var (_, shown) = GameTests.Run("--mode 3d --scenario orbit --site 1 --planner --plan-site click:640,360");
+        Assert.Contains("Landing site: Oceanus Procellarum", shown);
+    }
+
+    [Fact]
     public void ExplorerSiteOptionPutsTheCameraOverThatSite()
     {
         var (_, shown) = GameTests.Run("--mode explore --site 3");
