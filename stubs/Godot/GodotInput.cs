@@ -202,27 +202,20 @@ public enum Key : long
 
 public enum MouseButton : long
 {
-    None = 0,
     Left = 1,
     Right = 2,
     Middle = 3,
     WheelUp = 4,
     WheelDown = 5,
-    WheelLeft = 6,
-    WheelRight = 7,
-    Xbutton1 = 8,
-    Xbutton2 = 9,
 }
 
 public enum JoyButton : long
 {
-    Invalid = -1,
     A = 0,
     B = 1,
     X = 2,
     Y = 3,
     Back = 4,
-    Guide = 5,
     Start = 6,
     LeftStick = 7,
     RightStick = 8,
@@ -232,27 +225,16 @@ public enum JoyButton : long
     DpadDown = 12,
     DpadLeft = 13,
     DpadRight = 14,
-    Misc1 = 15,
-    Paddle1 = 16,
-    Paddle2 = 17,
-    Paddle3 = 18,
-    Paddle4 = 19,
-    Touchpad = 20,
-    SdlMax = 21,
-    Max = 128,
 }
 
 public enum JoyAxis : long
 {
-    Invalid = -1,
     LeftX = 0,
     LeftY = 1,
     RightX = 2,
     RightY = 3,
     TriggerLeft = 4,
     TriggerRight = 5,
-    SdlMax = 6,
-    Max = 10,
 }
 
 public partial class InputEvent : Resource

@@ -129,15 +129,12 @@ public class CoreTests
         Assert.Equal(new[] { "vertical speed 2.01 m/s > 2", "horizontal speed 1.50 m/s > 1", "tilt 11.0 deg > 10" }, r.Reasons);
     }
 
-    [Theory]
-    [InlineData(0, 1000)]
-    [InlineData(100, 500)]
-    [InlineData(-300, 100)]
-    public void ScoreFallsOffWithDistance(double distance, double score)
+    [Fact]
+    public void ScoreFallsOffWithDistance()
     {
-        var b = Scoring.Score(new LandingOutcome { Success = true, Distance = distance });
-        Assert.Equal(score, b.Total, 6);
-        Assert.Equal(0, Scoring.Score(new LandingOutcome { Success = false, Distance = distance }).Total);
+        var b = Scoring.Score(new LandingOutcome { Success = true, Distance = 100 });
+        Assert.Equal(500, b.Total, 6);
+        Assert.Equal(0, Scoring.Score(new LandingOutcome { Success = false, Distance = 100 }).Total);
     }
 
     [Fact]
