@@ -93,31 +93,11 @@ public sealed class Craft
         if (rotateCmd != 0)
             Omega += rotateCmd * p.RcsAccel * dt;
         else if (sas && Omega != 0)
-        {
-            double dw = p.RcsAccel * dt;
-            // SAS never reverses the spin. It stops at zero when one step's decel would overshoot,
-            // or inside the deadband.
-            if (Math.Abs(Omega) <= dw || Math.Abs(Omega) < C.SasDeadbandDeg * C.Deg)
-                Omega = 0;
-            else
-                Omega -= Math.CopySign(dw, Omega);
-        }
+            Omega = p.SasDamp(Omega, dt);
         Theta += Omega * dt;
 
         // Thrust, limited by remaining fuel.
-        double f = 0, fuelUsed = 0;
-        if (throttle > 0 && Fuel > 0)
-        {
-            f = throttle * p.MaxThrust;
-            fuelUsed = f / p.ExhaustVelocity * dt;
-            // In the final partial step, thrust is scaled to the fuel actually left. For example,
-            // with half the needed fuel the craft gets half thrust.
-            if (fuelUsed > Fuel)
-            {
-                f *= Fuel / fuelUsed;
-                fuelUsed = Fuel;
-            }
-        }
+        var (f, fuelUsed) = p.Burn(throttle, Fuel, dt);
         Thrust = f;
         double thrAx = 0, thrAy = 0;
         if (f > 0)

@@ -79,19 +79,12 @@ public sealed class Craft3D
         if (rotateCmd != Vec3d.Zero)
             Rate += rotateCmd * (p.RcsAccel * dt);
         else if (sas && Rate != Vec3d.Zero)
-        {
-            double dw = p.RcsAccel * dt;
-            // SAS never reverses the spin: each axis stops at zero when one step's decel would
-            // overshoot, or inside the deadband.
-            double Damp(double w) => Math.Abs(w) <= dw || Math.Abs(w) < C.SasDeadbandDeg * C.Deg ? 0 : w - Math.CopySign(dw, w);
-            Rate = new Vec3d(Damp(Rate.X), Damp(Rate.Y), Damp(Rate.Z));
-        }
+            Rate = new Vec3d(p.SasDamp(Rate.X, dt), p.SasDamp(Rate.Y, dt), p.SasDamp(Rate.Z, dt));
         if (Rate != Vec3d.Zero)
             Att = (Att * Quatd.FromRotationVector(Rate * dt)).Normalized();
 
-        // Thrust, limited by remaining fuel: the final partial step gets the thrust the fuel left allows.
-        double fuelUsed = throttle > 0 ? Math.Min(Fuel, throttle * p.MaxThrust / p.ExhaustVelocity * dt) : 0;
-        double f = fuelUsed * p.ExhaustVelocity / dt;
+        // Thrust, limited by remaining fuel.
+        var (f, fuelUsed) = p.Burn(throttle, Fuel, dt);
         Thrust = f;
         Translate = translate;
         // The mid-step mass approximates mass loss within the step.
