@@ -188,28 +188,7 @@ public sealed class GameContext : IGuideContext
         if (el.Periapsis - sim.Terrain.Radius > 30e3 || horizontal < 100 || sim.AltitudeTerrain() < 500)
             return;
         var (code, err, fuelLeft) = Guidance.BrakingRangeError(sim);
-        if (sim.EngineOn)
-        {
-            // While burning, a stop more than 1.5 km short means braking too hard for the target.
-            string late = err > 1500 ? "  - ease throttle" : "";
-            Cue = new BrakingCue { Text = $"BRAKING: full-thrust stop {Fmt.N(Math.Abs(err) / 1000, 1)} km {(err >= 0 ? "short" : "PAST")}{late}", Err = err };
-        }
-        else if (code == "crash")
-            Cue = new BrakingCue { Text = "BRAKING CUE: IGNITE NOW - braking may not stop above the ground", Now = true, Err = err };
-        else if (code == "fuel")
-            Cue = new BrakingCue { Text = "BRAKING CUE: not enough fuel to stop from here", Now = true, Err = err };
-        else if (err > 3000)
-        {
-            // The 3 km margin beyond "ignite now" is converted to seconds at the current
-            // horizontal speed: 13 km short at 1000 m/s gives (13000 - 3000) / 1000 = 10 s. The
-            // divisor is floored at 1 m/s.
-            double t = (err - 3000)/Math.Max(horizontal, 1);
-            Cue = new BrakingCue { Text = $"BRAKING CUE: ignite in {Fmt.N(t, 0)} s  (stop now: {Fmt.N(err / 1000, 0)} km short)", Err = err, T = t };
-        }
-        else if (err > -2000)
-            Cue = new BrakingCue { Text = $"BRAKING CUE: IGNITE NOW  (stop {Fmt.SN(err / 1000, 1)} km short, {Fmt.N(fuelLeft, 0)} kg left)", Now = true, Err = err };
-        else
-            Cue = new BrakingCue { Text = $"BRAKING CUE: late - braking now overshoots by {Fmt.N(-err / 1000, 1)} km", Now = true, Err = err };
+        Cue = BrakingCue.From(sim.EngineOn, code, err, fuelLeft, horizontal);
     }
 
     public Overlay MakeOverlay()

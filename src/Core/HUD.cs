@@ -20,6 +20,35 @@ public sealed class BrakingCue
     public bool Now;
     public double Err;
     public double? T;
+
+    /// <summary>
+    /// The cue for a full-thrust stop predicted from now: <paramref name="code"/> and <paramref name="err"/>
+    /// (metres short of the target, negative past it) as the braking range error gives them.
+    /// </summary>
+    public static BrakingCue From(bool engineOn, string code, double err, double fuelLeft, double horizontal)
+    {
+        if (engineOn)
+        {
+            // While burning, a stop more than 1.5 km short means braking too hard for the target.
+            string late = err > 1500 ? "  - ease throttle" : "";
+            return new BrakingCue { Text = $"BRAKING: full-thrust stop {Fmt.N(Math.Abs(err) / 1000, 1)} km {(err >= 0 ? "short" : "PAST")}{late}", Err = err };
+        }
+        if (code == "crash")
+            return new BrakingCue { Text = "BRAKING CUE: IGNITE NOW - braking may not stop above the ground", Now = true, Err = err };
+        if (code == "fuel")
+            return new BrakingCue { Text = "BRAKING CUE: not enough fuel to stop from here", Now = true, Err = err };
+        if (err > 3000)
+        {
+            // The 3 km margin beyond "ignite now" is converted to seconds at the current
+            // horizontal speed: 13 km short at 1000 m/s gives (13000 - 3000) / 1000 = 10 s. The
+            // divisor is floored at 1 m/s.
+            double t = (err - 3000)/Math.Max(horizontal, 1);
+            return new BrakingCue { Text = $"BRAKING CUE: ignite in {Fmt.N(t, 0)} s  (stop now: {Fmt.N(err / 1000, 0)} km short)", Err = err, T = t };
+        }
+        if (err > -2000)
+            return new BrakingCue { Text = $"BRAKING CUE: IGNITE NOW  (stop {Fmt.SN(err / 1000, 1)} km short, {Fmt.N(fuelLeft, 0)} kg left)", Now = true, Err = err };
+        return new BrakingCue { Text = $"BRAKING CUE: late - braking now overshoots by {Fmt.N(-err / 1000, 1)} km", Now = true, Err = err };
+    }
 }
 
 /// <summary>Extra drawing for the maneuver node: its predicted path, position and burn direction.</summary>

@@ -1,4 +1,3 @@
-using System;
 using LunarLander.Core;
 
 namespace LunarLander.Core3D;
@@ -21,24 +20,8 @@ public sealed class BrakingCue3D
         if (!sim.HasSite || el.Periapsis - MoonFrame.Radius > 30e3 || horizontal < 100 || sim.AltitudeTerrain() < 500)
             return null;
         var (code, err, fuelLeft) = Guidance3D.BrakingRangeError(sim, 1.0);
-        if (sim.EngineOn)
-        {
-            // While burning, a stop more than 1.5 km short means braking too hard for the site.
-            string late = err > 1500 ? "  - ease throttle" : "";
-            return new BrakingCue3D { Text = $"BRAKING: full-thrust stop {Fmt.N(Math.Abs(err) / 1000, 1)} km {(err >= 0 ? "short" : "PAST")}{late}", Err = err };
-        }
-        if (code == "crash")
-            return new BrakingCue3D { Text = "BRAKING CUE: IGNITE NOW - braking may not stop above the ground", Now = true, Err = err };
-        if (code == "fuel")
-            return new BrakingCue3D { Text = "BRAKING CUE: not enough fuel to stop from here", Now = true, Err = err };
-        if (err > 3000)
-        {
-            // The 3 km margin beyond "ignite now" in seconds at the current speed across.
-            double t = (err - 3000) / Math.Max(horizontal, 1);
-            return new BrakingCue3D { Text = $"BRAKING CUE: ignite in {Fmt.N(t, 0)} s  (stop now: {Fmt.N(err / 1000, 0)} km short)", Err = err, T = t };
-        }
-        if (err > -2000)
-            return new BrakingCue3D { Text = $"BRAKING CUE: IGNITE NOW  (stop {Fmt.SN(err / 1000, 1)} km short, {Fmt.N(fuelLeft, 0)} kg left)", Now = true, Err = err };
-        return new BrakingCue3D { Text = $"BRAKING CUE: late - braking now overshoots by {Fmt.N(-err / 1000, 1)} km", Now = true, Err = err };
+        // the same cue as the 2D game's, for the site
+        BrakingCue cue = BrakingCue.From(sim.EngineOn, code, err, fuelLeft, horizontal);
+        return new BrakingCue3D { Text = cue.Text, Now = cue.Now, Err = cue.Err, T = cue.T };
     }
 }
