@@ -71,9 +71,8 @@ public static class Guidance3D
     {
         Craft3D c = sim.Craft;
         Vec3d up = sim.LocalUp;
-        Vec3d rel = sim.RelativeVelocity;
-        double radial = rel.Dot(up);
-        Vec3d across = rel - up * radial;
+        double radial = sim.VerticalSpeed;
+        Vec3d across = sim.HorizontalVelocity;
         Vec3d inertialAcross = c.Vel - up * c.Vel.Dot(up);
         double altitude = sim.AltitudeTerrain();
         double gLocal = sim.Mu / (c.R * c.R) - inertialAcross.LengthSquared / c.R;

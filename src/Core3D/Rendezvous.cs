@@ -233,7 +233,7 @@ public static class Rendezvous3D
                             : (null, null, $"no phasing orbit within {MaxLaps} laps clears the mountains");
     }
 
-    private static TransferStep Make(TransferKind kind, double time, Vec3d r, Vec3d vBefore, Vec3d vAfter, double amount, double laps)
+    internal static TransferStep Make(TransferKind kind, double time, Vec3d r, Vec3d vBefore, Vec3d vAfter, double amount, double laps)
     {
         var dvV = vAfter - vBefore;
         var (prog, rad, dNorm) = Maneuver3D.BurnFrame(r, vBefore);

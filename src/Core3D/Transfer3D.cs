@@ -100,20 +100,14 @@ public static class Transfer3D
         (Vec3d R, Vec3d V) At(double time) => Orbit3D.Kepler(r, v, time - t, mu);
         void Add(TransferKind kind, double time, Vec3d pos, Vec3d vBefore, Vec3d vAfter, double amount)
         {
-            var dvV = vAfter - vBefore;
             (r, v, t) = (pos, vAfter, time);
-            if (dvV.Length < MinDv) return;
-            var (pro, normal, radial) = Maneuver3D.BurnFrame(pos, vBefore);
-            double tb = BurnTime(dvV.Length);
-            plan.Steps.Add(new TransferStep
-            {
-                Kind = kind,
-                Node = new ManeuverNode3D(time, dvV.Dot(pro), dvV.Dot(normal), dvV.Dot(radial)),
-                Dv = dvV.Length, BurnTime = tb, R = pos, VBefore = vBefore, VAfter = vAfter, Amount = amount,
-            });
-            mass *= Math.Exp(-dvV.Length / ve);
+            var step = Rendezvous3D.Make(kind, time, pos, vBefore, vAfter, amount, 0);
+            if (step.Dv < MinDv) return;
+            step.BurnTime = BurnTime(step.Dv);
+            plan.Steps.Add(step);
+            mass *= Math.Exp(-step.Dv / ve);
             plan.LowestAltitude = Math.Min(plan.LowestAltitude, Orbit3D.Elements(pos, vAfter, mu).Periapsis - MoonFrame.Radius);
-            earliest = time + 0.5 * tb + Lead;
+            earliest = time + 0.5 * step.BurnTime + Lead;
         }
 
         // --- the plane: turned where the two planes cross, keeping the speed and the climb rate.

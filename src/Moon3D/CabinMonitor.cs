@@ -51,12 +51,7 @@ public sealed class CabinMonitor
         bool flying = sim.Status == FlightStatus.Flying;
 
         EngineLevel = craft.Thrust / craft.Params.MaxThrust;
-        var rot = sim.RotateCmd;
-        var tr = craft.Translate;
-        RcsActivity = flying
-            ? Math.Min(1, Math.Max(Math.Max(Math.Abs(rot.X), Math.Max(Math.Abs(rot.Y), Math.Abs(rot.Z))),
-                                   Math.Max(Math.Abs(tr.X), Math.Max(Math.Abs(tr.Y), Math.Abs(tr.Z)))))
-            : 0;
+        RcsActivity = flying ? Math.Min(1, Math.Max(Peak(sim.RotateCmd), Peak(craft.Translate))) : 0;
         PumpLevel = sim.Transferring ? 1 : 0;
 
         // The light stays on until the probes are a metre clear again.
@@ -95,6 +90,9 @@ public sealed class CabinMonitor
         }
         sim.TankerEvent = null;
     }
+
+    /// <summary>The largest command on any axis.</summary>
+    private static double Peak(Vec3d v) => Math.Max(Math.Abs(v.X), Math.Max(Math.Abs(v.Y), Math.Abs(v.Z)));
 
     /// <summary>Sets the state; true when it has just come on.</summary>
     private static bool Onset(ref bool state, bool now)
