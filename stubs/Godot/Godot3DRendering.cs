@@ -1,16 +1,12 @@
 // A stand-in for the Godot engine API (rendering resources and sub-viewports): accepted, nothing is drawn.
-using System.Runtime.CompilerServices;
-
 namespace Godot;
 
-/// <summary>A handle to a server-side resource; here just a number tied to its object.</summary>
+/// <summary>A handle to a server-side resource; nothing is drawn here, so it holds nothing.</summary>
 public readonly struct Rid
 {
-    public Rid(GodotObject from) => Id = from == null ? 0UL : (ulong)RuntimeHelpers.GetHashCode(from) + 1UL;
-
-    public ulong Id { get; }
-
-    public bool IsValid => Id != 0;
+    public Rid(GodotObject from)
+    {
+    }
 }
 
 public static partial class RenderingServer

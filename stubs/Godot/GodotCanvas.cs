@@ -105,10 +105,7 @@ public partial class Viewport : Node
 {
     public enum Msaa
     {
-        Disabled = 0,
-        Msaa2X = 1,
         Msaa4X = 2,
-        Msaa8X = 3,
     }
 
     private bool _inputHandled;
@@ -127,8 +124,6 @@ public partial class Viewport : Node
     public ViewportTexture GetTexture() => new(this);
 
     public void SetInputAsHandled() => _inputHandled = true;
-
-    public bool IsInputHandled() => _inputHandled;
 
     public Control GuiGetFocusOwner() => _focus is { } f && f.IsInsideTree() ? f : null;
 
@@ -155,15 +150,13 @@ public partial class Viewport : Node
         static bool Shown3D(Node n) => n is not Node3D d || d.Visible && Shown3D(d.GetParent());
     }
 
-    /// <summary>Sends an event through the tree: _Input, then the GUI, then _UnhandledInput.</summary>
+    /// <summary>Sends an event through the tree: the GUI, then _UnhandledInput.</summary>
     public void PushInput(InputEvent @event, bool inLocalCoords = false)
     {
         _inputHandled = false;
         var nodes = new List<Node>();
         CollectTree(nodes);
-        for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
-            if (nodes[i].IsInsideTree()) nodes[i]._Input(@event);
-        if (!_inputHandled) GuiInput(@event, nodes);
+        GuiInput(@event, nodes);
         for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
             if (nodes[i].IsInsideTree()) nodes[i]._UnhandledInput(@event);
     }
@@ -182,7 +175,7 @@ public partial class Viewport : Node
                 _hover = target;
                 target?.OnMouseEntered();
             }
-            if (ev is InputEventMouseButton { Pressed: true } && target is { FocusMode: Control.FocusModeEnum.All or Control.FocusModeEnum.Click })
+            if (ev is InputEventMouseButton { Pressed: true } && target is { FocusMode: Control.FocusModeEnum.All })
                 target.GrabFocus();
             for (Control c = target; c is not null; c = c.GetParent() as Control)
             {
@@ -244,17 +237,13 @@ public partial class ViewportTexture : Texture2D
 {
     private readonly Viewport _viewport;
 
-    public ViewportTexture()
-    {
-    }
-
     internal ViewportTexture(Viewport viewport) => _viewport = viewport;
 
     public override Image GetImage()
     {
-        Vector2 size = _viewport?.GetVisibleRect().Size ?? Viewport.WindowSize;
+        Vector2 size = _viewport.GetVisibleRect().Size;
         Image img = Image.CreateEmpty((int)size.X, (int)size.Y, false, Image.Format.Rgba8);
-        img.ScreenTexts = _viewport?.ScreenTexts();
+        img.ScreenTexts = _viewport.ScreenTexts();
         return img;
     }
 }
@@ -366,13 +355,11 @@ public partial class CanvasItem : Node
     }
 
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f,
-        int fontSize = 16, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+        int fontSize = 16, Color? modulate = null) =>
         AddText(text, false);
 
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f,
-        int fontSize = 16, int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+        int fontSize = 16, int size = 1, Color? modulate = null) =>
         AddText(text, true);
 }
 

@@ -7,8 +7,6 @@ public enum HorizontalAlignment
 {
     Left = 0,
     Center = 1,
-    Right = 2,
-    Fill = 3,
 }
 
 public partial class Control : CanvasItem
@@ -28,7 +26,6 @@ public partial class Control : CanvasItem
     public enum FocusModeEnum
     {
         None = 0,
-        Click = 1,
         All = 2,
     }
 
@@ -41,38 +38,20 @@ public partial class Control : CanvasItem
 
     public enum LayoutPreset
     {
-        TopLeft = 0,
-        TopRight = 1,
-        BottomLeft = 2,
-        BottomRight = 3,
-        CenterLeft = 4,
-        CenterTop = 5,
-        CenterRight = 6,
         CenterBottom = 7,
-        Center = 8,
-        LeftWide = 9,
-        TopWide = 10,
-        RightWide = 11,
-        BottomWide = 12,
-        VcenterWide = 13,
-        HcenterWide = 14,
         FullRect = 15,
     }
 
     public enum LayoutPresetMode
     {
         Minsize = 0,
-        KeepWidth = 1,
-        KeepHeight = 2,
-        KeepSize = 3,
     }
 
-    private static readonly float[][] PresetAnchors =
+    /// <summary>A preset's anchors in side order: left, top, right, bottom.</summary>
+    private static float[] PresetAnchors(LayoutPreset preset) => preset switch
     {
-        new[] { 0f, 0f, 0f, 0f }, new[] { 1f, 0f, 1f, 0f }, new[] { 0f, 1f, 0f, 1f }, new[] { 1f, 1f, 1f, 1f },
-        new[] { 0f, .5f, 0f, .5f }, new[] { .5f, 0f, .5f, 0f }, new[] { 1f, .5f, 1f, .5f }, new[] { .5f, 1f, .5f, 1f },
-        new[] { .5f, .5f, .5f, .5f }, new[] { 0f, 0f, 0f, 1f }, new[] { 0f, 0f, 1f, 0f }, new[] { 1f, 0f, 1f, 1f },
-        new[] { 0f, 1f, 1f, 1f }, new[] { 0f, .5f, 1f, .5f }, new[] { .5f, 0f, .5f, 1f }, new[] { 0f, 0f, 1f, 1f },
+        LayoutPreset.CenterBottom => new[] { .5f, 1f, .5f, 1f },
+        _ => new[] { 0f, 0f, 1f, 1f },
     };
 
     // Anchors and offsets in Godot's side order: left, top, right, bottom.
@@ -158,7 +137,7 @@ public partial class Control : CanvasItem
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
         Vector2 p = ParentSize();
-        float[] a = PresetAnchors[(int)preset];
+        float[] a = PresetAnchors(preset);
         for (int side = 0; side < 4; side++)
         {
             _anchor[side] = a[side];
@@ -170,11 +149,8 @@ public partial class Control : CanvasItem
 
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
-        float[] a = PresetAnchors[(int)preset];
-        Vector2 min = GetCombinedMinimumSize();
-        bool keepW = resizeMode is LayoutPresetMode.KeepWidth or LayoutPresetMode.KeepSize;
-        bool keepH = resizeMode is LayoutPresetMode.KeepHeight or LayoutPresetMode.KeepSize;
-        Vector2 s = new(keepW ? _size.X : min.X, keepH ? _size.Y : min.Y);
+        float[] a = PresetAnchors(preset);
+        Vector2 s = GetCombinedMinimumSize();
         for (int axis = 0; axis < 2; axis++)
         {
             float a0 = a[axis], a1 = a[axis + 2], len = axis == 0 ? s.X : s.Y;
@@ -295,14 +271,9 @@ public partial class BoxContainer : Container
     {
         Begin = 0,
         Center = 1,
-        End = 2,
     }
 
     private readonly bool _vertical;
-
-    public BoxContainer()
-    {
-    }
 
     protected BoxContainer(bool vertical) => _vertical = vertical;
 
@@ -329,12 +300,7 @@ public partial class BoxContainer : Container
         float sep = GetThemeConstant("separation");
         Vector2 min = _GetMinimumSize();
         float extra = Math.Max(0, _vertical ? Size.Y - min.Y : Size.X - min.X);
-        float at = Alignment switch
-        {
-            AlignmentMode.Center => extra / 2,
-            AlignmentMode.End => extra,
-            _ => 0,
-        };
+        float at = Alignment == AlignmentMode.Center ? extra / 2 : 0;
         foreach (Control c in children)
         {
             Vector2 s = c.GetCombinedMinimumSize();
@@ -431,21 +397,11 @@ public partial class TextureRect : Control
     {
         KeepSize = 0,
         IgnoreSize = 1,
-        FitWidth = 2,
-        FitWidthProportional = 3,
-        FitHeight = 4,
-        FitHeightProportional = 5,
     }
 
     public enum StretchModeEnum
     {
-        Scale = 0,
-        Tile = 1,
-        Keep = 2,
-        KeepCentered = 3,
-        KeepAspect = 4,
         KeepAspectCentered = 5,
-        KeepAspectCovered = 6,
     }
 
     public TextureRect() => MouseFilter = MouseFilterEnum.Pass;
@@ -465,36 +421,7 @@ public partial class TextServer : RefCounted
     public enum AutowrapMode
     {
         Off = 0,
-        Arbitrary = 1,
-        Word = 2,
         WordSmart = 3,
-    }
-
-    [Flags]
-    public enum JustificationFlag
-    {
-        None = 0,
-        Kashida = 1,
-        WordBound = 2,
-        TrimEdgeSpaces = 4,
-        AfterLastTab = 8,
-        SkipLastLine = 16,
-        SkipLastLineWithVisibleChars = 32,
-        DoNotSkipSingleLine = 64,
-    }
-
-    public enum Direction
-    {
-        Auto = 0,
-        Ltr = 1,
-        Rtl = 2,
-        Inherited = 3,
-    }
-
-    public enum Orientation
-    {
-        Horizontal = 0,
-        Vertical = 1,
     }
 }
 
@@ -505,9 +432,7 @@ public partial class Font : Resource
 
     public float GetAscent(int fontSize = 16) => MathF.Round(fontSize * 1.07f);
 
-    public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16,
-        TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+    public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16) =>
         new(MathF.Round((text ?? "").Length * fontSize * 0.58f), GetHeight(fontSize));
 
     public Vector2 GetMultilineStringSize(string text, int fontSize = 16)

@@ -11,8 +11,6 @@ public partial class Image : Resource
     {
         L8 = 0,
         La8 = 1,
-        R8 = 2,
-        Rg8 = 3,
         Rgb8 = 4,
         Rgba8 = 5,
     }
@@ -31,8 +29,8 @@ public partial class Image : Resource
 
     private static int Channels(Format format) => format switch
     {
-        Format.L8 or Format.R8 => 1,
-        Format.La8 or Format.Rg8 => 2,
+        Format.L8 => 1,
+        Format.La8 => 2,
         Format.Rgb8 => 3,
         _ => 4,
     };
@@ -48,12 +46,6 @@ public partial class Image : Resource
     }
 
     public Error GenerateMipmaps(bool renormalize = false) => Error.Ok;
-
-    public Error Load(string path)
-    {
-        string disk = ProjectSettings.GlobalizePath(path);
-        return File.Exists(disk) ? LoadPngFromBuffer(File.ReadAllBytes(disk)) : Error.FileNotFound;
-    }
 
     public Error LoadPngFromBuffer(byte[] buffer)
     {

@@ -6,7 +6,6 @@ namespace Godot;
 public enum Key : long
 {
     None = 0,
-    Special = 4194304,
     Escape = 4194305,
     Tab = 4194306,
     Backtab = 4194307,
@@ -126,7 +125,6 @@ public enum Key : long
     Keyboard = 4194417,
     JisEisu = 4194418,
     JisKana = 4194419,
-    Unknown = 8388607,
     Space = 32,
     Exclam = 33,
     Quotedbl = 34,
@@ -369,7 +367,8 @@ public static partial class InputMap
     public static bool ActionHasEvent(StringName action, InputEvent @event) =>
         Find(action)?.Events.Any(e => e.Matches(@event) && e.Device == @event.Device) ?? false;
 
-    public static Godot.Collections.Array<InputEvent> ActionGetEvents(StringName action) => new(Find(action)?.Events ?? new List<InputEvent>());
+    /// <summary>The action's events (none, with an error printed, when it doesn't exist).</summary>
+    internal static IEnumerable<InputEvent> EventsOf(StringName action) => Find(action)?.Events ?? Enumerable.Empty<InputEvent>();
 
     public static bool EventIsAction(InputEvent @event, StringName action, bool exactMatch = false) =>
         Actions.TryGetValue(action, out Action a) && a.Events.Any(e => e.Matches(@event));
@@ -405,7 +404,7 @@ public static partial class Input
     public static bool IsKeyPressed(Key keycode) => Keys.Contains(keycode);
 
     public static bool IsActionPressed(StringName action, bool exactMatch = false) =>
-        InputMap.ActionGetEvents(action).Any(e => e switch
+        InputMap.EventsOf(action).Any(e => e switch
         {
             InputEventKey k => Keys.Contains(k.Keycode),
             InputEventMouseButton m => Buttons.Contains(m.ButtonIndex),

@@ -5,9 +5,7 @@ namespace Godot;
 
 public enum Side
 {
-    Left = 0,
     Top = 1,
-    Right = 2,
     Bottom = 3,
 }
 
@@ -30,12 +28,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
-    public readonly Vector2 Rotated(float angle)
-    {
-        float c = MathF.Cos(angle), s = MathF.Sin(angle);
-        return new Vector2(X * c - Y * s, X * s + Y * c);
-    }
-
 
     public readonly Vector2 Normalized()
     {
@@ -165,9 +157,7 @@ public struct Rect2
 
     public readonly Rect2 GrowSide(Side side, float by) => side switch
     {
-        Side.Left => new Rect2(Position.X - by, Position.Y, Size.X + by, Size.Y),
         Side.Top => new Rect2(Position.X, Position.Y - by, Size.X, Size.Y + by),
-        Side.Right => new Rect2(Position.X, Position.Y, Size.X + by, Size.Y),
         _ => new Rect2(Position.X, Position.Y, Size.X, Size.Y + by),
     };
 }
@@ -226,30 +216,6 @@ public struct Basis
         Vector3 y = (Y - x * x.Dot(Y)).Normalized();
         Vector3 z = (Z - x * x.Dot(Z) - y * y.Dot(Z)).Normalized();
         return new Basis(x, y, z);
-    }
-
-    public readonly Quaternion GetRotationQuaternion() => new Basis(X.Normalized(), Y.Normalized(), Z.Normalized()).ToQuaternion();
-
-    private readonly Quaternion ToQuaternion()
-    {
-        float trace = X.X + Y.Y + Z.Z;
-        if (trace > 0)
-        {
-            float s = MathF.Sqrt(trace + 1) * 2;
-            return new Quaternion((Y.Z - Z.Y) / s, (Z.X - X.Z) / s, (X.Y - Y.X) / s, 0.25f * s);
-        }
-        if (X.X > Y.Y && X.X > Z.Z)
-        {
-            float s = MathF.Sqrt(1 + X.X - Y.Y - Z.Z) * 2;
-            return new Quaternion(0.25f * s, (Y.X + X.Y) / s, (Z.X + X.Z) / s, (Y.Z - Z.Y) / s);
-        }
-        if (Y.Y > Z.Z)
-        {
-            float s = MathF.Sqrt(1 + Y.Y - X.X - Z.Z) * 2;
-            return new Quaternion((Y.X + X.Y) / s, 0.25f * s, (Z.Y + Y.Z) / s, (Z.X - X.Z) / s);
-        }
-        float t = MathF.Sqrt(1 + Z.Z - X.X - Y.Y) * 2;
-        return new Quaternion((Z.X + X.Z) / t, (Z.Y + Y.Z) / t, 0.25f * t, (X.Y - Y.X) / t);
     }
 
     /// <summary>A basis whose -Z looks along <paramref name="target"/>, with Y towards <paramref name="up"/>.</summary>

@@ -1,17 +1,10 @@
 // A stand-in for the Godot engine API: the node tree and its lifecycle (Node, Node3D, CanvasLayer).
-// Callbacks run in Godot's order: _EnterTree parent first, _Ready children first, _Process in
-// tree order, input from the last node back to the first.
+// Callbacks run in Godot's order: _Ready children first, _Process in tree order, input from the
+// last node back to the first.
 namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public enum InternalMode
-    {
-        Disabled = 0,
-        Front = 1,
-        Back = 2,
-    }
-
     public new class MethodName : GodotObject.MethodName
     {
     }
@@ -22,10 +15,6 @@ public partial class Node : GodotObject
     internal SceneTree _tree;
 
     private Node Parent { get; set; }
-
-    public virtual void _EnterTree()
-    {
-    }
 
     public virtual void _ExitTree()
     {
@@ -39,15 +28,11 @@ public partial class Node : GodotObject
     {
     }
 
-    public virtual void _Input(InputEvent @event)
-    {
-    }
-
     public virtual void _UnhandledInput(InputEvent @event)
     {
     }
 
-    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+    public void AddChild(Node node)
     {
         if (node.GetParent() is not null) throw new InvalidOperationException("the node already has a parent");
         node.Parent = this;
@@ -63,8 +48,6 @@ public partial class Node : GodotObject
     }
 
     public Node GetParent() => Parent;
-
-    public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
 
     internal IReadOnlyList<Node> Children => _children;
 
@@ -102,7 +85,6 @@ public partial class Node : GodotObject
     {
         _tree = tree;
         OnEnterTree();
-        _EnterTree();
         foreach (Node child in _children.ToArray())
             if (child.Parent == this && child._tree is null) child.Enter(tree);
         if (!_ready && _tree is not null)
@@ -149,9 +131,9 @@ public partial class Node3D : Node
         set => _transform.Basis = value;
     }
 
+    /// <summary>Sets the rotation, keeping the scale.</summary>
     public Quaternion Quaternion
     {
-        get => Basis.GetRotationQuaternion();
         set => Basis = Scaled(new Basis(value), Scale);
     }
 
@@ -173,18 +155,8 @@ public partial class Node3D : Node
 
     public void RotateY(float angle) => Basis = new Basis(Vector3.Up, angle) * Basis;
 
-    public void LookAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
-    {
-        Transform3D g = GlobalTransform;
-        Basis b = Scaled(Basis.LookingAt(target - g.Origin, up, useModelFront), Scale);
-        GlobalTransform = new Transform3D(b, g.Origin);
-    }
-
-    public void LookAtFromPosition(Vector3 position, Vector3 target, Vector3? up = null, bool useModelFront = false)
-    {
-        GlobalTransform = new Transform3D(GlobalTransform.Basis, position);
-        LookAt(target, up, useModelFront);
-    }
+    public void LookAtFromPosition(Vector3 position, Vector3 target, Vector3? up = null, bool useModelFront = false) =>
+        GlobalTransform = new Transform3D(Scaled(Basis.LookingAt(target - position, up, useModelFront), Scale), position);
 }
 
 /// <summary>A layer that its 2D children draw on; hiding it hides them.</summary>

@@ -12,17 +12,15 @@ namespace Godot
         {
         }
 
-        private bool _disposed;
-
         public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool disposing) => _disposed = true;
-
-        public static bool IsInstanceValid(GodotObject instance) => instance is not null && !instance._disposed;
+        protected virtual void Dispose(bool disposing)
+        {
+        }
 
         /// <summary>
         /// Calls <paramref name="method"/> at the end of the frame. The name may be the C# name or
@@ -83,15 +81,11 @@ namespace Godot
     {
         private readonly string _name;
 
-        public StringName() => _name = "";
-
         public StringName(string name) => _name = name ?? "";
 
         public static implicit operator StringName(string from) => new(from);
 
         public static implicit operator string(StringName from) => from?._name;
-
-        public bool IsEmpty => _name.Length == 0;
 
         public bool Equals(StringName other) => other is not null && other._name == _name;
 
@@ -174,11 +168,7 @@ namespace Godot.Collections
 
     public sealed class Array<T> : IEnumerable<T>
     {
-        private readonly List<T> _items;
-
-        public Array() => _items = new List<T>();
-
-        public Array(IEnumerable<T> items) => _items = new List<T>(items);
+        private readonly List<T> _items = new();
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 

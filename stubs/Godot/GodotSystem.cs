@@ -1,6 +1,6 @@
 // A stand-in for the Godot engine API: files (res:// and user://), config files, the OS,
 // display server, engine, time and GD helpers. res:// is the folder of the game's build
-// output; user:// is a per-user folder that GODOT_USER_DATA_DIR (or ProjectSettings.UserDataDir) overrides.
+// output; user:// is a per-user folder that GODOT_USER_DATA_DIR overrides.
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -21,29 +21,24 @@ public enum Error : long
 
 public static partial class ProjectSettings
 {
-    private static string _userDataDir;
-
     /// <summary>The folder behind res://: where the game was built to.</summary>
-    public static string ResourceDir { get; set; } = AppContext.BaseDirectory;
+    private static readonly string ResourceDir = AppContext.BaseDirectory;
 
-    /// <summary>The folder behind user://.</summary>
-    public static string UserDataDir
+    /// <summary>The folder behind user://, made on first use.</summary>
+    private static readonly Lazy<string> UserDataDir = new(() =>
     {
-        get => _userDataDir ??= System.Environment.GetEnvironmentVariable("GODOT_USER_DATA_DIR") is { Length: > 0 } dir
-            ? dir
+        string dir = System.Environment.GetEnvironmentVariable("GODOT_USER_DATA_DIR") is { Length: > 0 } fromEnv
+            ? fromEnv
             : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create),
                 "godot", "app_userdata", "Lunar Lander");
-        set => _userDataDir = value;
-    }
+        Directory.CreateDirectory(dir);
+        return dir;
+    });
 
     public static string GlobalizePath(string path)
     {
         if (path.StartsWith("res://")) return Path.Combine(ResourceDir, path[6..]);
-        if (path.StartsWith("user://"))
-        {
-            Directory.CreateDirectory(UserDataDir);
-            return Path.Combine(UserDataDir, path[7..]);
-        }
+        if (path.StartsWith("user://")) return Path.Combine(UserDataDir.Value, path[7..]);
         return path;
     }
 }
@@ -54,8 +49,6 @@ public partial class FileAccess : RefCounted
     {
         Read = 1,
         Write = 2,
-        ReadWrite = 3,
-        WriteRead = 7,
     }
 
     private FileStream _stream;
@@ -64,20 +57,15 @@ public partial class FileAccess : RefCounted
 
     public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
 
-    /// <summary>Opens a file; null when it can't be opened (see <see cref="GetOpenError"/>).</summary>
+    /// <summary>Opens a file; null when it can't be opened.</summary>
     public static FileAccess Open(string path, ModeFlags flags)
     {
         string disk = ProjectSettings.GlobalizePath(path);
         try
         {
-            FileStream s = flags switch
-            {
-                ModeFlags.Read => new FileStream(disk, FileMode.Open, System.IO.FileAccess.Read),
-                ModeFlags.Write => new FileStream(disk, FileMode.Create, System.IO.FileAccess.Write),
-                ModeFlags.ReadWrite => new FileStream(disk, FileMode.Open, System.IO.FileAccess.ReadWrite),
-                _ => new FileStream(disk, FileMode.Create, System.IO.FileAccess.ReadWrite),
-            };
-            return new FileAccess(s);
+            return new FileAccess(flags == ModeFlags.Read
+                ? new FileStream(disk, FileMode.Open, System.IO.FileAccess.Read)
+                : new FileStream(disk, FileMode.Create, System.IO.FileAccess.Write));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -299,9 +287,6 @@ public static partial class DisplayServer
     public enum VSyncMode
     {
         Disabled = 0,
-        Enabled = 1,
-        Adaptive = 2,
-        Mailbox = 3,
     }
 
     public static void WindowSetTitle(string title, int windowId = 0)
@@ -348,7 +333,7 @@ public static partial class GD
     public static T Load<T>(string path) where T : class
     {
         var img = new Image();
-        if (img.Load(path) != Error.Ok)
+        if (img.LoadPngFromBuffer(FileAccess.GetFileAsBytes(path)) != Error.Ok)
         {
             PrintErr($"Resource file not found: {path} (expected type: {typeof(T).Name})");
             return null;

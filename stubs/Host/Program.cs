@@ -10,7 +10,6 @@
 // Key names are Godot's (Space, Escape, Enter, P, 1, Comma, Pageup, Bracketleft, ...) or the character itself.
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using Godot;
 
 namespace LunarLander.Host;
@@ -19,12 +18,12 @@ public static class Program
 {
     private const string MainScene = "res://Launcher.tscn";
 
-    private static readonly Dictionary<string, string> Scenes = new()
+    private static readonly Dictionary<string, Func<Node>> Scenes = new()
     {
-        ["res://Launcher.tscn"] = "LunarLander.Game.Launcher",
-        ["res://Main2D.tscn"] = "LunarLander.Game.Main",
-        ["res://Flight3D.tscn"] = "LunarLander.Moon3D.Flight3D",
-        ["res://Explorer3D.tscn"] = "LunarLander.Moon3D.Explorer3D",
+        ["res://Launcher.tscn"] = () => new LunarLander.Game.Launcher(),
+        ["res://Main2D.tscn"] = () => new LunarLander.Game.Main(),
+        ["res://Flight3D.tscn"] = () => new LunarLander.Moon3D.Flight3D(),
+        ["res://Explorer3D.tscn"] = () => new LunarLander.Moon3D.Explorer3D(),
     };
 
     public static int Main(string[] args) => Run(args, Console.IsInputRedirected ? Console.In : null);
@@ -57,23 +56,16 @@ public static class Program
         return tree.ExitCode;
     }
 
-    /// <summary>Makes a scene's root node; a scene whose class isn't in the build stops the run.</summary>
+    /// <summary>Makes a scene's root node; an unknown scene stops the run.</summary>
     private static Node Load(SceneTree tree, string path)
     {
-        if (!Scenes.TryGetValue(path, out string className))
+        if (!Scenes.TryGetValue(path, out Func<Node> make))
         {
             GD.PrintErr($"No scene is known at {path}.");
             tree.Quit(1);
             return null;
         }
-        Type type = Assembly.Load("LunarLander").GetType(className);
-        if (type is null)
-        {
-            GD.PrintErr($"The scene {path} needs the class {className}, which is not in this build.");
-            tree.Quit(1);
-            return null;
-        }
-        var node = (Node)Activator.CreateInstance(type);
+        Node node = make();
         // A scene's root control fills the window.
         if (node is Control c) c.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         return node;
