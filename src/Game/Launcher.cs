@@ -10,15 +10,6 @@ namespace LunarLander.Game
     /// </summary>
     public partial class Launcher : Control
     {
-        /// <summary>The methods called deferred, by name.</summary>
-        public new class MethodName : Control.MethodName
-        {
-            public static readonly StringName Go = "Go";
-            public static readonly StringName ShowMain = "ShowMain";
-            public static readonly StringName ShowZones = "ShowZones";
-            public static readonly StringName ShowScores = "ShowScores";
-        }
-
         public const string Scene2D = "res://Main2D.tscn";
         public const string Scene3D = "res://Flight3D.tscn";
         public const string SceneExplorer = "res://Explorer3D.tscn";

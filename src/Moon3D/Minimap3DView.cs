@@ -77,7 +77,7 @@ public partial class Minimap3DView : Control
         // radial magnification: altitude maps to a sqrt distance outward from the disc edge
         double Fv(double rr) => discR + band * Math.Sqrt(M.Clamp((rr - R) / FIT, 0, 1.3));
         // The view plane is the orbit plane, normal r×v. When velocity is near zero or radial that
-        // product vanishes, so the track frame's T axis stands in.
+        // product vanishes, so the track frame's East axis stands in.
         var upAxis = c.Pos.Normalized(); var fwd = c.Pos.Cross(c.Vel); if (fwd.LengthSquared < 1e-6) fwd = c.Pos.Cross(FlightData3D.TrackFrame(sim).East); fwd = fwd.Normalized();
         var rightAxis = fwd.Cross(upAxis);
         // Angle is measured from the craft's radial direction, so the craft always sits straight

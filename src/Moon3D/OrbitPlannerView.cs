@@ -96,7 +96,7 @@ public partial class OrbitPlannerView : GlobeView
 
         // What the mission can and cannot do right now; the mission row shows the reason
         // before you commit, and starting it anyway says the same sentence.
-        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, 11, null, Target);
+        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, RowReview, null, Target);
 
         // Whether the autopilot still has a job with the tanks it has, and where it
         // would have to stop for the tanker: recomputed whenever the plan changes.

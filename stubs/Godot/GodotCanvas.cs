@@ -58,7 +58,7 @@ public partial class SceneTree : MainLoop
 
     internal void QueueDelete(Node node) => _deletes.Add(node);
 
-    /// <summary>Runs one frame: physics and process callbacks, deferred calls, deletions, scene change, drawing.</summary>
+    /// <summary>Runs one frame: process callbacks, deferred calls, deletions, scene change, drawing.</summary>
     public void Iterate(double delta)
     {
         ProcessDelta = delta;
