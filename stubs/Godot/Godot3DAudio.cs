@@ -18,10 +18,6 @@ public partial class AudioStreamPlayback : RefCounted
 {
 }
 
-public partial class AudioStreamPlaybackResampled : AudioStreamPlayback
-{
-}
-
 public partial class AudioStreamGenerator : AudioStream
 {
     public float MixRate { get; set; } = 44100f;
@@ -32,7 +28,7 @@ public partial class AudioStreamGenerator : AudioStream
 }
 
 /// <summary>A ring buffer of BufferLength seconds that empties at the mix rate in real time.</summary>
-public partial class AudioStreamGeneratorPlayback : AudioStreamPlaybackResampled
+public partial class AudioStreamGeneratorPlayback : AudioStreamPlayback
 {
     private readonly double _rate;
     private readonly int _capacity;

@@ -66,14 +66,9 @@ public partial class SphereMesh : PrimitiveMesh
     public int Rings { get; set; } = 32;
 }
 
-public partial class PlaneMesh : PrimitiveMesh
+public partial class QuadMesh : PrimitiveMesh
 {
-    public Vector2 Size { get; set; } = new Vector2(2, 2);
-}
-
-public partial class QuadMesh : PlaneMesh
-{
-    public QuadMesh() => Size = new Vector2(1, 1);
+    public Vector2 Size { get; set; } = new Vector2(1, 1);
 }
 
 public partial class MultiMesh : Resource

@@ -2,11 +2,7 @@
 // properties are kept, nothing is drawn.
 namespace Godot;
 
-public partial class VisualInstance3D : Node3D
-{
-}
-
-public partial class GeometryInstance3D : VisualInstance3D
+public partial class GeometryInstance3D : Node3D
 {
     public enum ShadowCastingSetting
     {
@@ -57,7 +53,7 @@ public partial class GpuParticles3D : GeometryInstance3D
     public Aabb VisibilityAabb { get; set; }
 }
 
-public partial class Light3D : VisualInstance3D
+public partial class Light3D : Node3D
 {
     public Color LightColor { get; set; } = new Color(1, 1, 1, 1);
     public float LightEnergy { get; set; } = 1f;

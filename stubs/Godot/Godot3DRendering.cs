@@ -4,7 +4,7 @@ namespace Godot;
 /// <summary>A handle to a server-side resource; nothing is drawn here, so it holds nothing.</summary>
 public readonly struct Rid
 {
-    public Rid(GodotObject from)
+    internal Rid(GodotObject from)
     {
     }
 }

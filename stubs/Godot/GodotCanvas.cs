@@ -3,11 +3,7 @@
 // texts an item draws are kept until it draws again, so a screenshot can list them.
 namespace Godot;
 
-public partial class MainLoop : GodotObject
-{
-}
-
-public partial class SceneTree : MainLoop
+public partial class SceneTree : GodotObject
 {
     private static readonly Queue<Action> Deferred = new();
     private readonly List<Node> _deletes = new();
@@ -27,7 +23,7 @@ public partial class SceneTree : MainLoop
     public static Func<string, Node> SceneLoader { get; set; }
 
     /// <summary>The tree that runs the game now (the latest one made).</summary>
-    public static SceneTree Running { get; private set; }
+    internal static SceneTree Running { get; private set; }
 
     public Viewport Root { get; }
 
@@ -117,7 +113,7 @@ public partial class Viewport : Node
     public bool OwnWorld3D { get; set; }
 
     /// <summary>The window's size in pixels.</summary>
-    public static Vector2 WindowSize { get; set; } = new(1280, 720);
+    internal static Vector2 WindowSize { get; } = new(1280, 720);
 
     public virtual Rect2 GetVisibleRect() => new(Vector2.Zero, WindowSize);
 
@@ -125,7 +121,7 @@ public partial class Viewport : Node
 
     public void SetInputAsHandled() => _inputHandled = true;
 
-    public Control GuiGetFocusOwner() => _focus is { } f && f.IsInsideTree() ? f : null;
+    internal Control GuiGetFocusOwner() => _focus is { } f && f.IsInsideTree() ? f : null;
 
     internal void SetFocus(Control control)
     {
@@ -151,7 +147,7 @@ public partial class Viewport : Node
     }
 
     /// <summary>Sends an event through the tree: the GUI, then _UnhandledInput.</summary>
-    public void PushInput(InputEvent @event, bool inLocalCoords = false)
+    internal void PushInput(InputEvent @event)
     {
         _inputHandled = false;
         var nodes = new List<Node>();
@@ -217,17 +213,11 @@ public partial class Viewport : Node
     }
 }
 
-public partial class Texture : Resource
-{
-}
-
-public partial class Texture2D : Texture
+public partial class Texture2D : Resource
 {
     public virtual int GetWidth() => GetImage()?.GetWidth() ?? 0;
 
     public virtual int GetHeight() => GetImage()?.GetHeight() ?? 0;
-
-    public Vector2 GetSize() => new(GetWidth(), GetHeight());
 
     public virtual Image GetImage() => null;
 }
@@ -250,10 +240,6 @@ public partial class ViewportTexture : Texture2D
 
 public partial class CanvasItem : Node
 {
-    public new class MethodName : Node.MethodName
-    {
-    }
-
     private readonly List<string> _texts = new();
     private bool _visible = true;
     private bool _lastWasOutline;
@@ -282,7 +268,7 @@ public partial class CanvasItem : Node
     public void QueueRedraw() => NeedsDraw = true;
 
     /// <summary>False when this item or a canvas item or canvas layer above it is hidden.</summary>
-    public bool IsVisibleInTree()
+    internal bool IsVisibleInTree()
     {
         for (Node n = this; n is not null && n is not Viewport; n = n.GetParent())
             if (n is CanvasItem { Visible: false } || n is CanvasLayer { Visible: false }) return false;

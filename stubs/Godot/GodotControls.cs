@@ -11,7 +11,7 @@ public enum HorizontalAlignment
 
 public partial class Control : CanvasItem
 {
-    public new class MethodName : CanvasItem.MethodName
+    public class MethodName
     {
         public static readonly StringName GrabFocus = "grab_focus";
     }
@@ -23,7 +23,7 @@ public partial class Control : CanvasItem
         Ignore = 2,
     }
 
-    public enum FocusModeEnum
+    internal enum FocusModeEnum
     {
         None = 0,
         All = 2,
@@ -63,7 +63,7 @@ public partial class Control : CanvasItem
 
     public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
 
-    public FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
+    internal FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
 
     public bool ClipContents { get; set; }
 
@@ -106,7 +106,7 @@ public partial class Control : CanvasItem
         }
     }
 
-    public Rect2 GetGlobalRect()
+    internal Rect2 GetGlobalRect()
     {
         Vector2 p = _position;
         for (Node n = GetParent(); n is Control c; n = n.GetParent()) p += c._position;
@@ -117,7 +117,7 @@ public partial class Control : CanvasItem
     {
     }
 
-    public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
+    internal virtual Vector2 _GetMinimumSize() => Vector2.Zero;
 
     /// <summary>Marks the event being handled as used, so no other node gets it.</summary>
     public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
@@ -176,13 +176,13 @@ public partial class Control : CanvasItem
 
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _theme[name] = stylebox;
 
-    public int GetThemeConstant(StringName name, StringName themeType = null) =>
+    internal int GetThemeConstant(StringName name, StringName themeType = null) =>
         _theme.TryGetValue(name, out object v) && v is int i ? i : name == "separation" ? 4 : 0;
 
-    public int GetThemeFontSize(StringName name, StringName themeType = null) =>
+    internal int GetThemeFontSize(StringName name, StringName themeType = null) =>
         _theme.TryGetValue(name, out object v) && v is int i ? i : ThemeDB.FallbackFontSize;
 
-    public Vector2 GetCombinedMinimumSize()
+    internal Vector2 GetCombinedMinimumSize()
     {
         Vector2 own = _GetMinimumSize();
         return new Vector2(Math.Max(own.X, CustomMinimumSize.X), Math.Max(own.Y, CustomMinimumSize.Y));
@@ -231,7 +231,7 @@ public partial class Control : CanvasItem
 
 public partial class Container : Control
 {
-    public Container() => MouseFilter = MouseFilterEnum.Pass;
+    protected Container() => MouseFilter = MouseFilterEnum.Pass;
 
     internal IEnumerable<Control> Arranged() =>
         Children.OfType<Control>().Where(c => c.Visible);
@@ -244,7 +244,7 @@ public partial class Container : Control
 
 public partial class CenterContainer : Container
 {
-    public override Vector2 _GetMinimumSize()
+    internal override Vector2 _GetMinimumSize()
     {
         Vector2 m = Vector2.Zero;
         foreach (Control c in Arranged())
@@ -279,7 +279,7 @@ public partial class BoxContainer : Container
 
     public AlignmentMode Alignment { get; set; } = AlignmentMode.Begin;
 
-    public override Vector2 _GetMinimumSize()
+    internal override Vector2 _GetMinimumSize()
     {
         float along = 0, across = 0;
         int n = 0;
@@ -329,7 +329,7 @@ public partial class HBoxContainer : BoxContainer
 
 public partial class BaseButton : Control
 {
-    public BaseButton() => FocusMode = FocusModeEnum.All;
+    protected BaseButton() => FocusMode = FocusModeEnum.All;
 
     public event Action Pressed;
 
@@ -356,7 +356,7 @@ public partial class Button : BaseButton
 
     public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
 
-    public override Vector2 _GetMinimumSize()
+    internal override Vector2 _GetMinimumSize()
     {
         Vector2 t = ThemeDB.FallbackFont.GetMultilineStringSize(Text, GetThemeFontSize("font_size"));
         return new Vector2(t.X + 16, t.Y + 8);
@@ -376,7 +376,7 @@ public partial class Label : Control
 
     public TextServer.AutowrapMode AutowrapMode { get; set; }
 
-    public override Vector2 _GetMinimumSize()
+    internal override Vector2 _GetMinimumSize()
     {
         Vector2 t = ThemeDB.FallbackFont.GetMultilineStringSize(Text, GetThemeFontSize("font_size"));
         return AutowrapMode == TextServer.AutowrapMode.Off ? t : new Vector2(1, t.Y);
@@ -395,7 +395,6 @@ public partial class TextureRect : Control
 {
     public enum ExpandModeEnum
     {
-        KeepSize = 0,
         IgnoreSize = 1,
     }
 
@@ -411,9 +410,6 @@ public partial class TextureRect : Control
     public ExpandModeEnum ExpandMode { get; set; }
 
     public StretchModeEnum StretchMode { get; set; }
-
-    public override Vector2 _GetMinimumSize() =>
-        ExpandMode == ExpandModeEnum.KeepSize && Texture is not null ? Texture.GetSize() : Vector2.Zero;
 }
 
 public partial class TextServer : RefCounted
@@ -435,7 +431,7 @@ public partial class Font : Resource
     public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16) =>
         new(MathF.Round((text ?? "").Length * fontSize * 0.58f), GetHeight(fontSize));
 
-    public Vector2 GetMultilineStringSize(string text, int fontSize = 16)
+    internal Vector2 GetMultilineStringSize(string text, int fontSize = 16)
     {
         string[] lines = (text ?? "").Split('\n');
         return new Vector2(lines.Max(l => GetStringSize(l, fontSize: fontSize).X), lines.Length * GetHeight(fontSize));
@@ -446,7 +442,7 @@ public static partial class ThemeDB
 {
     public static Font FallbackFont { get; set; } = new Font();
 
-    public static int FallbackFontSize { get; set; } = 16;
+    internal static int FallbackFontSize { get; } = 16;
 }
 
 public partial class StyleBox : Resource

@@ -1,5 +1,6 @@
-// A stand-in for the Godot engine API: images (pixel data, PNG load and save) and image
-// textures. The PNG codec is a plain 8-bit one (grey, grey+alpha, RGB, RGBA, palette).
+// A stand-in for the Godot engine API: images (pixel data, PNG save) and image textures.
+// A PNG is written as plain 8-bit RGB or RGBA; one that is loaded is taken undecoded, since
+// nothing draws a texture here.
 using System.IO;
 using System.IO.Compression;
 
@@ -9,8 +10,6 @@ public partial class Image : Resource
 {
     public enum Format
     {
-        L8 = 0,
-        La8 = 1,
         Rgb8 = 4,
         Rgba8 = 5,
     }
@@ -23,19 +22,13 @@ public partial class Image : Resource
     /// <summary>For a viewport's image: the texts on screen when it was taken, printed when it is saved.</summary>
     internal List<string> ScreenTexts { get; set; }
 
-    public int GetWidth() => _width;
+    internal int GetWidth() => _width;
 
-    public int GetHeight() => _height;
+    internal int GetHeight() => _height;
 
-    private static int Channels(Format format) => format switch
-    {
-        Format.L8 => 1,
-        Format.La8 => 2,
-        Format.Rgb8 => 3,
-        _ => 4,
-    };
+    private static int Channels(Format format) => format == Format.Rgb8 ? 3 : 4;
 
-    public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format) =>
+    internal static Image CreateEmpty(int width, int height, bool useMipmaps, Format format) =>
         CreateFromData(width, height, useMipmaps, format, new byte[width * height * Channels(format)]);
 
     public static Image CreateFromData(int width, int height, bool useMipmaps, Format format, byte[] data)
@@ -47,18 +40,8 @@ public partial class Image : Resource
 
     public Error GenerateMipmaps(bool renormalize = false) => Error.Ok;
 
-    public Error LoadPngFromBuffer(byte[] buffer)
-    {
-        try
-        {
-            (_width, _height, _format, _data) = Png.Decode(buffer);
-            return Error.Ok;
-        }
-        catch (InvalidDataException)
-        {
-            return Error.FileCorrupt;
-        }
-    }
+    /// <summary>Takes the buffer without decoding it: nothing draws the image here.</summary>
+    public Error LoadPngFromBuffer(byte[] buffer) => Error.Ok;
 
     /// <summary>Writes the image as a PNG; a screenshot also prints the texts that were on screen, one a line.</summary>
     public Error SavePng(string path)
@@ -93,7 +76,7 @@ public partial class ImageTexture : Texture2D
     public override int GetHeight() => _image?.GetHeight() ?? 0;
 }
 
-/// <summary>An 8-bit PNG reader and writer.</summary>
+/// <summary>An 8-bit RGB or RGBA PNG writer.</summary>
 internal static class Png
 {
     private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -122,91 +105,11 @@ internal static class Png
         WriteBE(header, 0, (uint)width);
         WriteBE(header, 4, (uint)height);
         header[8] = 8;
-        header[9] = channels switch { 1 => 0, 2 => 4, 3 => 2, _ => 6 };
+        header[9] = (byte)(channels == 3 ? 2 : 6);
         Chunk(png, "IHDR", header);
         Chunk(png, "IDAT", raw.ToArray());
         Chunk(png, "IEND", System.Array.Empty<byte>());
         return png.ToArray();
-    }
-
-    public static (int, int, Image.Format, byte[]) Decode(byte[] png)
-    {
-        if (png.Length < 8 || !png.AsSpan(0, 8).SequenceEqual(Signature)) throw new InvalidDataException("not a PNG");
-        int width = 0, height = 0, depth = 0, type = 0, interlace = 0;
-        byte[] palette = null, alpha = null;
-        var idat = new MemoryStream();
-        for (int at = 8; at + 8 <= png.Length;)
-        {
-            int len = (int)ReadBE(png, at);
-            string kind = System.Text.Encoding.ASCII.GetString(png, at + 4, 4);
-            var body = png.AsSpan(at + 8, len);
-            switch (kind)
-            {
-                case "IHDR":
-                    width = (int)ReadBE(png, at + 8);
-                    height = (int)ReadBE(png, at + 12);
-                    depth = body[8];
-                    type = body[9];
-                    interlace = body[12];
-                    break;
-                case "PLTE": palette = body.ToArray(); break;
-                case "tRNS": alpha = body.ToArray(); break;
-                case "IDAT": idat.Write(body); break;
-            }
-            at += len + 12;
-            if (kind == "IEND") break;
-        }
-        if (depth != 8 || interlace != 0) throw new InvalidDataException("only 8-bit, non-interlaced PNGs are read");
-        int channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => throw new InvalidDataException("bad colour type") };
-        int stride = width * channels;
-        var pixels = new byte[stride * height];
-        idat.Position = 0;
-        using (var z = new ZLibStream(idat, CompressionMode.Decompress))
-        {
-            var prev = new byte[stride];
-            var line = new byte[stride];
-            for (int y = 0; y < height; y++)
-            {
-                int filter = z.ReadByte();
-                z.ReadExactly(line);
-                for (int i = 0; i < stride; i++)
-                {
-                    int a = i >= channels ? line[i - channels] : 0, b = prev[i], c = i >= channels ? prev[i - channels] : 0;
-                    line[i] += filter switch
-                    {
-                        1 => (byte)a,
-                        2 => (byte)b,
-                        3 => (byte)((a + b) / 2),
-                        4 => (byte)Paeth(a, b, c),
-                        _ => 0,
-                    };
-                }
-                System.Array.Copy(line, 0, pixels, y * stride, stride);
-                (prev, line) = (line, prev);
-            }
-        }
-        if (type == 3)
-        {
-            if (palette is null) throw new InvalidDataException("missing palette");
-            var rgba = new byte[width * height * 4];
-            for (int i = 0; i < width * height; i++)
-            {
-                int p = pixels[i];
-                rgba[i * 4] = palette[p * 3];
-                rgba[i * 4 + 1] = palette[p * 3 + 1];
-                rgba[i * 4 + 2] = palette[p * 3 + 2];
-                rgba[i * 4 + 3] = alpha is not null && p < alpha.Length ? alpha[p] : (byte)255;
-            }
-            return (width, height, Image.Format.Rgba8, rgba);
-        }
-        Image.Format format = channels switch { 1 => Image.Format.L8, 2 => Image.Format.La8, 3 => Image.Format.Rgb8, _ => Image.Format.Rgba8 };
-        return (width, height, format, pixels);
-    }
-
-    private static int Paeth(int a, int b, int c)
-    {
-        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-        return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
     }
 
     private static void Chunk(Stream s, string kind, byte[] body)
@@ -230,7 +133,4 @@ internal static class Png
         b[at + 2] = (byte)(v >> 8);
         b[at + 3] = (byte)v;
     }
-
-    private static uint ReadBE(byte[] b, int at) =>
-        (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]);
 }

@@ -3,21 +3,16 @@
 // through Input.ParseInputEvent; no joypad is ever connected.
 namespace Godot;
 
+/// <summary>The keys that the game reads by name, in a range, or as a typed character (the flyby search).</summary>
 public enum Key : long
 {
     None = 0,
     Escape = 4194305,
     Tab = 4194306,
-    Backtab = 4194307,
     Backspace = 4194308,
     Enter = 4194309,
     KpEnter = 4194310,
-    Insert = 4194311,
     Delete = 4194312,
-    Pause = 4194313,
-    Print = 4194314,
-    Sysreq = 4194315,
-    Clear = 4194316,
     Home = 4194317,
     End = 4194318,
     Left = 4194319,
@@ -28,11 +23,7 @@ public enum Key : long
     Pagedown = 4194324,
     Shift = 4194325,
     Ctrl = 4194326,
-    Meta = 4194327,
     Alt = 4194328,
-    Capslock = 4194329,
-    Numlock = 4194330,
-    Scrolllock = 4194331,
     F1 = 4194332,
     F2 = 4194333,
     F3 = 4194334,
@@ -42,36 +33,7 @@ public enum Key : long
     F7 = 4194338,
     F8 = 4194339,
     F9 = 4194340,
-    F10 = 4194341,
-    F11 = 4194342,
-    F12 = 4194343,
-    F13 = 4194344,
-    F14 = 4194345,
-    F15 = 4194346,
-    F16 = 4194347,
-    F17 = 4194348,
-    F18 = 4194349,
-    F19 = 4194350,
-    F20 = 4194351,
-    F21 = 4194352,
-    F22 = 4194353,
-    F23 = 4194354,
-    F24 = 4194355,
-    F25 = 4194356,
-    F26 = 4194357,
-    F27 = 4194358,
-    F28 = 4194359,
-    F29 = 4194360,
-    F30 = 4194361,
-    F31 = 4194362,
-    F32 = 4194363,
-    F33 = 4194364,
-    F34 = 4194365,
-    F35 = 4194366,
-    KpMultiply = 4194433,
-    KpDivide = 4194434,
     KpSubtract = 4194435,
-    KpPeriod = 4194436,
     KpAdd = 4194437,
     Kp0 = 4194438,
     Kp1 = 4194439,
@@ -83,48 +45,6 @@ public enum Key : long
     Kp7 = 4194445,
     Kp8 = 4194446,
     Kp9 = 4194447,
-    Menu = 4194370,
-    Hyper = 4194371,
-    Help = 4194373,
-    Back = 4194376,
-    Forward = 4194377,
-    Stop = 4194378,
-    Refresh = 4194379,
-    Volumedown = 4194380,
-    Volumemute = 4194381,
-    Volumeup = 4194382,
-    Mediaplay = 4194388,
-    Mediastop = 4194389,
-    Mediaprevious = 4194390,
-    Medianext = 4194391,
-    Mediarecord = 4194392,
-    Homepage = 4194393,
-    Favorites = 4194394,
-    Search = 4194395,
-    Standby = 4194396,
-    Openurl = 4194397,
-    Launchmail = 4194398,
-    Launchmedia = 4194399,
-    Launch0 = 4194400,
-    Launch1 = 4194401,
-    Launch2 = 4194402,
-    Launch3 = 4194403,
-    Launch4 = 4194404,
-    Launch5 = 4194405,
-    Launch6 = 4194406,
-    Launch7 = 4194407,
-    Launch8 = 4194408,
-    Launch9 = 4194409,
-    Launcha = 4194410,
-    Launchb = 4194411,
-    Launchc = 4194412,
-    Launchd = 4194413,
-    Launche = 4194414,
-    Launchf = 4194415,
-    Globe = 4194416,
-    Keyboard = 4194417,
-    JisEisu = 4194418,
-    JisKana = 4194419,
     Space = 32,
     Exclam = 33,
     Quotedbl = 34,
@@ -194,8 +114,6 @@ public enum Key : long
     Bar = 124,
     Braceright = 125,
     Asciitilde = 126,
-    Yen = 165,
-    Section = 167,
 }
 
 public enum MouseButton : long
@@ -239,9 +157,9 @@ public partial class InputEvent : Resource
 {
     public int Device { get; set; }
 
-    public virtual bool IsPressed() => false;
+    internal virtual bool IsPressed() => false;
 
-    public virtual bool IsEcho() => false;
+    internal virtual bool IsEcho() => false;
 
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
         IsPressed() && (allowEcho || !IsEcho()) && InputMap.EventIsAction(this, action);
@@ -251,14 +169,10 @@ public partial class InputEvent : Resource
 
     internal bool DeviceMatches(InputEvent other) => Device == -1 || other.Device == -1 || Device == other.Device;
 
-    public InputEvent Duplicate(bool subresources = false) => (InputEvent)MemberwiseClone();
+    internal InputEvent Duplicate(bool subresources = false) => (InputEvent)MemberwiseClone();
 }
 
-public partial class InputEventFromWindow : InputEvent
-{
-}
-
-public partial class InputEventWithModifiers : InputEventFromWindow
+public partial class InputEventWithModifiers : InputEvent
 {
     public bool ShiftPressed { get; set; }
     public bool AltPressed { get; set; }
@@ -274,9 +188,9 @@ public partial class InputEventKey : InputEventWithModifiers
 
     public bool Echo { get; set; }
 
-    public override bool IsPressed() => Pressed;
+    internal override bool IsPressed() => Pressed;
 
-    public override bool IsEcho() => Echo;
+    internal override bool IsEcho() => Echo;
 
     internal override bool Matches(InputEvent other) =>
         other is InputEventKey k && k.Keycode == Keycode && Keycode != Key.None;
@@ -293,7 +207,7 @@ public partial class InputEventMouseButton : InputEventMouse
 
     public bool Pressed { get; set; }
 
-    public override bool IsPressed() => Pressed;
+    internal override bool IsPressed() => Pressed;
 
     internal override bool Matches(InputEvent other) =>
         other is InputEventMouseButton m && m.ButtonIndex == ButtonIndex && DeviceMatches(other);
@@ -310,7 +224,7 @@ public partial class InputEventJoypadButton : InputEvent
 
     public bool Pressed { get; set; }
 
-    public override bool IsPressed() => Pressed;
+    internal override bool IsPressed() => Pressed;
 
     internal override bool Matches(InputEvent other) =>
         other is InputEventJoypadButton j && j.ButtonIndex == ButtonIndex && DeviceMatches(other);
@@ -319,18 +233,12 @@ public partial class InputEventJoypadButton : InputEvent
 /// <summary>The actions and their events; starts with Godot's built-in ui_* actions.</summary>
 public static partial class InputMap
 {
-    private sealed class Action
-    {
-        public float Deadzone;
-        public readonly List<InputEvent> Events = new();
-    }
-
-    private static readonly Dictionary<string, Action> Actions = new();
+    private static readonly Dictionary<string, List<InputEvent>> Actions = new();
 
     static InputMap() => LoadFromProjectSettings();
 
     /// <summary>Resets the map to the built-in actions.</summary>
-    public static void LoadFromProjectSettings()
+    private static void LoadFromProjectSettings()
     {
         Actions.Clear();
         void Ui(string name, params Key[] keys)
@@ -356,27 +264,27 @@ public static partial class InputMap
 
     public static void AddAction(StringName action, float deadzone = 0.2f)
     {
-        if (!Actions.ContainsKey(action)) Actions[action] = new Action { Deadzone = deadzone };
+        if (!Actions.ContainsKey(action)) Actions[action] = new List<InputEvent>();
     }
 
     public static void ActionAddEvent(StringName action, InputEvent @event)
     {
-        if (!ActionHasEvent(action, @event)) Find(action)?.Events.Add(@event);
+        if (!ActionHasEvent(action, @event)) Find(action)?.Add(@event);
     }
 
     public static bool ActionHasEvent(StringName action, InputEvent @event) =>
-        Find(action)?.Events.Any(e => e.Matches(@event) && e.Device == @event.Device) ?? false;
+        Find(action)?.Any(e => e.Matches(@event) && e.Device == @event.Device) ?? false;
 
     /// <summary>The action's events (none, with an error printed, when it doesn't exist).</summary>
-    internal static IEnumerable<InputEvent> EventsOf(StringName action) => Find(action)?.Events ?? Enumerable.Empty<InputEvent>();
+    internal static IEnumerable<InputEvent> EventsOf(StringName action) => Find(action) ?? Enumerable.Empty<InputEvent>();
 
-    public static bool EventIsAction(InputEvent @event, StringName action, bool exactMatch = false) =>
-        Actions.TryGetValue(action, out Action a) && a.Events.Any(e => e.Matches(@event));
+    internal static bool EventIsAction(InputEvent @event, StringName action) =>
+        Actions.TryGetValue(action, out List<InputEvent> events) && events.Any(e => e.Matches(@event));
 
     /// <summary>The action, or null with an error printed when it doesn't exist.</summary>
-    private static Action Find(StringName action)
+    private static List<InputEvent> Find(StringName action)
     {
-        if (Actions.TryGetValue(action, out Action a)) return a;
+        if (Actions.TryGetValue(action, out List<InputEvent> events)) return events;
         GD.PushError($"The InputMap action \"{action}\" doesn't exist.");
         return null;
     }

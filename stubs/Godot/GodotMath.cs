@@ -9,7 +9,7 @@ public enum Side
     Bottom = 3,
 }
 
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float X;
     public float Y;
@@ -27,7 +27,7 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 Right => new(1, 0);
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
-    public readonly Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
+    internal readonly Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
 
     public readonly Vector2 Normalized()
     {
@@ -39,11 +39,10 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
     public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
     public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
-    public static bool operator ==(Vector2 left, Vector2 right) => left.Equals(right);
-    public static bool operator !=(Vector2 left, Vector2 right) => !left.Equals(right);
+    public static bool operator ==(Vector2 left, Vector2 right) => left.X == right.X && left.Y == right.Y;
+    public static bool operator !=(Vector2 left, Vector2 right) => !(left == right);
 
-    public readonly bool Equals(Vector2 other) => X == other.X && Y == other.Y;
-    public override readonly bool Equals(object obj) => obj is Vector2 v && Equals(v);
+    public override readonly bool Equals(object obj) => obj is Vector2 v && this == v;
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
 }
 
@@ -172,7 +171,7 @@ public struct Basis
         Z = column2;
     }
 
-    public Basis(Quaternion quaternion)
+    internal Basis(Quaternion quaternion)
     {
         Quaternion q = quaternion;
         float xx = q.X * q.X, yy = q.Y * q.Y, zz = q.Z * q.Z;
@@ -183,26 +182,26 @@ public struct Basis
         Z = new Vector3(2 * (xz + wy), 2 * (yz - wx), 1 - 2 * (xx + yy));
     }
 
-    public Basis(Vector3 axis, float angle)
+    internal Basis(Vector3 axis, float angle)
         : this(new Quaternion(axis, angle))
     {
     }
 
-    public static Basis Identity => new(Vector3.Right, Vector3.Up, new Vector3(0, 0, 1));
+    internal static Basis Identity => new(Vector3.Right, Vector3.Up, new Vector3(0, 0, 1));
 
-    public Vector3 X { readonly get; set; }
+    internal Vector3 X { readonly get; set; }
 
-    public Vector3 Y { readonly get; set; }
+    internal Vector3 Y { readonly get; set; }
 
     public Vector3 Z { readonly get; set; }
 
-    public readonly Vector3 Scale => new(X.Length(), Y.Length(), Z.Length());
+    internal readonly Vector3 Scale => new(X.Length(), Y.Length(), Z.Length());
 
     /// <summary>The column vectors as rows (the transpose).</summary>
-    public readonly Basis Transposed() =>
+    internal readonly Basis Transposed() =>
         new(new Vector3(X.X, Y.X, Z.X), new Vector3(X.Y, Y.Y, Z.Y), new Vector3(X.Z, Y.Z, Z.Z));
 
-    public readonly Basis Inverse()
+    internal readonly Basis Inverse()
     {
         // The rows of the inverse are the cross products of the columns, over the determinant.
         Vector3 r0 = Y.Cross(Z), r1 = Z.Cross(X), r2 = X.Cross(Y);
@@ -210,7 +209,7 @@ public struct Basis
         return new Basis(r0 / det, r1 / det, r2 / det).Transposed();
     }
 
-    public readonly Basis Orthonormalized()
+    internal readonly Basis Orthonormalized()
     {
         Vector3 x = X.Normalized();
         Vector3 y = (Y - x * x.Dot(Y)).Normalized();
@@ -236,10 +235,10 @@ public struct Basis
 
 public struct Quaternion
 {
-    public float X;
-    public float Y;
-    public float Z;
-    public float W;
+    internal float X;
+    internal float Y;
+    internal float Z;
+    internal float W;
 
     public Quaternion(float x, float y, float z, float w)
     {
@@ -249,7 +248,7 @@ public struct Quaternion
         W = w;
     }
 
-    public Quaternion(Vector3 axis, float angle)
+    internal Quaternion(Vector3 axis, float angle)
     {
         Vector3 n = axis.Normalized();
         float s = MathF.Sin(angle / 2);
@@ -264,7 +263,7 @@ public struct Quaternion
 public struct Transform3D
 {
     public Basis Basis;
-    public Vector3 Origin;
+    internal Vector3 Origin;
 
     public Transform3D(Basis basis, Vector3 origin)
     {
@@ -272,9 +271,9 @@ public struct Transform3D
         Origin = origin;
     }
 
-    public static Transform3D Identity => new(Basis.Identity, Vector3.Zero);
+    internal static Transform3D Identity => new(Basis.Identity, Vector3.Zero);
 
-    public readonly Transform3D AffineInverse()
+    internal readonly Transform3D AffineInverse()
     {
         Basis inv = Basis.Inverse();
         return new Transform3D(inv, inv * -Origin);
@@ -286,17 +285,12 @@ public struct Transform3D
     public static Vector3 operator *(Transform3D transform, Vector3 vector) => transform.Basis * vector + transform.Origin;
 }
 
+/// <summary>A bounding box; nothing is culled here, so it holds nothing.</summary>
 public struct Aabb
 {
     public Aabb(Vector3 position, Vector3 size)
     {
-        Position = position;
-        Size = size;
     }
-
-    public Vector3 Position { readonly get; set; }
-
-    public Vector3 Size { readonly get; set; }
 }
 
 public static class Mathf

@@ -5,10 +5,6 @@ namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public new class MethodName : GodotObject.MethodName
-    {
-    }
-
     private readonly List<Node> _children = new();
     private bool _ready;
     private bool _queuedFree;
@@ -40,18 +36,18 @@ public partial class Node : GodotObject
         if (_tree is not null) node.Enter(_tree);
     }
 
-    public void RemoveChild(Node node)
+    private void RemoveChild(Node node)
     {
         if (!_children.Remove(node)) return;
         if (node._tree is not null) node.Exit();
         node.Parent = null;
     }
 
-    public Node GetParent() => Parent;
+    internal Node GetParent() => Parent;
 
     internal IReadOnlyList<Node> Children => _children;
 
-    public bool IsInsideTree() => _tree is not null;
+    internal bool IsInsideTree() => _tree is not null;
 
     public SceneTree GetTree() => _tree;
 
@@ -74,7 +70,7 @@ public partial class Node : GodotObject
         else SceneTree.Defer(Free);
     }
 
-    public void Free()
+    internal void Free()
     {
         Parent?.RemoveChild(this);
         foreach (Node child in _children.ToArray()) child.Free();

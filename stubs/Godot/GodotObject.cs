@@ -7,11 +7,6 @@ namespace Godot
 {
     public partial class GodotObject : IDisposable
     {
-        /// <summary>Method names, as Godot's source generator would list them.</summary>
-        public class MethodName
-        {
-        }
-
         public void Dispose()
         {
             Dispose(true);
@@ -32,7 +27,7 @@ namespace Godot
             return default;
         }
 
-        public Variant Call(StringName method, params Variant[] args)
+        internal Variant Call(StringName method, params Variant[] args)
         {
             MethodInfo info = FindMethod(method.ToString(), args.Length)
                 ?? throw new MissingMethodException(GetType().Name, method.ToString());
@@ -77,25 +72,19 @@ namespace Godot
     {
     }
 
-    public sealed class StringName : IEquatable<StringName>
+    public sealed class StringName
     {
         private readonly string _name;
 
-        public StringName(string name) => _name = name ?? "";
+        internal StringName(string name) => _name = name ?? "";
 
         public static implicit operator StringName(string from) => new(from);
 
         public static implicit operator string(StringName from) => from?._name;
 
-        public bool Equals(StringName other) => other is not null && other._name == _name;
-
-        public override bool Equals(object obj) => obj is StringName s && Equals(s);
+        public override bool Equals(object obj) => obj is StringName s && s._name == _name;
 
         public override int GetHashCode() => _name.GetHashCode();
-
-        public static bool operator ==(StringName left, StringName right) => left?._name == right?._name;
-
-        public static bool operator !=(StringName left, StringName right) => !(left == right);
 
         public override string ToString() => _name;
     }
@@ -111,7 +100,7 @@ namespace Godot
 
         internal object Obj => _obj;
 
-        public T As<T>() => (T)As(typeof(T));
+        internal T As<T>() => (T)As(typeof(T));
 
         internal object As(Type type)
         {

@@ -13,7 +13,6 @@ public enum Error : long
     Ok = 0,
     FileNotFound = 7,
     FileCantWrite = 13,
-    FileCorrupt = 16,
     CantOpen = 19,
     CantCreate = 20,
     ParseError = 43,
@@ -100,7 +99,7 @@ public partial class FileAccess : RefCounted
 
     public bool StoreString(string @string) => StoreBuffer(Encoding.UTF8.GetBytes(@string));
 
-    public void Close()
+    private void Close()
     {
         _stream?.Dispose();
         _stream = null;
@@ -263,14 +262,8 @@ public static partial class OS
     /// <summary>Set by the program that starts the game.</summary>
     public static void SetCmdlineUserArgs(string[] args) => _userArgs = (string[])args.Clone();
 
-    public static bool HasFeature(string tagName) => tagName switch
-    {
-        "pc" or "debug" or "64" => true,
-        "linux" => OperatingSystem.IsLinux(),
-        "windows" => OperatingSystem.IsWindows(),
-        "macos" => OperatingSystem.IsMacOS(),
-        _ => false,
-    };
+    /// <summary>The game runs as from the editor, not as an exported build: "template" is not set.</summary>
+    public static bool HasFeature(string tagName) => false;
 
     /// <summary>Nothing is opened here: the request is printed.</summary>
     public static Error ShellOpen(string uri)
@@ -325,19 +318,20 @@ public static partial class GD
 
     public static void PrintErr(string what) => Console.Error.WriteLine(what);
 
-    public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
+    internal static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
 
     public static float Randf() => Random.NextSingle();
 
     /// <summary>Loads a PNG as a texture or image; other resources can't be loaded here.</summary>
     public static T Load<T>(string path) where T : class
     {
-        var img = new Image();
-        if (img.LoadPngFromBuffer(FileAccess.GetFileAsBytes(path)) != Error.Ok)
+        if (!FileAccess.FileExists(path))
         {
             PrintErr($"Resource file not found: {path} (expected type: {typeof(T).Name})");
             return null;
         }
+        var img = new Image();
+        img.LoadPngFromBuffer(FileAccess.GetFileAsBytes(path));
         return img as T ?? ImageTexture.CreateFromImage(img) as T;
     }
 }
