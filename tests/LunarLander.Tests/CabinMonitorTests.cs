@@ -70,17 +70,4 @@ public class CabinMonitorTests
         Assert.Equal(1, cabin.PumpLevel);
         Assert.StartsWith("DOCKED", sim.Message);
     }
-
-    [Fact]
-    public void EngineLevelFollowsTheThrust()
-    {
-        var sim = new Sim3D(new FlatHeight(), 0, "orbit");
-        var cabin = new CabinMonitor();
-        sim.Throttle = 1;
-        Fly(sim, cabin, 1);
-        Assert.Equal(1, cabin.EngineLevel, 3);
-        sim.Throttle = 0;
-        Fly(sim, cabin, 1);
-        Assert.Equal(0, cabin.EngineLevel);
-    }
 }

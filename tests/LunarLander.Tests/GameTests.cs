@@ -75,14 +75,6 @@ public class GameTests
     }
 
     [Fact]
-    public void ScoresModeOpensTheHighScorePage()
-    {
-        var (code, shown) = Run("--mode scores");
-        Assert.Equal(0, code);
-        Assert.Contains("HIGH SCORES", shown);
-    }
-
-    [Fact]
     public void StartChosenInTheZoneMenuIsReadByTheNextLauncherStart()
     {
         string user = NewFolder();

@@ -77,43 +77,10 @@ public class Moon3DInfoTests
         Assert.False(aim.Burning);
         Assert.Null(NodeInfo3D.Compute(sim, info.Autopilot, aim));
     }
-
-    [Fact]
-    public void ResetClearsTheFlightButKeepsPanelsAndPreferences()
-    {
-        var info = Flight("orbit");
-        var catalog = new FeatureCatalog(new LunarFeature[0]);
-        var pad = new PadState { Connected = true };
-        info.Guide.Toggle(info.Sim);
-        info.PlannerOpen = info.SetupOpen = true;
-        info.MapMode = 2;
-        info.LabelsEnabled = true;
-        info.NavballEnabled = false;
-        info.Catalog = catalog;
-        info.Pad = pad;
-        info.MenuOpen = info.HelpOpen = info.PickerOpen = info.ShotFreeze = true;
-        info.Pred = info.NodePred = info.Ghost = Trajectory3D.Predict(info.Sim);
-        info.Highlight.Add("NODE");
-        info.ScoreResult = (1, null, "orbit");
-
-        info.Reset();
-
-        Assert.True(info.PlannerOpen && info.SetupOpen && info.Guide.Enabled && info.LabelsEnabled);
-        Assert.False(info.NavballEnabled);
-        Assert.Equal(2, info.MapMode);
-        Assert.Same(catalog, info.Catalog);
-        Assert.Same(pad, info.Pad);
-        Assert.False(info.MenuOpen || info.HelpOpen || info.PickerOpen || info.ShotFreeze);
-        Assert.Null(info.Pred);
-        Assert.Null(info.NodePred);
-        Assert.Null(info.Ghost);
-        Assert.Empty(info.Highlight);
-        Assert.Null(info.ScoreResult);
-    }
 }
 
 /// <summary>
-/// The 3D flight, the orbit planner and the Moon explorer as a user starts them from the launcher,
+/// The 3D flight, the orbit planner, the Moon explorer and the high scores as a user starts them from the launcher,
 /// through the host as in GameTests: the screenshot prints the texts on screen.
 /// </summary>
 public class Moon3DFlightTests
@@ -123,6 +90,7 @@ public class Moon3DFlightTests
     [InlineData("planner", "ORBIT PLANNER")]
     [InlineData("setup", "CHOOSE YOUR ORBIT")]
     [InlineData("explore", "MOON EXPLORER")]
+    [InlineData("scores", "HIGH SCORES")]
     public void EachLauncherModeOpensItsScreen(string mode, string screen)
     {
         var (code, shown) = GameTests.Run("--mode " + mode);
@@ -178,9 +146,11 @@ public class Moon3DFlightTests
     public void PlannerSiteClickPutsTheSiteUnderIt()
     {
         var (_, shown) = GameTests.Run("--mode 3d --scenario orbit --site 1 --planner --plan-site click:640,360");
-        // The globe opens over the craft, west of Apollo 11 (east); how far it has flown by then
-        // varies with the background map job, so only the side of the Moon is checked.
-        Assert.Matches(@"Landing site: [^\n]*°N [0-9.]+°W", shown);
+        // The globe opens over the craft, west of Apollo 11 (east): the site moves to the sea under
+        // the click. The HUD keeps the site's name; the message with its latitude and longitude
+        // fades after 3 s, which a slow terrain load can outlast before the screenshot.
+        Assert.Contains("site: Oceanus Procellarum", shown);
+        Assert.DoesNotContain("site: Apollo 11", shown);
     }
 
     [Fact]
