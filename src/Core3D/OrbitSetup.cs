@@ -306,10 +306,10 @@ public sealed class LandingBudget
         start.DescentDv = Descent(vPe + (layDown ? spin : -spin));
         if (!sim.HasSite) return start;
 
-        // The passes are scanned from half a transfer orbit (if there is
-        // a deorbit) plus 60 s on, one orbit at a time, over a day.
+        // The passes are scanned from half a transfer orbit and the 250 km
+        // lead (if there is a deorbit) plus 60 s on, one orbit at a time, over a day.
         double hoh = Math.PI * Math.Sqrt(aT * aT * aT / mu);
-        double minT0 = t + (start.NoDeorbit ? 60 : hoh + 60), per = el.Period;
+        double minT0 = t + (start.NoDeorbit ? 60 : hoh + 250_000 / vPe + 60), per = el.Period;
         int bestN = Math.Max(1, (int)Math.Ceiling(86_400 / per));
         SitePass best = default;
         int bestOrbit = -1;

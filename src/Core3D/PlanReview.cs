@@ -406,7 +406,7 @@ public static class PlanReview
         if (under != null) return under.Name;
         if (next == null) return null;
         // The direction as the pilot reads it, off the map's tangent frame, in eight points.
-        double dist = Math.Acos(Math.Clamp(dir.Dot(next.Dir), -1, 1)) * rM;
+        double dist = Math.Acos(Math.Clamp(dir.Dot(next.Dir), -1, 1)) * rM - 0.5 * next.DiameterKm;
         return $"{Fmt.N(dist, 0)} km {Compass(next.Dir, dir)} of {next.Name}";
     }
 

@@ -811,9 +811,9 @@ public sealed class Sim3D
         // The engine is known to be off here, and gravity is refreshed for the new position.
         craft.Thrust = 0;
         craft.RefreshGravity();
-        // While docked, the LM is re-glued to the tanker and the fuel transfer covers the whole
-        // duration. This includes any part that was handed back.
-        if (Tanker != null) { Tanker.Update(Time); if (Docked) { HoldDocked(); Transfer(duration); } }
+        // While docked, the LM is re-glued to the tanker and the fuel transfer covers the time
+        // coasted; any part that was handed back transfers as it is substepped.
+        if (Tanker != null) { Tanker.Update(Time); if (Docked) { HoldDocked(); Transfer(duration - remaining); } }
     }
 
     /// <summary>

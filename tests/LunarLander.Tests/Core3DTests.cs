@@ -123,6 +123,30 @@ public class Core3DTests
     }
 
     [Fact]
+    public void ApproachCloseInAndOffTheAxisMovesBackTowardsIt()
+    {
+        // The LM's port 10 m down the tanker's port axis and 5 m off it, at rest against the port.
+        var sim = new Sim3D(new FlatHeight(), 0, "orbit");
+        Assert.Null(sim.CallTanker(50));
+        var t = sim.Tanker;
+        var axis = t.PortAxis;
+        var c = sim.Craft;
+        c.Att = Quatd.FromUpForward(-axis, t.Att.Rotate(Vec3d.UnitZ));
+        c.Rate = Vec3d.Zero;
+        c.Pos = t.Pos + axis * 10 + t.Att.Rotate(Vec3d.UnitZ) * 5 - c.Att.Rotate(Craft3D.DockPort);
+        c.Vel = t.VelocityAt(t.Pos + axis * 10);
+        c.RefreshGravity();
+        for (int frame = 0; frame < 5 * 60; frame++)
+        {
+            sim.TranslateCmd = Rendezvous3D.ApproachTranslate(sim);
+            sim.Advance(1.0 / 60);
+        }
+        var d = sim.Dock();
+        Assert.InRange(d.Axial, 10, 15);
+        Assert.InRange(d.Lateral.Length, 0, 4.5);
+    }
+
+    [Fact]
     public void DeorbitLowersThePeriapsisTo15KmOverTheSite()
     {
         var sim = new Sim3D(new FlatHeight(), 0, "orbit");
