@@ -123,6 +123,6 @@ public partial class CockpitView : Control
         Vector2 at0 = Screen(BodyToRender(eye + new Vec3d(0, 0, -GlassDistance))) ?? pts[0];
         float xa = at0.X - Gfx.TextWidth(lpdS, 20) - 24;
         // Clamped so the text stays on screen away from the edges whatever the camera gives.
-        Gfx.Text(this, lpdS, Math.Clamp(xa, 250, Size.X - 260), Math.Clamp(at0.Y - 12, 120, Size.Y - 80), 20, Etch);
+        Gfx.Text(this, lpdS, Math.Max(Math.Min(xa, Size.X - 260), 250), Math.Max(Math.Min(at0.Y - 12, Size.Y - 80), 120), 20, Etch);
     }
 }

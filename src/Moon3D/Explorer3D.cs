@@ -230,7 +230,8 @@ public partial class Explorer3D : Node3D
         }
         // Counts only frames where both terrain and rocks report nothing pending; the count resets
         // whenever loading resumes or the camera moves, so five quiet frames in a row are needed.
-        if (_terrain.Pending <= 0 && _rocks.Pending <= 0 && ++_settle >= 5)
+        _settle = _terrain.Pending <= 0 && _rocks.Pending <= 0 ? _settle + 1 : 0;
+        if (_settle >= 5)
         {
             if (!string.IsNullOrEmpty(_shotDir))
             {
@@ -238,7 +239,7 @@ public partial class Explorer3D : Node3D
                 // The target is formatted with seven integer digits so file names sort by
                 // altitude, e.g. 100 gives alt_0000100.0m.png, then ".0m" is trimmed to
                 // alt_0000100m.png.
-                string path = Path.Combine(_shotDir, $"alt_{target:0000000.0}m.png".Replace(".0m", "m"));
+                string path = Path.Combine(_shotDir, FormattableString.Invariant($"alt_{target:0000000.0}m.png").Replace(".0m", "m"));
                 GetViewport().GetTexture().GetImage().SavePng(path);
                 GD.Print($"shot {path}: {_terrain.DrawnCount} chunks drawn, {_terrain.CachedCount} cached");
             }
@@ -251,7 +252,8 @@ public partial class Explorer3D : Node3D
     {
         // Ten consecutive idle frames before saving give loaded chunks time to be drawn into the
         // viewport texture.
-        if (_terrain.Pending <= 0 && _rocks.Pending <= 0 && ++_settle >= 10)
+        _settle = _terrain.Pending <= 0 && _rocks.Pending <= 0 ? _settle + 1 : 0;
+        if (_settle >= 10)
         {
             GetViewport().GetTexture().GetImage().SavePng(_shotPath!);
             GetTree().Quit();

@@ -184,7 +184,7 @@ public static class MoonScene
                 float c = raw[r * w + x];
                 // Columns wrap around at the antimeridian, so the slope at x=0 and x=w-1 uses the
                 // opposite edge instead of a clamped neighbour.
-                float left = raw[r * w + (x + 1) % w], right = raw[r * w + (x - 1 + w) % w];
+                float left = raw[r * w + (x - 1 + w) % w], right = raw[r * w + (x + 1) % w];
                 // Rows clamp at the poles rather than wrapping, since latitude does not wrap.
                 float up = raw[Math.Max(r - 1, 0) * w + x], down = raw[Math.Min(r + 1, h - 1) * w + x];
                 double dHdE = (left - right) / (2 * e * km);

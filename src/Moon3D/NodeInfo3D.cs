@@ -41,8 +41,8 @@ public sealed class NodeInfo3D
             // A pass that comes nowhere near the site has no crossrange worth showing.
             if (pass.Angle < 0.35) cross = pass.Crossrange;
         }
-        // An infinite burn time (too little fuel) shows as 0. BurnNow holds from 30 s plus half
-        // the burn before the node until half the burn after it.
+        // An infinite burn time (too little fuel) shows as 0 and never sets BurnNow, which holds
+        // from 30 s plus half the burn before the node until half the burn after it.
         return new NodeInfo3D
         {
             TRel = tRel, Dv = node.Dv, Prograde = node.Prograde, Normal = node.Normal, Radial = node.Radial,
@@ -51,7 +51,7 @@ public sealed class NodeInfo3D
             Ap = double.IsInfinity(el.Apoapsis) ? double.PositiveInfinity : el.Apoapsis - MoonFrame.Radius,
             Way = Maneuver3D.Direction(node, true),
             PassCrossrange = cross, ToGo = toGo,
-            BurnNow = node.Dv > 0.05 && -0.5 * burn - 30 < tRel && tRel <= 0.5 * burn,
+            BurnNow = node.Dv > 0.05 && double.IsFinite(burn) && -0.5 * burn - 30 < tRel && tRel <= 0.5 * burn,
         };
     }
 }

@@ -9,12 +9,15 @@ public readonly record struct RgbPixels(int W, int H, byte[] Data)
     /// Copies out a rectangle, clipped to the image.
     public RgbPixels Region(int x0, int y0, int w, int h)
     {
-        // The origin is clamped into the image first, so the width and height left over are never
-        // negative and the copy stays inside Data.
+        // The part left of or above the image comes off the width and height; the origin is then
+        // clamped into the image, so the width and height left over are never negative and the
+        // copy stays inside Data.
+        w += Math.Min(x0, 0);
+        h += Math.Min(y0, 0);
         x0 = Math.Clamp(x0, 0, W);
         y0 = Math.Clamp(y0, 0, H);
-        w = Math.Min(w, W - x0);
-        h = Math.Min(h, H - y0);
+        w = Math.Clamp(w, 0, W - x0);
+        h = Math.Clamp(h, 0, H - y0);
         byte[] data = new byte[w * h * 3];
         for (int row = 0; row < h; row++)
             Array.Copy(Data, 3 * ((y0 + row) * W + x0), data, 3 * row * w, 3 * w);

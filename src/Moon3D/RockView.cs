@@ -37,6 +37,7 @@ public partial class RockView : Node3D
     /// tiles that are missing.
     private readonly HashSet<(long, long, long)> _stale = [];
     private readonly ConcurrentQueue<TileData> _done = [];
+    private readonly ConcurrentQueue<(long, long, long)> _failed = [];
 
     private static readonly ChunkKey NotDrawn = new(-1, 0, 0, 0);
 
@@ -63,6 +64,8 @@ public partial class RockView : Node3D
             return;
         long R(double fc) => (long)Math.Floor(fc / Tile);
 
+        // A failed build frees its slot here, on the main thread, and its tile is asked for again.
+        while (_failed.TryDequeue(out var failedKey)) _building.Remove(failedKey);
         // At most six finished tiles become nodes per frame, which spreads the cost of building
         // multimeshes across frames; the rest wait in the queue.
         for (int uploads = 0; uploads < MaxUploadsPerFrame && _done.TryDequeue(out TileData? td); uploads++)
@@ -125,13 +128,12 @@ public partial class RockView : Node3D
                 {
                     try
                     {
-                        // A failed build never reaches the queue, so its key stays in _building
-                        // and the tile is not asked for again.
                         _done.Enqueue(Build(key, rocks, heights, drawnNow));
                     }
                     catch (Exception e)
                     {
                         GD.PrintErr($"rock tile {key}: {e}");
+                        _failed.Enqueue(key);
                     }
                 });
             }

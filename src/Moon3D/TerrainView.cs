@@ -26,6 +26,7 @@ public partial class TerrainView : Node3D
     readonly Dictionary<ChunkKey, Entry> _chunks = new();
     readonly HashSet<ChunkKey> _building = new();
     readonly ConcurrentQueue<ChunkMesh> _done = new();
+    readonly ConcurrentQueue<ChunkKey> _failed = new();
 
     public IHeightSource Heights;
     public int DrawnCount => _draw.Count;
@@ -65,6 +66,8 @@ public partial class TerrainView : Node3D
         _frame++;
         // frame budget: upload a limited number of finished chunks per frame
         var uploaded = 0;
+        // A failed build frees its slot here, so the chunk is asked for again.
+        while (_failed.TryDequeue(out var failedKey)) _building.Remove(failedKey);
         // Capping uploads per call spreads GPU mesh creation over frames; leftovers wait in the
         // queue for the next call.
         while (uploaded < MaxUploadsPerFrame && _done.TryDequeue(out var cm))
@@ -100,8 +103,12 @@ public partial class TerrainView : Node3D
             // build already started.
             var heights = Heights;
             // The background task only enqueues; all node and dictionary changes stay on the
-            // calling thread via _done.
-            _ = Task.Run(() => _done.Enqueue(CubeSphere.Build(k, heights)));
+            // calling thread via _done and _failed.
+            _ = Task.Run(() =>
+            {
+                try { _done.Enqueue(CubeSphere.Build(k, heights)); }
+                catch (System.Exception e) { GD.PrintErr($"terrain chunk {k}: {e}"); _failed.Enqueue(k); }
+            });
         }
 
         // show/hide

@@ -77,6 +77,40 @@ public class Moon3DInfoTests
         Assert.False(aim.Burning);
         Assert.Null(NodeInfo3D.Compute(sim, info.Autopilot, aim));
     }
+
+    /// <summary>Heights in a V across the longitude, lowest on the prime meridian, level north to south.</summary>
+    private sealed class Valley : IHeightSource
+    {
+        public double Height(double lat, double lon) => 50_000 * Math.Abs(lon);
+        public double MaxHeight => 160_000;
+    }
+
+    [Fact]
+    public void SiteMapLightsTheSlopesThatFaceWest()
+    {
+        // Columns 120 and 359 of the map's equator row stand at 30° W and 30° E, equally high;
+        // the east one rises eastward, so it faces the light from the west.
+        var map = SiteMap.Render(new Valley());
+        int row = 160 * SiteMap.W;
+        Assert.True(map.Data[3 * (row + 359)] > map.Data[3 * (row + 120)] + 20);
+    }
+
+    [Fact]
+    public void TerrainChunksThatFailedBeforeTheHeightsCameAreBuiltOnceTheyDo()
+    {
+        var terrain = new TerrainView();
+        var camera = new Vec3d(0, 0, MoonFrame.Radius + 100_000);
+        terrain.UpdateView(camera);
+        terrain.Heights = new FlatHeight();
+        var until = DateTime.Now.AddSeconds(30);
+        do
+        {
+            Thread.Sleep(10);
+            terrain.UpdateView(camera);
+        } while (terrain.Pending > 0 && DateTime.Now < until);
+        Assert.Equal(0, terrain.Pending);
+        Assert.True(terrain.DrawnCount > 0);
+    }
 }
 
 /// <summary>
