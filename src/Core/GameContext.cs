@@ -125,14 +125,14 @@ public sealed class GameContext : IGuideContext
             toGo = Math.CopySign(M.Hypot(rx, ry), rx * fx + ry * fy);
         }
         State pre = Maneuver.NodeState(sim, node);
-        // An infinite burn time, from too little thrust or fuel, is shown as 0. BurnNow holds from
-        // 30 s plus half the burn before the node until half the burn after it; for a 40 s burn
-        // that is TRel in (-50, 20].
+        // An infinite burn time, from too little thrust or fuel, is shown as 0 and never sets
+        // BurnNow. Otherwise BurnNow holds from 30 s plus half the burn before the node until half
+        // the burn after it; for a 40 s burn that is TRel in (-50, 20].
         NodeInfo = new NodeInfo
         {
             TRel = tRel, Dv = node.Dv, Prograde = node.Prograde, Radial = node.Radial, Burn = double.IsInfinity(burn) ? 0 : burn,
             Pe = el.Periapsis - R, Ap = double.IsInfinity(el.Apoapsis) ? double.PositiveInfinity : el.Apoapsis - R,
-            ToGo = toGo, BurnNow = node.Dv > 0.05 && -0.5 * burn - 30 < tRel && tRel <= 0.5 * burn,
+            ToGo = toGo, BurnNow = node.Dv > 0.05 && double.IsFinite(burn) && -0.5 * burn - 30 < tRel && tRel <= 0.5 * burn,
             X = pre.X, Y = pre.Y,
         };
     }
