@@ -111,11 +111,11 @@ public sealed class CabinSynth
         var engAlpha = 1 - Math.Exp(-1 / (0.06 * Rate));   // engine level smoothing
         var engTarget = Math.Clamp(EngineLevel, 0, 1);
         var rcsTarget = Math.Clamp(RcsActivity, 0, 1);
-        var lp1a = Pole(380, Rate);
+        var mufA = Pole(380, Rate);
         var noiseSlew = 1 - Math.Exp(-1 / (0.15 * Rate));
         var mufTarget = Muffled ? 1.0 : 0.0;
         var structTarget = Math.Clamp(Structure, 0, 1);
-        double dense1 = Pole(1400, Rate), dense2 = Pole(500, Rate);
+        double mid1A = Pole(1400, Rate), mid2A = Pole(500, Rate);
         var pumpTarget = Math.Clamp(PumpLevel, 0, 1);
         var pumpLpA = Pole(250, Rate);
         var pumpFade = 1 - Math.Exp(-1 / (0.4 * Rate));
@@ -136,8 +136,8 @@ public sealed class CabinSynth
                 var lp1c = Pole(70 + 230 * _eng, Rate);
                 _lp1 += lp1c * (n - _lp1);
                 _lp2 += lp1c * (_lp1 - _lp2);
-                _mid1 += dense1 * (n - _mid1);
-                _mid2 += dense2 * (_mid1 - _mid2);
+                _mid1 += mid1A * (n - _mid1);
+                _mid2 += mid2A * (_mid1 - _mid2);
                 if (--_flutterLeft <= 0)
                 {
                     // Flutter target is re-rolled 14 times per second, within 0.8..1.2.
@@ -187,8 +187,8 @@ public sealed class CabinSynth
             }
             // cabin arrangement: a two-pole lowpass at ~380 Hz on whatever
             // routed here, blended in over ~0.15 s when muffling toggles
-            _muf1 += lp1a * (structure - _muf1);
-            _muf2 += lp1a * (_muf1 - _muf2);
+            _muf1 += mufA * (structure - _muf1);
+            _muf2 += mufA * (_muf1 - _muf2);
             // Muffled path gets 1.4 makeup gain, blended by the slewed mix, then scaled by
             // Structure.
             var shaped = (structure + (_muf2 * 1.4 - structure) * _mufMix) * _structure;
@@ -342,7 +342,7 @@ public sealed class CabinSynth
             {
                 var buf = Buf(1.8);
                 ulong r = 4242;
-                double nlp = 0, nbp = 0, nhp = 0;
+                double nlp = 0, nhp = 0;
                 var nlpA = Pole(1800, rate);
                 var nhpA = Pole(150, rate);
                 double phase = 0, env2 = 0;
@@ -353,8 +353,8 @@ public sealed class CabinSynth
                     if (n % (rate / 90) == 0) env2 = Math.Pow(0.5 + 0.5 * Rand(ref r), 3);
                     var x = Rand(ref r);
                     nlp += nlpA * (x - nlp);
-                    nbp += nhpA * (nlp - nbp);
-                    var noise = (nlp - nbp) * 4 * env2 * Math.Exp(-t / 0.55);
+                    nhp += nhpA * (nlp - nhp);
+                    var noise = (nlp - nhp) * 4 * env2 * Math.Exp(-t / 0.55);
                     var freq = 30 + 40 * Math.Exp(-t / 0.15);
                     phase += 2 * Math.PI * freq / rate;
                     var rumble = Math.Sin(phase) * Math.Exp(-t / 0.35) * Math.Min(1, t / 0.003);
@@ -373,9 +373,7 @@ public sealed class CabinSynth
                     var t = (double)n / rate;
                     nlp += nlpA * (Rand(ref r) - nlp);
                     var attack = Math.Min(1, t / 0.002);
-                    // The constant is reused as a 0.03 s sweep time; changing the RCS threshold
-                    // also changes this sound.
-                    var body = Math.Sin(2 * Math.PI * (70 + 60 * Math.Exp(-t / RcsThreshold)) * t) * Math.Exp(-t / 0.06) + nlp * 5 * Math.Exp(-t / 0.015);
+                    var body = Math.Sin(2 * Math.PI * (70 + 60 * Math.Exp(-t / 0.03)) * t) * Math.Exp(-t / 0.06) + nlp * 5 * Math.Exp(-t / 0.015);
                     var ring = 0.25 * Math.Exp(-t / 0.18) * (Math.Sin(2 * Math.PI * 410 * t) + 0.6 * Math.Sin(2 * Math.PI * 1130 * t));
                     // A second hit starts 90 ms in.
                     var bite = t > 0.09 ? 0.6 * Math.Sin(2 * Math.PI * 95 * (t - 0.09)) * Math.Exp(-(t - 0.09) / 0.05) : 0;
