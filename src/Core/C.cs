@@ -102,9 +102,9 @@ public static class C
     };
 
     /// <summary>
-    /// Each crater level is a radius (m), a weight and a rim correction.
+    /// Each crater level is a wavelength (m), a probability and a depth.
     /// </summary>
-    public static readonly (double Radius, double Weight, double RimCorrection)[] TerrainCraterLevels =
+    public static readonly (double Wavelength, double Probability, double Depth)[] TerrainCraterLevels =
     {
         (50000, 0.30, 0.06),
         ( 8000, 0.35, 0.08),
@@ -153,7 +153,7 @@ public static class C
 
     // Deorbit maneuver.
     public const double DeorbitPeriapsisAlt = 15000;   // m
-    public const double DeorbitPeriapsisLead = 250000; // s
+    public const double DeorbitPeriapsisLead = 250000; // m
 
     // Autopilot.
     public const double ApMaxRateDeg = 15;
@@ -165,8 +165,8 @@ public static class C
     // Braking.
     public const double BrakeAltFloor = 400;      // m
     public const double BrakeEndSpeed = 25;       // m/s
-    public const double BrakeTargetShort = 600;   // m/s
-    public const double BrakeIgniteShort = 3000;  // m/s
+    public const double BrakeTargetShort = 600;   // m
+    public const double BrakeIgniteShort = 3000;  // m
     public const double BrakeTrimThrottle = 0.75;
     public const double BrakeRecheck = 1.0;       // s
     public const double BrakeSimDt = 0.5;         // s
