@@ -65,15 +65,15 @@ public sealed class Camera
         if (alt <= t[0].Alt) return t[0].View;
         for (int i = 0; i < t.Length - 1; i++)
         {
-            (double loA, double loRad) = t[i];
-            (double hiA, double hiRad) = t[i + 1];
+            (double loA, double loView) = t[i];
+            (double hiA, double hiView) = t[i + 1];
             if (alt <= hiA)
             {
                 // f runs from 0 to 1 across the bracket. Interpolating logs makes the view grow
                 // geometrically, so at alt 110 between (20,40) and (200,360) the view is 120
                 // rather than the linear 200.
                 double f = (alt - loA) / (hiA - loA);
-                return Math.Exp(Math.Log(loRad) + (Math.Log(hiRad) - Math.Log(loRad)) * f);
+                return Math.Exp(Math.Log(loView) + (Math.Log(hiView) - Math.Log(loView)) * f);
             }
         }
         // Altitudes above the last table row hold the last view and are not extrapolated.
@@ -102,12 +102,12 @@ public sealed class Camera
         if (anchor is { } w)
             for (int i = 0; i < 2; i++)           // the center morph is nonlinear, so correct twice
             {
-                (double sx, double sy) = ScreenToWorld(at!.Value.X, at!.Value.Y);
+                (double x, double y) = ScreenToWorld(at!.Value.X, at!.Value.Y);
                 // Shift the focus by the residual so the anchored world point lands back under the
                 // cursor. Each correction moves the center and the rotation again, which is why it
                 // is iterated.
-                FocusX += w.X - sx;
-                FocusY += w.Y - sy;
+                FocusX += w.X - x;
+                FocusY += w.Y - y;
                 Apply(FocusX, FocusY);
             }
     }
@@ -144,11 +144,11 @@ public sealed class Camera
         Mode = "free";
         // aim slightly above the point, radially outward
         double r0 = M.Hypot(x, y);
-        // Scaling the position radially by dist lifts the focus by 0.3*viewHalf metres. For
+        // Scaling the position radially by liftScale lifts the focus by 0.3*viewHalf metres. For
         // example viewHalf 1000 at the surface gives a 300 m lift.
-        double dist = 1.0 + 0.3 * viewHalf / r0;                // ~30% of the view above
-        FocusX = x * dist;
-        FocusY = y * dist;
+        double liftScale = 1.0 + 0.3 * viewHalf / r0;                // ~30% of the view above
+        FocusX = x * liftScale;
+        FocusY = y * liftScale;
         FreeView = viewHalf;
     }
 

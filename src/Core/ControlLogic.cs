@@ -61,7 +61,7 @@ public static class ControlLogic
     /// autopilot disengage, and node editing. <paramref name="node"/> carries the per-key "is held" amounts.
     /// </summary>
     public static void ApplyHeld(GameContext ctx, double rotate, double throttle, double panX, double panY,
-        IEnumerable<(string Key, NodeField Field, double Sign, double Mm)> node,
+        IEnumerable<(string Key, NodeField Field, double Sign, double Amount)> node,
         Dictionary<string, double> hold, double realDt)
     {
         var sim = ctx.Sim;
@@ -85,15 +85,15 @@ public static class ControlLogic
     /// Held-key node editing, mutating the node in place. Rate = base * (1 + 4 * hold^2) grows while a
     /// key is held; a key's hold clock is dropped on release. Time clamps to now+1s; Prograde/Radial are unbounded.
     /// </summary>
-    public static void EditNode(Simulation sim, IEnumerable<(string Key, NodeField Field, double Sign, double Mm)> held,
+    public static void EditNode(Simulation sim, IEnumerable<(string Key, NodeField Field, double Sign, double Amount)> held,
         Dictionary<string, double> hold, double realDt)
     {
         var heldNow = new HashSet<string>();
-        foreach (var (key, field, sign, mm) in held)
+        foreach (var (key, field, sign, amount) in held)
         {
             // Keys with no held amount are skipped. Because they are not added to heldNow, their
             // hold clock is cleared below.
-            if (mm <= 0) continue;
+            if (amount <= 0) continue;
             heldNow.Add(key);
             // The hold clock keeps running even with no node, so acceleration is already built up
             // if a node appears.
@@ -103,7 +103,7 @@ public static class ControlLogic
             // The rate grows with hold time. After 1 s it is 5 times the base rate, and after 2 s
             // it is 17 times.
             double rate = 1.0 + 4 * hd * hd;
-            double s = sign * mm * rate * realDt;
+            double s = sign * amount * rate * realDt;
             switch (field)
             {
                 case NodeField.Time: n.Time = Math.Max(sim.Time + 1, n.Time + s * C.NodeTimeRate); break;

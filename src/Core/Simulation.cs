@@ -106,30 +106,30 @@ public sealed class Simulation
     {
         if (name == "orbit") return InitialCraft(terrain, mu);
         double R = terrain.Radius, pr;
-        double relSpeed, th, vrel, heading;
+        double vRadial, th, vTrack, heading;
         if (name == "pdi")
         {
             double a = R + 100_000, b = R + 15_000;
             pr = b;
             // Vis-viva speed at periapsis b of an ellipse with apoapsis a: v = √(2μa / (b(a+b))).
-            vrel = Math.Sqrt(mu * 2 * a / (b * (a + b)));
+            vTrack = Math.Sqrt(mu * 2 * a / (b * (a + b)));
             // The arc offset is converted to an angle, for example 480 km / 1737.4 km ≈ 0.276 rad.
             th = terrain.TargetAngle + 480_000 / R;
-            relSpeed = 0;
+            vRadial = 0;
             heading = 90;
         }
         else if (name == "final")
         {
             th = terrain.TargetAngle + 2_000 / R;
             pr = R + terrain.Height(th) + 1_500; // 1.5 km above the surface
-            vrel = 30; relSpeed = -20; heading = 20;
+            vTrack = 30; vRadial = -20; heading = 20;
         }
         else throw new ArgumentException($"unknown scenario '{name}'");
         double sh = Math.Sin(th), ch = Math.Cos(th);
         double px = pr * ch, py = pr * sh;
         double nx = sh, ny = -ch; // along-track direction
-        // relSpeed is the radial component (negative means descending); vrel runs along the track.
-        double vx = vrel * nx + relSpeed * ch, vy = vrel * ny + relSpeed * sh;
+        // vRadial is the radial component (negative means descending); vTrack runs along the track.
+        double vx = vTrack * nx + vRadial * ch, vy = vTrack * ny + vRadial * sh;
         double phi = th + heading * (Math.PI / 180); // heading: degrees past local up
         return new Craft(px, py, vx, vy, phi, 0, mu: mu);
     }

@@ -27,7 +27,7 @@ public static class Trajectory
                                      double mu = 4.9048695e12, int maxPoints = 1500, double maxTime = 14400)
     {
         double R = terrain.Radius;
-        double rCul = R + terrain.MaxHeight;
+        double rTop = R + terrain.MaxHeight;
         var xs = new List<double> { x }; var ys = new List<double> { y }; var ts = new List<double> { 0 };
         double t = 0, swept = 0, lastPhi = Math.Atan2(y, x);
         double dt = 0.05;
@@ -71,7 +71,7 @@ public static class Trajectory
             double rr = M.Hypot(xs[i], ys[i]);
             // A hit at index 0 means the start is already underground, so there is no segment to
             // refine.
-            if (rr < rCul && rr < R + terrain.Height(Math.Atan2(ys[i], xs[i]))) { hit = i; break; }
+            if (rr < rTop && rr < R + terrain.Height(Math.Atan2(ys[i], xs[i]))) { hit = i; break; }
         }
         Impact impact = null;
         if (hit > 0)
