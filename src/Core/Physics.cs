@@ -146,8 +146,7 @@ public static class Physics
     /// <summary>Component overload of <see cref="KeplerPropagate(State, double, double, double, int)"/>.</summary>
     public static State KeplerPropagate(double x, double y, double vx, double vy, double dt, double mu)
     {
-        var s = KeplerPropagate(new State(x, y, vx, vy), dt, mu);
-        return s;
+        return KeplerPropagate(new State(x, y, vx, vy), dt, mu);
     }
 
     // --- Orbital elements ----------------------------------------------------------
