@@ -56,7 +56,7 @@ public sealed class AutoLand : Program
         var err = _err.Value - vHoriz * (sim.Time - _errTime);
         // Braking starts at 3000 m of error, matching the coast switch; with 4000 m left at 1600
         // m/s that is 0.625 s, never negative.
-        return Math.Max(0, (err - 3000) / vHoriz);
+        return Math.Max(0, (err - C.BrakeIgniteShort) / vHoriz);
     }
 
     public override double? WaitUntil(Simulation sim)
@@ -127,7 +127,7 @@ public sealed class AutoLand : Program
                 // 0.25 s and 60 s; 300 s out checks every 30 s.
                 _nextCheck = sim.Time + Math.Max(0.25, Math.Min(60, 0.1 * eta));
                 // A predicted crash also forces braking right away regardless of remaining range.
-                if (status == "crash" || err <= 3000)
+                if (status == "crash" || err <= C.BrakeIgniteShort)
                 {
                     Phase = "braking";
                     _nextCheck = sim.Time;      // immediate, with throttle on
@@ -143,8 +143,8 @@ public sealed class AutoLand : Program
                 _err = err; _errTime = sim.Time;
                 // err sign: +long (overshoot), -short.
                 // overshoot: trim throttle down; otherwise hold full.
-                _trim = status == "ok" && err > 600 ? 0.75 : 1.0;
-                _nextCheck = sim.Time + 1;
+                _trim = status == "ok" && err > C.BrakeTargetShort ? C.BrakeTrimThrottle : 1.0;
+                _nextCheck = sim.Time + C.BrakeRecheck;
             }
             var attAngle = AutopilotUtil.Steer(sim, BrakeDirection(sim, _trim));
             // Thrust only when within 20 degrees of the commanded direction, so an off-axis burn
@@ -156,7 +156,7 @@ public sealed class AutoLand : Program
             _brakeStatus = Fmt.N(Math.Abs(vh), 0) + " m/s across, stop "
                 + Fmt.SN(_err ?? 0, 0) + " m short";
             // Hands over below 25 m/s horizontal or 150 m above terrain, whichever comes first.
-            if (Math.Abs(vh) < 25 || sim.AltitudeTerrain() < 150) Phase = "approach";
+            if (Math.Abs(vh) < C.BrakeEndSpeed || sim.AltitudeTerrain() < 150) Phase = "approach";
             return false;
         }
         // approach + final: the proven vertical program, autopilot drives it

@@ -75,7 +75,7 @@ public sealed class Autopilot : IController
         var program = Program;
         if (program == null) return;
         // a throttling program near the ground flies with assist on
-        if (program.UsesThrottle && sim.AltitudeMean() < sim.Terrain.MaxHeight + 5000 && sim.AltitudeTerrain() < 5000)
+        if (program.UsesThrottle && sim.AltitudeMean() < sim.Terrain.MaxHeight + C.AssistAltitude && sim.AltitudeTerrain() < C.AssistAltitude)
             sim.Assisted = true;
         if (program.Step(this, sim, dt)) Disengage(sim, "complete");
     }

@@ -39,7 +39,7 @@ public sealed class Camera
     /// <summary>True until the first update: cut straight to the target without a fly-in.</summary>
     public bool Snap = true;
 
-    public Camera(double w = 1280, double h = 800)
+    public Camera(double w = C.ScreenWidth, double h = C.ScreenHeight)
     {
         W = w;
         H = h;

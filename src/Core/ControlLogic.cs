@@ -66,7 +66,7 @@ public static class ControlLogic
     {
         var sim = ctx.Sim;
         // Pan runs at 900 canvas px per second of held input, and it works even while paused.
-        if (panX != 0 || panY != 0) ctx.Cam.Pan(-panX * 900 * realDt, -panY * 900 * realDt);
+        if (panX != 0 || panY != 0) ctx.Cam.Pan(-panX * GamepadMapper.PanSpeedPx * realDt, -panY * GamepadMapper.PanSpeedPx * realDt);
         // While paused only the camera pans. Manual rotation is zeroed so it does not carry over
         // to unpause, but an active autopilot keeps its command.
         if (sim.Paused) { if (!ctx.Autopilot.Active) sim.RotateCmd = 0; return; }                // paused: held inputs do nothing else

@@ -66,17 +66,17 @@ public static class Maneuver{
   double t=el.Periapsis>safe&&tPe<tAp?tPe:tAp;
   var s=Physics.KeplerPropagate(c.X,c.Y,c.Vx,c.Vy,t,sim.Mu);double r=M.Hypot(s.X,s.Y);
   return new ManeuverNode(sim.Time+t,Math.Sqrt(sim.Mu/r)-M.Hypot(s.Vx,s.Vy),0);}
- public static ManeuverNode PlanDeorbit(Simulation sim,double peAlt=15000,double lead=250000){var c=sim.Craft;var el=Physics.Elements(c.X,c.Y,c.Vx,c.Vy,sim.Mu);if(el.E>=1)return null;
+ public static ManeuverNode PlanDeorbit(Simulation sim,double peAlt=C.DeorbitPeriapsisAlt,double lead=C.DeorbitPeriapsisLead){var c=sim.Craft;var el=Physics.Elements(c.X,c.Y,c.Vx,c.Vy,sim.Mu);if(el.E>=1)return null;
   var ter=sim.Terrain;double dir=el.H>=0?1:-1;
   // The burn point is half an orbit before the new periapsis. Periapsis sits lead metres of arc
   // before the target in the direction of travel, and dir takes its sign from the sign of H.
   double angle=ter.TargetAngle-dir*lead/ter.Radius+Math.PI;
   // Nodes less than 60 s away are pushed back one period so there is time to turn and burn.
-  double t=Physics.TimeToPolarAngle(c.X,c.Y,c.Vx,c.Vy,sim.Mu,angle);if(t<60)t+=el.Period;
+  double t=Physics.TimeToPolarAngle(c.X,c.Y,c.Vx,c.Vy,sim.Mu,angle);if(t<C.NodeMinLeadTime)t+=el.Period;
   return ApsisNode(sim,t,ter.Radius+peAlt);}
  public static ManeuverNode PlanNewNode(Simulation sim){var c=sim.Craft;var el=Physics.Elements(c.X,c.Y,c.Vx,c.Vy,sim.Mu);
   // Defaults to apoapsis for clearly elliptic orbits when it is over 60 s away. Otherwise the node
   // goes 300 s ahead.
-  if(el.E<1&&el.E>0.001){double tAp=Physics.TimeToApoapsis(c.X,c.Y,c.Vx,c.Vy,sim.Mu);if(tAp>60)return new ManeuverNode(sim.Time+tAp,0,0);}
-  return new ManeuverNode(sim.Time+300,0,0);}
+  if(el.E<1&&el.E>0.001){double tAp=Physics.TimeToApoapsis(c.X,c.Y,c.Vx,c.Vy,sim.Mu);if(tAp>C.NodeMinLeadTime)return new ManeuverNode(sim.Time+tAp,0,0);}
+  return new ManeuverNode(sim.Time+C.NodeDefaultLeadTime,0,0);}
 }

@@ -78,7 +78,7 @@ public sealed class GameContext : IGuideContext
             UpdateNode();
             // Timer reset to 1/15 s, so the costly trajectory predictions run at about 15 Hz
             // regardless of frame rate.
-            _predTimer = 1.0 / 15;
+            _predTimer = 1.0 / C.PredictRefreshHz;
         }
         _cueTimer -= realDt;
         // The braking cue simulates a whole stop, so it is refreshed only twice a second.

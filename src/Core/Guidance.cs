@@ -22,7 +22,7 @@ public static class Guidance
         // Speed limit v = sqrt(2 * a * e * 0.6), which allows stopping within the error at 60
         // percent of the maximum deceleration. It is capped at 15 deg/s and at 4*e rad/s near the
         // target.
-        double want = Math.CopySign(Math.Min(Math.Min(M.Radians(15), Math.Sqrt(1.2 * alphaMax * e)), 4 * e), err);
+        double want = Math.CopySign(Math.Min(Math.Min(M.Radians(C.ApMaxRateDeg), Math.Sqrt(1.2 * alphaMax * e)), 4 * e), err);
         // Proportional gain that saturates on a speed error of 8% of alphaMax.
         return M.Clamp((want - omega) / (alphaMax * 0.08), -1, 1);
     }
@@ -52,7 +52,7 @@ public static class Guidance
         double gGrav = mu / (r * r) - tang * tang / r;
         // Target sink rate: 0 below 400 m, growing 1 m/s per 60 m, capped at 40 m/s (reached at
         // 2800 m).
-        double hCmd = -Math.Min(40, Math.Max(0, (height - 400) / 60));
+        double hCmd = -Math.Min(40, Math.Max(0, (height - C.BrakeAltFloor) / 60));
         // Vertical thrust is bounded to [-0.2, 0.9] of the maximum, so at least about 44% always
         // remains for horizontal braking.
         double pCmd = Math.Max(-0.2 * tmax, Math.Min(0.9 * tmax, gGrav + 0.3 * (hCmd - radial)));
@@ -63,7 +63,7 @@ public static class Guidance
     }
 
     /// <summary>Forward-integrate a full-thrust retro-grade stop from (x, y, vx, vy, fuel); returns (code, x, y, time, fuel_left) with code in ok/fuel/crash/timeout</summary>
-    public static (string Code, double X, double Y, double T, double Fuel) SimulateBraking(double x, double y, double vx, double vy, double fuel, CraftParams p, double mu, double refRadius, double dt = 0.5, double maxTime = 1500)
+    public static (string Code, double X, double Y, double T, double Fuel) SimulateBraking(double x, double y, double vx, double vy, double fuel, CraftParams p, double mu, double refRadius, double dt = C.BrakeSimDt, double maxTime = 1500)
     {
         double t = 0;
         double consumption = p.MaxThrust / p.ExhaustVelocity;
@@ -91,7 +91,7 @@ public static class Guidance
             if (rr < refRadius)
                 return ("crash", x, y, t, fuel);
             // Horizontal speed computed from the angular momentum over r; the sign is dropped.
-            if (Math.Abs((vx * y - vy * x) / rr) < 25)
+            if (Math.Abs((vx * y - vy * x) / rr) < C.BrakeEndSpeed)
                 return ("ok", x, y, t, fuel);   // horizontal speed below 25 m/s: stopped
         }
         return ("timeout", x, y, t, fuel);
@@ -120,7 +120,7 @@ public static class Guidance
         double arc = Math.Abs(sim.Terrain.ArcDistanceToTarget(sim.Craft.PolarAngle));
         // Hysteresis: terminal is entered within 15 m of arc and left only beyond 60 m, so the
         // phase does not chatter near the boundary.
-        if (phase != "terminal" && arc < 15)
+        if (phase != "terminal" && arc < C.TerminalRadius)
             return "terminal";
         if (phase == "terminal" && arc > 60)
             return "approach";
@@ -144,17 +144,17 @@ public static class Guidance
         double hCmd;
         if (phase == "approach")
         {
-            cap = Math.Max(-25, Math.Min(5, 0.2 * (120 - altitude)));  // approach: settle toward 120 m above the terrain
-            hCmd = Math.Max(-20, Math.Min(20, 0.05 * arc));
+            cap = Math.Max(-25, Math.Min(5, 0.2 * (C.ApproachAlt - altitude)));  // approach: settle toward 120 m above the terrain
+            hCmd = Math.Max(-C.ApproachMaxSpeed, Math.Min(C.ApproachMaxSpeed, 0.05 * arc));
         }
         else
         {
-            cap = -Math.Max(0.8, Math.Min(6, 0.08 * altitude));  // terminal: sink rate scaled by altitude
+            cap = -Math.Max(C.TouchdownSpeed, Math.Min(6, 0.08 * altitude));  // terminal: sink rate scaled by altitude
             hCmd = holdPosition ? 0 : 0.05 * arc;
         }
         double pCmd = gLocal + 1.0 * (cap - radial);
         double tCmd = 0.5 * (hCmd - tang);
-        double maxTilt = M.Radians(altitude < 30 ? 8 : 30);
+        double maxTilt = M.Radians(altitude < C.TerminalTiltAlt ? C.TerminalMaxTiltDeg : C.ApproachMaxTiltDeg);
         // Floor on the vertical thrust so the tilt limit still allows some horizontal thrust when
         // pCmd is zero or negative.
         double pMin = Math.Max(pCmd, 0.1);

@@ -37,12 +37,12 @@ public sealed class BrakingCue
             return new BrakingCue { Text = "BRAKING CUE: IGNITE NOW - braking may not stop above the ground", Now = true, Err = err };
         if (code == "fuel")
             return new BrakingCue { Text = "BRAKING CUE: not enough fuel to stop from here", Now = true, Err = err };
-        if (err > 3000)
+        if (err > C.BrakeIgniteShort)
         {
             // The 3 km margin beyond "ignite now" is converted to seconds at the current
             // horizontal speed: 13 km short at 1000 m/s gives (13000 - 3000) / 1000 = 10 s. The
             // divisor is floored at 1 m/s.
-            double t = (err - 3000)/Math.Max(horizontal, 1);
+            double t = (err - C.BrakeIgniteShort)/Math.Max(horizontal, 1);
             return new BrakingCue { Text = $"BRAKING CUE: ignite in {Fmt.N(t, 0)} s  (stop now: {Fmt.N(err / 1000, 0)} km short)", Err = err, T = t };
         }
         if (err > -2000)

@@ -27,7 +27,7 @@ public sealed class Guide{
  /// </summary>
  private static bool BurnDone(IGuideContext ctx){var sim=ctx.Sim;double pe=PeAlt(sim);if(!(pe>5000)||!(pe<30000)||sim.EngineOn)return false;
   return sim.Node==null||sim.Time>sim.Node.Time+5;}
- private static void ShowPlanDeorbit(IGuideContext ctx){var node=Maneuver.PlanDeorbit(ctx.Sim,15000,250000);if(node!=null)ctx.Sim.Node=node;}
+ private static void ShowPlanDeorbit(IGuideContext ctx){var node=Maneuver.PlanDeorbit(ctx.Sim,C.DeorbitPeriapsisAlt,C.DeorbitPeriapsisLead);if(node!=null)ctx.Sim.Node=node;}
  private static Action<IGuideContext> Engage(int n)=>ctx=>ctx.Autopilot.Engage(ctx.Sim,n);
  public static List<GuideStep> BuildLesson(){var steps=new List<GuideStep>();
   steps.Add(new GuideStep{Title="1. Your orbit",
@@ -83,9 +83,9 @@ public sealed class Guide{
   // Arithmetic errors in a check, such as overflow during orbit math, count as not passed rather
   // than stopping the update.
   bool ok;try{ok=s.Check(ctx);}catch(ArithmeticException){ok=false;}
-  if(ok)PassTimer=1.5;}
+  if(ok)PassTimer=C.GuideStepPause;}
 }
-public sealed class LandingLimits{public double MaxVerticalSpeed=2,MaxHorizontalSpeed=1,MaxTiltDeg=10;}
+public sealed class LandingLimits{public double MaxVerticalSpeed=C.LandingMaxVerticalSpeed,MaxHorizontalSpeed=C.LandingMaxHorizontalSpeed,MaxTiltDeg=C.LandingMaxTiltDeg;}
 public sealed class TouchdownResult{public bool Success;public double VerticalSpeed,HorizontalSpeed,TiltDeg;public List<string> Reasons=new List<string>();}
 public static class Landing{
  /// <summary>
@@ -100,7 +100,7 @@ public static class Landing{
   // Success means no limit was exceeded.
   r.Success=r.Reasons.Count==0;return r;}
 }
-public sealed class ScoreConstants{public double ScoreMax=1000,D0=100;}
+public sealed class ScoreConstants{public double ScoreMax=C.ScoreMax,D0=C.ScoreD0;}
 public sealed class LandingOutcome{public bool Success;public double Distance,VerticalSpeed,HorizontalSpeed,FuelLeft,FuelCapacity=1;}
 public sealed class ScoreBreakdown{public double Total;public Dictionary<string,double> Terms=new Dictionary<string,double>();}
 public static class Scoring{

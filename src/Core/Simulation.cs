@@ -39,14 +39,14 @@ public interface IController
 /// </summary>
 public sealed class Simulation
 {
-    private const double TimeStep = 1.0 / 120;      // s, fixed physics step
-    private const double MaxFrameDt = 0.1;          // s, longest real frame that is simulated
+    private const double TimeStep = C.PhysicsDt;      // s, fixed physics step
+    private const double MaxFrameDt = C.MaxFrameDt;          // s, longest real frame that is simulated
     /// <summary>
     /// 2400 steps of 1/120 s covers 20 s of simulated time per frame; a larger bank either coasts
     /// analytically or is discarded.
     /// </summary>
-    private const int MaxStepsPerFrame = 2400;
-    private const double WarpAltitudeLimit = 5000;  // m
+    private const int MaxStepsPerFrame = C.MaxStepsPerFrame;
+    private const double WarpAltitudeLimit = C.WarpAltitudeLimit;  // m
 
     public readonly double Mu;
     public readonly string Scenario;
@@ -74,7 +74,7 @@ public sealed class Simulation
     /// <summary>
     /// The seed fixes the terrain, so runs with the same seed and scenario see identical ground.
     /// </summary>
-    public Simulation(int seed = 1969, double mu = 4.9048695e12, string scenario = "orbit")
+    public Simulation(int seed = C.TerrainSeed, double mu = C.MoonGM, string scenario = "orbit")
     {
         Mu = mu;
         Scenario = scenario;
@@ -83,12 +83,12 @@ public sealed class Simulation
     }
 
     /// <summary>A circular orbit 100 km up, 240° ahead of the target.</summary>
-    public static Craft InitialCraft(Terrain terrain, double mu = 4.9048695e12)
+    public static Craft InitialCraft(Terrain terrain, double mu = C.MoonGM)
     {
         // Adding 4π/3 places the craft 240° from the target. The velocity below is (sinθ,
         // −cosθ)·v, which makes the orbit clockwise (decreasing polar angle).
         var theta = terrain.TargetAngle + 4 * Math.PI / 3;
-        double r = terrain.Radius + 100_000;
+        double r = terrain.Radius + C.StartAltitude;
         double v = Physics.CircularSpeed(r, mu);
         double x = r * Math.Cos(theta), y = r * Math.Sin(theta);
         double vx = v * Math.Sin(theta), vy = -v * Math.Cos(theta);
@@ -102,7 +102,7 @@ public sealed class Simulation
     /// "final" (1.5 km above the surface near the target, 30 m/s along track and
     /// 20 m/s descending).
     /// </summary>
-    public static Craft ScenarioCraft(Terrain terrain, string name, double mu = 4.9048695e12)
+    public static Craft ScenarioCraft(Terrain terrain, string name, double mu = C.MoonGM)
     {
         if (name == "orbit") return InitialCraft(terrain, mu);
         double R = terrain.Radius, pr;
@@ -168,7 +168,7 @@ public sealed class Simulation
     public double AltitudeTerrain()
     {
         var c = Craft;
-        return c.R - Terrain.Radius - Terrain.Height(c.PolarAngle) - 3.3;
+        return c.R - Terrain.Radius - Terrain.Height(c.PolarAngle) - C.FootpadDrop;
     }
 
     /// <summary>Quick conservative check that the craft is still above the 5 km warp limit.</summary>
@@ -332,7 +332,7 @@ public sealed class Simulation
         {
             // Slices of 2 s let the altitude check stop the coast within 2 s of crossing into the
             // warp limit.
-            double seg = Math.Min(2.0, remaining);
+            double seg = Math.Min(C.AnalyticCoastSubstep, remaining);
             var s = Physics.KeplerPropagate(c.X, c.Y, c.Vx, c.Vy, seg, Mu);
             c.X = s.X; c.Y = s.Y; c.Vx = s.Vx; c.Vy = s.Vy;
             if (RotateCmd != 0)
@@ -394,7 +394,7 @@ public sealed class Simulation
         double h = Terrain.Height(c.PolarAngle);
         // If the craft centre is more than 20 m above the ground under it, the per-point test is
         // skipped.
-        if (c.R - Terrain.Radius - h > 20) return false; // cheap reject
+        if (c.R - Terrain.Radius - h > C.ContactCheckMargin) return false; // cheap reject
 
         double ct = Math.Cos(c.Theta), st = Math.Sin(c.Theta);
         foreach (var (lx, ly) in C.ContactPoints)

@@ -18,10 +18,10 @@ public sealed class Terrain
     private readonly (long Wl, double A)[] _octaves;                  // shared hill octaves: (wavelength, amplitude)
     private readonly (long Wl, double Prob, double Depth)[] _craters; // wavelength, probability, depth
     public readonly double TargetHeight;         // height of the target, cached
-    public readonly double FlatRadius = 150;      // m, height flat at target height within
-    public readonly double BlendRadius = 800;     // m, hill terrain fades to target height by here
+    public readonly double FlatRadius = C.LandingZoneFlatRadius;      // m, height flat at target height within
+    public readonly double BlendRadius = C.LandingZoneBlendRadius;     // m, hill terrain fades to target height by here
 
-    public Terrain(int seed = 1969, double radius = 1.7374e6, double targetAngle = Math.PI / 2)
+    public Terrain(int seed = C.TerrainSeed, double radius = C.MoonRadius, double targetAngle = Math.PI / 2)
     {
         Seed = seed;
         Radius = radius;
@@ -53,9 +53,9 @@ public sealed class Terrain
         {
             // Worst-case crater diameter: sigma at most 0.4 and a size factor at most 1.4, which
             // gives the terrain height bounds.
-            double diam = depth * 0.4 * (Circumference / wl) * 1.4;
+            double diam = depth * C.CraterRadiusMax * (Circumference / wl) * 1.4;
             maxCrater += diam;
-            raiseMax += diam * 0.35;
+            raiseMax += diam * C.CraterRimRatio;
         }
         MaxHeight = totHill + raiseMax;
         MinHeight = -(totHill + maxCrater);
@@ -107,12 +107,12 @@ public sealed class Terrain
             {
                 long idx = M.IMod(c, wl);
                 if (Rand(level, idx, 0) >= prob) continue; // kind gate
-                double sigma = 0.12 + 0.28 * Rand(level, idx, 2);
+                double sigma = C.CraterRadiusMin + 0.28 * Rand(level, idx, 2);
                 double center = c + 0.15 + 0.7 * Rand(level, idx, 1);
                 double d = Math.Abs(x - center) / sigma;
                 if (d >= 2) continue;
                 double diam = depth * sigma * q * (0.6 + 0.8 * Rand(level, idx, 3));
-                double rimTop = diam * 0.35;
+                double rimTop = diam * C.CraterRimRatio;
                 // Inside d < 1 the crater is a parabolic bowl down to −diam, meeting the rim
                 // height rimTop at d = 1; from 1 to 2 the rim decays quadratically.
                 if (d < 1) h += rimTop - (diam + rimTop) * (1 - d * d);

@@ -24,13 +24,13 @@ public sealed class Prediction
 public static class Trajectory
 {
     public static Prediction Predict(double x, double y, double vx, double vy, Terrain terrain,
-                                     double mu = 4.9048695e12, int maxPoints = 1500, double maxTime = 14400)
+                                     double mu = C.MoonGM, int maxPoints = C.PredictMaxPoints, double maxTime = C.PredictMaxTime)
     {
         double R = terrain.Radius;
         double rTop = R + terrain.MaxHeight;
         var xs = new List<double> { x }; var ys = new List<double> { y }; var ts = new List<double> { 0 };
         double t = 0, swept = 0, lastPhi = Math.Atan2(y, x);
-        double dt = 0.05;
+        double dt = C.PredictMinDt;
         for (int n = 0; n < maxPoints - 1; n++)
         {
             double r = Math.Sqrt(x * x + y * y), v = Math.Sqrt(vx * vx + vy * vy) + 0.001;
@@ -39,7 +39,7 @@ public static class Trajectory
             double h = 0.2 * Math.Max(r - R, 50) / v;
             // The step may grow by at most 25% per point, starting from 0.05 s, so a prediction
             // starting near the ground begins with fine steps.
-            h = Math.Min(Math.Min(10, Math.Max(0.05, h)), dt); dt *= 1.25;
+            h = Math.Min(Math.Min(C.PredictMaxDt, Math.Max(C.PredictMinDt, h)), dt); dt *= 1.25;
             double hh = 0.5 * h;
             var (ax1, ay1) = Physics.GravityAccel(x, y, mu);
             var (ax2, ay2) = Physics.GravityAccel(x + vx * hh, y + vy * hh, mu);
