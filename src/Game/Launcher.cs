@@ -190,7 +190,7 @@ namespace LunarLander.Game
             box.AddThemeConstantOverride("separation", 18);
             center.AddChild(box);
 
-            Button Pad(string text, Action onPress)
+            Button AddButton(string text, Action onPress)
             {
                 var button = new Button { Text = text, CustomMinimumSize = new Vector2(420, 52) };
                 button.AddThemeFontSizeOverride("font_size", 20);
@@ -212,15 +212,15 @@ namespace LunarLander.Game
             title.AddThemeFontSizeOverride("font_size", 44);
             box.AddChild(title);
 
-            Button play2 = Pad("2D  -  the original game", () => Go(Scene2D));
+            Button play2 = AddButton("2D  -  the original game", () => Go(Scene2D));
             // Deferred so the current page is not freed while its own button signal is still
             // running.
-            Button play3 = Pad("3D  -  fly the LM over the real Moon", () => CallDeferred(MethodName.ShowZones));
-            Pad("Moon explorer  -  free camera", () => Go(SceneExplorer));
-            Button scoresBtn = Pad("High scores", () => CallDeferred(MethodName.ShowScores));
+            Button play3 = AddButton("3D  -  fly the LM over the real Moon", () => CallDeferred(MethodName.ShowZones));
+            AddButton("Moon explorer  -  free camera", () => Go(SceneExplorer));
+            Button scoresBtn = AddButton("High scores", () => CallDeferred(MethodName.ShowScores));
             var status = new Label { HorizontalAlignment = HorizontalAlignment.Center, Modulate = Gfx.Rgb(255, 210, 120, 255) };
-            Pad("Tutorial/Help Pages", () => status.Text = OpenTutorial());
-            Pad("Quit", () => GetTree().Quit());
+            AddButton("Tutorial/Help Pages", () => status.Text = OpenTutorial());
+            AddButton("Quit", () => GetTree().Quit());
             box.AddChild(status);
 
             var hint = new Label { Text = "Arrows / D-pad to choose, Enter / A to start", HorizontalAlignment = HorizontalAlignment.Center, Modulate = Gfx.Rgb(110, 120, 135, 255) };
