@@ -80,16 +80,16 @@ public partial class CloseupView : Control
             // Arrow length grows with the log of speed so large speeds stay on screen: 9 m/s gives
             // 22 * 1 + 8 = 30 pixels.
             double lenV = 22 * Math.Log10(1 + speed) + 8;
-            double ex = cx + vt / speed * lenV, ez = groundY - vr / speed * lenV;
-            DrawLine(Gfx.V(cx, groundY), Gfx.V(ex, ez), Vel, 2);
+            double ex = cx + vt / speed * lenV, ey = groundY - vr / speed * lenV;
+            DrawLine(Gfx.V(cx, groundY), Gfx.V(ex, ey), Vel, 2);
             // Y is negated because screen y grows downward; the two heads are about 149 degrees
             // off the shaft direction.
-            double alpha = Math.Atan2(-(ez - groundY), ex - cx);
+            double alpha = Math.Atan2(-(ey - groundY), ex - cx);
             foreach (double da in new[] { 2.6, -2.6 })
-                DrawLine(Gfx.V(ex, ez), Gfx.V(ex + 7 * Math.Cos(alpha + da), ez - 7 * Math.Sin(alpha + da)), Vel, 2);
+                DrawLine(Gfx.V(ex, ey), Gfx.V(ex + 7 * Math.Cos(alpha + da), ey - 7 * Math.Sin(alpha + da)), Vel, 2);
             string l = Fmt.N(speed, 1) + " m/s";
             // The label is clamped so it stays inside the square and clear of the title row.
-            Gfx.Text(this, l, M.Clamp(ex + 4, 2, side - Gfx.TextWidth(l, 11) - 2), M.Clamp(ez - 14, 16, side - 34), 11, Vel);
+            Gfx.Text(this, l, M.Clamp(ex + 4, 2, side - Gfx.TextWidth(l, 11) - 2), M.Clamp(ey - 14, 16, side - 34), 11, Vel);
         }
 
         // Positive tilt is labelled L and negative R; within 0.0005 rad no side is shown.

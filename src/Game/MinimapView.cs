@@ -29,7 +29,7 @@ public partial class MinimapView : Control
         MinimapState mm = Ctx.Minimap;
         var cam = Ctx.Cam;
         Simulation sim = Ctx.Sim;
-        Prediction? appear = Ctx.Pred, node = Ctx.NodePred;
+        Prediction? pred = Ctx.Pred, node = Ctx.NodePred;
         float size = 240f;
         DrawRect(new Rect2(0, 0, size, size), Bg, true);
 
@@ -41,7 +41,7 @@ public partial class MinimapView : Control
         double needOuter = Math.Max(20000.0, (c.R - R) * 1.15);
         // The ring widens to hold the highest point of every non-empty prediction, so no drawn
         // path runs off the scale.
-        foreach (Prediction? p in new[] { appear, mm.Ghost, node })
+        foreach (Prediction? p in new[] { pred, mm.Ghost, node })
         {
             if (p is null || p.Count == 0) continue;
             double maxR = 0;
@@ -81,7 +81,7 @@ public partial class MinimapView : Control
         if (mm.Ghost is { Count: > 1 })
             DrawPolyline(TfMany(mm.Ghost), Ghost);                        // grey ghost: the trek before the burn
         if (node is { Count: > 1 } && flying) DrawPolyline(TfMany(node), NodeCol); // post-node trek when planning
-        if (appear is { Count: > 1 } && flying) DrawPolyline(TfMany(appear), Orbit, 2);
+        if (pred is { Count: > 1 } && flying) DrawPolyline(TfMany(pred), Orbit, 2);
 
         // Target pin.
         Terrain target = sim.Terrain;
@@ -89,9 +89,9 @@ public partial class MinimapView : Control
         Vector2 tp = Tf(targetRadius * Math.Cos(target.TargetAngle), targetRadius * Math.Sin(target.TargetAngle));
         DrawColoredPolygon(new[] { tp + Gfx.V(0, -5), tp + Gfx.V(4, 0), tp + Gfx.V(0, 5), tp + Gfx.V(-4, 0) }, Target, null);
 
-        if (appear?.Impact is not null && flying)
+        if (pred?.Impact is not null && flying)
         {
-            Vector2 ip = Tf(appear.Impact.X, appear.Impact.Y), s = Gfx.V(4, 4);
+            Vector2 ip = Tf(pred.Impact.X, pred.Impact.Y), s = Gfx.V(4, 4);
             DrawLine(ip - s, ip + s, ImpactCol, 2);
             DrawLine(ip + Gfx.V(-4, 4), ip + Gfx.V(4, -4), ImpactCol, 2);
         }

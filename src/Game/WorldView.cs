@@ -217,11 +217,11 @@ namespace LunarLander.Game
             // ray onto the tangent plane at the footprint.
             foreach ((double ax, double ay) in new[] { (-4.2, -3.3), (4.2, -3.3), (-2.1, 0.0), (2.1, 0.0), (-1.9, 1.6), (1.9, 1.4), (0.0, 3.4) })
             {
-                double corner_x = craft.X + ax * sh + ay * ch, corner_y = craft.Y - ax * ch + ay * sh;
+                double cornerX = craft.X + ax * sh + ay * ch, cornerY = craft.Y - ax * ch + ay * sh;
                 // The distance along the sun ray from the corner to the tangent plane; um is never
                 // below 0.03 because of the early return.
-                double tt = ((corner_x - px) * ux + (corner_y - py) * uy) / um;
-                double gx = corner_x - sx * tt, gy = corner_y - sy * tt;
+                double tt = ((cornerX - px) * ux + (cornerY - py) * uy) / um;
+                double gx = cornerX - sx * tt, gy = cornerY - sy * tt;
                 // The sideways offset along the tangent in metres; dividing by m below turns it
                 // into an angle around the centre.
                 double c = (gx - px) * uy - (gy - py) * ux;
@@ -377,25 +377,25 @@ namespace LunarLander.Game
             {
                 // Fixed fine chunks: the outline stays smooth when zoomed out.
                 const int chunks = 1440;
-                var fanX = new Vector2[chunks];
+                var rim = new Vector2[chunks];
                 for (int i = 0; i < chunks; i++)
                 {
                     double a = 2 * Math.PI * i / chunks;
                     double rr = radius + terrain.Height(a);
                     (double sx, double sy) = cam.WorldToScreen(rr * Math.Cos(a), rr * Math.Sin(a));
-                    fanX[i] = Gfx.V(sx, sy);
+                    rim[i] = Gfx.V(sx, sy);
                 }
                 (double ox, double oy) = cam.WorldToScreen(0, 0);
-                Gfx.FillFan(this, Gfx.V(ox, oy), fanX, MoonFill, true);
+                Gfx.FillFan(this, Gfx.V(ox, oy), rim, MoonFill, true);
                 var edge = new Vector2[chunks + 1];
-                Array.Copy(fanX, edge, chunks);
-                edge[chunks] = fanX[0];
+                Array.Copy(rim, edge, chunks);
+                edge[chunks] = rim[0];
                 DrawPolyline(edge, MoonEdge, 1.2f, true);
                 return;
             }
             // The planet spans the horizon. The angular arc, about 1.3 samples per pixel of width.
             int n = (int)(s.X * 1.3);
-            var sampleX = new Vector2[n];
+            var surface = new Vector2[n];
             var sampleAngle = new double[n];
             double hMin = double.PositiveInfinity;
             for (int i = 0; i < n; i++)
@@ -405,7 +405,7 @@ namespace LunarLander.Game
                 double rr = radius + terrain.Height(a);
                 hMin = Math.Min(hMin, rr);
                 (double sx, double sy) = cam.WorldToScreen(rr * Math.Cos(a), rr * Math.Sin(a));
-                sampleX[i] = Gfx.V(sx, sy);
+                surface[i] = Gfx.V(sx, sy);
             }
             // Fill between the surface and a radius well below the view; when that radius gets close to
             // the centre, fan from the centre instead.
@@ -414,20 +414,20 @@ namespace LunarLander.Game
             // is used instead.
             if (inner > 0.02 * radius)
             {
-                var sampleY = new Vector2[n];
+                var innerEdge = new Vector2[n];
                 for (int i = 0; i < n; i++)
                 {
                     (double sx, double sy) = cam.WorldToScreen(inner * Math.Cos(sampleAngle[i]), inner * Math.Sin(sampleAngle[i]));
-                    sampleY[i] = Gfx.V(sx, sy);
+                    innerEdge[i] = Gfx.V(sx, sy);
                 }
-                Gfx.FillStrip(this, sampleX, sampleY, MoonFill);
+                Gfx.FillStrip(this, surface, innerEdge, MoonFill);
             }
             else
             {
                 (double cx0, double cy0) = cam.WorldToScreen(0, 0);
-                Gfx.FillFan(this, Gfx.V(cx0, cy0), sampleX, MoonFill, false);
+                Gfx.FillFan(this, Gfx.V(cx0, cy0), surface, MoonFill, false);
             }
-            DrawPolyline(sampleX, MoonEdge, 1.2f, true);
+            DrawPolyline(surface, MoonEdge, 1.2f, true);
         }
 
         // ---- target and craft, with an edge arrow when off screen ----
