@@ -62,7 +62,7 @@ namespace LunarLander.Game
                         // A release counts as a click only if the pointer moved at most 5 pixels
                         // (summed absolute motion) since the press; a press outside this handler
                         // leaves _dragFrom null, so no node is placed.
-                        if (_dragFrom is not null && _dragMoved <= 5
+                        if (_dragFrom is not null && _dragMoved <= ControlLogic.ClickSlopPx
                             && dragButton.ButtonIndex == MouseButton.Left && ctx.State == "flying")
                             ControlLogic.PlaceNodeAtScreen(ctx, dragButton.Position.X, dragButton.Position.Y);
                         _dragFrom = null;
@@ -79,80 +79,80 @@ namespace LunarLander.Game
                         _dragMoved += System.Math.Abs(mm.Relative.X) + System.Math.Abs(mm.Relative.Y);
                         // Panning only starts past the click threshold, so the first few pixels of
                         // a drag are not applied to the camera.
-                        if (_dragMoved > 5)
+                        if (_dragMoved > ControlLogic.ClickSlopPx)
                             cam.Pan(mm.Relative.X, mm.Relative.Y);
                     }
                     return InputAction.None;
                 }
 
                 // Quit is checked before the state tests so it works on the start screen too.
-                if (P("quit")) return InputAction.Quit;
+                if (P(Controls.Quit)) return InputAction.Quit;
 
                 // --- Start screen ---
                 if (ctx.State == "start")
                 {
-                    if (P("start")) return InputAction.Start;
+                    if (P(Controls.Start)) return InputAction.Start;
                     return InputAction.None;
                 }
 
                 // --- Restart ---
-                if (P("restart")) return InputAction.Restart;
+                if (P(Controls.Restart)) return InputAction.Restart;
 
                 // --- Zoom ---
-                if (P("zoom_in")) cam.Zoom(1.25);
-                else if (P("zoom_out")) cam.Zoom(0.8);
-                else if (P("focus_ship")) cam.FocusShip();
-                else if (P("focus_target"))
+                if (P(Controls.ZoomIn)) cam.Zoom(1.25);
+                else if (P(Controls.ZoomOut)) cam.Zoom(0.8);
+                else if (P(Controls.FocusShip)) cam.FocusShip();
+                else if (P(Controls.FocusTarget))
                 {
                     var terrain = sim.Terrain;
-                    // The target sits on the terrain surface at its angle; 450 is passed to
-                    // FocusPoint along with the coordinates.
+                    // The target sits on the terrain surface at its angle; the landing-zone view is
+                    // passed to FocusPoint along with the coordinates.
                     double r = terrain.Radius + terrain.TargetHeight;
                     cam.FocusPoint(r * Math.Cos(terrain.TargetAngle),
                                    r * Math.Sin(terrain.TargetAngle),
-                                   450);
+                                   C.LandingZoneView);
                 }
-                else if (P("toggle_map")) ctx.Minimap.Toggle();
-                else if (P("toggle_closeup")) ctx.Closeup.Toggle();
+                else if (P(Controls.ToggleMap)) ctx.Minimap.Toggle();
+                else if (P(Controls.ToggleCloseup)) ctx.Closeup.Toggle();
 
                 // Camera and panel keys above work in any non-start state; everything below needs
                 // active flight.
                 if (ctx.State != "flying") return InputAction.None;
 
                 // --- Pause (in flight) ---
-                if (P("pause")) { sim.Paused = !sim.Paused; return InputAction.None; }
+                if (P(Controls.Pause)) { sim.Paused = !sim.Paused; return InputAction.None; }
 
                 // While paused, only the pause key itself can take effect; warp, throttle and
                 // autopilot keys are ignored.
                 if (sim.Paused) return InputAction.None;
 
                 // --- Flight / maneuver keys, then the autopilot mode picks ---
-                if (P("warp_up")) sim.WarpUp();
-                else if (P("warp_down")) sim.WarpDown();
-                else if (P("full_throttle"))
+                if (P(Controls.WarpUp)) sim.WarpUp();
+                else if (P(Controls.WarpDown)) sim.WarpDown();
+                else if (P(Controls.FullThrottle))
                 {
                     ManualThrottle(ctx);
                     // The autopilot is released before the throttle is set, so it cannot overwrite
                     // the manual value.
                     sim.Throttle = 1.0;
                 }
-                else if (P("cut_throttle"))
+                else if (P(Controls.CutThrottle))
                 {
                     ManualThrottle(ctx);
                     sim.Throttle = 0.0;
                 }
-                else if (P("sas"))
+                else if (P(Controls.Sas))
                 {
                     ctx.Autopilot.Disengage(sim, "SAS");
                     sim.Sas = !sim.Sas;
                 }
-                else if (P("zero_rate"))
+                else if (P(Controls.ZeroRate))
                 {
                     ctx.Autopilot.Disengage(sim, "manual rotation");
                     sim.ZeroRotation();
                 }
-                else if (P("new_node")) sim.Node = Maneuver.PlanNewNode(sim);
-                else if (P("delete_node"))
+                else if (P(Controls.NewNode)) sim.Node = Maneuver.PlanNewNode(sim);
+                else if (P(Controls.DeleteNode))
                 {
                     // Programs 3 to 5 are the only ones disengaged when the node goes, so other
                     // programs keep running without it.
@@ -160,9 +160,9 @@ namespace LunarLander.Game
                         ctx.Autopilot.Disengage(sim, "node deleted");
                     sim.Node = null;
                 }
-                else if (P("guide")) ctx.Guide.Toggle(sim);
-                else if (P("guide_show_me")) ctx.Guide.ShowMe(ctx);
-                else if (P("guide_next"))
+                else if (P(Controls.Guide)) ctx.Guide.Toggle(sim);
+                else if (P(Controls.GuideShowMe)) ctx.Guide.ShowMe(ctx);
+                else if (P(Controls.GuideNext))
                 {
                     if (ctx.Guide.Enabled) ctx.Guide.Next();
                 }
@@ -203,8 +203,8 @@ namespace LunarLander.Game
             // top.
             static double Key(StringName action) => Input.IsActionPressed(action) ? 1 : 0;
 
-            double rotate = Key("rotate_left") - Key("rotate_right") + pad.Rotate;
-            double throttle = Key("throttle_up") - Key("throttle_down") + pad.Throttle;
+            double rotate = Key(Controls.RotateLeft) - Key(Controls.RotateRight) + pad.Rotate;
+            double throttle = Key(Controls.ThrottleUp) - Key(Controls.ThrottleDown) + pad.Throttle;
 
             // The pad's node entries come first, then one entry per key, with the key's held state
             // as the last value.
@@ -217,12 +217,12 @@ namespace LunarLander.Game
         // (action, node field, direction) for the held node keys.
         private static readonly (string, NodeField, double)[] NodeControls =
         {
-            ("node_prograde", NodeField.Prograde, 1.0),
-            ("node_retrograde", NodeField.Prograde, -1.0),
-            ("node_radial_out", NodeField.Radial, 1.0),
-            ("node_radial_in", NodeField.Radial, -1.0),
-            ("node_later", NodeField.Time, 1.0),
-            ("node_earlier", NodeField.Time, -1.0),
+            (Controls.NodePrograde, NodeField.Prograde, 1.0),
+            (Controls.NodeRetrograde, NodeField.Prograde, -1.0),
+            (Controls.NodeRadialOut, NodeField.Radial, 1.0),
+            (Controls.NodeRadialIn, NodeField.Radial, -1.0),
+            (Controls.NodeLater, NodeField.Time, 1.0),
+            (Controls.NodeEarlier, NodeField.Time, -1.0),
         };
     }
 }
