@@ -26,14 +26,14 @@ public partial class CloseupView : Control
         var sim = Ctx.Sim;
         // The close-up is a fixed 220-pixel square at 9 pixels per metre, with the ship's
         // reference point 42% down from the top, so all layout below is in these units.
-        double side = 220, ppm = 9, cx = side * 0.5, groundY = side * 0.42;
+        double side = C.CloseupSize, ppm = C.CloseupPxPerM, cx = side * 0.5, groundY = side * 0.42;
         DrawRect(new Rect2(0, 0, (float)side, (float)side), Bg);
 
         var craft = sim.Craft;
         double ang = craft.PolarAngle, alt = sim.AltitudeTerrain();
 
         // ground
-        double gy = groundY + (3.3 + Math.Max(alt, 0)) * ppm;
+        double gy = groundY + (C.FootpadDrop + Math.Max(alt, 0)) * ppm;
         // Once the ground would fall into the bottom 18 pixels, a fixed strip with the distance in
         // text replaces it.
         if (gy < side - 18)
@@ -52,7 +52,7 @@ public partial class CloseupView : Control
         {
             // Limit lines sit 10 degrees either side of straight up, measured from the screen's
             // upward axis.
-            double ad = Math.PI / 2 + side2 * M.Radians(10);
+            double ad = Math.PI / 2 + side2 * M.Radians(C.LandingMaxTiltDeg);
             DrawLine(Gfx.V(cx, groundY), Gfx.V(cx + 70 * Math.Cos(ad), groundY - 70 * Math.Sin(ad)), Limit);
         }
 

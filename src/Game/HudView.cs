@@ -94,9 +94,9 @@ public partial class HudView : Control
 
         // Speed colours go green within the touchdown limits (2 m/s vertical, 1 m/s horizontal).
         // Above 200 m altitude, excess speed is only a warning; below 200 m it turns red.
-        Color vyCol = Math.Abs(vr) <= 2 ? Good : (h > 200 ? Warn : Bad);
-        Color vxCol = Math.Abs(vt) <= 1 ? Good : (h > 200 ? Warn : Bad);
-        Color tiltCol = Math.Abs(tilt) <= 10 ? Good : Warn;
+        Color vyCol = Math.Abs(vr) <= C.LandingMaxVerticalSpeed ? Good : (h > 200 ? Warn : Bad);
+        Color vxCol = Math.Abs(vt) <= C.LandingMaxHorizontalSpeed ? Good : (h > 200 ? Warn : Bad);
+        Color tiltCol = Math.Abs(tilt) <= C.LandingMaxTiltDeg ? Good : Warn;
         // A dead band of ±0.05 deg suppresses the L/R flicker near vertical.
         string tiltSide = tilt > 0.05 ? "L" : (tilt < -0.05 ? "R" : "");
 

@@ -12,7 +12,7 @@ public partial class Main : Node {
     /// Defaults apply when an option is absent; zero for Frames, Warp and Autopilot means off.
     /// </summary>
     private sealed class Args {
-        public int Seed = 1969;
+        public int Seed = C.TerrainSeed;
         public string Scenario = "orbit";
         public bool Guide, SkipStart, PlanNode;
         public int Frames, Warp, Autopilot;
@@ -68,7 +68,7 @@ public partial class Main : Node {
     public override void _Ready() {
         _args = ParseArgs(OS.GetCmdlineUserArgs());
         Controls.Register();
-        Engine.MaxFps = 60;
+        Engine.MaxFps = C.Fps;
         // Headless runs drop the 60 fps cap and vsync so frames are produced as fast as possible.
         if (_args.Frames > 0) {
             Engine.MaxFps = 0;
@@ -76,7 +76,7 @@ public partial class Main : Node {
         }
         DisplayServer.WindowSetTitle("Lunar Lander 2D");
 
-        var sim = new Simulation(_args.Seed, 4.9048695e12, _args.Scenario);
+        var sim = new Simulation(_args.Seed, C.MoonGM, _args.Scenario);
         Vector2 size = GetViewport().GetVisibleRect().Size;
         var cam = new Camera(size.X, size.Y);
         _ctx = new GameContext(sim, cam) { State = _args.SkipStart ? "flying" : "start" };
@@ -96,7 +96,7 @@ public partial class Main : Node {
         // deorbit node, then autopilot.
         if (_args.Guide) _ctx.Guide.Toggle(sim);
         for (int i = 0; i < _args.Warp; i++) sim.WarpUp();
-        if (_args.PlanNode) sim.Node = Maneuver.PlanDeorbit(sim, 15000.0, 250000.0);
+        if (_args.PlanNode) sim.Node = Maneuver.PlanDeorbit(sim, C.DeorbitPeriapsisAlt, C.DeorbitPeriapsisLead);
         if (_args.Autopilot != 0) _ctx.Autopilot.Engage(sim, _args.Autopilot);
     }
 
@@ -174,24 +174,24 @@ public partial class Main : Node {
         bool showMini = showPanels && _ctx.Minimap.Visible(cam);
         _minimap.Visible = showMini;
         // The minimap sits in the bottom-right corner, lifted chipH above the bottom edge.
-        _minimap.Position = new Vector2((float)vp.X - 240f - margin, (float)vp.Y - 240f - chipH);
-        _minimap.Size = new Vector2(240f, 240f);
+        _minimap.Position = new Vector2(vp.X - C.MinimapSize - margin, vp.Y - C.MinimapSize - chipH);
+        _minimap.Size = new Vector2(C.MinimapSize, C.MinimapSize);
         _minimap.Dt = dt;
         _minimap.QueueRedraw();
 
         bool showClose = showPanels && _ctx.Closeup.Visible(cam);
         _closeup.Visible = showClose;
-        _closeup.Position = new Vector2(margin, (float)vp.Y - 220f - chipH);
-        _closeup.Size = new Vector2(220f, 220f);
+        _closeup.Position = new Vector2(margin, vp.Y - C.CloseupSize - chipH);
+        _closeup.Size = new Vector2(C.CloseupSize, C.CloseupSize);
         _closeup.BurnDir = ov.BurnDir;
         _closeup.QueueRedraw();
 
         bool showGuide = showPanels && _ctx.Guide.Enabled;
         _guide.Visible = showGuide;
-        _guide.Position = new Vector2(244f, (float)vp.Y - chipH - 176f);
+        _guide.Position = new Vector2(244f, vp.Y - chipH - C.GuideHeight);
         // The guide fills the gap between the close-up and the minimap, but never narrower than
         // 100 px.
-        _guide.Size = new Vector2(Math.Max(100f, (float)vp.X - 220f - 240f - 48f), 176f);
+        _guide.Size = new Vector2(Math.Max(100f, vp.X - C.CloseupSize - C.MinimapSize - 48f), C.GuideHeight);
         _guide.QueueRedraw();
 
         _screen.Position = Vector2.Zero;

@@ -30,7 +30,7 @@ public partial class MinimapView : Control
         var cam = Ctx.Cam;
         Simulation sim = Ctx.Sim;
         Prediction? pred = Ctx.Pred, node = Ctx.NodePred;
-        float size = 240f;
+        float size = C.MinimapSize;
         DrawRect(new Rect2(0, 0, size, size), Bg, true);
 
         double R = sim.Terrain.Radius;
@@ -38,7 +38,7 @@ public partial class MinimapView : Control
         bool flying = sim.Status == FlightStatus.Flying;
 
         // Altitude the ring must fit: the craft's own plus margin, widened by every prediction.
-        double needOuter = Math.Max(20000.0, (c.R - R) * 1.15);
+        double needOuter = Math.Max(C.MinimapMinAltRange, (c.R - R) * 1.15);
         // The ring widens to hold the highest point of every non-empty prediction, so no drawn
         // path runs off the scale.
         foreach (Prediction? p in new[] { pred, mm.Ghost, node })
@@ -55,7 +55,7 @@ public partial class MinimapView : Control
         // exp(-3*Dt), about 4.9% of the gap per frame at 60 fps.
         mm.Fit = mm.Fit is double f ? f + (needOuter - f) * (1 - Math.Exp(-3.0 * Dt)) : needOuter;
 
-        double half = size * 0.5, disc = half * 0.55,
+        double half = size * 0.5, disc = half * C.MinimapDiscFraction,
                band = half - 8 - disc;
         double rot = cam.Rot;
         double fit = mm.Fit.Value;

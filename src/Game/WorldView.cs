@@ -64,7 +64,7 @@ namespace LunarLander.Game
         {
             // The sun is built from the target angle, so the lit side always faces the pad.
             double ta = terrain.TargetAngle;
-            double sa = M.Radians(20.0);
+            double sa = M.Radians(C.SunElevationAtTargetDeg);
             double tx = Math.Cos(ta), ty = Math.Sin(ta);        // unit, towards the target
             double dx = -ty, dy = tx;                           // perpendicular to the target direction
             // A unit vector mixing the perpendicular (cos 20°) with the target direction (sin
@@ -151,7 +151,7 @@ namespace LunarLander.Game
             double dir = cam.ScreenAngle(angle);  // screen angle: +y is "up" = -sy
             // The same draw scale as the craft, times the craft's half-size of 8.4, so the marker
             // starts just outside the drawn lander at any zoom.
-            double rm = 8.4 * M.Hypot(cam.Scale, 26.0 / 8.4);
+            double rm = 8.4 * M.Hypot(cam.Scale, C.CraftMinIconPx / 8.4);
             double startR = 0.7 * rm + 6, endR = 0.7 * rm + 26;
             Vector2 p0 = Gfx.V(sx + startR * Math.Cos(dir), sy - startR * Math.Sin(dir));
             Vector2 p1 = Gfx.V(sx + endR * Math.Cos(dir), sy - endR * Math.Sin(dir));
@@ -272,11 +272,11 @@ namespace LunarLander.Game
             double contact = terrain.Radius + terrain.Height(a);
             // The 3.3 is the lander's lowest outline point, so the height is measured from the
             // legs, not the centre.
-            double height = craft.R - contact - 3.3;
-            if (height > 18.0) return;
+            double height = craft.R - contact - C.FootpadDrop;
+            if (height > C.DustMaxAlt) return;
             // Full throttle at ground contact gives 1, falling to 0 at 18 m; e.g. half throttle at
             // 9 m gives 0.25.
-            double intensity = craft.Thrust / craft.Params.MaxThrust * (1 - height / 18.0);
+            double intensity = craft.Thrust / craft.Params.MaxThrust * (1 - height / C.DustMaxAlt);
             // Adding a random fraction before truncating makes the average count intensity × 14
             // even when that is under one.
             int count = (int)(intensity * 14 + _rng.NextDouble());
@@ -514,7 +514,7 @@ namespace LunarLander.Game
                 return;
             }
             // Draw scale follows the camera, with a floor so the craft stays visible when zoomed out.
-            double rm = M.Hypot(cam.Scale, 26.0 / 8.4);
+            double rm = M.Hypot(cam.Scale, C.CraftMinIconPx / 8.4);
             LmArt.Draw(this, sx, sy, cam.ScreenAngle(craft.Theta), rm,
                        craft.Thrust / craft.Params.MaxThrust, sim.Status == FlightStatus.Flying ? sim.RotateCmd : 0.0,
                        sim.Status == FlightStatus.Crashed, _frame, _rng);
