@@ -20,7 +20,7 @@ public partial class Flight3D : Node3D
             - Held(Key.E);
         var pad = Pads.Read();
         // a pad button pressed this frame, not held from the last one
-        bool Ma(PadButton b) => pad[b] && !_padPrev[b];
+        bool JustPressed(PadButton b) => pad[b] && !_padPrev[b];
         // Shift/Ctrl step the throttle; Alt held turns WASD/QE into translation instead of rotation.
         double throt = Held(Key.Shift) - Held(Key.Ctrl);
         var trans = Vec3d.Zero;
@@ -79,12 +79,12 @@ public partial class Flight3D : Node3D
             // Look-around: its own button set; the rest of the frame's input is skipped.
             if (_lookAround)
             {
-                if (Ma(PadButton.A) || Ma(PadButton.B) || Ma(PadButton.X))
+                if (JustPressed(PadButton.A) || JustPressed(PadButton.B) || JustPressed(PadButton.X))
                     ToggleLookAround();
-                else if (Ma(PadButton.Back)) GetTree().ChangeSceneToFile("res://Launcher.tscn");
-                if (Ma(PadButton.DUp)) Zoom(0.8);
-                if (Ma(PadButton.DDown)) Zoom(1.25);
-                if (Ma(PadButton.RightStick)) ToggleView();
+                else if (JustPressed(PadButton.Back)) GetTree().ChangeSceneToFile("res://Launcher.tscn");
+                if (JustPressed(PadButton.DUp)) Zoom(0.8);
+                if (JustPressed(PadButton.DDown)) Zoom(1.25);
+                if (JustPressed(PadButton.RightStick)) ToggleView();
                 // _padPrev must be updated before the early return. Otherwise edge detection would
                 // fire again next frame.
                 _padPrev = pad;
@@ -93,69 +93,69 @@ public partial class Flight3D : Node3D
             // Menu buttons act edge-triggered: pressed this frame, not held.
             if (_info.HelpOpen)
             {
-                if (Ma(PadButton.B) || Ma(PadButton.Back) || Ma(PadButton.X) || Ma(PadButton.A))
+                if (JustPressed(PadButton.B) || JustPressed(PadButton.Back) || JustPressed(PadButton.X) || JustPressed(PadButton.A))
                     _info.HelpOpen = false;
             }
             else if (_info.PickerOpen)
             {
-                if (Ma(PadButton.DUp)) MovePicker(-1);
-                if (Ma(PadButton.DDown)) MovePicker(1);
-                if (Ma(PadButton.LB)) MovePicker(-14);
-                if (Ma(PadButton.RB)) MovePicker(14);
-                if (Ma(PadButton.DLeft)) _info.PickerAlt = Math.Max(0, _info.PickerAlt - 1);
-                if (Ma(PadButton.DRight)) _info.PickerAlt = Math.Min(Flyby3D.Altitudes.Length - 1, _info.PickerAlt + 1);
-                if (Ma(PadButton.A)) ChoosePicker(true);
-                if (Ma(PadButton.Y)) ChoosePicker(false);
-                if (Ma(PadButton.B) || Ma(PadButton.Back)) _info.PickerOpen = false;
+                if (JustPressed(PadButton.DUp)) MovePicker(-1);
+                if (JustPressed(PadButton.DDown)) MovePicker(1);
+                if (JustPressed(PadButton.LB)) MovePicker(-14);
+                if (JustPressed(PadButton.RB)) MovePicker(14);
+                if (JustPressed(PadButton.DLeft)) _info.PickerAlt = Math.Max(0, _info.PickerAlt - 1);
+                if (JustPressed(PadButton.DRight)) _info.PickerAlt = Math.Min(Flyby3D.Altitudes.Length - 1, _info.PickerAlt + 1);
+                if (JustPressed(PadButton.A)) ChoosePicker(true);
+                if (JustPressed(PadButton.Y)) ChoosePicker(false);
+                if (JustPressed(PadButton.B) || JustPressed(PadButton.Back)) _info.PickerOpen = false;
                 // LB/RB move the picker by 14.
                 yaw = 0;   // LB/RB double as picker controls — don't also yaw
             }
             else if (_info.MenuOpen)
             {
-                if (Ma(PadButton.DUp)) MoveMenu(-1);
-                if (Ma(PadButton.DDown)) MoveMenu(1);
-                if (Ma(PadButton.A)) RunMenuItem(_info.MenuIndex);
-                if (Ma(PadButton.B) || Ma(PadButton.Back)) _info.MenuOpen = false;
+                if (JustPressed(PadButton.DUp)) MoveMenu(-1);
+                if (JustPressed(PadButton.DDown)) MoveMenu(1);
+                if (JustPressed(PadButton.A)) RunMenuItem(_info.MenuIndex);
+                if (JustPressed(PadButton.B) || JustPressed(PadButton.Back)) _info.MenuOpen = false;
             }
             else
             {
                 // Back: the menu normally; pressed again while paused, it leaves to the launcher.
-                if (Ma(PadButton.Back))
+                if (JustPressed(PadButton.Back))
                 {
                     if (sim.Paused) GetTree().ChangeSceneToFile("res://Launcher.tscn");
                     else OpenMenu();
                 }
-                if (Ma(PadButton.Start)) { sim.Paused = !sim.Paused; _sound?.Play(Cue.Click); }
+                if (JustPressed(PadButton.Start)) { sim.Paused = !sim.Paused; _sound?.Play(Cue.Click); }
                 // After landing or a crash, A restarts instead of setting the throttle.
-                if (sim.Status != FlightStatus.Flying && Ma(PadButton.A)) { Restart(); }
+                if (sim.Status != FlightStatus.Flying && JustPressed(PadButton.A)) { Restart(); }
                 else
                 {
-                    if (Ma(PadButton.A)) ManualThrottle(1);
-                    if (Ma(PadButton.B)) ManualThrottle(0);
-                    if (Ma(PadButton.X))
+                    if (JustPressed(PadButton.A)) ManualThrottle(1);
+                    if (JustPressed(PadButton.B)) ManualThrottle(0);
+                    if (JustPressed(PadButton.X))
                     {
                         if (sim.Paused) _info.HelpOpen = true;      // paused: open the help overlay
                         else if (Landed) ToggleLookAround();
                         else { ManualAttitude("manual rotation"); sim.ZeroRotation(); }
                     }
-                    if (Ma(PadButton.Y))
+                    if (JustPressed(PadButton.Y))
                     {
                         if (sim.Paused) CycleLighting();           // paused: cycle lighting
                         else { ManualAttitude("SAS"); sim.Sas = !sim.Sas; }
                     }
                 }
-                if (Ma(PadButton.DRight)) ManualWarp(true);
-                if (Ma(PadButton.DLeft)) ManualWarp(false);
-                if (Ma(PadButton.DUp)) Zoom(0.8);
-                if (Ma(PadButton.DDown)) Zoom(1.25);
+                if (JustPressed(PadButton.DRight)) ManualWarp(true);
+                if (JustPressed(PadButton.DLeft)) ManualWarp(false);
+                if (JustPressed(PadButton.DUp)) Zoom(0.8);
+                if (JustPressed(PadButton.DDown)) Zoom(1.25);
             }
             // The right stick click swaps the view, in every mode.
-            if (Ma(PadButton.RightStick)) ToggleView();
+            if (JustPressed(PadButton.RightStick)) ToggleView();
             // The left stick click toggles the camera lock.
-            if (Ma(PadButton.LeftStick)) ToggleCamLock();
+            if (JustPressed(PadButton.LeftStick)) ToggleCamLock();
         }
 
-        // The previous pad state is saved for next frame's edge tests of Ma.
+        // The previous pad state is saved for next frame's edge tests of JustPressed.
         _padPrev = pad;
 
         // Inversion applies after keys and pad are summed, so it flips both.
@@ -185,15 +185,15 @@ public partial class Flight3D : Node3D
         if (!_info.MenuOpen && !_info.PickerOpen && sim.Node != null)
         {
             var n = sim.Node;
-            MapNode("pro", Held(Key.Up) - Held(Key.Down), d => n.Prograde += NodeStep * 10 * d);
-            MapNode("rad", Held(Key.Pageup) - Held(Key.Pagedown), d => n.Radial += NodeStep * 10 * d);
-            MapNode("nrm", Held(Key.Home) - Held(Key.End), d => n.Normal += NodeStep * 10 * d);
-            MapNode("time", Held(Key.Bracketright) - Held(Key.Bracketleft), d => n.Time += NodeTimeStep * d);
+            EditNodeKey("pro", Held(Key.Up) - Held(Key.Down), d => n.Prograde += NodeStep * 10 * d);
+            EditNodeKey("rad", Held(Key.Pageup) - Held(Key.Pagedown), d => n.Radial += NodeStep * 10 * d);
+            EditNodeKey("nrm", Held(Key.Home) - Held(Key.End), d => n.Normal += NodeStep * 10 * d);
+            EditNodeKey("time", Held(Key.Bracketright) - Held(Key.Bracketleft), d => n.Time += NodeTimeStep * d);
         }
 
         // One node key, as the 2D ControlLogic.EditNode: while held, its clock runs and apply gets
         // the signed step of this frame, growing as 1 + 4·hold² (5 times after 1 s); release drops it.
-        void MapNode(string key, double held, Action<double> apply)
+        void EditNodeKey(string key, double held, Action<double> apply)
         {
             if (held == 0) { _nodeHold.Remove(key); return; }
             double hd = _nodeHold.GetValueOrDefault(key) + dt;
@@ -281,16 +281,16 @@ public partial class Flight3D : Node3D
             FlybyTarget? fb = _trackView ? _info.Flyby : null;
             if (fb != null)
             {
-                var bear = fb.Dir * fb.PassRadius;                 // point on the pass track
-                var toward = craftF - bear;                      // across the track, toward the craft
-                var ap = toward.Normalized();
+                var passPoint = fb.Dir * fb.PassRadius;                 // point on the pass track
+                var toward = craftF - passPoint;                      // across the track, toward the craft
+                var across = toward.Normalized();
                 // camera on the craft's side of the pass point, yawed and inclined like the chase camera
                 var yr = Quatd.AxisAngle(upF, _camYaw);
-                var sideBase = yr.Rotate(ap);
+                var sideBase = yr.Rotate(across);
                 camFixed = craftF + (sideBase * Math.Cos(_camPitch) + upF * Math.Sin(_camPitch)) * _camDist;
                 camAlt = _heights.Height(camFixed);
                 camR = camFixed.Length - 1_737_400 - camAlt;
-                var to = bear - camFixed;
+                var to = passPoint - camFixed;
                 var fwd = to.Normalized();
                 var upRef = camFixed.Normalized();
                 // Near-vertical views would make LookingAt degenerate with the radial up. The
@@ -357,10 +357,10 @@ public partial class Flight3D : Node3D
         ApplyLighting(sim, upF, craftF, camFixed);
 
         // Shadow distance scales with the camera distance and the camera's height.
-        double httD = _cockpit ? 25 : _camDist;   // a fixed 25 m in the cockpit
+        double viewDist = _cockpit ? 25 : _camDist;   // a fixed 25 m in the cockpit
         // Example: chase distance 40 m, camera 10 m up gives max(320, 200) = 320 m. The result is
         // always kept within 150 m to 40 km.
-        _sun.DirectionalShadowMaxDistance = (float)Math.Clamp(Math.Max(httD * 8, camR * 20), 150, 40000);
+        _sun.DirectionalShadowMaxDistance = (float)Math.Clamp(Math.Max(viewDist * 8, camR * 20), 150, 40000);
 
         _predAge += delta;
         _passAge += delta;

@@ -378,10 +378,10 @@ public partial class Flight3D
     {
         LunarLander.Core3D.LandingBudget land = LunarLander.Core3D.OrbitSetup.Plan(_sim, burn).Landing;
         // Without a planned touchdown, the start keeps its old light time.
-        double burnEnd = (land != null && land.HasSite) ? land.TouchdownTime : _sim.Start.LightTime;
+        double lightTime = (land != null && land.HasSite) ? land.TouchdownTime : _sim.Start.LightTime;
         // The site or no-site choice is kept in _customSite and _customNoSite so a restart
         // reproduces this setup.
-        _customStart = _sim.Start with { LightTime = burnEnd };
+        _customStart = _sim.Start with { LightTime = lightTime };
         (string, Core3D.Vec3d)? site = _sim.HasSite ? (_sim.SiteName, _sim.SiteDir) : null;
         _customSite = site;
         _customNoSite = !_sim.HasSite;

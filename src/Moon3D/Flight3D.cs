@@ -248,9 +248,9 @@ public partial class Flight3D : Node3D
 			_scenario = scenarioArg;
 		string fuelArg = Arg("--fuel-load");
 		if (fuelArg != null) _extraFuel = Math.Max(0, double.Parse(fuelArg, inv));
-		bool orbitPickerSet = LunarLander.Game.Launcher.Planner3D;
+		bool plannerFromLauncher = LunarLander.Game.Launcher.Planner3D;
 		LunarLander.Game.Launcher.Planner3D = false;
-		if (orbitPickerSet) _scenario = "orbit";
+		if (plannerFromLauncher) _scenario = "orbit";
 		if (LunarLander.Game.Launcher.Setup3D || Array.IndexOf(args, "--setup") >= 0)
 			_scenario = "custom";   // consumed below, next to SetStart, with --setup itself
 		LunarLander.Game.Launcher.Setup3D = false;
@@ -305,8 +305,8 @@ public partial class Flight3D : Node3D
 			_sim.Craft.Pos = p; _sim.Craft.Vel = v; _sim.Craft.RefreshGravity(); _sim.Time += secs;
 			ResetHeading();
 		}
-		string camDAng = Arg("--cam-dist");
-		if (camDAng != null) _camDist = double.Parse(camDAng, inv);
+		string camDistArg = Arg("--cam-dist");
+		if (camDistArg != null) _camDist = double.Parse(camDistArg, inv);
 		string yaw = Arg("--cam-yaw");
 		if (yaw != null) _camYaw = double.Parse(yaw, inv) * (Math.PI / 180);
 		string cp = Arg("--cam-pitch");
@@ -344,7 +344,7 @@ public partial class Flight3D : Node3D
 		if (Array.IndexOf(args, "--labels") >= 0) _info.LabelsEnabled = true;
 		if (Array.IndexOf(args, "--picker") >= 0) OpenPicker();
 		if (Array.IndexOf(args, "--planner") >= 0) _plannerAtStart = Arg("--target") ?? "";
-		else if (orbitPickerSet) _plannerAtStart = "";
+		else if (plannerFromLauncher) _plannerAtStart = "";
 		_plannerSite = Arg("--plan-site");
 		if (Array.IndexOf(args, "--help-screen") >= 0) _info.HelpOpen = true;
 		if (Array.IndexOf(args, "--track") >= 0 && _info.Flyby != null) _trackView = true;
@@ -360,8 +360,8 @@ public partial class Flight3D : Node3D
 		_lookAroundOpt = Array.IndexOf(args, "--look-around") >= 0;
 		string stick = Arg("--translate");
 		if (stick != null) { var pc = stick.Split(','); _sim.TranslateCmd = new Vec3d(double.Parse(pc[0], inv), double.Parse(pc[1], inv), double.Parse(pc[2], inv)); }
-		string camAng = Arg("--camera");
-		if (camAng != null) _camFrame = camAng switch { "ship" => ChaseCamera.Frame.Ship, "locked" => ChaseCamera.Frame.Locked, _ => ChaseCamera.Frame.Track };
+		string camFrameArg = Arg("--camera");
+		if (camFrameArg != null) _camFrame = camFrameArg switch { "ship" => ChaseCamera.Frame.Ship, "locked" => ChaseCamera.Frame.Locked, _ => ChaseCamera.Frame.Track };
 	}
 	void NewFlight()
 	{
