@@ -136,7 +136,7 @@ namespace LunarLander.Moon3D
             float charH = Gfx.TextHeight(11);
             Gfx.Text(this, "CLOSE-UP  [V]", 6.0, 4.0, 11, Dim);
             // The tilt is converted from radians to degrees by dividing by pi/180.
-            string tilt = "tilt " + Fmt.F(sim.Tilt() / 0.017453292519943295, 1);
+            string tilt = "tilt " + Fmt.F(sim.Tilt() / C.Deg, 1);
             Gfx.Text(this, tilt, s - Gfx.TextWidth(tilt, 11) - 6f, 4.0, 11, TextCol);
             string side = "side lean " + Fmt.F(Math.Abs(leanAngle), 1) + " "
                 + (leanAngle > 0.05 ? "L" : leanAngle < -0.05 ? "R" : "");

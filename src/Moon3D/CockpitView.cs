@@ -97,7 +97,7 @@ public partial class CockpitView : Control
 
         // Scaling the site direction by the lunar radius plus site height; the site position is
         // computed even without a site because the LPD readout uses it.
-        Vec3d ssc = sim.SiteInertialAt(sim.Time) * (1737400.0 + sim.SiteHeight);
+        Vec3d ssc = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
         if (sim.HasSite) { var s = Screen(WorldToRender(ssc)); if (s != null) { Vector2 q = s.Value;
             DrawColoredPolygon(new[] { q + new Vector2(0, -7), q + new Vector2(6, 0), q + new Vector2(0, 7), q + new Vector2(-6, 0) }, SiteCol); } }
         var pr = Info.Pred;

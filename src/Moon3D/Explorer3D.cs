@@ -191,7 +191,7 @@ public partial class Explorer3D : Node3D
     {
         string data = _realData
             ? "LRO LOLA + SLDEM2015 elevation (NASA, PDS), procedural detail"
-            : "NO MOON DATA - run tools/fetch_moon_data.py (flat sphere shown)";
+            : MoonScene.NoDataText;
         _hud.Text =
             $"MOON EXPLORER - free camera\n{_site}\n" +
             $"lat {_lat / MoonFrame.Deg:+0.000;-0.000} deg   lon {_lon / MoonFrame.Deg:+0.000;-0.000} deg\n" +

@@ -100,8 +100,8 @@ public partial class Flight3D : Node3D
             {
                 if (JustPressed(PadButton.DUp)) MovePicker(-1);
                 if (JustPressed(PadButton.DDown)) MovePicker(1);
-                if (JustPressed(PadButton.LB)) MovePicker(-14);
-                if (JustPressed(PadButton.RB)) MovePicker(14);
+                if (JustPressed(PadButton.LB)) MovePicker(-FlybyPickerView.PerPage);
+                if (JustPressed(PadButton.RB)) MovePicker(FlybyPickerView.PerPage);
                 if (JustPressed(PadButton.DLeft)) _info.PickerAlt = Math.Max(0, _info.PickerAlt - 1);
                 if (JustPressed(PadButton.DRight)) _info.PickerAlt = Math.Min(Flyby3D.Altitudes.Length - 1, _info.PickerAlt + 1);
                 if (JustPressed(PadButton.A)) ChoosePicker(true);
@@ -256,7 +256,7 @@ public partial class Flight3D : Node3D
             camAlt = _heights.Height(camFixed);
             // Camera height above the terrain, floored at 0.3 m so the clip window never gets a
             // zero or negative near distance.
-            camR = Math.Max(camFixed.Length - 1_737_400 - camAlt, 0.3);
+            camR = Math.Max(camFixed.Length - MoonFrame.Radius - camAlt, 0.3);
             _camera.Position = Vector3.Zero;
             _camera.Basis = Basis.LookingAt(V(fwd).Normalized(), V(upRef).Normalized());
             _camera.Fov = (float)Math.Clamp(_cockpitFov * 0.6, 15, 60);   // long telephoto on the target
@@ -269,7 +269,7 @@ public partial class Flight3D : Node3D
             var fwd = attF.Rotate(look.Rotate(-Vec3d.UnitZ));
             var upRef = attF.Rotate(look.Rotate(Vec3d.UnitY));
             camAlt = _heights.Height(camFixed);
-            camR = Math.Max(camFixed.Length - 1_737_400 - camAlt, 0.3);
+            camR = Math.Max(camFixed.Length - MoonFrame.Radius - camAlt, 0.3);
             _camera.Position = Vector3.Zero;
             _camera.Basis = Basis.LookingAt(V(fwd).Normalized(), V(upRef).Normalized());
             _camera.Fov = (float)_cockpitFov;
@@ -289,7 +289,7 @@ public partial class Flight3D : Node3D
                 var sideBase = yr.Rotate(across);
                 camFixed = craftF + (sideBase * Math.Cos(_camPitch) + upF * Math.Sin(_camPitch)) * _camDist;
                 camAlt = _heights.Height(camFixed);
-                camR = camFixed.Length - 1_737_400 - camAlt;
+                camR = camFixed.Length - MoonFrame.Radius - camAlt;
                 var to = passPoint - camFixed;
                 var fwd = to.Normalized();
                 var upRef = camFixed.Normalized();
@@ -306,12 +306,12 @@ public partial class Flight3D : Node3D
             var side = yaw.Rotate(-_heading);              // behind the craft along its heading
             camFixed = craftF + (side * Math.Cos(_camPitch) + upF * Math.Sin(_camPitch)) * _camDist;
             camAlt = _heights.Height(camFixed);
-            camR = camFixed.Length - 1_737_400 - camAlt;
+            camR = camFixed.Length - MoonFrame.Radius - camAlt;
             // The chase camera is pushed out radially to 1.5 m above the local terrain height, so
             // it never sinks into the ground.
             if (camR < 1.5)  // stay above the terrain, not just the sphere
             {
-                camFixed = camFixed.Normalized() * (1_737_400 + camAlt + 1.5);
+                camFixed = camFixed.Normalized() * (MoonFrame.Radius + camAlt + 1.5);
                 camR = 1.5;
             }
             var to = craftF - camFixed;
@@ -341,7 +341,7 @@ public partial class Flight3D : Node3D
         _lm.SetThrust(craft.Thrust / craft.Params.MaxThrust);
         PlaceTanker(sim, camFixed);
         var h = _heights.Height(craftF);
-        var gp = upF * (1_737_400 + h);
+        var gp = upF * (MoonFrame.Radius + h);
         // Dust kicks up near the ground with thrust; full below 5 m, gone by 30 m.
         double nearGround = sim.AltitudeTerrain(), vert = Math.Max(0, craft.Up.Dot(sim.LocalUp));
         double dust = sim.Status == FlightStatus.Flying
@@ -385,7 +385,7 @@ public partial class Flight3D : Node3D
 
         // Apoapsis altitude (or the current one) sizes the far clip.
         double apoAlt = _pred != null && double.IsFinite(_pred.Elements.Apoapsis)
-            ? _pred.Elements.Apoapsis - 1_737_400 : sim.AltitudeMean();
+            ? _pred.Elements.Apoapsis - MoonFrame.Radius : sim.AltitudeMean();
         DrawOrbit(sim, camFixed);
 
         // Clip window, after DrawOrbit has measured the ribbon's reach: the cockpit and dock views use

@@ -652,8 +652,8 @@ public partial class Flight3D
             case Key.Escape: _info.PickerOpen = false; return true;
             case Key.Down: MovePicker(+1); return true;
             case Key.Up: MovePicker(-1); return true;
-            case Key.Pageup: MovePicker(-14); return true;
-            case Key.Pagedown: MovePicker(+14); return true;
+            case Key.Pageup: MovePicker(-FlybyPickerView.PerPage); return true;
+            case Key.Pagedown: MovePicker(+FlybyPickerView.PerPage); return true;
             case Key.Left: _info.PickerAlt = Math.Max(0, _info.PickerAlt - 1); return true;
             case Key.Right: _info.PickerAlt = Math.Min(Core3D.Flyby3D.Altitudes.Length - 1, _info.PickerAlt + 1); return true;
             case Key.Enter: case Key.KpEnter: ChoosePicker(true); return true;

@@ -14,7 +14,7 @@ public partial class Flight3D : Node3D
     private void PlaceMarkers(Sim3D sim, Vec3d camF)
     {
         var siteDir = sim.SiteDir;
-        var target = siteDir * (1.7374e6 + sim.SiteHeight);
+        var target = siteDir * (MoonFrame.Radius + sim.SiteHeight);
 
         // beacon: tall thin pillar at the target
         double dist = target.DistanceTo(camF);
@@ -55,7 +55,7 @@ public partial class Flight3D : Node3D
             _impact.Scale = Vector3.One * (float)ipr;
             // Great-circle distance along the surface; the clamp keeps Acos defined when rounding
             // pushes the dot product just past ±1.
-            double surf = Math.Acos(Math.Clamp(imp.Normalized().Dot(sim.SiteDir), -1.0, 1.0)) * 1.7374e6;
+            double surf = Math.Acos(Math.Clamp(imp.Normalized().Dot(sim.SiteDir), -1.0, 1.0)) * MoonFrame.Radius;
             // The label sits two marker sizes above the point along the local vertical, so it
             // clears the X.
             _impactLabel.Position = V(imp + imp.Normalized() * (2 * ipr) - camF);
@@ -144,7 +144,7 @@ public partial class Flight3D : Node3D
         _flybyMarker.Visible = _flybyLabel.Visible = fl != null;
         if (fl != null)
         {
-            Vec3d bodyF = fl.Dir * (1.7374e6 + fl.Ground);
+            Vec3d bodyF = fl.Dir * (MoonFrame.Radius + fl.Ground);
             double br = Math.Clamp(bodyF.DistanceTo(camF) * 0.005, 1, 15000);
             _flybyMarker.Position = V(bodyF - camF);
             _flybyMarker.Scale = Vector3.One * (float)br;

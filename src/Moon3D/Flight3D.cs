@@ -366,7 +366,7 @@ public partial class Flight3D : Node3D
 	void NewFlight()
 	{
 		if (_lookAround) ToggleLookAround();   // the sim is about to reset; drop the detour
-		_sim = new Sim3D(_heights, _site, _scenario, true, 4.9048695e12, _extraFuel);
+		_sim = new Sim3D(_heights, _site, _scenario, true, C.MoonGM, _extraFuel);
 		if (_scenario == "custom")
 		{
 			// a site the setup page could actually see (or none), then the orbit

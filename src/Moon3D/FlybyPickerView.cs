@@ -19,7 +19,7 @@ public partial class FlybyPickerView : Control
     public Flight3DInfo Info;
 
     /// <summary>Rows on one page; PgUp / PgDn (LB / RB) move by a page.</summary>
-    const int PerPage = 14;
+    public const int PerPage = 14;
     const float Width = 640, LineH = 22;
 
     public override void _Draw()

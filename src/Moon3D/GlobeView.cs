@@ -285,14 +285,14 @@ public partial class GlobeView : Control
 
     /// <summary>Project a fixed-frame point (m) to overlay screen space.</summary>
     protected Vector2 Screen(Vec3d fixedM)
-        => _cam.UnprojectPosition(MoonScene.V(fixedM / 1.7374e6))
+        => _cam.UnprojectPosition(MoonScene.V(fixedM / MoonFrame.Radius))
             + _box.Position;
 
     /// <summary>Hidden behind the sphere from this vantage?</summary>
     protected bool Behind(Vec3d fixedM)
     {
         // Divides metres by the 1.7374e6 m radius into globe units, where the sphere has radius 1.
-        var p = fixedM / 1.7374e6;
+        var p = fixedM / MoonFrame.Radius;
         var c = CamPos;
         var d = p - c;
         // Segment from camera to point as c + t·d, with t running from 0 to 1; d is not normalised
@@ -364,18 +364,18 @@ public partial class GlobeView : Control
     {
         var ring = new List<Vec3d>();
         for (int i = 0; i <= 120; i++)
-            ring.Add(MoonFrame.Direction(0, 2 * Math.PI * i / 120) * 1.7374e6);
+            ring.Add(MoonFrame.Direction(0, 2 * Math.PI * i / 120) * MoonFrame.Radius);
         Curve(ring, GridCol, 1.2f);
         foreach (double lon in new[] { 0.0, Math.PI / 2, Math.PI, -Math.PI / 2 })
         {
             var m = new List<Vec3d>();
             for (int i = 0; i <= 60; i++)
                 m.Add(MoonFrame.Direction(-Math.PI / 2 + i * Math.PI / 60, lon)
-                    * 1.7374e6);
+                    * MoonFrame.Radius);
             Curve(m, new Color(GridCol, 0.12f), 1.0f);
         }
         // The N label sits 8% above the north pole, so it stays clear of the surface grid.
-        var n = Vec3d.UnitY * (1.7374e6 * 1.08);
+        var n = Vec3d.UnitY * (MoonFrame.Radius * 1.08);
         if (!Behind(n))
             Label("N", Screen(n) - new Vector2(5, 8), 20, Gfx.Rgb(170, 190, 220, 255));
 
@@ -389,7 +389,7 @@ public partial class GlobeView : Control
             // Dot ≥ 0.25 keeps only features well inside the visible hemisphere, about 75° or less
             // from the view direction.
             if (site.Dir.Dot(c) < 0.25) continue;
-            var s = Screen(site.Dir * 1.7374e6);
+            var s = Screen(site.Dir * MoonFrame.Radius);
             int sz = site.Kind == FeatureKind.Sea ? 13 : 12;
             float w = Gfx.TextWidth(site.Name, sz);
             var rect = new Rect2(s.X - w / 2 - 3, s.Y - 8, w + 6, 16);
@@ -441,9 +441,9 @@ public partial class GlobeView : Control
             var (rr, _) = Orbit3D.Kepler(r, v, T * i / nPts, mu);
             // The first sample below the radius is clamped to the surface and ends the path, so a
             // descent stops at its impact point.
-            if (rr.Length < 1.7374e6)
+            if (rr.Length < MoonFrame.Radius)
             {
-                pts.Add(rr.Normalized() * 1.7374e6);
+                pts.Add(rr.Normalized() * MoonFrame.Radius);
                 break;
             }
             pts.Add(rr);

@@ -208,7 +208,7 @@ public partial class Hud3DView : Control
             var orb = pred.Elements;
             // Radius subtracted from the orbit's periapsis and apoapsis radii to show them as
             // altitudes above the mean surface.
-            double r = 1.7374e6;
+            double r = MoonFrame.Radius;
             right.Add(("Periapsis alt", Fmt.Dist(orb.Periapsis - r), pred.Impacts ? Bad : TextCol));
             right.Add(("Apoapsis alt", double.IsInfinity(orb.Apoapsis) ? "escape" : Fmt.Dist(orb.Apoapsis - r), TextCol));
             right.Add(("Eccentricity", Fmt.F(orb.E, 4), TextCol));

@@ -59,7 +59,7 @@ public partial class Minimap3DView : Control
         // is not drawn, so the same burn is not shown twice.
         bool nodeIsPlan = node is not null && plan is not null
             && (Math.Abs(plan.Steps[0].Node.Time - node.Time) < 5 || Info.Node?.ToGo is not null);
-        double R = 1.7374e6;
+        double R = MoonFrame.Radius;
         // The scale fits at least 20 km of altitude, with 15% headroom over the craft. Forecasts
         // and arcs add 10% headroom. The scale is capped at 3 moon radii so escape paths don't
         // shrink the view.

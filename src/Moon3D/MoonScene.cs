@@ -173,7 +173,7 @@ public static class MoonScene
         var px = new byte[w * h * 3];
         // Equator circumference divided by texel count, e.g. width 2048 gives about 5330 m per
         // texel, used as the north-south step between rows.
-        double km = 2 * Math.PI * 1_737_400.0 / w;   // true ground metres per texel (lunar radius in m)
+        double km = 2 * Math.PI * MoonFrame.Radius / w;   // true ground metres per texel (lunar radius in m)
         for (int r = 0; r < h; r++)
         {
             // East-west texel spacing shrinks with cos(latitude); the 0.05 floor keeps polar rows
@@ -210,9 +210,9 @@ public static class MoonScene
     // ------------------------------------------------------------------
 
     /// <summary>Distance from the camera to the horizon of a perfect sphere (for the far clip).</summary>
-    public static double HorizonReach(double alt) => alt > 1_737_400.0
-        ? alt + 2.2 * 1_737_400.0
-        : 1.15 * Math.Sqrt(2 * 1_737_400.0 * (Math.Max(alt, 0) + 6000)) + alt;
+    public static double HorizonReach(double alt) => alt > MoonFrame.Radius
+        ? alt + 2.2 * MoonFrame.Radius
+        : 1.15 * Math.Sqrt(2 * MoonFrame.Radius * (Math.Max(alt, 0) + 6000)) + alt;
 
     /// <summary>
     /// Sets the far clip to reach the horizon (plus the horizon seen from <paramref name="farAlt"/>,

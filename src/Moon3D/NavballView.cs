@@ -89,7 +89,7 @@ public partial class NavballView : Control
         Marker(att, -sim.LocalUp, p => DrawCircle(P(p), 3.5f, GroundLine));
 
         // surface site
-        Vec3d site = sim.SiteInertialAt(sim.Time) * (1_737_400.0 + sim.SiteHeight) - craft.Pos;
+        Vec3d site = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight) - craft.Pos;
         if (sim.HasSite) Marker(att, site, p => Diamond(P(p), 6, SiteCol));
 
         // node

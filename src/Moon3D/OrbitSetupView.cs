@@ -432,13 +432,13 @@ public partial class OrbitSetupView : GlobeView
                 var r = Orbit3D.Kepler(Plan.R, Plan.V, budget.Pass.Time - half + 2 * half * i / 160.0 - Plan.T, sim.Mu, 1e-10, 60).Item1;
                 // Samples are projected onto the mean lunar radius so the track lies on the
                 // surface.
-                pts.Add(MoonSpin.ToFixed(r.Normalized() * 1.7374e6, siteSpin));
+                pts.Add(MoonSpin.ToFixed(r.Normalized() * MoonFrame.Radius, siteSpin));
             }
             Curve(pts, PassCol with { A = 0.8f }, 1.6f);
         }
 
         if (sim.HasSite)
-            Marker(sim.SiteDir * (1.7374e6 + sim.SiteHeight), SiteCol, 5, "site: " + sim.SiteName.Split(" - ")[0]);
+            Marker(sim.SiteDir * (MoonFrame.Radius + sim.SiteHeight), SiteCol, 5, "site: " + sim.SiteName.Split(" - ")[0]);
         Curve(Path(craft.Pos, craft.Vel, sim.Mu).ConvertAll(ov), CurrentCol, 2.5f);
         if (Burn != null && Plan.Problem == null)
         {
@@ -512,7 +512,7 @@ public partial class OrbitSetupView : GlobeView
         {
             L($"{N(Burn.Dv, 0)} m/s, leaves the orbit {PlanReview.Shape(Plan.After)}", Dim);
             if (Plan.Low(sim))
-                L($"that dips to {Dist(Plan.After.Periapsis - 1.7374e6)}: below the highest mountains", Warn);
+                L($"that dips to {Dist(Plan.After.Periapsis - MoonFrame.Radius)}: below the highest mountains", Warn);
         }
         else if (Row is >= RowBurn and <= RowSide && Burn == null)
             L("left / right on When, Prograde or Sideways makes your own burn", Dim);

@@ -77,10 +77,10 @@ public partial class RockView : Node3D
         }
 
         // Altitude over the terrain, not the radius.
-        double altitude = camera.Length - 1737400.0
+        double altitude = camera.Length - MoonFrame.Radius
             - (Heights == null ? 0.0 : Heights.Height(camera.Normalized()));
         bool near = altitude < ShowBelow;
-        Vec3d surface = camera.Normalized() * 1737400.0;
+        Vec3d surface = camera.Normalized() * MoonFrame.Radius;
         // Reach is a slant distance from the camera, so at 0 m altitude it is 750 m and at 1000 m
         // it is 1250 m.
         double farReach = Math.Sqrt(FarBig * FarBig + altitude * altitude);
@@ -99,7 +99,7 @@ public partial class RockView : Node3D
                         Vec3d centre = new((x + 0.5) * Tile, (y + 0.5) * Tile, (z + 0.5) * Tile);
                         // Only tiles whose centre lies within one tile of the mean surface radius
                         // can hold stones.
-                        if (Math.Abs(centre.Length - 1737400.0) > Tile) continue;
+                        if (Math.Abs(centre.Length - MoonFrame.Radius) > Tile) continue;
                         double d = centre.DistanceTo(surface);
                         if (d > FarBig + Tile) continue;
                         var key = (x, y, z);
@@ -235,8 +235,8 @@ public partial class RockView : Node3D
         // The first stone's ground gives the anchor height; an empty tile anchors at the mean
         // radius.
         double anchorGround = found.Count > 0 ? found[0].Ground : 0.0;
-        data.Surface = centre.Normalized() * 1737400.0;
-        data.Anchor = centre.Normalized() * (1737400.0 + anchorGround);
+        data.Surface = centre.Normalized() * MoonFrame.Radius;
+        data.Anchor = centre.Normalized() * (MoonFrame.Radius + anchorGround);
         foreach (Rock rock in found)
             data.ByShape[rock.Shape % Shapes].Add(rock);
         for (int shape = 0; shape < Shapes; shape++)
@@ -284,7 +284,7 @@ public partial class RockView : Node3D
                     MoonScene.V(front) * (float)rock.Radius);
                 // Instance positions are relative to the tile anchor, which keeps float offsets
                 // small.
-                Vector3 origin = MoonScene.V(rock.Dir * (1737400.0 + rock.Base) - td.Anchor);
+                Vector3 origin = MoonScene.V(rock.Dir * (MoonFrame.Radius + rock.Base) - td.Anchor);
                 multi.SetInstanceTransform(i, new Transform3D(basis, origin));
             }
             meshes[shape] = multi;

@@ -90,8 +90,8 @@ public partial class TerrainView : Node3D
         CubeSphere.Select(camera, k => _chunks.ContainsKey(k), _draw, _wanted, 2.5, 16);
         // nearest first, so the closest surface appears first
         _wanted.Sort((a, b) =>
-            camera.DistanceTo(CubeSphere.ChunkCenterDir(a) * 1.7374e6)
-            .CompareTo(camera.DistanceTo(CubeSphere.ChunkCenterDir(b) * 1.7374e6)));
+            camera.DistanceTo(CubeSphere.ChunkCenterDir(a) * MoonFrame.Radius)
+            .CompareTo(camera.DistanceTo(CubeSphere.ChunkCenterDir(b) * MoonFrame.Radius)));
         foreach (var k in _wanted)
         {
             // Stops once the concurrent-build cap is hit; the remaining keys are reconsidered next
