@@ -119,7 +119,7 @@ namespace LunarLander.Moon3D
             }
             // Saved values are clamped on load, so a hand-edited file cannot push the master
             // volume outside 0 to 1.
-            Volume = Math.Clamp((double)(double)config.GetValue("sound", "master", 1.0), 0.0, 1.0);
+            Volume = Math.Clamp((double)config.GetValue("sound", "master", 1.0), 0.0, 1.0);
             // Out-of-range outside modes fall back to the nearest valid one rather than an
             // undefined enum value.
             OutsideMode = (Outside)Math.Clamp((int)config.GetValue("sound", "outside", (int)Outside.Cabin), 0, 2);
@@ -127,7 +127,7 @@ namespace LunarLander.Moon3D
             {
                 // Per-bus gains may go up to 2, twice the default, unlike the master volume.
                 Synth.BusGain[i] =
-                    Math.Clamp((double)(double)config.GetValue("sound", CabinSynth.BusNames[i], 1.0), 0.0, 2.0);
+                    Math.Clamp((double)config.GetValue("sound", CabinSynth.BusNames[i], 1.0), 0.0, 2.0);
             }
             Apply();
         }

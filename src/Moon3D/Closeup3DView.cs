@@ -51,8 +51,7 @@ namespace LunarLander.Moon3D
             {
                 // The ground profile under the window, including the
                 // nearby rocks.
-                Sim3D s2 = sim;
-                List<Rock> rocks = s2.RocksNear(sim.ToFixed(craft.Pos).Normalized(),
+                List<Rock> rocks = sim.RocksNear(sim.ToFixed(craft.Pos).Normalized(),
                     14.222222222222221, 0.0);
                 const int steps = 64;
                 Vector2[] polyline = new Vector2[steps + 1];

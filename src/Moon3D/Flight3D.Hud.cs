@@ -382,8 +382,7 @@ public partial class Flight3D
         // The site or no-site choice is kept in _customSite and _customNoSite so a restart
         // reproduces this setup.
         _customStart = _sim.Start with { LightTime = lightTime };
-        (string, Core3D.Vec3d)? site = _sim.HasSite ? (_sim.SiteName, _sim.SiteDir) : null;
-        _customSite = site;
+        _customSite = _sim.HasSite ? (_sim.SiteName, _sim.SiteDir) : null;
         _customNoSite = !_sim.HasSite;
         // The node is added after the restart, because SetStart resets the flight.
         SetupStart(_customStart);        // restart cleanly from the chosen state before the burn is added

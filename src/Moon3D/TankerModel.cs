@@ -13,8 +13,7 @@ public partial class TankerModel : Node3D
 {
     static StandardMaterial3D Mat(Color c, float metallic, float rough)
     {
-        var m = new StandardMaterial3D { AlbedoColor = c, Metallic = metallic, Roughness = rough };
-        return m;
+        return new StandardMaterial3D { AlbedoColor = c, Metallic = metallic, Roughness = rough };
     }
     MeshInstance3D Add(Mesh mesh, Material mat, Vector3 pos)
     {
