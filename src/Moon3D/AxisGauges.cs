@@ -149,13 +149,13 @@ public sealed class Arrow3D
         var side = perp.Cross(dir);
         // The head takes at most 40% of the length, so a short arrow keeps some shaft.
         float head = _head == null ? 0 : Math.Min(len * 0.4f, r * 7);
-        float shaft_len = len - head;
-        // Basis columns scale the unit cylinder: radius r across, shaft_len along dir.
-        _shaft.Basis = new Basis(perp * r, dir * shaft_len, side * r);
+        float shaftLen = len - head;
+        // Basis columns scale the unit cylinder: radius r across, shaftLen along dir.
+        _shaft.Basis = new Basis(perp * r, dir * shaftLen, side * r);
         // The cylinder mesh is centred on its origin, hence the half-length offset.
-        _shaft.Position = tail + dir * (shaft_len / 2);
+        _shaft.Position = tail + dir * (shaftLen / 2);
         if (_head == null) return;
         _head.Basis = new Basis(perp * (r * 2.6f), dir * head, side * (r * 2.6f));
-        _head.Position = tail + dir * (shaft_len + head / 2);
+        _head.Position = tail + dir * (shaftLen + head / 2);
     }
 }

@@ -61,10 +61,10 @@ namespace LunarLander.Moon3D
                     // Each of the 65 samples maps a pixel column to a distance along the travel
                     // direction, centred on the lander.
                     double px = i * s / (double)steps;
-                    double dash = (px - wx) / scale;
+                    double ahead = (px - wx) / scale;
                     // Heights are relative to the ground under the craft, so the line shows the
                     // shape of the surface and not its absolute level.
-                    double h = sim.ContactHeight(craft.Pos + fwd * dash, rocks) - ground;
+                    double h = sim.ContactHeight(craft.Pos + fwd * ahead, rocks) - ground;
                     polyline[i] = Gfx.V(px, baseRow - h * scale);
                     fill[i] = polyline[i];
                 }

@@ -121,22 +121,22 @@ public partial class Explorer3D : Node3D
         }
     }
 
-    static double Key2(Key a, Key b) => (Input.IsKeyPressed(a) || Input.IsKeyPressed(b)) ? 1 : 0;
+    static double EitherHeld(Key a, Key b) => (Input.IsKeyPressed(a) || Input.IsKeyPressed(b)) ? 1 : 0;
 
     // Keyboard hold (W/S/A/D, arrows, R/F or Shift/Ctrl) plus gamepad sticks + triggers, polled each frame.
     void ApplyHeldInput(double dt)
     {
-        double fwd = Key2(Key.W, Key.Up) - Key2(Key.S, Key.Down);
-        double right = Key2(Key.D, Key.Right) - Key2(Key.A, Key.Left);
-        double climb = Key2(Key.R, Key.Shift) - Key2(Key.F, Key.Ctrl);
+        double fwd = EitherHeld(Key.W, Key.Up) - EitherHeld(Key.S, Key.Down);
+        double right = EitherHeld(Key.D, Key.Right) - EitherHeld(Key.A, Key.Left);
+        double climb = EitherHeld(Key.R, Key.Shift) - EitherHeld(Key.F, Key.Ctrl);
         double look = 0, pitchAx = 0;
         foreach (int p in Input.GetConnectedJoypads())
         {
             if (!Input.IsJoyKnown(p)) continue;
-            fwd -= Dz(Input.GetJoyAxis(p, JoyAxis.LeftY));
-            right += Dz(Input.GetJoyAxis(p, JoyAxis.LeftX));
-            look += Dz(Input.GetJoyAxis(p, JoyAxis.RightX));
-            pitchAx += Dz(Input.GetJoyAxis(p, JoyAxis.RightY));
+            fwd -= DeadZone(Input.GetJoyAxis(p, JoyAxis.LeftY));
+            right += DeadZone(Input.GetJoyAxis(p, JoyAxis.LeftX));
+            look += DeadZone(Input.GetJoyAxis(p, JoyAxis.RightX));
+            pitchAx += DeadZone(Input.GetJoyAxis(p, JoyAxis.RightY));
             climb += Input.GetJoyAxis(p, JoyAxis.TriggerRight) - Input.GetJoyAxis(p, JoyAxis.TriggerLeft);
         }
         _heading += look * 1.8 * dt;
@@ -159,7 +159,7 @@ public partial class Explorer3D : Node3D
     /// Sticks inside 0.2 read as zero; beyond it the range is rescaled so 0.2 to 1 maps onto 0 to 1
     /// without a jump.
     /// </summary>
-    static double Dz(float v) => Math.Abs(v) < 0.2 ? 0 : (v - Math.Sign(v) * 0.2) / 0.8;
+    static double DeadZone(float v) => Math.Abs(v) < 0.2 ? 0 : (v - Math.Sign(v) * 0.2) / 0.8;
 
     public override void _Process(double delta)
     {

@@ -51,10 +51,10 @@ public partial class ForcesView : Control
         // / 4 = 11.5 px per m/s².
         float scale = (float)((Plot / 2 - 6) / maxAccel);
         // Screen y grows downward, so the up component is negated to draw upward.
-        Vector2 Mk(Vec3d a) => new((float)a.Dot(along) * scale, -(float)a.Dot(up) * scale);          // screen x ← along, screen y ↑ ← up
+        Vector2 SideView(Vec3d a) => new((float)a.Dot(along) * scale, -(float)a.Dot(up) * scale);          // screen x ← along, screen y ↑ ← up
         // Viewed from above with along pointing up the screen, so left must be negated to land on
         // screen-left.
-        Vector2 Ml(Vec3d a) => new(-(float)a.Dot(left) * scale, -(float)a.Dot(along) * scale);       // screen x ← − left, screen y ↓ ← along
+        Vector2 TopView(Vec3d a) => new(-(float)a.Dot(left) * scale, -(float)a.Dot(along) * scale);       // screen x ← − left, screen y ↓ ← along
 
         float top = 20;
         Vector2 cS = new(6 + Plot / 2, top + Plot / 2);
@@ -80,12 +80,12 @@ public partial class ForcesView : Control
         }
 
         // Both panels draw the same three vectors, each through its own projection.
-        foreach (var (c, mk) in new[] { (cS, (Func<Vec3d, Vector2>)Mk), (cT, (Func<Vec3d, Vector2>)Ml) })
+        foreach (var (c, project) in new[] { (cS, (Func<Vec3d, Vector2>)SideView), (cT, (Func<Vec3d, Vector2>)TopView) })
         {
             // Net is drawn last and thinnest so it stays visible on top of the others.
-            Arrow(c, mk(f.Gravity), GravityCol, 2.5f);
-            Arrow(c, mk(f.Thrust), ThrustCol, 3f);
-            Arrow(c, mk(f.Net), NetCol, 2f);
+            Arrow(c, project(f.Gravity), GravityCol, 2.5f);
+            Arrow(c, project(f.Thrust), ThrustCol, 3f);
+            Arrow(c, project(f.Net), NetCol, 2f);
         }
         double n = f.Net.Dot(up), nl = f.Net.Dot(along), nh = f.Net.Dot(left);
         float yt = top + Plot + 3;

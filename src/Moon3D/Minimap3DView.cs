@@ -75,21 +75,21 @@ public partial class Minimap3DView : Control
         _fit = _fit is { } f ? f + (fit - f) * (1 - Math.Exp(-3 * Dt)) : fit;
         double half = d / 2, discR = half * 0.55, band = half - 8 - discR, FIT = _fit.Value;
         // radial magnification: altitude maps to a sqrt distance outward from the disc edge
-        double Fv(double rr) => discR + band * Math.Sqrt(M.Clamp((rr - R) / FIT, 0, 1.3));
+        double MapRadius(double rr) => discR + band * Math.Sqrt(M.Clamp((rr - R) / FIT, 0, 1.3));
         // The view plane is the orbit plane, normal r×v. When velocity is near zero or radial that
         // product vanishes, so the track frame's East axis stands in.
         var upAxis = c.Pos.Normalized(); var fwd = c.Pos.Cross(c.Vel); if (fwd.LengthSquared < 1e-6) fwd = c.Pos.Cross(FlightData3D.TrackFrame(sim).East); fwd = fwd.Normalized();
         var rightAxis = fwd.Cross(upAxis);
         // Angle is measured from the craft's radial direction, so the craft always sits straight
         // up from the disc centre.
-        Vector2 Tf(Vec3d p) { double rr = Fv(p.Length), ang = Math.Atan2(p.Dot(upAxis), p.Dot(rightAxis)); return Gfx.V(half + rr * Math.Cos(ang), half - rr * Math.Sin(ang)); }
+        Vector2 ToMap(Vec3d p) { double rr = MapRadius(p.Length), ang = Math.Atan2(p.Dot(upAxis), p.Dot(rightAxis)); return Gfx.V(half + rr * Math.Cos(ang), half - rr * Math.Sin(ang)); }
         Vector2[] Path(Prediction3D p) // sample the forecast from now on, at most one revolution; the ghost keeps its past points
         {
             var pts = new List<Vector2>(p.Points.Count);
             double last = double.IsFinite(p.Elements.Period) ? p.Times[0] + 0.995 * p.Elements.Period : double.MaxValue;
             // Only the ghost keeps points before the current time. Other forecasts start at now
             // and stop after 99.5% of one revolution.
-            for (int i = 0; i < p.Points.Count; i++) { if (p.Times[i] < sim.Time && !ReferenceEquals(p, Info.Ghost)) continue; if (p.Times[i] > last) break; pts.Add(Tf(p.Points[i])); }
+            for (int i = 0; i < p.Points.Count; i++) { if (p.Times[i] < sim.Time && !ReferenceEquals(p, Info.Ghost)) continue; if (p.Times[i] > last) break; pts.Add(ToMap(p.Points[i])); }
             return pts.ToArray();
         }
         DrawCircle(Gfx.V(half, half), (float)discR, MoonCol); DrawCircle(Gfx.V(half, half), (float)discR, MoonEdgeCol, false, 1);
@@ -97,26 +97,26 @@ public partial class Minimap3DView : Control
         if (Info.Pred is { } pred && onOrbit) { var pts = Path(pred); if (pts.Length > 1) DrawPolyline(pts, OrbitCol, 2); }
         foreach (var (pts, intercept) in _arcs)
         {
-            var sp = new Vector2[pts.Length]; for (int i = 0; i < pts.Length; i++) sp[i] = Tf(pts[i]);
+            var sp = new Vector2[pts.Length]; for (int i = 0; i < pts.Length; i++) sp[i] = ToMap(pts[i]);
             DrawPolyline(sp, intercept ? NewOrbitCol : PlanCol, intercept ? 1.5f : 2, true);
         }
         // burn markers, numbered by step
         if (plan is not null) for (int k = 0; k < plan.Steps.Count; k++)
         {
-            var p2 = Tf(plan.Steps[k].R);
+            var p2 = ToMap(plan.Steps[k].R);
             BurnMark(p2, $"{k + 1}", k == 0);
         }
         if (postNodePred is not null && ! nodeIsPlan && postNodePred.Points.Count > 1)
         {
             var pts = new List<Vector2>(postNodePred.Points.Count);
             double last = double.IsFinite(postNodePred.Elements.Period) ? postNodePred.Times[0] + 0.995 * postNodePred.Elements.Period : double.MaxValue;
-            for (int i = 0; i < postNodePred.Points.Count && postNodePred.Times[i] <= last; i++) pts.Add(Tf(postNodePred.Points[i]));
+            for (int i = 0; i < postNodePred.Points.Count && postNodePred.Times[i] <= last; i++) pts.Add(ToMap(postNodePred.Points[i]));
             if (pts.Count > 1) DrawPolyline(pts.ToArray(), PlanCol, 2, true);
-            BurnMark(Tf(postNodePred.Points[0]), "", true);
+            BurnMark(ToMap(postNodePred.Points[0]), "", true);
         }
         if (node is not null && (postNodePred is not null || plan is not null))
         {
-            var p2 = nodeIsPlan ? Tf(plan!.Steps[0].R) : Tf(postNodePred!.Points[0]);
+            var p2 = nodeIsPlan ? ToMap(plan!.Steps[0].R) : ToMap(postNodePred!.Points[0]);
             string txt = Info.Node is { ToGo: { } tg } ? $"{Fmt.N(tg, 1)} m/s to go"
                 : $"{Fmt.N(node.Dv, 1)} m/s {Maneuver3D.Direction(node, true)}".TrimEnd();
             var tw = Gfx.TextWidth(txt, 11); var th = Gfx.TextHeight(11);
@@ -124,14 +124,14 @@ public partial class Minimap3DView : Control
         }
         // landing site (target marker)
         var pass0 = Info.Pass; double tt = (pass0 is { } ps && onOrbit) ? ps.Time : sim.Time;
-        var site = sim.SiteInertialAt(tt) * (R + sim.SiteHeight); var sp2 = Tf(site);
+        var site = sim.SiteInertialAt(tt) * (R + sim.SiteHeight); var sp2 = ToMap(site);
         if (sim.HasSite) DrawColoredPolygon(new[] { sp2 + new Vector2(0, -5), sp2 + new Vector2(4, 0), sp2 + new Vector2(0, 5), sp2 + new Vector2(-4, 0) }, Target);
-        if (Info.Pred is { Impacts: true } && onOrbit) { var ip = Tf(Info.Pred.Points[^1]); DrawLine(ip + new Vector2(-4, -4), ip + new Vector2(4, 4), ImpactCol, 2); DrawLine(ip + new Vector2(-4, 4), ip + new Vector2(4, -4), ImpactCol, 2); }
+        if (Info.Pred is { Impacts: true } && onOrbit) { var ip = ToMap(Info.Pred.Points[^1]); DrawLine(ip + new Vector2(-4, -4), ip + new Vector2(4, 4), ImpactCol, 2); DrawLine(ip + new Vector2(-4, 4), ip + new Vector2(4, -4), ImpactCol, 2); }
         // peri/apo of the current orbit
         if (onOrbit && Info.Pred is { } pp) { var e = pp.Elements; if (e.E > 1e-3) { var pv = e.EVec / e.E; var apsides = new List<(string, double, Vec3d)> { ("Pe", e.Periapsis, pv) }; if (e.E < 1) apsides.Add(("Ap", e.Apoapsis, -pv)); foreach (var (nm, rr, dir) in apsides)
-            { if (rr < R || rr - R > FIT * 1.3) continue; var sap = Tf(dir * rr); DrawCircle(sap, 3, Label); string lb = $"{nm} {Fmt.N((rr - R) / 1000, 1)} km"; var w = Gfx.TextWidth(lb, 11); var lh2 = Gfx.TextHeight(11); Gfx.Text(this, lb, M.Clamp(sap.X + 5, 2, d - w - 2), M.Clamp(sap.Y - 6, 14, d - lh2 - 2), 11, Label); } } }
+            { if (rr < R || rr - R > FIT * 1.3) continue; var sap = ToMap(dir * rr); DrawCircle(sap, 3, Label); string lb = $"{nm} {Fmt.N((rr - R) / 1000, 1)} km"; var w = Gfx.TextWidth(lb, 11); var lh2 = Gfx.TextHeight(11); Gfx.Text(this, lb, M.Clamp(sap.X + 5, 2, d - w - 2), M.Clamp(sap.Y - 6, 14, d - lh2 - 2), 11, Label); } } }
         // craft marker + heading/thrust
-        var cp = Tf(c.Pos); var h = c.Up; double hx = h.Dot(rightAxis), hy = h.Dot(upAxis);
+        var cp = ToMap(c.Pos); var h = c.Up; double hx = h.Dot(rightAxis), hy = h.Dot(upAxis);
         // The heading line is drawn only when the craft's up vector has a visible component in the
         // view plane.
         if (hx * hx + hy * hy > 1e-6) { double an = Math.Atan2(hy, hx); DrawLine(cp, cp + Gfx.V(12 * Math.Cos(an), -12 * Math.Sin(an)), c.Thrust > 0 ? ThrustCol : CraftCol, 2); }

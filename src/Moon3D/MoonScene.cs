@@ -173,7 +173,7 @@ public static class MoonScene
         var px = new byte[w * h * 3];
         // Equator circumference divided by texel count, e.g. width 2048 gives about 5330 m per
         // texel, used as the north-south step between rows.
-        double km = 2 * Math.PI * MoonFrame.Radius / w;   // true ground metres per texel (lunar radius in m)
+        double texelMetres = 2 * Math.PI * MoonFrame.Radius / w;   // true ground metres per texel (lunar radius in m)
         for (int r = 0; r < h; r++)
         {
             // East-west texel spacing shrinks with cos(latitude); the 0.05 floor keeps polar rows
@@ -187,8 +187,8 @@ public static class MoonScene
                 float left = raw[r * w + (x - 1 + w) % w], right = raw[r * w + (x + 1) % w];
                 // Rows clamp at the poles rather than wrapping, since latitude does not wrap.
                 float up = raw[Math.Max(r - 1, 0) * w + x], down = raw[Math.Min(r + 1, h - 1) * w + x];
-                double dHdE = (left - right) / (2 * e * km);
-                double dHdN = (up - down) / (2 * km);
+                double dHdE = (left - right) / (2 * e * texelMetres);
+                double dHdN = (up - down) / (2 * texelMetres);
                 // Light comes from the west and north; the second factor brightens high ground,
                 // reaching its 0.95 cap at about 6400 m and its 0.25 floor at about -4800 m.
                 double shade = Math.Clamp(0.62 - 4 * dHdE + 1.2 * dHdN, 0, 1)

@@ -37,27 +37,27 @@ public partial class TankerModel : Node3D
             Emission = new Color(0.25f, 0.25f, 0.25f)
         };
 
-        const float sk = 1.5f, dSkirt = 0.6f;            // skirt height and radius
+        const float sk = 1.5f, rSkirt = 0.6f;            // skirt height and radius
         const float lg = 2.0f, R = 2.0f;                // strut length, hull radius
-        const float cap = 9.0f;
+        const float hullLen = 9.0f;
         // skirt
-        Add(new CylinderMesh { TopRadius = dSkirt, BottomRadius = dSkirt, Height = sk, RadialSegments = 24 },
+        Add(new CylinderMesh { TopRadius = rSkirt, BottomRadius = rSkirt, Height = sk, RadialSegments = 24 },
             brush, new Vector3(0, -sk / 2, 0));
         // base plate
-        Add(new CylinderMesh { TopRadius = dSkirt + 0.10f, BottomRadius = dSkirt + 0.10f, Height = 0.12f, RadialSegments = 24 },
+        Add(new CylinderMesh { TopRadius = rSkirt + 0.10f, BottomRadius = rSkirt + 0.10f, Height = 0.12f, RadialSegments = 24 },
             dark, new Vector3(0, -0.06f, 0));
         // glowing band at the top (thin disc)
-        Add(new CylinderMesh { TopRadius = dSkirt - 0.08f, BottomRadius = dSkirt - 0.08f, Height = 0.02f, RadialSegments = 24 },
+        Add(new CylinderMesh { TopRadius = rSkirt - 0.08f, BottomRadius = rSkirt - 0.08f, Height = 0.02f, RadialSegments = 24 },
             beaconOn, new Vector3(0, 0.005f, 0));
         // marking cross across the top interface
         Add(new BoxMesh { Size = new Vector3(0.9f, 0.02f, 0.06f) }, marking, new Vector3(0, 0.02f, 0));
         Add(new BoxMesh { Size = new Vector3(0.06f, 0.02f, 0.9f) }, marking, new Vector3(0, 0.02f, 0));
 
-        // Hull centre: the cylinder hangs from the skirt bottom, so with sk=1.5 and cap=9 it sits
+        // Hull centre: the cylinder hangs from the skirt bottom, so with sk=1.5 and hullLen=9 it sits
         // at y=-6, spanning -1.5 to -10.5.
-        float yc = -sk - cap / 2f;
+        float yc = -sk - hullLen / 2f;
         // hull cylinder
-        Add(new CylinderMesh { TopRadius = R, BottomRadius = R, Height = cap, RadialSegments = 32 },
+        Add(new CylinderMesh { TopRadius = R, BottomRadius = R, Height = hullLen, RadialSegments = 32 },
             white, new Vector3(0, yc, 0));
         // rounded end caps
         Add(new SphereMesh { Radius = R, Height = R * 0.8f, RadialSegments = 32, Rings = 8 },
@@ -65,14 +65,14 @@ public partial class TankerModel : Node3D
         // Flattened spheres (height 0.8R) centred on each hull end bulge 0.4R past it, giving the
         // rounded caps.
         Add(new SphereMesh { Radius = R, Height = R * 0.8f, RadialSegments = 32, Rings = 8 },
-            white, new Vector3(0, -sk - cap, 0));
+            white, new Vector3(0, -sk - hullLen, 0));
         // band around the middle of the hull
         Add(new CylinderMesh { TopRadius = R + 0.02f, BottomRadius = R + 0.02f, Height = 0.6f, RadialSegments = 32 },
             gold, new Vector3(0, yc, 0));
 
         // accumulator below the lower end cap
         Add(new CylinderMesh { TopRadius = 0.25f, BottomRadius = 0.7f, Height = 1.2f, RadialSegments = 20 },
-            dark, new Vector3(0, -sk - cap - R * 0.4f - 0.5f, 0));
+            dark, new Vector3(0, -sk - hullLen - R * 0.4f - 0.5f, 0));
 
         // side struts, each carrying a flat panel
         foreach (var side in new[] { -1f, 1f })
@@ -98,7 +98,7 @@ public partial class TankerModel : Node3D
         var colors = new[] { new Color(1f, 0.15f, 0.1f), new Color(0.2f, 1f, 0.3f), new Color(1, 1, 1) };
         // Red and green sit at the lower hull end on opposite sides; white sits just below the
         // skirt on the +Z hull face.
-        var ys = new[] { -sk - cap, -sk - cap, -sk - 0.3f };
+        var ys = new[] { -sk - hullLen, -sk - hullLen, -sk - 0.3f };
         var xs = new[] { -R, R, 0f };
         for (var i = 0; i < 3; i++)
         {
