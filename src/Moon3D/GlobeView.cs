@@ -108,7 +108,7 @@ public partial class GlobeView : Control
             }
         var arrays = new Godot.Collections.Array();
         // Mesh arrays must hold one slot per Mesh.ArrayType (13); unused slots stay null.
-        arrays.Resize(13);
+        arrays.Resize((int)Mesh.ArrayType.Max);
         arrays[(int)Mesh.ArrayType.Vertex] = verts;
         arrays[(int)Mesh.ArrayType.Normal] = norms;
         arrays[(int)Mesh.ArrayType.TexUV] = uvs;
@@ -383,22 +383,22 @@ public partial class GlobeView : Control
         var c = CamPos.Normalized();
         var placed = new List<Rect2>();
         int drawn = 0;
-        foreach (var site in this._names)
+        foreach (var feature in _names)
         {
             if (drawn >= 40) break;
             // Dot ≥ 0.25 keeps only features well inside the visible hemisphere, about 75° or less
             // from the view direction.
-            if (site.Dir.Dot(c) < 0.25) continue;
-            var s = Screen(site.Dir * MoonFrame.Radius);
-            int sz = site.Kind == FeatureKind.Sea ? 13 : 12;
-            float w = Gfx.TextWidth(site.Name, sz);
+            if (feature.Dir.Dot(c) < 0.25) continue;
+            var s = Screen(feature.Dir * MoonFrame.Radius);
+            int sz = feature.Kind == FeatureKind.Sea ? 13 : 12;
+            float w = Gfx.TextWidth(feature.Name, sz);
             var rect = new Rect2(s.X - w / 2 - 3, s.Y - 8, w + 6, 16);
             // A label whose padded box overlaps one already placed is skipped rather than moved.
             if (placed.Exists(t => t.Intersects(rect))) continue;
             placed.Add(rect);
             drawn++;
-            var col = new Color(FeatureLabels.KindColor(site.Kind), 0.85f);
-            Label(site.Name, new Vector2(s.X - w / 2, s.Y - 8), sz, col);
+            var col = new Color(FeatureLabels.KindColor(feature.Kind), 0.85f);
+            Label(feature.Name, new Vector2(s.X - w / 2, s.Y - 8), sz, col);
         }
     }
 
