@@ -96,7 +96,7 @@ public partial class OrbitPlannerView : GlobeView
 
         // What the mission can and cannot do right now; the mission row shows the reason
         // before you commit, and starting it anyway says the same sentence.
-        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, RowReview, null, Target);
+        _missionWhy = Info?.Sim == null ? "not flying" : Autopilot3D.Unavailable(Info.Sim, 11, null, Target);
 
         // Whether the autopilot still has a job with the tanks it has, and where it
         // would have to stop for the tanker: recomputed whenever the plan changes.
@@ -615,7 +615,7 @@ public partial class OrbitPlannerView : GlobeView
         Text(_overlay, "PLAN REVIEW", left, box.Position.Y + 14, 20, Edge);
         Text(_overlay, Target.Describe() + "  -  " + (Info.Sim.HasSite
             ? "landing at " + Info.Sim.SiteName.Split(" - ")[0] : "no landing site"),
-            left + 170, box.Position.Y + 20, RowClose, Dim);
+            left + 170, box.Position.Y + 20, 12, Dim);
 
         // One pass lays it out and paints what falls inside the box, with the
         // band reserved for the hint so scrolled lines never run under it.
@@ -661,7 +661,7 @@ public partial class OrbitPlannerView : GlobeView
         string hint = Info.Pad.Connected
             ? "sticks / D-pad scroll   LB RB page   A or B back to the planner"
             : "Up / Down / wheel scroll   PgUp PgDn page   C copy the text   R / Esc back to the planner";
-        Text(_overlay, hint, left, box.End.Y - 24, RowClose, Dim);
+        Text(_overlay, hint, left, box.End.Y - 24, 12, Dim);
     }
 
     // Break a line into the words that fit, greedily.
@@ -689,12 +689,12 @@ public partial class OrbitPlannerView : GlobeView
 
         float x = rect.Position.X + 16, xr = rect.End.X - 16, y = 14;
         Text(_overlay, "ORBIT PLANNER", x, y, 20, Edge);
-        Text(_overlay, "flight paused", xr - TextWidth("flight paused", RowClose), y + 6, RowClose, Dim);
+        Text(_overlay, "flight paused", xr - TextWidth("flight paused", 12), y + 6, 12, Dim);
         y += 36;
 
         var craft = sim.Craft;
         var now = Orbit3D.Elements(craft.Pos, craft.Vel, sim.Mu);
-        Text(_overlay, "NOW", x, y, RowClose, CurrentCol);
+        Text(_overlay, "NOW", x, y, 12, CurrentCol);
         y += 18;
         string hi = double.IsFinite(now.Apoapsis) ? Fmt.Dist(now.Apoapsis - MoonFrame.Radius) : "escape";
         Row2("low / high point", Fmt.Dist(now.Periapsis - MoonFrame.Radius) + " / " + hi, TextCol, CurrentCol);
@@ -705,7 +705,7 @@ public partial class OrbitPlannerView : GlobeView
         Row2("crosses equator northbound", Lon(M.Wrap(curNode - sim.SpinAngle)), TextCol, CurrentCol);
         y += 8;
 
-        Text(_overlay, "TARGET  (up / down to choose, left / right to change)", x, y, RowClose, TargetCol);
+        Text(_overlay, "TARGET  (up / down to choose, left / right to change)", x, y, 12, TargetCol);
         y += 20;
 
         string[] labels = { "Height (round orbit)", "Tilt to the equator", "Direction",
@@ -727,20 +727,20 @@ public partial class OrbitPlannerView : GlobeView
             // orbit.
             if (i == 2 && Westward(Target.Inclination) != Westward(curTilt)) col = Warn;
             // Long preset texts drop to the smaller size to fit.
-            int fs = i == RowPreset && val.Length > 30 ? RowClose : 14;
+            int fs = i == RowPreset && val.Length > 30 ? 12 : 14;
             Text(_overlay, val, xr - TextWidth(val, fs), y, fs, col);
             y += 26;
         }
 
         y += 6;
-        Text(_overlay, "LANDING", x, y, RowClose, SiteCol);
+        Text(_overlay, "LANDING", x, y, 12, SiteCol);
         y += 20;
         bool onSite = Row == RowSite;
         if (onSite) _overlay.DrawRect(new Rect2(x - 8, y - 4, 454, 26), Sel, true);
         Text(_overlay, "Landing site", x, y, 14, TextCol);
         string site = sim.HasSite ? sim.SiteName.Split(" - ")[0] : "none";
         if (onSite) site = "<  " + site + "  >";
-        int sitefs = TextWidth(site, 14) > 320 ? RowClose : 14;
+        int sitefs = TextWidth(site, 14) > 320 ? 12 : 14;
         Text(_overlay, site, xr - TextWidth(site, sitefs), y,
             sitefs, sim.HasSite ? SiteCol : Dim);
         y += 26;
@@ -751,7 +751,7 @@ public partial class OrbitPlannerView : GlobeView
             string how = Info.Pad.Connected
                 ? "X or A: land at the crosshair    left / right: Apollo sites, none"
                 : "L / Enter: at the crosshair   click the globe   Del: clear";
-            Text(_overlay, how, x, y - 2, RowClose, Dim);
+            Text(_overlay, how, x, y - 2, 12, Dim);
             y += 18;
         }
         // What the plan pays to set the descent up over the site, and how far
@@ -761,12 +761,12 @@ public partial class OrbitPlannerView : GlobeView
         {
             string align = lb.OverSite ? "orbit passes over it in " + Fmt.Time(lb.Pass.Time - sim.Time)
                 : $"passes {Fmt.Dist(Math.Abs(lb.Pass.Crossrange))} to the side: +{Fmt.N(lb.AlignDv, 0)} m/s to fix";
-            Text(_overlay, align, x, y, RowClose, lb.OverSite ? Dim : Warn);
+            Text(_overlay, align, x, y, 12, lb.OverSite ? Dim : Warn);
             y += 18;
         }
         y += 8;
 
-        Text(_overlay, "BURNS", x, y, RowClose, TransferCol);
+        Text(_overlay, "BURNS", x, y, 12, TransferCol);
         y += 20;
         var p = Plan;
         if (p == null || p.Problem != null)
@@ -785,7 +785,7 @@ public partial class OrbitPlannerView : GlobeView
                 Text(_overlay, dv, xr - TextWidth(dv, 14), y, 14, TextCol);
                 y += 18;
                 Text(_overlay, "    " + s.How + ", in " + Fmt.Time(s.Node.Time - sim.Time),
-                    x, y, RowClose, Dim);
+                    x, y, 12, Dim);
                 y += 20;
             }
             // Without a tanker, say what turning the plane costs per degree at the
@@ -795,14 +795,14 @@ public partial class OrbitPlannerView : GlobeView
                 // Turning a velocity v by one degree costs about v·π/180, the small-angle rate.
                 double ms = turn.VBefore.Length * MoonFrame.Deg;
                 Text(_overlay, "    (turning the plane costs about " + Fmt.N(ms, 0)
-                    + " m/s per degree at that speed)", x, y, RowClose, Dim);
+                    + " m/s per degree at that speed)", x, y, 12, Dim);
                 y += 18;
             }
             y += 4;
             double spare = p.DvAvailable - p.TotalDv;
             Row2("total", Fmt.N(p.TotalDv, 0) + " m/s  over " + Fmt.Time(p.TEnd - sim.Time),
                 TextCol, TextCol);
-            Row2("fuel for", Fmt.N(p.DvAvailable, 0) + " m/s", Dim, Dim, RowClose);
+            Row2("fuel for", Fmt.N(p.DvAvailable, 0) + " m/s", Dim, Dim, 12);
             if (!p.FuelOk)
                 Row2("NOT ENOUGH FUEL for this change", "", Warn, Warn);
             else
@@ -815,19 +815,19 @@ public partial class OrbitPlannerView : GlobeView
                 if (_landing is { HasSite: false }) left += " (anywhere)";
                 // Less spare than the landing needs shows in the warning colour.
                 Color cc = spare < need ? Warn : Dim;
-                Row2("left for the landing", left, cc, cc, RowClose);
+                Row2("left for the landing", left, cc, cc, 12);
             }
             // Fuel beyond the standard tanks makes a heavier LM, so the override
             // is shown with the extra mass it carries.
             if (_fuel.Extra > 0 && sim.Tanker == null)
                 Row2("fuel override (F)", _fuel.Problem != null ? "no: see Load fuel"
-                    : "+" + Fmt.N(_fuel.Extra, 0) + " kg", Warn, Warn, RowClose);
+                    : "+" + Fmt.N(_fuel.Extra, 0) + " kg", Warn, Warn, 12);
 
             // A transfer that dips below the highest terrain is flagged.
             double clear = sim.Heights.MaxHeight + 1000;
             if (p.LowestAltitude < clear)
                 Row2("dips to " + Fmt.Dist(p.LowestAltitude) + ": below the highest mountains",
-                    "", Warn, Warn, RowClose);
+                    "", Warn, Warn, 12);
         }
 
         y += 8;
@@ -838,8 +838,8 @@ public partial class OrbitPlannerView : GlobeView
                 ? $"in {Fmt.Dist(tanker.Elements.A - MoonFrame.Radius)}, {Fmt.N(tanker.Fuel, 0)} kg"
                     + (_stop?.Rendezvous?.Phase is { } phase ? $", catch up in {(int)phase.Laps} lap{(phase.Laps == 1 ? "" : "s")}" : "")
                 : $"docked: {Fmt.N(sim.Craft.Fuel, 0)} of {Fmt.N(sim.FuelFull, 0)} kg";
-            Text(_overlay, "TANKER", x, y, RowClose, TankerCol);
-            Text(_overlay, extra, xr - TextWidth(extra, RowClose), y, RowClose, Dim);
+            Text(_overlay, "TANKER", x, y, 12, TankerCol);
+            Text(_overlay, extra, xr - TextWidth(extra, 12), y, 12, Dim);
             y += 20;
             // What reaching the tanker costs, and what is left for the change and
             // the landing after it.
@@ -849,7 +849,7 @@ public partial class OrbitPlannerView : GlobeView
                 string note = st.Landing == null ? st.Problem
                     : $"to it {Fmt.N(rv.TotalDv, 0)} of {Fmt.N(rv.DvAvailable, 0)} m/s, docked ~{Fmt.Time(rv.DockTime - sim.Time)}; "
                     + $"then {Fmt.N(st.DvAfter, 0)}, landing ~{Fmt.N(st.Landing.Total, 0)}";
-                Row2(note, "", ok ? TextCol : Warn, ok ? TextCol : Warn, RowClose);
+                Row2(note, "", ok ? TextCol : Warn, ok ? TextCol : Warn, 12);
             }
         }
 
@@ -875,7 +875,7 @@ public partial class OrbitPlannerView : GlobeView
             _overlay.DrawRect(r, sel ? Sel : fill, true);
             _overlay.DrawRect(r, sel ? Edge : i == 1 && !blocked
                 ? new Color(TargetCol, 0.7f) : Gfx.Rgb(60, 72, 96), false, 1.2f);
-            int fs = TextWidth(act[i], 14) > r.Size.X - 8 ? RowClose : 14;   // labels too long for their slot drop to the small size
+            int fs = TextWidth(act[i], 14) > r.Size.X - 8 ? 12 : 14;   // labels too long for their slot drop to the small size
             float lx = r.Position.X + (r.Size.X - TextWidth(act[i], fs)) / 2;
             Text(_overlay, act[i], lx, r.Position.Y + (fs == 14 ? 7 : 9), fs,
                 blocked ? Dim : TextCol);
@@ -900,7 +900,7 @@ public partial class OrbitPlannerView : GlobeView
             _ => _missionWhy == null ? "M: the autopilot flies the whole mission" : null,
         };
         if (why != null)
-            Text(_overlay, why, x, y, RowClose, (Row == RowMission && _missionWhy != null)
+            Text(_overlay, why, x, y, 12, (Row == RowMission && _missionWhy != null)
                 || ((Row is RowFly or RowGuide) && adv != null)
                 || (Row is RowFuel && _fuel.Problem != null) || (Row is RowTanker && _tankerWhy != null) ? Warn : Dim);
         // The colour key sits 88 px above the bottom edge, with the control hints under it.
@@ -916,8 +916,8 @@ public partial class OrbitPlannerView : GlobeView
                             : "drag / WASD turn the globe, wheel / + - zoom, Shift = big steps";
         string uf = gamepad ? "A select   X land at crosshair   Start whole mission   Y guide me   B back"
                             : "Enter select  L land  M mission  T tanker  F fuel  R review  G guide  Esc";
-        Text(_overlay, us, x, by, RowClose, Dim);
-        Text(_overlay, uf, x, by + 20, RowClose, Dim);
+        Text(_overlay, us, x, by, 12, Dim);
+        Text(_overlay, uf, x, by + 20, 12, Dim);
 
         // Two labelled values, with the value flush right, and the line height the
         // callers always push the cursor down by.
@@ -931,7 +931,7 @@ public partial class OrbitPlannerView : GlobeView
         void Key(Color col, string s, float kx)
         {
             _overlay.DrawLine(new Vector2(kx, by + 7), new Vector2(kx + 18, by + 7), col, 3);
-            Text(_overlay, s, kx + 24, by, RowClose, Dim);
+            Text(_overlay, s, kx + 24, by, 12, Dim);
         }
     }
 }
