@@ -27,7 +27,7 @@ public sealed class AutoLand3D : Program3D
         _touchdown = new Touchdown3D(sim, holdPosition: false);
         // Only a bound orbit with periapsis above 30 km is flown from orbit; otherwise the ship is
         // already descending.
-        if (el.E < 1.0 && el.Periapsis - Plans.MoonRadius > 30000.0)
+        if (el.E < 1.0 && el.Periapsis - MoonFrame.Radius > 30000.0)
         {
             // The pass search looks a quarter orbit plus a minute ahead.
             var pass = Maneuver3D.NextPass(sim, 0.25 * el.Period + 60);

@@ -30,7 +30,7 @@ public sealed class SitePatch
     /// This is metres per pixel at Ppd pixels per degree. For example, at 512 ppd one pixel is
     /// about 59 m.
     /// </summary>
-    public double PixelMetres => 30323.35042414948 / Ppd;
+    public double PixelMetres => MoonFrame.Radius * MoonFrame.Deg / Ppd;
 
     public SitePatch(string name, int rows, int cols, double latTop, double lonLeft,
                      double ppd, short[] data, double scale)

@@ -103,7 +103,7 @@ public static class CubeSphere
         // m.
         var (s0, t0) = FaceCoords(k, 0.0, 0.5);
         var (s1, t1) = FaceCoords(k, 1.0, 0.5);
-        return Direction(k.Face, s0, t0).DistanceTo(Direction(k.Face, s1, t1)) * 1.7374e6;
+        return Direction(k.Face, s0, t0).DistanceTo(Direction(k.Face, s1, t1)) * MoonFrame.Radius;
     }
 
     public static ChunkMesh Build(ChunkKey k, IHeightSource heights, int n)
@@ -129,7 +129,7 @@ public static class CubeSphere
                 double h = heights.Height(lat, lon, spacing);
                 int idx = row * side + col;
                 height[idx] = h;
-                pos[idx] = dir * (1.7374e6 + h);
+                pos[idx] = dir * (MoonFrame.Radius + h);
                 lonLat[idx] = (lon, lat);
             }
         }
@@ -137,7 +137,7 @@ public static class CubeSphere
         Vec3d centerDir = ChunkCenterDir(k);
         // Positions are stored relative to this point so float precision holds at lunar radius.
         double centerH = HeightSourceExt.Height(heights, centerDir, spacing);
-        Vec3d center = centerDir * (1.7374e6 + centerH);
+        Vec3d center = centerDir * (MoonFrame.Radius + centerH);
         // Skirts hang below the edge by 8% of chunk size plus 5 m to hide cracks where
         // neighbouring levels meet.
         double skirt = 0.08 * size + 5.0;
@@ -256,7 +256,7 @@ public static class CubeSphere
         bool ShouldSplit(ChunkKey k)
         {
             double size = ChunkSize(k);
-            Vec3d center = ChunkCenterDir(k) * 1.7374e6;
+            Vec3d center = ChunkCenterDir(k) * MoonFrame.Radius;
             return camera.DistanceTo(center) < splitFactor * size;
         }
 

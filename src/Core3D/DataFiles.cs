@@ -104,7 +104,7 @@ public sealed class FeatureCatalog
         // Horizon angle from the low sphere plus the angle between low and mean spheres, so
         // features on the mean sphere just past the geometric horizon still count.
         double dip = System.Math.Acos(1.7344e6 / camLen)
-                   + System.Math.Acos(System.Math.Min(1.0, 1.7344e6 / 1.7374e6));
+                   + System.Math.Acos(System.Math.Min(1.0, 1.7344e6 / MoonFrame.Radius));
         return System.Math.Acos(System.Math.Clamp(cam.Dot(dir) / camLen, -1.0, 1.0)) < dip;
     }
 
@@ -118,7 +118,7 @@ public sealed class FeatureCatalog
         var picked = new System.Collections.Generic.List<(LunarFeature, double)>();
         foreach (LunarFeature f in All)
         {
-            Vec3d c = f.Dir * 1.7374e6;
+            Vec3d c = f.Dir * MoonFrame.Radius;
             // Floored at 1 m so a camera on the feature centre cannot divide by zero.
             double dist = System.Math.Max(cam.DistanceTo(c), 1.0);
             double angDia = f.DiameterM / dist;

@@ -97,8 +97,8 @@ public static class FlightData3D
         Vec3d northAtSite = site.Cross(eastAtSite);
         Vec3d pd = pointFixed.Normalized();
         // Angles times mean radius give arc metres along the surface rather than chord distances.
-        double e = System.Math.Atan2(pd.Dot(eastAtSite), pd.Dot(site)) * 1.7374e6;
-        double n = System.Math.Asin(System.Math.Clamp(pd.Dot(northAtSite), -1.0, 1.0)) * 1.7374e6;
+        double e = System.Math.Atan2(pd.Dot(eastAtSite), pd.Dot(site)) * MoonFrame.Radius;
+        double n = System.Math.Asin(System.Math.Clamp(pd.Dot(northAtSite), -1.0, 1.0)) * MoonFrame.Radius;
         return (e, n);
     }
 
@@ -106,7 +106,7 @@ public static class FlightData3D
     public static double SiteBearing(Sim3D sim)
     {
         var (_, east, north) = TrackFrame(sim);
-        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (1.7374e6 + sim.SiteHeight);
+        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
         Vec3d to = siteInertial - sim.Craft.Pos;
         // Measured from track east counter-clockwise: 0 means straight ahead along the track, 90
         // means to its left (track north).
@@ -116,7 +116,7 @@ public static class FlightData3D
     /// <summary>Elevation of the site along the craft's outward direction, degrees.</summary>
     public static double SiteElevation(Sim3D sim)
     {
-        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (1.7374e6 + sim.SiteHeight);
+        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
         Vec3d to = siteInertial - sim.Craft.Pos;
         return System.Math.Asin(System.Math.Clamp(to.Normalized().Dot(sim.LocalUp), -1, 1)) / (System.Math.PI / 180.0);
     }
@@ -124,7 +124,7 @@ public static class FlightData3D
     /// <summary>Straight-line distance to the site.</summary>
     public static double SiteRange(Sim3D sim)
     {
-        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (1.7374e6 + sim.SiteHeight);
+        Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
         return (siteInertial - sim.Craft.Pos).Length;
     }
 

@@ -21,7 +21,7 @@ public sealed class FlybyTarget
     }
 
     /// <summary>The nominal radius of the pass centre: the body, the ground and the approach.</summary>
-    public double PassRadius => 1_737_400.0 + Ground + Altitude;
+    public double PassRadius => MoonFrame.Radius + Ground + Altitude;
 
     /// <summary>The point's direction, in the inertial frame, as a function of time.</summary>
     public System.Func<double, Vec3d> InertialAt(Sim3D sim) => t => MoonSpin.ToInertial(Dir, sim.SpinAngleAt(t));

@@ -24,7 +24,7 @@ public sealed class FlybyProgram : Program3D
         if (el.E >= 1) throw new ProgramRefused("orbit is unbound");
         // Periapsis is measured above the Moon's mean radius; under 3 km the orbit is too low to
         // plan a flyby from.
-        if (el.Periapsis - 1_737_400.0 < 3000) throw new ProgramRefused("too low: get into orbit first");
+        if (el.Periapsis - MoonFrame.Radius < 3000) throw new ProgramRefused("too low: get into orbit first");
         Plan(sim);
     }
 

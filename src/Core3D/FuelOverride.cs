@@ -31,7 +31,7 @@ public static class FuelOverride
     public const double MaxTankFactor = 2;
 
     /// <summary>Surface gravity at the Moon's mean radius from the Moon's <c>GM</c>.</summary>
-    public static double SurfaceGravity(double mu) => mu / (1_737_400.0 * 1_737_400.0);
+    public static double SurfaceGravity(double mu) => mu / (MoonFrame.Radius * MoonFrame.Radius);
 
     /// <summary>Fuel on top of the tanks for an added ΔV: the rocket equation over the empty mass.</summary>
     public static double FuelFor(double dv, double dryMass, double ve) => dryMass * (System.Math.Exp(dv / ve) - 1);

@@ -40,7 +40,7 @@ public static class OrbitSetup
         var craft = setup.Craft;
         // The altitude is taken over the mean lunar radius of 1,737,400 m, so the target is
         // circular and keeps the current orbit's plane.
-        var target = new TargetOrbit(craft.R - 1_737_400, 0, 0).WithNormal(
+        var target = new TargetOrbit(craft.R - MoonFrame.Radius, 0, 0).WithNormal(
             craft.Pos.Cross(craft.Vel).Normalized());
         return new StartOrbit(target, craft.Pos.Normalized(), setup.PlannedArrival);
     }
@@ -183,7 +183,7 @@ public static class OrbitSetup
         int n = Math.Max(1, (int)Math.Ceiling(86_400 / el.Period));
         double at = t + 0.5 * el.Period, last = at + n * el.Period;
         // the moon's spin rate in rad/s, sampled every half degree it turns
-        int steps = Math.Max(2, (int)Math.Ceiling((last - at) * 2.6616995272150692e-6 / (Math.PI / 360)) + 1);
+        int steps = Math.Max(2, (int)Math.Ceiling((last - at) * MoonSpin.Rate / (Math.PI / 360)) + 1);
         // Without spin the pole stays fixed in the moon frame, so one sample at the first pass
         // covers the whole day.
         if (!sim.Spin) steps = 1;
@@ -196,7 +196,7 @@ public static class OrbitSetup
         }
 
         double circ = v.Length;             // dv per radian of plane change
-        const double limit = 2000.0 / 1_737_400;   // 2 km off the track in central angle
+        const double limit = 2000.0 / MoonFrame.Radius;   // 2 km off the track in central angle
 
         for (int row = 0; row < h; row++)
         {
@@ -259,7 +259,7 @@ public sealed class LandingBudget
     /// </summary>
     public static LandingBudget From(Sim3D sim, Vec3d r, Vec3d v, double t)
     {
-        double mu = sim.Mu, rm = 1_737_400;
+        double mu = sim.Mu, rm = MoonFrame.Radius;
         var el = Orbit3D.Elements(r, v, mu);
         var start = new LandingBudget { StartTime = t };
         if (el.E >= 1) return null;
@@ -298,7 +298,7 @@ public sealed class LandingBudget
         // An orbit whose pole points south flies against the moon's spin
         // and pays the site's surface speed on top; one with it, less.
         double spin = sim.Spin && sim.HasSite
-            ? 2.6616995272150692e-6 * rm * Math.Cos(MoonFrame.LatLon(sim.SiteDir).Item1)
+            ? MoonSpin.Rate * rm * Math.Cos(MoonFrame.LatLon(sim.SiteDir).Item1)
             : 0;
         bool layDown = el.H.Y < 0;
         // Example: a periapsis speed of 1,690 m/s with no spin gives 1.08 × 1,690 + 110 ≈ 1,935

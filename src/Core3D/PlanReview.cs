@@ -25,7 +25,7 @@ public static class PlanReview
 
         Craft3D c = sim.Craft;
         double t0 = sim.Time, mu = sim.Mu;
-        double rM = 1.7374e6;
+        double rM = MoonFrame.Radius;
         double ve = c.Params.ExhaustVelocity;
         OrbitElements3D now = Orbit3D.Elements(c.Pos, c.Vel, mu);
         // Delta-v left in the tanks (Tsiolkovsky: dv = ve ln(m / dry)).
@@ -201,7 +201,7 @@ public static class PlanReview
                 line(spot == null
                         ? $"Not a safe spot ({why}), and no clear ground within 100 m: pick another site."
                         : $"Not a safe spot itself ({why}). AUTO-LAND will set down on clear ground "
-                          + $"{Fmt.Dist(((Vec3d)spot - sim.SiteDir).Length * 1.7374e6)} away; flying it yourself, look for a clear patch.",
+                          + $"{Fmt.Dist(((Vec3d)spot - sim.SiteDir).Length * MoonFrame.Radius)} away; flying it yourself, look for a clear patch.",
                     ReviewTone.Warn);
             }
         }
@@ -310,7 +310,7 @@ public static class PlanReview
         head("THE TANKER");
         OrbitElements3D to = tk.Elements;
         line("A tanker with " + Fmt.N(tk.Fuel, 0) + " kg of fuel, in a round orbit at "
-             + Fmt.Dist(to.A - 1.7374e6) + (tk.Here(sim.Time) ? "."
+             + Fmt.Dist(to.A - MoonFrame.Radius) + (tk.Here(sim.Time) ? "."
                  : "; it drops in at mission time " + Fmt.Time(tk.ArriveTime) + "."), ReviewTone.Target, 0);
         if (sim.Docked)
         {
@@ -454,7 +454,7 @@ public static class PlanReview
 
     public static string Shape(OrbitElements3D el)
     {
-        double rM = 1.7374e6;
+        double rM = MoonFrame.Radius;
         if (el.E >= 1) return "an escape path";
         double peri = el.Periapsis - rM, apo = el.Apoapsis - rM;
         // An orbit counts as round when apoapsis and periapsis differ by less than 1 km or 2% of

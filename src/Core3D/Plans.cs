@@ -6,8 +6,6 @@ namespace LunarLander.Core3D;
 /// <summary>Node builders for the autopilot menu (4, 5, 8): refuse rather than plan nonsense.</summary>
 internal static class Plans
 {
-    internal const double MoonRadius = 1737400.0;
-
     public static ManeuverNode3D Circularize(Sim3D sim)
     {
         return Maneuver3D.PlanCircularize(sim)
@@ -21,7 +19,7 @@ internal static class Plans
         if (el.E >= 1.0) throw new ProgramRefused("cannot plan a deorbit from an unbound orbit");
         // Periapsis is measured from the centre, so the moon radius is taken off to compare height
         // above the mean surface.
-        if (el.Periapsis - MoonRadius < 30000.0)
+        if (el.Periapsis - MoonFrame.Radius < 30000.0)
             throw new ProgramRefused("already low: use AUTO-LAND or TOUCHDOWN");
         return Maneuver3D.PlanDeorbit(sim);
     }
@@ -31,7 +29,7 @@ internal static class Plans
         OrbitElements3D el = Orbit3D.Elements(c.Pos, c.Vel, sim.Mu);
         if (el.E >= 1.0) throw new ProgramRefused("orbit is unbound");
         // A plane change needs some room: under 5 km periapsis it is refused.
-        if (el.Periapsis - MoonRadius < 5000.0) throw new ProgramRefused("too low to change the orbit plane");
+        if (el.Periapsis - MoonFrame.Radius < 5000.0) throw new ProgramRefused("too low to change the orbit plane");
         return Maneuver3D.PlaneAlign(sim) ?? throw new ProgramRefused("no pass over the target to align for");
     }
 }

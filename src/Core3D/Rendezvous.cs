@@ -74,11 +74,11 @@ public static class Rendezvous3D
         var el = t.Elements;
         // The target orbit takes an altitude, so the lunar radius of 1,737,400 m comes off the
         // semi-major axis.
-        return new TargetOrbit(el.A - 1_737_400).WithNormal(el.Normal);
+        return new TargetOrbit(el.A - MoonFrame.Radius).WithNormal(el.Normal);
     }
 
     /// <summary>The lowest radius worth flying: 5 km over the highest ground, and at least 15 km up.</summary>
-    public static double Floor(Sim3D sim) => 1_737_400 + Math.Max(sim.Heights.MaxHeight + 5000, 15000);
+    public static double Floor(Sim3D sim) => MoonFrame.Radius + Math.Max(sim.Heights.MaxHeight + 5000, 15000);
 
     /// <summary>The angle from the craft to the tanker about the orbit normal; positive when the tanker
     /// is ahead.</summary>
@@ -99,7 +99,7 @@ public static class Rendezvous3D
         if (why != null) return why;
         if (tg == null) return "no refuel orbit";
         if (tg.Radius < Floor(sim))
-            return $"the refuel orbit is too low (at least {Fmt.Dist(Floor(sim) - 1_737_400)})";
+            return $"the refuel orbit is too low (at least {Fmt.Dist(Floor(sim) - MoonFrame.Radius)})";
 
         var c = sim.Craft;
         var transfer = Transfer3D.Plan(sim, tg, OrbitFit.Precise);
@@ -166,7 +166,7 @@ public static class Rendezvous3D
             // The lowest point on the phasing orbit: the burn radius when it is the periapsis,
             // otherwise 2a − r.
             var reach = Math.Min(phase.R.Length, 2 * Orbit3D.Elements(phase.R, phase.VAfter, sim.Mu).A - phase.R.Length);
-            plan.LowestAltitude = Math.Min(plan.LowestAltitude, reach - 1_737_400);
+            plan.LowestAltitude = Math.Min(plan.LowestAltitude, reach - MoonFrame.Radius);
         }
 
         // Only the Δv after the orbit change is counted here, because mass already has the orbit
@@ -209,7 +209,7 @@ public static class Rendezvous3D
                 // The far apsis of an orbit with the burn point as its near or far end: 2a − r.
                 var rpf = 2 * tAf - rr0;
                 // Rejected when it dips below the terrain floor or goes more than 3000 km up.
-                if (rpf < floorR || rpf - 1_737_400 > 3_000_000) continue;
+                if (rpf < floorR || rpf - MoonFrame.Radius > 3_000_000) continue;
                 // The new velocity is purely horizontal at r, so r is an apsis of the phasing
                 // orbit.
                 var dv1 = normal.Cross(r).Normalized() * Math.Sqrt(mu * (2 / rr0 - 1 / tAf));

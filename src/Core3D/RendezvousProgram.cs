@@ -25,7 +25,7 @@ public sealed class Rendezvous3DProgram : Program3D
         var c = sim.Craft;
         var orb = Orbit3D.Elements(c.Pos, c.Vel, sim.Mu);
         if (orb.E >= 1) throw new ProgramRefused("orbit is unbound");
-        if (orb.Periapsis - 1_737_400 < 3000) throw new ProgramRefused("too low: get into orbit first");
+        if (orb.Periapsis - MoonFrame.Radius < 3000) throw new ProgramRefused("too low: get into orbit first");
 
         // Already close to the tanker: no orbit change is needed.
         if ((c.Pos - tk.Pos).Length <= 5000)
