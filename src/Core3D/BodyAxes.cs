@@ -10,11 +10,6 @@ public readonly record struct BodyAxis(string Plus, string Minus, double Velocit
 /// the ship is moving along it, and the thrust currently pushing along it.</summary>
 public static class BodyAxes
 {
-    /// <summary>
-    /// Force of the translation thrusters, in newtons, to set beside main thrust.
-    /// </summary>
-    private const double TranslateForce = 1780.0;
-
     private static readonly (string Plus, string Minus)[] Names =
     {
         ("right", "left"), ("up", "down"), ("forward", "back"),
@@ -31,7 +26,7 @@ public static class BodyAxes
         // The conjugate attitude turns the world velocity into ship axes.
         Vec3d rel = ship.Att.Conjugate.Rotate(sim.RelativeVelocity); // ship frame
         // Main thrust acts along the ship's up axis.
-        Vec3d force = ship.Translate * TranslateForce + new Vec3d(0, ship.Thrust, 0);
+        Vec3d force = ship.Translate * C.RcsTranslateForce + new Vec3d(0, ship.Thrust, 0);
         var axes = new BodyAxis[3];
         for (int i = 0; i < 3; i++)
             axes[i] = new BodyAxis(Names[i].Plus, Names[i].Minus,

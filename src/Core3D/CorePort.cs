@@ -12,10 +12,10 @@ public readonly record struct DockGeometry(double Range, double Axial, Vec3d Lat
     /// All four limits are inclusive maxima. They are in m/s for speeds, metres for the lateral
     /// offset, and degrees for the angle.
     /// </summary>
-    public bool SpeedOk => Closing <= 0.3;
-    public bool LateralSpeedOk => LateralSpeed <= 0.1;
-    public bool LineOk => Lateral.Length <= 0.3;
-    public bool AngleOk => AngleDeg <= 6;
+    public bool SpeedOk => Closing <= Sim3D.CaptureSpeed;
+    public bool LateralSpeedOk => LateralSpeed <= Sim3D.CaptureLateralSpeed;
+    public bool LineOk => Lateral.Length <= Sim3D.CaptureRadius;
+    public bool AngleOk => AngleDeg <= Sim3D.CaptureAngleDeg;
 }
 
 public sealed class SitePatch

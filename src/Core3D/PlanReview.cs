@@ -168,10 +168,10 @@ public static class PlanReview
         double slope = sim.GroundSlopeAt(sim.SiteDir, 8);
         line($"Site: {sim.SiteName}, {LatLon(lat, lon)}.", ReviewTone.Target);
         line($"The ground there is {Fmt.Dist(Math.Abs(sim.SiteHeight))} {(sim.SiteHeight >= 0 ? "above" : "below")} the mean radius"
-           + $" and slopes {Fmt.F(slope, 1)}°" + (slope > 12
-               ? ": too steep to stand on (over " + Fmt.G(12.0) + "°), pick a flatter spot."
-               : slope > 12 * 0.6 ? ": steep, aim for the flattest patch." : "."),
-            slope > 12 ? ReviewTone.Warn : ReviewTone.Text);
+           + $" and slopes {Fmt.F(slope, 1)}°" + (slope > Sim3D.MaxGroundSlopeDeg
+               ? ": too steep to stand on (over " + Fmt.G(Sim3D.MaxGroundSlopeDeg) + "°), pick a flatter spot."
+               : slope > Sim3D.MaxGroundSlopeDeg * 0.6 ? ": steep, aim for the flattest patch." : "."),
+            slope > Sim3D.MaxGroundSlopeDeg ? ReviewTone.Warn : ReviewTone.Text);
         // Boulders, judged the way the footprint sees them: the footpads are wide apart, so a stone is
         // a hazard only when it stands in the shadow between two of them. AUTO-LAND does not fly down
         // onto one either: it lands just to the side of it.
@@ -181,7 +181,7 @@ public static class PlanReview
             int cleared = 0;
             foreach (Rock r in rocks)
                 if (r.DistanceTo(sim.SiteDir) < 30 && r.Visible > 0.30) cleared++;
-            double tallest = Boulders.TallestWithin(rocks, sim.SiteDir, 5.5);
+            double tallest = Boulders.TallestWithin(rocks, sim.SiteDir, Sim3D.FootprintRadius);
             if (sim.ClearToLand(sim.SiteDir, rocks))
                 line($"{(cleared == 0 ? "No boulders worth the name within 30 m: clear ground."
                     : $"Clear under the LM's footprint; {cleared} boulder{(cleared == 1 ? "" : "s")}"
@@ -195,7 +195,7 @@ public static class PlanReview
                 Vec3d? spot = sim.ClearSpotNear(sim.SiteDir, 100, 3);
                 // Without a boulder over 0.3 m in the 5.5 m footprint radius, the refusal can only
                 // be the slope.
-                string why = tallest > 0.3
+                string why = tallest > Sim3D.HazardRockHeight
                     ? "a boulder " + Fmt.F(tallest, 1) + " m tall under the footprint"
                     : "the ground is too steep for a safe stance";
                 line(spot == null
@@ -342,8 +342,8 @@ public static class PlanReview
                  + " back into the tanker's orbit (the same size of orbit: no more drift).", ReviewTone.Burn, 0);
         }
         line($"{n++}. Approach on the RCS jets along its docking axis, slowing to under 0.1 m/s at contact;"
-             + $" docked around mission time {Fmt.Time(rp.DockTime)}. About {Fmt.N(15, 0)} m/s is kept for it.", ReviewTone.Burn, 0);
-        line($"{n}. Fuel transfer at {Fmt.N(25, 0)} kg/s, then undock and back off.", ReviewTone.Burn, 0);
+             + $" docked around mission time {Fmt.Time(rp.DockTime)}. About {Fmt.N(Rendezvous3D.ApproachBudget, 0)} m/s is kept for it.", ReviewTone.Burn, 0);
+        line($"{n}. Fuel transfer at {Fmt.N(Sim3D.TransferRate, 0)} kg/s, then undock and back off.", ReviewTone.Burn, 0);
         line($"Getting there: {Fmt.N(rp.TotalDv, 0)} of {Fmt.N(rp.DvAvailable, 0)} m/s on board. "
              + $"Afterwards {Fmt.N(stop.FuelAfter, 0)} kg: {Fmt.N(stop.DvAfter, 0)} m/s, "
              + (stop.Landing != null ? "and the landing from its orbit needs about " + Fmt.N(stop.Landing.Total, 0) + "."

@@ -41,7 +41,7 @@ public sealed class RendezvousPlan
     public bool FuelOk => TotalDv <= DvAvailable;
 
     /// <summary>The end of the run plus the time the final approach takes.</summary>
-    public double DockTime => TEnd + 900;
+    public double DockTime => TEnd + Rendezvous3D.ApproachTime;
 }
 
 /// <summary>Rendezvous with a tanker on its own orbit: sending one, planning the run to it (orbit change,
@@ -282,8 +282,8 @@ public static class Rendezvous3D
         }
         var need = (want - g.RelVel) * 0.5;
 
-        // 1780 is the thrust used here to scale an acceleration into a stick fraction.
-        var accel = 1780 / c.Mass;
+        // The translation jets' thrust is used here to scale an acceleration into a stick fraction.
+        var accel = C.RcsTranslateForce / c.Mass;
         // The wanted velocity change is turned into body axes, because the translation jets are
         // fixed to the body.
         var cmd = c.Att.Conjugate.Rotate(need) / accel;

@@ -173,8 +173,8 @@ public sealed class Rendezvous3DProgram : Program3D
                 // Finishes only when the relative drift has been damped below 2 cm/s.
                 if (sep.Length < 0.02) { sim.TranslateCmd = Vec3d.Zero; return true; }
                 var wantAcc = sim.Craft.Att.Conjugate.Rotate(-sep * 0.5);
-                var frac = 1780 / sim.Craft.Mass;
-                var cmd = wantAcc / frac;
+                var accel = C.RcsTranslateForce / sim.Craft.Mass;
+                var cmd = wantAcc / accel;
                 sim.TranslateCmd = new Vec3d(Math.Clamp(cmd.X, -1, 1),
                                           Math.Clamp(cmd.Y, -1, 1),
                                           Math.Clamp(cmd.Z, -1, 1));
@@ -211,7 +211,7 @@ public sealed class Rendezvous3DProgram : Program3D
                               : sim.Dock().Range is var range && range > 200 ? sim.Time + (range - 150) / 2.5
                                                                              : sim.Time
                             : null,
-        "refuelling"   => sim.Transferring ? sim.Time + (sim.FuelFull - sim.Craft.Fuel) / 25 : sim.Time,
+        "refuelling"   => sim.Transferring ? sim.Time + (sim.FuelFull - sim.Craft.Fuel) / Sim3D.TransferRate : sim.Time,
         _              => sim.Time,
     };
 }

@@ -102,7 +102,7 @@ public sealed class Sim3D
     }
 
     public Sim3D(IHeightSource heights, int site = 0, string scenario = "orbit", bool spin = true,
-                 double mu = 4.9048695e12, double extraFuel = 0)
+                 double mu = C.MoonGM, double extraFuel = 0)
         : this(heights, LandingSites.Apollo[site].Name, LandingSites.Apollo[site].Lat,
                LandingSites.Apollo[site].Lon,
                scenario: scenario, spin: spin, mu: mu, extraFuel: extraFuel)
@@ -119,7 +119,7 @@ public sealed class Sim3D
     // named site (DEM height under it) with a reset. SiteDir is set BEFORE the first reset,
     // because Reset() places the start relative to the site.
     public Sim3D(IHeightSource heights, string siteName, double latDeg, double lonDeg,
-                 string scenario = "orbit", bool spin = true, double mu = 4.9048695e12,
+                 string scenario = "orbit", bool spin = true, double mu = C.MoonGM,
                  double extraFuel = 0)
     {
         ExtraFuel = Math.Max(0, extraFuel);
@@ -513,7 +513,7 @@ public sealed class Sim3D
     /// Altitude above the terrain height straight below, minus the landing gear's ~3.3 m from the
     /// CoG to the footpads.
     /// </summary>
-    public double AltitudeTerrain() => Craft.R - MoonFrame.Radius - GroundHeight(Craft.Pos) - 3.3;
+    public double AltitudeTerrain() => Craft.R - MoonFrame.Radius - GroundHeight(Craft.Pos) - C.FootpadDrop;
 
     /// <summary>Velocity relative to the rotating surface beneath it (the flight instruments' "surface" frame).</summary>
     public Vec3d RelativeVelocity => Craft.Vel - SurfaceVelocity(Craft.Pos);
@@ -647,7 +647,7 @@ public sealed class Sim3D
         if (Paused || Status != FlightStatus.Flying) return;
         // Frame time is clamped to [0, 0.1] s so a stall or a negative delta cannot produce a huge
         // step count.
-        realDt = Math.Min(Math.Max(realDt, 0), 0.1);
+        realDt = Math.Min(Math.Max(realDt, 0), C.MaxFrameDt);
         EnforceWarpLimits();
         Accumulator += realDt * Warp;                                   // warp: more scaled seconds, not more steps
 
@@ -655,7 +655,7 @@ public sealed class Sim3D
         if (steps <= 0) { LastFrameSteps = 0; return; }
         // At more than 2400 steps in a frame, the coast is propagated in closed form. If that is
         // not possible, time beyond 2400 steps is discarded.
-        if (steps > 2400 && CanCoastAnalytically())
+        if (steps > C.MaxStepsPerFrame && CanCoastAnalytically())
         {
             Accumulator -= steps * C.PhysicsDt;
             AnalyticCoast(steps * C.PhysicsDt);
@@ -663,7 +663,7 @@ public sealed class Sim3D
             LastFrameSteps = steps;
             return;
         }
-        if (steps > 2400) { steps = 2400; Accumulator = 0; } // the excess is dropped
+        if (steps > C.MaxStepsPerFrame) { steps = C.MaxStepsPerFrame; Accumulator = 0; } // the excess is dropped
         else { Accumulator -= steps * C.PhysicsDt; }
         LastFrameMode = "steps";
         LastFrameSteps = steps;
@@ -877,8 +877,8 @@ public sealed class Sim3D
             // The underside's allowed height is the lower of the two footprint planes plus the
             // point's height above the pads, with the CoG 3.3 m above the pads. The first nine
             // points are the engine bell and get 0.3 m of crush allowance.
-            double surf = Math.Min(ground.At(pu, pv), rock.At(pu, pv)) + (a.Y + 3.3)
-                + (engine ? 0.3 : 0);
+            double surf = Math.Min(ground.At(pu, pv), rock.At(pu, pv)) + (a.Y + C.FootpadDrop)
+                + (engine ? BellCrush : 0);
             double gh = GroundHeight(p);
             double contact = ContactHeight(p, rocks);
             double pen = contact - surf;
