@@ -120,14 +120,14 @@ public sealed class AutoLand3D : Program3D
             Autopilot3DInfo.Steer(sim, BrakeDirection(sim, 1.0), -sim.LocalUp);
             if (sim.Time >= _nextCheck)
             {
-                (string mk, double miss, _) = Guidance3D.BrakingRangeError(sim, 1.0);
+                (string code, double miss, _) = Guidance3D.BrakingRangeError(sim, 1.0);
                 _err = miss;
                 _errTime = sim.Time;
                 double ti = TimeToIgnition(sim)!.Value;
                 // The recheck interval shrinks with the ignition time, 10% of it, kept between
                 // 0.25 s and 60 s.
                 _nextCheck = sim.Time + Math.Max(0.25, Math.Min(60, 0.1 * ti));
-                if (mk == "crash" || miss <= BrakeLead) { Phase = "braking"; _nextCheck = sim.Time; }
+                if (code == "crash" || miss <= BrakeLead) { Phase = "braking"; _nextCheck = sim.Time; }
             }
             return false;
         }
@@ -135,12 +135,12 @@ public sealed class AutoLand3D : Program3D
         {
             if (sim.Time >= _nextCheck)
             {
-                (string mk, double miss, _) = Guidance3D.BrakingRangeError(sim, 1.0);
+                (string code, double miss, _) = Guidance3D.BrakingRangeError(sim, 1.0);
                 _err = miss;
                 _errTime = sim.Time;
                 // With more than 600 m to spare, braking eases to 75% throttle so the stop is not
                 // too short.
-                _trim = mk == "ok" && miss > 600 ? 0.75 : 1.0;
+                _trim = code == "ok" && miss > 600 ? 0.75 : 1.0;
                 _nextCheck = sim.Time + 1.0;
             }
             double err = Autopilot3DInfo.Steer(sim, BrakeDirection(sim, _trim), -sim.LocalUp);

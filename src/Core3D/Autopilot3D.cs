@@ -146,10 +146,10 @@ public sealed class Autopilot3D : IController3D
         }
         // Warp waits until rotation has settled below half a degree per second.
         if (sim.Craft.Rate.Length > 0.5 * Math.PI / 180) { sim.WarpIndex = 0; return; }
-        double dt_ = wait.Value - sim.Time;
+        double toGo = wait.Value - sim.Time;
         int w = 0;
         for (int i = 0; i < C.TimeWarpLevels.Length; i++)
-            if (dt_ / C.TimeWarpLevels[i] >= 5) w = i;
+            if (toGo / C.TimeWarpLevels[i] >= 5) w = i;
         // Warp is allowed only above the altitude limit.
         if (w != 0 && !sim.QuickAltitudeAboveLimit()) w = 0;
         sim.WarpIndex = w;

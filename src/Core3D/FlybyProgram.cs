@@ -89,8 +89,8 @@ public sealed class FlybyProgram : Program3D
         sim.Throttle = 0;
         // The aim point is the target direction now, scaled to the pass radius, taken from the
         // craft's position.
-        Vec3d tgFixed = _tg.InertialAt(sim).Invoke(sim.Time) * _tg.PassRadius - sim.Craft.Pos;
-        Autopilot3DInfo.Steer(sim, sim.LocalUp, tgFixed);
+        Vec3d toTarget = _tg.InertialAt(sim).Invoke(sim.Time) * _tg.PassRadius - sim.Craft.Pos;
+        Autopilot3DInfo.Steer(sim, sim.LocalUp, toTarget);
         // The program ends a minute after the closest approach.
         return sim.Time > _pass.Time + 60;
     }

@@ -68,11 +68,11 @@ public static class Maneuver3D
         var p = c.Params;
         if (dv <= 0) return 0;
         double flowRate = throttle * p.MaxThrust / p.ExhaustVelocity;
-        double masse = c.Mass * Math.Exp(-dv / p.ExhaustVelocity);
+        double massAfter = c.Mass * Math.Exp(-dv / p.ExhaustVelocity);
         // The mass the rocket equation spends is checked against fuel on board; infinity means it
         // cannot be done.
-        if (c.Mass - masse > c.Fuel) return double.PositiveInfinity;   // the burn outlasts the fuel
-        return (c.Mass - masse) / flowRate;
+        if (c.Mass - massAfter > c.Fuel) return double.PositiveInfinity;   // the burn outlasts the fuel
+        return (c.Mass - massAfter) / flowRate;
     }
 
     public static double AngleAlong(Vec3d r, Vec3d v, Vec3d target)
@@ -92,8 +92,8 @@ public static class Maneuver3D
         var (pos, vel) = StateAt(sim, sim.Time + tRel);
         double r = pos.Length;
         // Vis-viva for an ellipse with apsides r and otherRadius, giving the speed needed at r.
-        double vehicle = Math.Sqrt(2 * sim.Mu * otherRadius / (r * (r + otherRadius)));
-        return new ManeuverNode3D(sim.Time + tRel, vehicle - vel.Length, 0, 0);
+        double speed = Math.Sqrt(2 * sim.Mu * otherRadius / (r * (r + otherRadius)));
+        return new ManeuverNode3D(sim.Time + tRel, speed - vel.Length, 0, 0);
     }
 
     /// <summary>circularise at the sooner apsis, at apoapsis when periapsis comes too close to the ground.

@@ -140,19 +140,19 @@ public static class OrbitSetup
             var (r0, v0) = Maneuver3D.StateAt(sim, t);
             var site = sim.SiteInertialAt(at);
             var hPlane = r0.Cross(v0).Normalized();
-            var fixedPlane = r0.Cross(site).Normalized();
+            var sitePlane = r0.Cross(site).Normalized();
             // The plane through the craft and the site is turned to share the orbit's sense, so
             // the burn tilts the orbit rather than reversing its direction of travel.
-            if (fixedPlane.Dot(hPlane) < 0) fixedPlane = -fixedPlane;
+            if (sitePlane.Dot(hPlane) < 0) sitePlane = -sitePlane;
             var rHat = r0.Normalized();
             double vr = v0.Dot(rHat);
             double vt = (v0 - rHat * vr).Length;
             // The new velocity keeps the radial part and the horizontal speed and only turns the
             // horizontal part into the new plane, so the burn changes the plane and not the
             // orbit's size.
-            var d = rHat * vr + fixedPlane.Cross(rHat) * vt - v0;
-            var (pro, hPut, rad) = Maneuver3D.BurnFrame(r0, v0);
-            node = new ManeuverNode3D(t, d.Dot(pro), d.Dot(hPut), d.Dot(rad));
+            var d = rHat * vr + sitePlane.Cross(rHat) * vt - v0;
+            var (pro, normal, rad) = Maneuver3D.BurnFrame(r0, v0);
+            node = new ManeuverNode3D(t, d.Dot(pro), d.Dot(normal), d.Dot(rad));
             var next = Maneuver3D.ClosestPass(sim, r0, v0 + d, t,
                 at - 0.1 * el.Period, at + 0.1 * el.Period);
             // Iteration stops once the corrected pass moves by less than 10 ms; otherwise it runs
@@ -261,9 +261,9 @@ public sealed class LandingBudget
     {
         double mu = sim.Mu, rm = MoonFrame.Radius;
         var el = Orbit3D.Elements(r, v, mu);
-        var start = new LandingBudget { StartTime = t };
+        var budget = new LandingBudget { StartTime = t };
         if (el.E >= 1) return null;
-        start.HasSite = sim.HasSite;
+        budget.HasSite = sim.HasSite;
         double siteH = sim.HasSite ? sim.SiteHeight : 0;
         // The periapsis the deorbit burn aims for, 15 km above the site.
         double rPe = rm + siteH + 15_000, rApo = el.Apoapsis;
@@ -275,7 +275,7 @@ public sealed class LandingBudget
         // Within 2 km of the standoff counts as already there, which avoids a tiny deorbit burn.
         if (rRing <= rPe + 2000)
         {
-            start.NoDeorbit = true;
+            budget.NoDeorbit = true;
             // The periapsis used is floored at 1 km above the site so the descent speed is never
             // taken from below the surface.
             rPe = Math.Max(rRing, rm + siteH + 1000);
@@ -289,9 +289,9 @@ public sealed class LandingBudget
             double vApo = Math.Sqrt(mu * (2 / rApo - 1 / el.A));
             // Example: from a 100 km circular orbit the transfer down to 15 km above a zero-height
             // site costs roughly 20 m/s at apoapsis.
-            start.DeorbitDv = vApo - Math.Sqrt(mu * (2 / rApo - 1 / aT));
+            budget.DeorbitDv = vApo - Math.Sqrt(mu * (2 / rApo - 1 / aT));
         }
-        start.PeriapsisAlt = rPe - rm;
+        budget.PeriapsisAlt = rPe - rm;
 
         // The descent's cost is set by its periapsis speed.
         double vPe = Math.Sqrt(mu * (2 / rPe - 1 / aT));
@@ -300,16 +300,16 @@ public sealed class LandingBudget
         double spin = sim.Spin && sim.HasSite
             ? MoonSpin.Rate * rm * Math.Cos(MoonFrame.LatLon(sim.SiteDir).Item1)
             : 0;
-        bool layDown = el.H.Y < 0;
+        bool retrograde = el.H.Y < 0;
         // Example: a periapsis speed of 1,690 m/s with no spin gives 1.08 × 1,690 + 110 ≈ 1,935
         // m/s.
-        start.DescentDv = Descent(vPe + (layDown ? spin : -spin));
-        if (!sim.HasSite) return start;
+        budget.DescentDv = Descent(vPe + (retrograde ? spin : -spin));
+        if (!sim.HasSite) return budget;
 
         // The passes are scanned from half a transfer orbit and the 250 km
         // lead (if there is a deorbit) plus 60 s on, one orbit at a time, over a day.
         double hoh = Math.PI * Math.Sqrt(aT * aT * aT / mu);
-        double minT0 = t + (start.NoDeorbit ? 60 : hoh + 250_000 / vPe + 60), per = el.Period;
+        double minT0 = t + (budget.NoDeorbit ? 60 : hoh + 250_000 / vPe + 60), per = el.Period;
         int bestN = Math.Max(1, (int)Math.Ceiling(86_400 / per));
         SitePass best = default;
         int bestOrbit = -1;
@@ -326,18 +326,18 @@ public sealed class LandingBudget
             // the plan lands on.
             if (Math.Abs(pass.Crossrange) < AlignedCross) break;
         }
-        start.Pass = best;
-        start.PassOrbit = bestOrbit;
-        start.OverSite = Math.Abs(best.Crossrange) < AlignedCross;
-        if (!start.OverSite)
-            start.AlignDv = v.Length * Math.Abs(best.Crossrange) / rm;
+        budget.Pass = best;
+        budget.PassOrbit = bestOrbit;
+        budget.OverSite = Math.Abs(best.Crossrange) < AlignedCross;
+        if (!budget.OverSite)
+            budget.AlignDv = v.Length * Math.Abs(best.Crossrange) / rm;
 
         // The deorbit burn falls half a transfer orbit plus 250 km of
         // travel at periapsis speed before the pass; touchdown is taken
         // as 200 s after it.
-        start.DeorbitTime = start.NoDeorbit ? best.Time : best.Time - hoh - 250_000 / vPe;
-        start.TouchdownTime = best.Time + 200;
-        return start;
+        budget.DeorbitTime = budget.NoDeorbit ? best.Time : best.Time - hoh - 250_000 / vPe;
+        budget.TouchdownTime = best.Time + 200;
+        return budget;
     }
 
     /// <summary>How close to the site a pass must come to count as over it.</summary>

@@ -247,11 +247,11 @@ public static class PlanReview
         else
         {
             // Feature name when the catalogue has one here, else latitude-longitude (Where).
-            var site = Orbit3D.Kepler(here, hereV, b.DeorbitTime - tEnd, mu, 1e-10, 60).Item1;
-            Vec3d siteFixed = MoonSpin.ToFixed(site, sim.SpinAngleAt(b.DeorbitTime));
+            var burnAt = Orbit3D.Kepler(here, hereV, b.DeorbitTime - tEnd, mu, 1e-10, 60).Item1;
+            Vec3d burnFixed = MoonSpin.ToFixed(burnAt, sim.SpinAngleAt(b.DeorbitTime));
             // mission time, never "in 202 min" (Duration is for gaps between two instants).
             line($"{n++}. Deorbit: {Fmt.N(b.DeorbitDv, 1)} m/s retrograde"
-               + $" at mission time {Fmt.Time(b.DeorbitTime)}, {Over(siteFixed, catalog)}, half a"
+               + $" at mission time {Fmt.Time(b.DeorbitTime)}, {Over(burnFixed, catalog)}, half a"
                + $" lap before the site. It drops the far side to {Fmt.Dist(15000)}"
                + $" above the site, {Fmt.Dist(250000)}"
                + $" before it. DEORBIT (program 5) plans and flies it.", ReviewTone.Burn);
@@ -432,9 +432,9 @@ public static class PlanReview
     /// own tangent frame, so N is north the way it is printed everywhere): 3 km NW of Tycho.</summary>
     private static string Compass(Vec3d from, Vec3d to)
     {
-        var (smEast, smNorth) = MoonFrame.Tangents(from);
+        var (east, north) = MoonFrame.Tangents(from);
         var v = to - from;
-        double bearing = M.Mod(Math.Atan2(v.Dot(smEast), v.Dot(smNorth)) / Deg, 360);
+        double bearing = M.Mod(Math.Atan2(v.Dot(east), v.Dot(north)) / Deg, 360);
         string[] points = ["N", "NE", "E", "SE", "S", "SW", "W", "NW"];
         // The bearing is rounded to the nearest 45° sector, and % 8 folds the top sector back onto
         // N. For example, 350° gives 7.78, which rounds to 8 and becomes index 0, "N".

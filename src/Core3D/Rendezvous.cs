@@ -205,22 +205,22 @@ public static class Rendezvous3D
                 var need = period * (1 + turns / (2 * Math.PI * lap));
                 if (need <= 0) continue;
                 // The semi-major axis for that period, from Kepler's third law.
-                var tAf = Math.Cbrt(mu * Math.Pow(need / (2 * Math.PI), 2));
+                var a = Math.Cbrt(mu * Math.Pow(need / (2 * Math.PI), 2));
                 // The far apsis of an orbit with the burn point as its near or far end: 2a − r.
-                var rpf = 2 * tAf - rr0;
+                var rpf = 2 * a - rr0;
                 // Rejected when it dips below the terrain floor or goes more than 3000 km up.
                 if (rpf < floorR || rpf - MoonFrame.Radius > 3_000_000) continue;
                 // The new velocity is purely horizontal at r, so r is an apsis of the phasing
                 // orbit.
-                var dv1 = normal.Cross(r).Normalized() * Math.Sqrt(mu * (2 / rr0 - 1 / tAf));
-                var b = Make(TransferKind.Phase, t, r, v, dv1, Math.Abs(rpf - rr0), lap);
+                var v1 = normal.Cross(r).Normalized() * Math.Sqrt(mu * (2 / rr0 - 1 / a));
+                var b = Make(TransferKind.Phase, t, r, v, v1, Math.Abs(rpf - rr0), lap);
 
                 // Back onto the tanker's orbit after the laps.
                 var t0 = t + lap * need;
-                var (endR, endV) = Orbit3D.Kepler(r, dv1, lap * need, mu);
-                var dv2 = normal.Cross(endR).Normalized()
+                var (endR, endV) = Orbit3D.Kepler(r, v1, lap * need, mu);
+                var v2 = normal.Cross(endR).Normalized()
                           * Math.Sqrt(mu * (2 / endR.Length - 1 / tr));
-                var e = Make(TransferKind.PhaseEnd, t0, endR, endV, dv2, 0, lap);
+                var e = Make(TransferKind.PhaseEnd, t0, endR, endV, v2, 0, lap);
 
                 // The first lap count that fits is taken for each direction, and the second
                 // direction replaces it only if it is cheaper.
@@ -236,11 +236,11 @@ public static class Rendezvous3D
     internal static TransferStep Make(TransferKind kind, double time, Vec3d r, Vec3d vBefore, Vec3d vAfter, double amount, double laps)
     {
         var dvV = vAfter - vBefore;
-        var (prog, rad, dNorm) = Maneuver3D.BurnFrame(r, vBefore);
+        var (pro, normal, radial) = Maneuver3D.BurnFrame(r, vBefore);
         return new TransferStep
         {
             Kind = kind,
-            Node = new ManeuverNode3D(time, dvV.Dot(prog), dvV.Dot(rad), dvV.Dot(dNorm)),
+            Node = new ManeuverNode3D(time, dvV.Dot(pro), dvV.Dot(normal), dvV.Dot(radial)),
             Dv = dvV.Length, R = r, VBefore = vBefore, VAfter = vAfter, Amount = amount, Laps = laps,
         };
     }

@@ -118,14 +118,14 @@ public sealed class Rendezvous3DProgram : Program3D
             var (r, v) = Orbit3D.Kepler(c.Pos, c.Vel, tEnd - sim.Time, sim.Mu);
             var (tr, tv) = tk.StateAt(tEnd);
             // At the end of the laps, burn onto the tanker's orbit from where the craft actually is.
-            var up = tr.Cross(tv);
-            var hold = up.Normalized();
+            var h = tr.Cross(tv);
+            var pole = h.Normalized();
             var a = Orbit3D.Elements(tr, tv, sim.Mu).A;
             // The closing burn is re-planned from the real predicted state onto the tanker's
             // orbit: horizontal at the vis-viva speed for its semi-major axis.
-            var want = hold.Cross(r).Normalized() * Math.Sqrt(sim.Mu * (2 / r.Length - 1 / a));
-            var (p, radial, n) = Maneuver3D.BurnFrame(r, v);
-            var burn = new ManeuverNode3D(tEnd, (want - v).Dot(p), (want - v).Dot(radial), (want - v).Dot(n));
+            var want = pole.Cross(r).Normalized() * Math.Sqrt(sim.Mu * (2 / r.Length - 1 / a));
+            var (pro, normal, radial) = Maneuver3D.BurnFrame(r, v);
+            var burn = new ManeuverNode3D(tEnd, (want - v).Dot(pro), (want - v).Dot(normal), (want - v).Dot(radial));
             _node = new ExecuteNode3D(sim, burn);
             _end = null;
             return false;
@@ -162,14 +162,14 @@ public sealed class Rendezvous3DProgram : Program3D
             return false;
 
         case "backing off":
-            var team = sim.Dock();
+            var geometry = sim.Dock();
             // Point the port away from the tanker and only release when the separation rate dies.
             Autopilot3DInfo.Steer(sim, -tk.PortAxis, tk.Att.BodyZ);
             // Within 40 m, pushes along body −Y at full thrust until it is opening at 0.3 m/s.
-            if (team.Range < 40) sim.TranslateCmd = new Vec3d(0, team.Closing > -0.3 ? -1 : 0, 0);
+            if (geometry.Range < 40) sim.TranslateCmd = new Vec3d(0, geometry.Closing > -0.3 ? -1 : 0, 0);
             else
             {
-                var sep = team.RelVel;
+                var sep = geometry.RelVel;
                 // Finishes only when the relative drift has been damped below 2 cm/s.
                 if (sep.Length < 0.02) { sim.TranslateCmd = Vec3d.Zero; return true; }
                 var wantAcc = sim.Craft.Att.Conjugate.Rotate(-sep * 0.5);

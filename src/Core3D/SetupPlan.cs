@@ -7,8 +7,8 @@ public sealed record StartOrbit(TargetOrbit Orbit, Vec3d Dir, double LightTime =
     {
         get
         {
-            var hh = Orbit.Normal;
-            var d = Dir - hh * Dir.Dot(hh);
+            var n = Orbit.Normal;
+            var d = Dir - n * Dir.Dot(n);
             // when Dir lies along the normal its projection is zero, so the node direction is used
             // instead
             return d.LengthSquared > 1e-12 ? d.Normalized() : Orbit.NodeDir;

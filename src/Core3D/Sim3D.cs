@@ -194,7 +194,7 @@ public sealed class Sim3D
         var d0 = dirFixed.Normalized();
         // The rock search covers maxDist plus the footprint radius, so the farthest candidates
         // still see every rock that could reach their footprint.
-        var rock = RocksNear(d0, maxDist + FootprintRadius);
+        var rocks = RocksNear(d0, maxDist + FootprintRadius);
         var (a, c) = MoonFrame.Tangents(d0);
         int n = (int)Math.Ceiling(maxDist / step);
         var cands = new List<(double Dist, int I, int J)>();
@@ -213,7 +213,7 @@ public sealed class Sim3D
             // Tangent-plane offset in meters divided by the radius, then normalized back onto the
             // sphere. This is accurate for offsets much smaller than the Moon.
             var p = (d0 + (a * (i * step) + c * (j * step)) / MoonFrame.Radius).Normalized();
-            if (ClearToLand(p, rock)) return p;
+            if (ClearToLand(p, rocks)) return p;
         }
         return null;
     }
@@ -370,9 +370,9 @@ public sealed class Sim3D
         // the site now.
         double tArr = arrive ? 0 : PlannedArrival;
         var siteArrInertial = SiteInertialAt(tArr);
-        var siteArrStartFrame = MoonSpin.ToInertial(
+        var siteArrEast = MoonSpin.ToInertial(
             MoonFrame.Tangents(SiteDir).East, SpinAngleAt(tArr));
-        var siteArrWest = -siteArrStartFrame;
+        var siteArrWest = -siteArrEast;
         double groundAngle = -ang;
         // Rotating the arrival site backwards by ang in the plane of site and west gives the
         // start. The derivative of the same rotation gives the prograde direction at that point.
@@ -385,8 +385,8 @@ public sealed class Sim3D
         {
             // The final approach needs the ground under the start point, so the radius is only
             // known after the start direction is fixed.
-            double rockHeight = Heights.Height(MoonSpin.ToFixed(startInertial, SpinAngleAt(0)));
-            radius = groundRadius + rockHeight + 1500;
+            double groundHeight = Heights.Height(MoonSpin.ToFixed(startInertial, SpinAngleAt(0)));
+            radius = groundRadius + groundHeight + 1500;
         }
 
         Vec3d pos = startInertial * radius;
@@ -412,7 +412,7 @@ public sealed class Sim3D
 
         // The Sun in the inertial frame: 12° from the site's east direction toward the site.
         double sunAngle = Math.PI / 15;
-        SunInertial = (siteArrStartFrame * Math.Cos(sunAngle) + siteArrInertial * Math.Sin(sunAngle)).Normalized();
+        SunInertial = (siteArrEast * Math.Cos(sunAngle) + siteArrInertial * Math.Sin(sunAngle)).Normalized();
     }
 
     /// <summary>
@@ -437,10 +437,10 @@ public sealed class Sim3D
         StartMass = Craft.Mass;
         PlannedArrival = Start!.LightTime;
         var siteArrInertial = SiteInertialAt(Start!.LightTime);
-        var groundArrInertial = MoonSpin.ToInertial(
+        var siteArrEast = MoonSpin.ToInertial(
             MoonFrame.Tangents(SiteDir).East, SpinAngleAt(Start!.LightTime));
         double sunAngle = Math.PI / 15;
-        SunInertial = (groundArrInertial * Math.Cos(sunAngle) + siteArrInertial * Math.Sin(sunAngle)).Normalized();
+        SunInertial = (siteArrEast * Math.Cos(sunAngle) + siteArrInertial * Math.Sin(sunAngle)).Normalized();
     }
 
     /// <summary>
