@@ -65,11 +65,11 @@ public sealed class Mission3D : Program3D
     {
         Number = 11;              // the full mission
 
-        if (!sim.HasSite) throw new LunarLander.Core.ProgramRefused("no landing site (set one in the planner, U)");
+        if (!sim.HasSite) throw new ProgramRefused("no landing site (set one in the planner, U)");
         var craft = sim.Craft;
         if (Orbit3D.Elements(craft.Pos, craft.Vel, sim.Mu).E >= 1)
-            throw new LunarLander.Core.ProgramRefused("orbit is unbound");
-        if (sim.Docked) throw new LunarLander.Core.ProgramRefused("docked: let the tanks fill, then undock");
+            throw new ProgramRefused("orbit is unbound");
+        if (sim.Docked) throw new ProgramRefused("docked: let the tanks fill, then undock");
 
         // a tanker with fuel comes first, then a planned burn, else the orbit change to the target orbit
         var tank = sim.Tanker;
@@ -78,7 +78,7 @@ public sealed class Mission3D : Program3D
         if (tank != null && tank.Fuel > 0)
         {
             var stop = PlanTankerStop(sim);
-            if (stop.Problem != null) throw new LunarLander.Core.ProgramRefused("via the tanker: " + stop.Problem);
+            if (stop.Problem != null) throw new ProgramRefused("via the tanker: " + stop.Problem);
             ViaTanker = true;
             // the target set here is the tanker's orbit, not the one passed in, and the tg
             // argument is left unused
@@ -89,11 +89,11 @@ public sealed class Mission3D : Program3D
         }
         if (burn != null)
         {
-            var setup = LunarLander.Core3D.OrbitSetup.Plan(sim, burn);
-            if (setup.Problem != null) throw new LunarLander.Core.ProgramRefused(setup.Problem);
-            if (setup.Landing == null) throw new LunarLander.Core.ProgramRefused("no landing from the orbit after the burn");
+            var setup = OrbitSetup.Plan(sim, burn);
+            if (setup.Problem != null) throw new ProgramRefused(setup.Problem);
+            if (setup.Landing == null) throw new ProgramRefused("no landing from the orbit after the burn");
             if (!setup.FuelOk)
-                throw new LunarLander.Core.ProgramRefused(
+                throw new ProgramRefused(
                     $"not enough fuel for the burn and the landing (about {Fmt.N(setup.BurnDv + setup.Landing.Total, 0)} of {Fmt.N(setup.DvOnBoard, 0)} m/s)");
             _burn = new ExecuteNode3D(sim, burn);
             Phase = "burn";
@@ -111,32 +111,29 @@ public sealed class Mission3D : Program3D
         {
             // the transfer to the target orbit, unless already in it
             var tr = Transfer3D.Plan(sim, tg, false);
-            if (tr.Problem != null) throw new LunarLander.Core.ProgramRefused(tr.Problem);
+            if (tr.Problem != null) throw new ProgramRefused(tr.Problem);
             if (!tr.Done)
             {
                 // the height floor applies only when a transfer is needed, so staying in a lower
                 // orbit is still allowed
                 if (tg.Altitude < MinAltitude)
-                    throw new LunarLander.Core.ProgramRefused("for the whole mission pick an orbit of "
+                    throw new ProgramRefused("for the whole mission pick an orbit of "
                         + Fmt.Dist(MinAltitude) + " or more");
                 transfer = tr.TotalDv;
-                var rEnd = tr.REnd;
-                var vEnd = tr.VEnd;
-                var tEnd = tr.TEnd;
                 // the descent budget is worked from the state where the transfer ends, not from
                 // where the craft is now
-                gv = vEnd; gr = rEnd; gt = tEnd;
+                gv = tr.VEnd; gr = tr.REnd; gt = tr.TEnd;
             }
         }
 
         // what the descent needs from that orbit, and what the fuel has to cover
         var budget = LandingBudget.From(sim, gr, gv, gt)
-            ?? throw new LunarLander.Core.ProgramRefused("no landing from this orbit");
+            ?? throw new ProgramRefused("no landing from this orbit");
         // the transfer and the landing together must fit in the fuel on board, with nothing kept
         // in reserve here
         double need = transfer + budget.Total;
         if (need > avail)
-            throw new LunarLander.Core.ProgramRefused(
+            throw new ProgramRefused(
                 $"not enough fuel for the whole mission (about {Fmt.N(need, 0)} of {Fmt.N(avail, 0)} m/s); send a tanker (T in the planner) or load more with the fuel override (F)");
 
         _tg = tg;

@@ -162,9 +162,8 @@ public sealed class Sim3D
     public double GroundSlopeAt(Vec3d dirFixed, double span = 8)
     {
         var (a, c) = MoonFrame.Tangents(dirFixed);
-        double rad = MoonFrame.Radius;
         // Turns the span in meters into an offset on the unit sphere. Small-angle approximation.
-        double d = span / rad;
+        double d = span / MoonFrame.Radius;
         double H(Vec3d off) => Heights.Height((dirFixed + off * d).Normalized());
         // Central differences across 2·span. For example, a 1 m rise over 16 m gives a gradient of
         // 0.0625, which is about 3.6°.
@@ -323,9 +322,8 @@ public sealed class Sim3D
         double radialSpeed;         // its outward radial speed (m/s)
         double heading;             // attitude tilt (deg)
 
-        string scenario = Scenario;
         bool arrive = false;
-        switch (scenario)
+        switch (Scenario)
         {
             case "orbit":
             case "custom":
