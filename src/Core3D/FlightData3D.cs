@@ -61,7 +61,7 @@ public static class FlightData3D
     {
         var (up, east, north) = TrackFrame(sim);
         Vec3d craftUp = sim.Craft.Up;
-        double tilt = System.Math.Acos(System.Math.Clamp(craftUp.Dot(up), -1.0, 1.0)) / (System.Math.PI / 180.0);
+        double tilt = System.Math.Acos(System.Math.Clamp(craftUp.Dot(up), -1.0, 1.0)) / MoonFrame.Deg;
         double e = craftUp.Dot(east);
         double n = craftUp.Dot(north);
         double m = System.Math.Sqrt(e * e + n * n);
@@ -81,7 +81,7 @@ public static class FlightData3D
             return null;
         var (east, north) = MoonFrame.Tangents(sim.Craft.Pos);
         // Atan2(east, north) gives 0 for north and 90 for east; Mod maps negatives into 0 to 360.
-        return M.Mod(System.Math.Atan2(v.Dot(east), v.Dot(north)) / (System.Math.PI / 180.0), 360.0);
+        return M.Mod(System.Math.Atan2(v.Dot(east), v.Dot(north)) / MoonFrame.Deg, 360.0);
     }
 
     /// <summary>Where a fixed-frame point sits off the site, in metres (east, north)
@@ -110,7 +110,7 @@ public static class FlightData3D
         Vec3d to = siteInertial - sim.Craft.Pos;
         // Measured from track east counter-clockwise: 0 means straight ahead along the track, 90
         // means to its left (track north).
-        return System.Math.Atan2(to.Dot(north), to.Dot(east)) / (System.Math.PI / 180.0);
+        return System.Math.Atan2(to.Dot(north), to.Dot(east)) / MoonFrame.Deg;
     }
 
     /// <summary>Elevation of the site along the craft's outward direction, degrees.</summary>
@@ -118,7 +118,7 @@ public static class FlightData3D
     {
         Vec3d siteInertial = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
         Vec3d to = siteInertial - sim.Craft.Pos;
-        return System.Math.Asin(System.Math.Clamp(to.Normalized().Dot(sim.LocalUp), -1, 1)) / (System.Math.PI / 180.0);
+        return System.Math.Asin(System.Math.Clamp(to.Normalized().Dot(sim.LocalUp), -1, 1)) / MoonFrame.Deg;
     }
 
     /// <summary>Straight-line distance to the site.</summary>
@@ -143,9 +143,9 @@ public static class FlightData3D
     {
         Vec3d up = sim.LocalUp;
         Vec3d thrustAxis = sim.Craft.Up;
-        double pitch = System.Math.Asin(System.Math.Clamp(thrustAxis.Dot(up), -1.0, 1.0)) / (System.Math.PI / 180.0);
+        double pitch = System.Math.Asin(System.Math.Clamp(thrustAxis.Dot(up), -1.0, 1.0)) / MoonFrame.Deg;
         var (east, north) = MoonFrame.Tangents(up);
-        double heading = M.Mod(System.Math.Atan2(thrustAxis.Dot(east), thrustAxis.Dot(north)) / (System.Math.PI / 180.0), 360.0);
+        double heading = M.Mod(System.Math.Atan2(thrustAxis.Dot(east), thrustAxis.Dot(north)) / MoonFrame.Deg, 360.0);
         return (pitch, heading);
     }
 
@@ -156,15 +156,15 @@ public static class FlightData3D
         Vec3d body = c.Att.Conjugate.Rotate((target - eye).Normalized());
         // The eye looks along body -Z; Down is the angle below that line and Right the angle to
         // its right.
-        return (System.Math.Atan2(-body.Y, -body.Z) / (System.Math.PI / 180.0),
-                System.Math.Atan2(body.X, -body.Z) / (System.Math.PI / 180.0));
+        return (System.Math.Atan2(-body.Y, -body.Z) / MoonFrame.Deg,
+                System.Math.Atan2(body.X, -body.Z) / MoonFrame.Deg);
     }
 
     /// <summary>Latitude and longitude (degrees) under an inertial point at time t.</summary>
     public static (double Lat, double Lon) GroundPoint(Sim3D sim, Vec3d inertial, double t)
     {
         var (lat, lon) = MoonFrame.LatLon(MoonSpin.ToFixed(inertial, sim.SpinAngleAt(t)));
-        return (lat / (System.Math.PI / 180.0), lon / (System.Math.PI / 180.0));
+        return (lat / MoonFrame.Deg, lon / MoonFrame.Deg);
     }
 
     /// <summary>Predicted ground track from t0 on, split where it wraps in longitude.</summary>
