@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace LunarLander.Core3D
 {
     /// <summary>The 3D autopilot — mode names, the steering each mode computes, and the human-readable
-    /// descriptions (shown in the modes panel). The autopilot is now the flight-plan runner
-    /// (PlanRunner3D); this file keeps the parts it shares with the plan: the per-frame steering
+    /// descriptions (shown in the modes panel). The autopilot itself is Autopilot3D; this file
+    /// keeps the parts its programs share: the per-frame steering
     /// (Steer) and the reference directions (Retrograde / Upright / Facing).</summary>
     public static class Autopilot3DInfo
     {

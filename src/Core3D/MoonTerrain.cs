@@ -23,10 +23,10 @@ public static class MoonTerrain
             foreach (var f in files) { var p = SitePatch.Load(f); if (p is not null) patches.Add(p); }
         }
         // the catalogue's landing sites anchor the surface detail
-        var offsets = new List<Vec3d>();
-        foreach (var a in LandingSites.Apollo) offsets.Add(MoonFrame.DirectionDeg(a.Lat, a.Lon));
+        var flatSpots = new List<Vec3d>();
+        foreach (var a in LandingSites.Apollo) flatSpots.Add(MoonFrame.DirectionDeg(a.Lat, a.Lon));
         // A flat field stands in when no height map is found, and the catalogue directions still
         // anchor detail so the surface keeps texture.
-        return new LayeredHeight((IHeightSource)global ?? new FlatHeight(), GlobalPx, patches, detail ? new SurfaceDetail(offsets) : null);
+        return new LayeredHeight((IHeightSource)global ?? new FlatHeight(), GlobalPx, patches, detail ? new SurfaceDetail(flatSpots) : null);
     }
 }
