@@ -34,8 +34,8 @@ public static class PlanReview
         // --- the sentence at the top: where you are, what the orbit is, what the tanks say.
         head("WHERE YOU ARE");
         // "a hill" means nothing at this body's scale: where you are is a height and where you are over.
-        var landFix = sim.ToFixed(c.Pos);
-        line($"Mission time {Fmt.Time(t0)}. You are {Fmt.Dist(c.R - rM)} up, {Over(landFix, catalog)}.");
+        var craftFixed = sim.ToFixed(c.Pos);
+        line($"Mission time {Fmt.Time(t0)}. You are {Fmt.Dist(c.R - rM)} up, {Over(craftFixed, catalog)}.");
         if (now.E >= 1)
             line("You are on an escape path: no orbit to plan from.", ReviewTone.Warn);
         else
