@@ -140,15 +140,15 @@ public sealed class AutoLand3D : Program3D
                 _errTime = sim.Time;
                 // With more than 600 m to spare, braking eases to 75% throttle so the stop is not
                 // too short.
-                _trim = code == "ok" && miss > 600 ? 0.75 : 1.0;
-                _nextCheck = sim.Time + 1.0;
+                _trim = code == "ok" && miss > C.BrakeTargetShort ? C.BrakeTrimThrottle : 1.0;
+                _nextCheck = sim.Time + C.BrakeRecheck;
             }
             double err = Autopilot3DInfo.Steer(sim, BrakeDirection(sim, _trim), -sim.LocalUp);
             sim.Throttle = err < (30 * Math.PI / 180) ? _trim : 0;
             double vH = sim.HorizontalVelocity.Length;
             _brakeStatus = Fmt.N(vH, 0) + " m/s across, stop " + Fmt.SN(_err ?? 0, 0) + " m short";
             // Below 25 m/s across or 150 m up, the touchdown guidance takes over.
-            if (vH < 25 || sim.AltitudeTerrain() < 150) Phase = "approach";
+            if (vH < C.BrakeEndSpeed || sim.AltitudeTerrain() < 150) Phase = "approach";
             return false;
         }
 

@@ -119,7 +119,7 @@ public sealed class Autopilot3D : IController3D
         if (prog == null) return;
         // Assisted is set while a throttle-owning program flies below 5 km, and never cleared
         // here.
-        if (prog.UsesThrottle && sim.AltitudeTerrain() < 5000.0) sim.Assisted = true;
+        if (prog.UsesThrottle && sim.AltitudeTerrain() < C.AssistAltitude) sim.Assisted = true;
         if (prog.Step(this, sim, dt)) Disengage(sim, "complete");
     }
 

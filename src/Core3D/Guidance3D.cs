@@ -56,7 +56,7 @@ public static class Guidance3D
             return "terminal";
         double d = sim.DistanceToAim();
         // Terminal is entered within 15 m of the aim and left only beyond 60 m.
-        if (phase != "terminal" && d < 15)
+        if (phase != "terminal" && d < C.TerminalRadius)
             return "terminal";
         if (phase == "terminal" && d > 60)
             return "approach";
@@ -86,9 +86,9 @@ public static class Guidance3D
         {
             // No faster down than 60% of the spare thrust can stop by the 120 m hover.
             double spare = 0.6 * Math.Max(c.Params.MaxThrust / c.Mass - gLocal, 0.1);
-            double stoppable = -Math.Sqrt(2 * spare * Math.Max(altitude - 120, 0));
-            cap = Math.Max(Math.Max(-25, stoppable), Math.Min(5, 0.2 * (120 - altitude)));
-            hSpeed = Math.Min(20, 0.05 * dist);
+            double stoppable = -Math.Sqrt(2 * spare * Math.Max(altitude - C.ApproachAlt, 0));
+            cap = Math.Max(Math.Max(-25, stoppable), Math.Min(5, 0.2 * (C.ApproachAlt - altitude)));
+            hSpeed = Math.Min(C.ApproachMaxSpeed, 0.05 * dist);
         }
         else
         {
@@ -97,7 +97,7 @@ public static class Guidance3D
         }
         double pCmd = gLocal + (cap - radial);
         Vec3d tCmd = (toAimDir * hSpeed - across) * 0.5;
-        double maxTilt = M.Radians(altitude < 30 ? 8 : 30);
+        double maxTilt = M.Radians(altitude < C.TerminalTiltAlt ? C.TerminalMaxTiltDeg : C.ApproachMaxTiltDeg);
         // Floor on the vertical thrust so the tilt limit still allows some horizontal thrust; kept in the
         // result, so a falling ship with the engine off still points within the tilt limit.
         double pMin = Math.Max(pCmd, 0.1);
@@ -144,7 +144,7 @@ public static class Guidance3D
         double tmax = thrust / mass;
         double gGrav = mu / (r * r) - inertialAcross.LengthSquared / r;
         // Sink rate: 0 below 400 m, 1 m/s more per 60 m, at most 40 m/s.
-        double hCmd = -Math.Min(40, Math.Max(0, (height - 400) / 60));
+        double hCmd = -Math.Min(40, Math.Max(0, (height - C.BrakeAltFloor) / 60));
         // Vertical thrust kept in [-0.2, 0.9] of the maximum, so at least 44% always brakes.
         double pCmd = Math.Max(-0.2 * tmax, Math.Min(0.9 * tmax, gGrav + 0.3 * (hCmd - radial)));
         double t = Math.Sqrt(Math.Max(tmax * tmax - pCmd * pCmd, 0));
@@ -157,7 +157,7 @@ public static class Guidance3D
     /// <summary>Forward-integrate a braking stop at the given throttle; returns (code, position, velocity,
     /// time from now, fuel left) with code in ok/fuel/crash/timeout</summary>
     private static (string Code, Vec3d Pos, Vec3d Vel, double T, double Fuel) SimulateBraking(Sim3D sim, double throttle,
-        double dt = 0.5, double maxTime = 1500)
+        double dt = C.BrakeSimDt, double maxTime = 1500)
     {
         Craft3D c = sim.Craft;
         CraftParams p = c.Params;
@@ -183,7 +183,7 @@ public static class Guidance3D
                 return ("crash", pos, vel, t, fuel);
             Vec3d up = pos.Normalized();
             Vec3d rel = vel - sim.SurfaceVelocity(pos);
-            if ((rel - up * rel.Dot(up)).Length < 25)
+            if ((rel - up * rel.Dot(up)).Length < C.BrakeEndSpeed)
                 return ("ok", pos, vel, t, fuel);   // under 25 m/s across: stopped
         }
         return ("timeout", pos, vel, t, fuel);

@@ -117,7 +117,7 @@ public static class Maneuver3D
 
     /// <summary>a deorbit burn that lowers periapsis to peAlt above the site, placed lead metres of ground before it,
     /// iterated until the arrival matches the site's next pass</summary>
-    public static ManeuverNode3D? PlanDeorbit(Sim3D sim, double peAlt = 15000, double lead = 250000)
+    public static ManeuverNode3D? PlanDeorbit(Sim3D sim, double peAlt = C.DeorbitPeriapsisAlt, double lead = C.DeorbitPeriapsisLead)
     {
         var c = sim.Craft;
         var el = Orbit3D.Elements(c.Pos, c.Vel, sim.Mu);
@@ -164,9 +164,9 @@ public static class Maneuver3D
         {
             double nu = Orbit3D.TrueAnomaly(c.Pos, el);
             double tAp = Orbit3D.TimeToSweep(c.Pos, c.Vel, sim.Mu, M.Mod(Math.PI - nu, M.TwoPi));
-            if (tAp > 60) return new ManeuverNode3D(sim.Time + tAp, 0, 0, 0);
+            if (tAp > C.NodeMinLeadTime) return new ManeuverNode3D(sim.Time + tAp, 0, 0, 0);
         }
-        return new ManeuverNode3D(sim.Time + 300, 0, 0, 0);
+        return new ManeuverNode3D(sim.Time + C.NodeDefaultLeadTime, 0, 0, 0);
     }
 
     /// <summary>the closest pass over the target between tFrom and tTo on the orbit given by r0, v0 at t0.

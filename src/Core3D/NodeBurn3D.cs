@@ -26,7 +26,7 @@ public sealed class NodeBurn3D
         TStart = node.Time - 0.5 * Tb;
         // Below 0.05 m/s the burn counts as finished at once, the same cutoff Step uses for the
         // remaining velocity.
-        Done = Dv < 0.05;
+        Done = Dv < C.ApNodeDoneDv;
     }
 
     public Vec3d Remaining => DvVec - Delivered;
@@ -49,7 +49,7 @@ public sealed class NodeBurn3D
         double remL = rem.Length;
         // A remaining vector pointing against the planned one means the burn has passed its
         // target; stopping there keeps it from chasing back.
-        if (Burning && (remL < 0.05 || rem.Dot(DvVec) <= 0.0)) Done = true;
+        if (Burning && (remL < C.ApNodeDoneDv || rem.Dot(DvVec) <= 0.0)) Done = true;
         if (Done)
         {
             sim.Throttle = 0;

@@ -554,11 +554,11 @@ public sealed class Sim3D
     public bool QuickAltitudeAboveLimit()
     {
         // Cheap bound: above the highest terrain plus 5 km, no height lookup is needed.
-        if (Craft.R - MoonFrame.Radius - Heights.MaxHeight > 5000)
+        if (Craft.R - MoonFrame.Radius - Heights.MaxHeight > C.WarpAltitudeLimit)
         {
             return true;
         }
-        return AltitudeTerrain() > 5000;
+        return AltitudeTerrain() > C.WarpAltitudeLimit;
     }
 
     // warp is limited to 1x below this altitude
@@ -675,7 +675,7 @@ public sealed class Sim3D
         double dt = C.PhysicsDt;
         // contact checks only below the highest terrain plus a margin for the craft's size
         double checkAlt = MoonFrame.Radius + Heights.MaxHeight + 7.6;
-        double warpCheckAlt = MoonFrame.Radius + Heights.MaxHeight + 5000; // = QuickAltitudeAboveLimit
+        double warpCheckAlt = MoonFrame.Radius + Heights.MaxHeight + C.WarpAltitudeLimit; // = QuickAltitudeAboveLimit
         // Any manual turn cancels a pending zeroing before the steps run.
         if (RotateCmd != Vec3d.Zero) { ZeroingRotation = false; } // any player input cancels a pending zeroing
         for (int k = 0; k < n; k++)
@@ -743,7 +743,7 @@ public sealed class Sim3D
         {
             return false;
         }
-        return Craft.R - MoonFrame.Radius - Heights.MaxHeight > 5000;
+        return Craft.R - MoonFrame.Radius - Heights.MaxHeight > C.WarpAltitudeLimit;
     }
 
     /// <summary>
@@ -761,7 +761,7 @@ public sealed class Sim3D
         {
             // Segments of at most 2 s keep the rotation integration and the band check
             // fine-grained.
-            double dtSeg = Math.Min(2, remaining);
+            double dtSeg = Math.Min(C.AnalyticCoastSubstep, remaining);
             (craft.Pos, craft.Vel) = Orbit3D.Kepler(craft.Pos, craft.Vel, dtSeg, mu);
 
             if (RateCmd is Vec3d rateTarget && Controller == null)
@@ -796,7 +796,7 @@ public sealed class Sim3D
             Time += dtSeg;
             remaining -= dtSeg;
 
-            if (craft.R - MoonFrame.Radius - Heights.MaxHeight <= 5000)                 // inside the 5 km band: hand back the rest
+            if (craft.R - MoonFrame.Radius - Heights.MaxHeight <= C.WarpAltitudeLimit)                 // inside the 5 km band: hand back the rest
             {
                 // The unspent time is handed back in whole fixed steps, so the next frame substeps
                 // it near the ground.
