@@ -262,7 +262,7 @@ public static class Rendezvous3D
 
         Vec3d want;
         // Close in but well off the axis: move out along the port and back towards the axis first.
-        if (p < ApproachBudget && dLat > 2.5)
+        if (p < 15 && dLat > 2.5)
             want = port * 0.5 - lat / dLat * 0.3;
         else
         {

@@ -1069,7 +1069,7 @@ public sealed class Sim3D
         var d = Dock();
         // Port-zone test: the port point is within 5 cm in front of the port down to 0.5 m past
         // it, and closing.
-        if (d.Axial <= 0.05 && d.Axial > -0.5 && d.Lateral.Length <= BumpSpeed && d.Closing > 0)
+        if (d.Axial <= 0.05 && d.Axial > -0.5 && d.Lateral.Length <= 0.6 && d.Closing > 0)
         {
             if (d.LineOk && d.SpeedOk && d.LateralSpeedOk && d.AngleOk && d.RateDeg <= CaptureRateDeg) { Latch(); return; }
             // A closing speed too fast for a bounce is a crash even when the geometry is off.
