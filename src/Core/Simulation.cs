@@ -238,7 +238,7 @@ public sealed class Simulation
         // time.
         realDt = Math.Min(Math.Max(realDt, 0), MaxFrameDt);
 
-        // Transition 1: high warp cannot place the craft below the altitude limit.
+        // High warp cannot place the craft below the altitude limit.
         EnforceWarpLimits();
 
         Accumulator += realDt * Warp;
@@ -351,7 +351,7 @@ public sealed class Simulation
             Time += seg;
             remaining -= seg;
 
-            // Transition 3: if this coast segment crossed into the danger zone, return the
+            // If this coast segment crossed into the danger zone, return the
             // unconsumed remainder to the fixed-step path.
             if (c.R - Terrain.Radius - Terrain.MaxHeight <= WarpAltitudeLimit)
             {

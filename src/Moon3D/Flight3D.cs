@@ -75,7 +75,7 @@ public partial class Flight3D : Node3D
 	Autopilot3D _ap = new();
 	double _infoAge = 1e9;       // since the last extra info line (NAV/MAN)
 	double _menuAge;
-	double _cueAge = 1e9;        // the ON TARGET spotlight
+	double _cueAge = 1e9;        // since the braking cue was last computed
 	/// <summary>
 	/// Keyed by the node-editing key; a key's clock runs while it is held and is dropped on release.
 	/// </summary>
