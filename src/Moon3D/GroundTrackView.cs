@@ -142,14 +142,14 @@ namespace LunarLander.Moon3D
             const double kmPerDeg = 30.32335042414948; // the Moon's circumference / 360
             // The size threshold scales with the window width: locally 24 * 30.32 * 0.035 is about
             // 25 km, globally 360 * 30.32 * 0.03 is about 327 km.
-            double maxDiam = _spanLon * kmPerDeg * (Global ? 0.03 : 0.035); // features at least this wide (craters from 0.3 of it)
+            double minDiam = _spanLon * kmPerDeg * (Global ? 0.03 : 0.035); // features at least this wide (craters from 0.3 of it)
             var cand = new List<LunarFeature>();
             foreach (var f in Info.Catalog.All)
             {
                 if (f.Kind == FeatureKind.Satellite) { continue; }
                 // Craters pass at 0.3 of the threshold, so locally any crater over about 7.6 km is
                 // kept.
-                if (f.DiameterKm < maxDiam && !(f.Kind == FeatureKind.Crater && f.DiameterKm > maxDiam * 0.3)) { continue; }
+                if (f.DiameterKm < minDiam && !(f.Kind == FeatureKind.Crater && f.DiameterKm > minDiam * 0.3)) { continue; }
                 var sp = ToScreen(f.LatDeg, f.LonDeg);
                 // The top 18 pixels are left out because the title bar is drawn over them.
                 if (sp.X < 0 || sp.X > W || sp.Y < 18 || sp.Y > H) { continue; }
@@ -333,11 +333,10 @@ namespace LunarLander.Moon3D
                 y += 16;
             }
             y += 4;
-            bool p3 = Info.Pad.Connected;
             // The hint says continue when the step has no check or is being reviewed, and skip
             // otherwise.
-            var tips = new List<string> { (step.Check == null || guide.Reviewing ? "continue" : "skip") + (p3 ? " (menu)" : ": Tab") };
-            if (step.ShowMe != null) { tips.Add(p3 ? step.ShowMeLabel + " (menu)" : "G: " + step.ShowMeLabel); }
+            var tips = new List<string> { (step.Check == null || guide.Reviewing ? "continue" : "skip") + (pad3d ? " (menu)" : ": Tab") };
+            if (step.ShowMe != null) { tips.Add(pad3d ? step.ShowMeLabel + " (menu)" : "G: " + step.ShowMeLabel); }
             // Hints are clamped to stay inside the panel when the step text runs long.
             Gfx.Text(this, string.Join("   ", tips), pad, Math.Min(y, size.Y - 18), 12, Gfx.Rgb(120, 200, 255));
         }

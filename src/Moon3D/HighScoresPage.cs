@@ -50,10 +50,10 @@ public partial class HighScoresPage : Control
         _start = Item("", CycleStart, ShowAllSites);
         // This empty control only adds a 6-high gap between the start button and the site buttons.
         list.AddChild(new Control { CustomMinimumSize = new Vector2(0, 6) });
-        var starts = new Button[LandingSites.Apollo.Length];
+        var siteButtons = new Button[LandingSites.Apollo.Length];
         // The loop index is copied into i so that each lambda captures its own site number, not
         // the final value of k.
-        for (int k = 0; k < LandingSites.Apollo.Length; k++) { int i = k; starts[k] = Item(LandingSites.Apollo[k].Name, null, () => ShowSite(i)); }
+        for (int k = 0; k < LandingSites.Apollo.Length; k++) { int i = k; siteButtons[k] = Item(LandingSites.Apollo[k].Name, null, () => ShowSite(i)); }
         list.AddChild(new Control { CustomMinimumSize = new Vector2(0, 6) });
         Item("Back", () => Back?.Invoke(), ShowAllSites);
 
@@ -80,13 +80,13 @@ public partial class HighScoresPage : Control
         // testing aid: --zone N puts the focus on site N's button
         var args = OS.GetCmdlineUserArgs();
         int at = Array.IndexOf(args, "--zone");
-        Button start = _start;
+        Button first = _start;
         // The zone number is 1-based. Values that are missing, not numeric or out of range leave
         // the focus on the start button.
-        if (at >= 0 && at + 1 < args.Length && int.TryParse(args[at + 1], out int zone) && zone >= 1 && zone <= starts.Length)
-            start = starts[zone - 1];
+        if (at >= 0 && at + 1 < args.Length && int.TryParse(args[at + 1], out int zone) && zone >= 1 && zone <= siteButtons.Length)
+            first = siteButtons[zone - 1];
         // The focus grab is deferred until the controls are in the tree and ready to take it.
-        start.CallDeferred("grab_focus");
+        first.CallDeferred("grab_focus");
 
         Button Item(string text, Action? onPress, Action onFocus)
         {

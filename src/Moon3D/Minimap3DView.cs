@@ -78,8 +78,8 @@ public partial class Minimap3DView : Control
         double MapRadius(double rr) => discR + band * Math.Sqrt(M.Clamp((rr - R) / FIT, 0, 1.3));
         // The view plane is the orbit plane, normal r×v. When velocity is near zero or radial that
         // product vanishes, so the track frame's East axis stands in.
-        var upAxis = c.Pos.Normalized(); var fwd = c.Pos.Cross(c.Vel); if (fwd.LengthSquared < 1e-6) fwd = c.Pos.Cross(FlightData3D.TrackFrame(sim).East); fwd = fwd.Normalized();
-        var rightAxis = fwd.Cross(upAxis);
+        var upAxis = c.Pos.Normalized(); var normal = c.Pos.Cross(c.Vel); if (normal.LengthSquared < 1e-6) normal = c.Pos.Cross(FlightData3D.TrackFrame(sim).East); normal = normal.Normalized();
+        var rightAxis = normal.Cross(upAxis);
         // Angle is measured from the craft's radial direction, so the craft always sits straight
         // up from the disc centre.
         Vector2 ToMap(Vec3d p) { double rr = MapRadius(p.Length), ang = Math.Atan2(p.Dot(upAxis), p.Dot(rightAxis)); return Gfx.V(half + rr * Math.Cos(ang), half - rr * Math.Sin(ang)); }

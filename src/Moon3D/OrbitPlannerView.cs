@@ -682,8 +682,8 @@ public partial class OrbitPlannerView : GlobeView
 
     void DrawPanel(Sim3D sim)
     {
-        var pad = Size;
-        var rect = new Rect2(pad.X - PanelW, 0, PanelW, pad.Y);
+        var view = Size;
+        var rect = new Rect2(view.X - PanelW, 0, PanelW, view.Y);
         _overlay.DrawRect(rect, PanelFill, true);
         _overlay.DrawLine(rect.Position, rect.Position + new Vector2(0, rect.Size.Y), Edge, 1.5f);
 
@@ -904,7 +904,7 @@ public partial class OrbitPlannerView : GlobeView
                 || ((Row is RowFly or RowGuide) && adv != null)
                 || (Row is RowFuel && _fuel.Problem != null) || (Row is RowTanker && _tankerWhy != null) ? Warn : Dim);
         // The colour key sits 88 px above the bottom edge, with the control hints under it.
-        float by = pad.Y - 88;
+        float by = view.Y - 88;
         Key(CurrentCol, "now", x);
         Key(TargetCol, "target", x + 80);
         Key(TransferCol, "transfer", x + 175);
@@ -912,12 +912,12 @@ public partial class OrbitPlannerView : GlobeView
         by += 24;
         // With a pad the hints name it, and drop the key text the keys show.
         bool gamepad = Info.Pad.Connected;
-        string us = gamepad ? "sticks turn the globe, triggers zoom, D-pad chooses and changes"
+        string globeHint = gamepad ? "sticks turn the globe, triggers zoom, D-pad chooses and changes"
                             : "drag / WASD turn the globe, wheel / + - zoom, Shift = big steps";
-        string uf = gamepad ? "A select   X land at crosshair   Start whole mission   Y guide me   B back"
+        string keyHint = gamepad ? "A select   X land at crosshair   Start whole mission   Y guide me   B back"
                             : "Enter select  L land  M mission  T tanker  F fuel  R review  G guide  Esc";
-        Text(_overlay, us, x, by, 12, Dim);
-        Text(_overlay, uf, x, by + 20, 12, Dim);
+        Text(_overlay, globeHint, x, by, 12, Dim);
+        Text(_overlay, keyHint, x, by + 20, 12, Dim);
 
         // Two labelled values, with the value flush right, and the line height the
         // callers always push the cursor down by.

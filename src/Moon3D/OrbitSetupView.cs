@@ -386,22 +386,22 @@ public partial class OrbitSetupView : GlobeView
     public void PadInput(PadState pad, double dt)
     {
         // True only on the frame a button goes down, so a held button acts once.
-        bool P(PadButton b) => pad[b] && !_padPrev[b];
+        bool Pressed(PadButton b) => pad[b] && !_padPrev[b];
         PadGlobe(pad, dt);                              // sticks turn the globe, triggers zoom
-        if (P(PadButton.DUp)) MoveRow(-1);
-        if (P(PadButton.DDown)) MoveRow(1);
+        if (Pressed(PadButton.DUp)) MoveRow(-1);
+        if (Pressed(PadButton.DDown)) MoveRow(1);
         int dir = (pad[PadButton.DRight] ? 1 : 0) - (pad[PadButton.DLeft] ? 1 : 0);
         // Holding left or right: the first press acts at once, then after a 0.35 s delay it
         // repeats every 0.09 s.
         if (dir == 0) _repeat = 0;
-        else if (P(PadButton.DRight) || P(PadButton.DLeft)) { Adjust(dir, false); _repeat = -0.35; }
+        else if (Pressed(PadButton.DRight) || Pressed(PadButton.DLeft)) { Adjust(dir, false); _repeat = -0.35; }
         else if ((_repeat += dt) > 0.09) { _repeat = 0; Adjust(dir, false); }
-        if (P(PadButton.RB)) Adjust(1, true);
-        if (P(PadButton.LB)) Adjust(-1, true);
-        if (P(PadButton.A)) Activate();
-        if (P(PadButton.X)) PickSite(Crosshair);
-        if (P(PadButton.Start)) Go(true);
-        if (P(PadButton.B) || P(PadButton.Back)) Back?.Invoke();
+        if (Pressed(PadButton.RB)) Adjust(1, true);
+        if (Pressed(PadButton.LB)) Adjust(-1, true);
+        if (Pressed(PadButton.A)) Activate();
+        if (Pressed(PadButton.X)) PickSite(Crosshair);
+        if (Pressed(PadButton.Start)) Go(true);
+        if (Pressed(PadButton.B) || Pressed(PadButton.Back)) Back?.Invoke();
         // Kept for edge detection on the next frame; Open reads the pad too, so a button held
         // while the page opens does not fire.
         _padPrev = pad;
@@ -556,12 +556,12 @@ public partial class OrbitSetupView : GlobeView
             L(hint, Row == RowFly && _flyWhy != null || Row == RowAuto && _autoWhy != null ? Warn : Dim);
 
         float by = ps.Y - 112;
-        Simple(CurrentCol, "start orbit", x);
-        Simple(TransferCol, "after the burn", x + 120);
-        Simple(PassCol, "track at the landing", x + 255);
+        Legend(CurrentCol, "start orbit", x);
+        Legend(TransferCol, "after the burn", x + 120);
+        Legend(PassCol, "track at the landing", x + 255);
         by += 22;
-        Simple(Room, "in reach (a day's wait at most)", x, true);
-        Simple(Tight, "in reach, tight", x + 255, true);
+        Legend(Room, "in reach (a day's wait at most)", x, true);
+        Legend(Tight, "in reach, tight", x + 255, true);
         by += 26;
         bool pd = Info.Pad.Connected;
         Text(_overlay, pd ? "sticks turn the globe, triggers zoom, D-pad chooses and changes" : "drag / WASD turn the globe, wheel / + - zoom, Shift = big steps", x, by, 12, Dim);
@@ -575,12 +575,12 @@ public partial class OrbitSetupView : GlobeView
             Text(_overlay, label, x, y, 14, TextCol);
             string shown = Row == row ? "<  " + value + "  >" : value;
             // A value wider than 280 at size 14 drops to size 12.
-            int scale = TextWidth(shown, 14) > 280 ? 12 : 14;        // the longest values fit the column at the small size
-            Text(_overlay, shown, xr - TextWidth(shown, scale), y, scale, col);
+            int fs = TextWidth(shown, 14) > 280 ? 12 : 14;        // the longest values fit the column at the small size
+            Text(_overlay, shown, xr - TextWidth(shown, fs), y, fs, col);
             y += 26;
         }
         /* a legend entry: a rule for a track, or a box for an area. */
-        void Simple(Color col, string s, float kx, bool box = false)
+        void Legend(Color col, string s, float kx, bool box = false)
         {
             if (box) _overlay.DrawRect(new Rect2(kx, by + 1, 18, 12), new Color(col, 0.55f));
             else _overlay.DrawLine(new Vector2(kx, by + 7), new Vector2(kx + 18, by + 7), col, 3);
