@@ -93,10 +93,10 @@ namespace LunarLander.Moon3D
                     Gfx.V(wx + 70.0 * Math.Cos(angle), sy - 70.0 * Math.Sin(angle)),
                     Limit);
             }
-            Vec3d underfoot = craft.Up;
+            Vec3d craftUp = craft.Up;
             // The lean is the craft's up axis measured in the plane of travel, so only pitch along
             // the track shows here.
-            double lean = Math.Atan2(underfoot.Dot(up), underfoot.Dot(fwd));
+            double lean = Math.Atan2(craftUp.Dot(up), craftUp.Dot(fwd));
             LmArt.Draw(this, wx, sy, lean, scale,
                 craft.Thrust / craft.Params.MaxThrust, 0.0,
                 sim.Status == FlightStatus.Crashed, _frame, _rng);

@@ -97,8 +97,8 @@ public partial class CockpitView : Control
 
         // Scaling the site direction by the lunar radius plus site height; the site position is
         // computed even without a site because the LPD readout uses it.
-        Vec3d ssc = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
-        if (sim.HasSite) { var s = Screen(WorldToRender(ssc)); if (s != null) { Vector2 q = s.Value;
+        Vec3d sitePos = sim.SiteInertialAt(sim.Time) * (MoonFrame.Radius + sim.SiteHeight);
+        if (sim.HasSite) { var s = Screen(WorldToRender(sitePos)); if (s != null) { Vector2 q = s.Value;
             DrawColoredPolygon(new[] { q + new Vector2(0, -7), q + new Vector2(6, 0), q + new Vector2(0, 7), q + new Vector2(-6, 0) }, SiteCol); } }
         var pr = Info.Pred;
         // The impact cross is shown only while still in flight and the prediction says the path
@@ -111,7 +111,7 @@ public partial class CockpitView : Control
                 DrawLine(q + new Vector2(-6, -6), q + new Vector2(6, 6), ImpactCol, 2); DrawLine(q + new Vector2(-6, 6), q + new Vector2(6, -6), ImpactCol, 2); }
         }
         // LPD readout beside the centre of the glass.
-        var la = FlightData3D.LpdAngles(cr, ssc);
+        var la = FlightData3D.LpdAngles(cr, sitePos);
         double lpd = la.Down, lat = la.Right;
         // Lateral offsets under 0.5° are left out of the readout; positive values read as right,
         // negative as left.

@@ -196,9 +196,9 @@ public partial class Flight3D : Node3D
         void EditNodeKey(string key, double held, Action<double> apply)
         {
             if (held == 0) { _nodeHold.Remove(key); return; }
-            double hd = _nodeHold.GetValueOrDefault(key) + dt;
-            _nodeHold[key] = hd;
-            apply(held * (1 + 4 * hd * hd) * dt);
+            double hold = _nodeHold.GetValueOrDefault(key) + dt;
+            _nodeHold[key] = hold;
+            apply(held * (1 + 4 * hold * hold) * dt);
         }
     }
 
@@ -303,8 +303,8 @@ public partial class Flight3D : Node3D
             else
             {
             var yaw = Quatd.AxisAngle(upF, _camYaw);
-            var side = yaw.Rotate(-_heading);              // behind the craft along its heading
-            camFixed = craftF + (side * Math.Cos(_camPitch) + upF * Math.Sin(_camPitch)) * _camDist;
+            var behind = yaw.Rotate(-_heading);              // behind the craft along its heading
+            camFixed = craftF + (behind * Math.Cos(_camPitch) + upF * Math.Sin(_camPitch)) * _camDist;
             camAlt = _heights.Height(camFixed);
             camR = camFixed.Length - MoonFrame.Radius - camAlt;
             // The chase camera is pushed out radially to 1.5 m above the local terrain height, so
@@ -467,8 +467,8 @@ public partial class Flight3D : Node3D
         if (synth == null) return;
         foreach (var ev in _cabin.Cues) synth.Play(ev.Cue, ev.Strength);
         // Engine volume is full at warp ≤1, half up to 10, and silent above that.
-        double wf = sim.Warp <= 1 ? 1.0 : sim.Warp <= 10 ? 0.5 : 0.0;
-        synth.EngineLevel = _cabin.EngineLevel * wf;
+        double warpFade = sim.Warp <= 1 ? 1.0 : sim.Warp <= 10 ? 0.5 : 0.0;
+        synth.EngineLevel = _cabin.EngineLevel * warpFade;
         synth.RcsActivity = sim.Warp <= 1 ? _cabin.RcsActivity : 0;
         synth.PumpLevel = _cabin.PumpLevel * (sim.Warp <= 10 ? 1.0 : 0.5);   // above warp 10: halved
         _sound.SetView(_cockpit);
@@ -572,7 +572,7 @@ public partial class Flight3D : Node3D
         double screenH = GetViewport().GetVisibleRect().Size.Y;
         // Example: with a 60° fov on a 1080-pixel viewport, 2·tan(30°)/1080 ≈ 0.00107. A point 10
         // km from the camera then gets a half width of 1.8 × 10000 × 0.00107 ≈ 19 m.
-        double pxPerHalfWidthAt1 = 2.0 * Math.Tan(0.5 * _camera.Fov * Math.PI / 180) / screenH;
+        double pixelAt1 = 2.0 * Math.Tan(0.5 * _camera.Fov * Math.PI / 180) / screenH;
         _orbitMesh.SurfaceBegin(Mesh.PrimitiveType.TriangleStrip, _orbitMat);
         var lastNormal = Vec3d.UnitY;
         for (int i = 0; i < _ribbon.Count; i++)
@@ -594,7 +594,7 @@ public partial class Flight3D : Node3D
             // twist where the binormal reverses.
             if (candidate.Dot(lastNormal) < 0 && i > 0) candidate = -candidate;
             lastNormal = candidate;
-            double half = 1.8 * pos.Length * pxPerHalfWidthAt1;
+            double half = 1.8 * pos.Length * pixelAt1;
             // Only visible (non-transparent) points set the reach, because the far clip is sized
             // from it.
             if (_ribbon[i].Col.A > 0.01f) _ribbonReach = Math.Max(_ribbonReach, pos.Length);

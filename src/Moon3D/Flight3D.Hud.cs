@@ -543,12 +543,12 @@ public partial class Flight3D
         _transferAge = 0;
         if (sim.Status != FlightStatus.Flying || sim.EngineOn)
             return;
-        bool mission = _ap.Program is LunarLander.Core3D.OrbitTransfer3D || (_ap.Program is LunarLander.Core3D.Mission3D m && m.InTransfer);
+        bool apFlying = _ap.Program is LunarLander.Core3D.OrbitTransfer3D || (_ap.Program is LunarLander.Core3D.Mission3D m && m.InTransfer);
         Core3D.TransferPlan plan = Core3D.Transfer3D.Plan(sim, tg, _info.TransferGuide);
         _info.TransferPlan = plan;
         // While the autopilot is flying a transfer, the program finishes the change itself, so the
         // flag is left alone here.
-        if (plan.Done && !mission)
+        if (plan.Done && !apFlying)
         {
             EndTransfer("Orbit change complete: " + tg.Describe());
             return;

@@ -104,8 +104,8 @@ public partial class Flight3D : Node3D
         if (showForceArrows)
         {
             var fr = FlightData3D.Forces(sim);
-            var ab = sim.Craft;
-            Vec3d anchor = _cockpit ? ab.Pos + ab.Att.Rotate(CockpitView.ForceAnchor) : ab.Pos;
+            var craft = sim.Craft;
+            Vec3d anchor = _cockpit ? craft.Pos + craft.Att.Rotate(CockpitView.ForceAnchor) : craft.Pos;
             _forceArrows.Show(V(sim.ToFixed(anchor) - camF),
                 sim.ToFixed(fr.Thrust), sim.ToFixed(fr.Gravity), sim.ToFixed(fr.Net),
                 _cockpit ? 1.8 : Math.Max(2, _camDist * 0.12));

@@ -314,14 +314,13 @@ public partial class Hud3DView : Control
         {
             // Far out: where the tanker sits in its own local frame.
             var up = t.Pos.Normalized();
-            var w = t.Pos.Cross(t.Vel);
-            var hat = w.Normalized();
+            var hat = t.Pos.Cross(t.Vel).Normalized();
             // Frame built from the tanker's orbit: up is radial, hat is the orbit normal, north is
             // normal cross up. Signs are flipped so the rows describe where the tanker is from the
             // craft, not where the craft is from the tanker.
             var north = hat.Cross(up);
             var rel = craft.Pos - t.Pos;
-            var rot = craft.Vel - t.Vel;
+            var relVel = craft.Vel - t.Vel;
             double ahead = -rel.Dot(north);
             double above = -rel.Dot(up);
             double right = rel.Dot(hat);
@@ -330,7 +329,7 @@ public partial class Hud3DView : Control
             rows.Add(("  and", $"{Fmt.Dist(Math.Abs(above))} {(above >= 0 ? "above" : "below")}, {Fmt.Dist(Math.Abs(right))} {(right <= 0 ? "left" : "right")}", TextCol));
             // Closing speed is the relative velocity projected onto the line between the craft and
             // the tanker; positive means the gap is shrinking.
-            double closing = -rot.Dot(rel.Normalized());
+            double closing = -relVel.Dot(rel.Normalized());
             rows.Add(("Closing", Fmt.SF(closing, 2) + " m/s", closing > 0 ? TextCol : Dim));
             return rows;
         }

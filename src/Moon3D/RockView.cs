@@ -62,7 +62,7 @@ public partial class RockView : Node3D
     {
         if (Rocks == null || _shapes == null)
             return;
-        long R(double fc) => (long)Math.Floor(fc / Tile);
+        long TileIndex(double fc) => (long)Math.Floor(fc / Tile);
 
         // A failed build frees its slot here, on the main thread, and its tile is asked for again.
         while (_failed.TryDequeue(out var failedKey)) _building.Remove(failedKey);
@@ -90,7 +90,7 @@ public partial class RockView : Node3D
             // One tile beyond the far distance on each side; 750 / 120 rounds up to 7, plus 1
             // gives 8.
             int reach = (int)Math.Ceiling(FarBig / Tile) + 1;
-            long tx = R(surface.X), ty = R(surface.Y), tz = R(surface.Z);
+            long tx = TileIndex(surface.X), ty = TileIndex(surface.Y), tz = TileIndex(surface.Z);
             var need = new List<((long X, long Y, long Z) Key, double Dist)>();
             for (long x = tx - reach; x <= tx + reach; x++)
                 for (long y = ty - reach; y <= ty + reach; y++)
