@@ -87,10 +87,10 @@ public partial class ForcesView : Control
             Arrow(c, project(f.Thrust), ThrustCol, 3f);
             Arrow(c, project(f.Net), NetCol, 2f);
         }
-        double n = f.Net.Dot(up), nl = f.Net.Dot(along), nh = f.Net.Dot(left);
+        double netUp = f.Net.Dot(up), netFwd = f.Net.Dot(along), netLeft = f.Net.Dot(left);
         float yt = top + Plot + 3;
         Text(this, $"thrust {f.ThrustN / 1000:0.0} kN  {f.Thrust.Length:0.00} m/s²", 6, yt, 11, ThrustCol);
-        Text(this, $"net  up {S(n)}  fwd {S(nl)}  left {S(nh)}", 6, yt + 13, 11, NetCol);
+        Text(this, $"net  up {S(netUp)}  fwd {S(netFwd)}  left {S(netLeft)}", 6, yt + 13, 11, NetCol);
     }
 
     /// <summary>

@@ -225,9 +225,9 @@ public partial class Hud3DView : Control
             {
                 var (along, cross) = FlightData3D.RelativeToSite(s, pred.ImpactFixed);
                 // Positive along-track means the impact falls past the site, negative short of it.
-                string aw = Math.Abs(along) < 0.5 ? "on target"
+                string alongText = Math.Abs(along) < 0.5 ? "on target"
                     : Fmt.Dist(Math.Abs(along)) + (along > 0 ? " past" : " short");
-                right.Add(("Impact vs target", aw, Warn));
+                right.Add(("Impact vs target", alongText, Warn));
                 right.Add(("Impact crossrange", LeftRight(cross), Warn));
             }
             else if (!pred.Impacts)

@@ -72,19 +72,19 @@ public partial class LmModel : Node3D
                 Add(new BoxMesh { Size = new Vector3(0.3f, 0.3f, 0.3f) }, dark, new Vector3(qx * 1.7f, 2.3f, qz * 1.45f));
 
         // legs: a main strut to just inside each pad, two side braces, and the pad
-        foreach (var lm in new[] { Vector3.Forward, -Vector3.Forward, Vector3.Right, Vector3.Left })
+        foreach (var leg in new[] { Vector3.Forward, -Vector3.Forward, Vector3.Right, Vector3.Left })
         {
             // Perpendicular to the leg direction in the ground plane, so the two braces straddle
             // the main strut.
-            var outward = new Vector3(lm.Z, 0, -lm.X);
+            var across = new Vector3(leg.Z, 0, -leg.X);
             // The strut ends 0.1 short of the pad centre and 0.2 above the pad bottom, so it meets
             // the top of the pad.
-            var ball = lm * (LegSpread - 0.1f) + new Vector3(0, -FootDrop + 0.2f, 0);
-            Strut(lm * 2.0f + new Vector3(0, 0.35f, 0), ball, 0.09f, rod);                       // main strut
-            var cone = lm * 3.1f + new Vector3(0, -1.5f, 0);
-            Strut(lm * 1.9f + outward * 0.9f + new Vector3(0, -1.1f, 0), cone, 0.05f, rod);      // side braces
-            Strut(lm * 1.9f - outward * 0.9f + new Vector3(0, -1.1f, 0), cone, 0.05f, rod);
-            Add(new CylinderMesh { TopRadius = 0.42f, BottomRadius = 0.47f, Height = 0.18f, RadialSegments = 16 }, gold, lm * LegSpread + new Vector3(0, -FootDrop + 0.09f, 0)); // pad
+            var ball = leg * (LegSpread - 0.1f) + new Vector3(0, -FootDrop + 0.2f, 0);
+            Strut(leg * 2.0f + new Vector3(0, 0.35f, 0), ball, 0.09f, rod);                       // main strut
+            var cone = leg * 3.1f + new Vector3(0, -1.5f, 0);
+            Strut(leg * 1.9f + across * 0.9f + new Vector3(0, -1.1f, 0), cone, 0.05f, rod);      // side braces
+            Strut(leg * 1.9f - across * 0.9f + new Vector3(0, -1.1f, 0), cone, 0.05f, rod);
+            Add(new CylinderMesh { TopRadius = 0.42f, BottomRadius = 0.47f, Height = 0.18f, RadialSegments = 16 }, gold, leg * LegSpread + new Vector3(0, -FootDrop + 0.09f, 0)); // pad
         }
 
         // engine flame (cone, hidden while coasting)

@@ -146,13 +146,13 @@ public partial class Minimap3DView : Control
         {
             string plane = Math.Abs(pass.Crossrange) < 0.5 ? "target in plane" : $"target {Fmt.Dist(Math.Abs(pass.Crossrange))} {(pass.Crossrange > 0 ? "left" : "right")} of plane"; Gfx.Text(this, plane, 6, d - lineH - 4, 11, Target);
         }
-        var arrows = new List<(string txt, Color col)>();
-        if (_arcs.Count > 0) arrows.Add(("green: new orbit", NewOrbitCol));
-        if (_arcs.Count > 0 || postNodePred is not null) arrows.Add(("orange: after burn", PlanCol));
-        if (Info.Ghost is not null) arrows.Add(("grey: before burn", Ghost));
+        var legend = new List<(string txt, Color col)>();
+        if (_arcs.Count > 0) legend.Add(("green: new orbit", NewOrbitCol));
+        if (_arcs.Count > 0 || postNodePred is not null) legend.Add(("orange: after burn", PlanCol));
+        if (Info.Ghost is not null) legend.Add(("grey: before burn", Ghost));
         // Legend rows stack upward from the bottom, leaving the lowest line free for the
         // crossrange text.
-        for (int i = 0; i < arrows.Count; i++) { var (at, ac) = arrows[i]; BoxText(at, d - Gfx.TextWidth(at, 11) - 6, d - (arrows.Count - i + 1) * (lineH + 2) - 4, ac); }
+        for (int i = 0; i < legend.Count; i++) { var (at, ac) = legend[i]; BoxText(at, d - Gfx.TextWidth(at, 11) - 6, d - (legend.Count - i + 1) * (lineH + 2) - 4, ac); }
         DrawRect(new Rect2(0, 0, d, d), Border, false, 1);
     }
 
