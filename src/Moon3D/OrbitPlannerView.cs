@@ -854,7 +854,7 @@ public partial class OrbitPlannerView : GlobeView
         }
 
         // The action buttons: three wide ones on the first line, the rest narrow below.
-        string adv = p == null || p.Problem != null || p.Done ? "nothing to fly"
+        string flyWhy = p == null || p.Problem != null || p.Done ? "nothing to fly"
             : !p.FuelOk ? "not enough fuel" : null;
         string[] act = { "Orbit change", "Whole mission (M)", "Guide me (G)", "Tanker (T)", "Load fuel (F)", "Review (R)", "Back" };
         // Three wide buttons and four narrow ones, with 8 px gaps, fill the same row width.
@@ -868,7 +868,7 @@ public partial class OrbitPlannerView : GlobeView
                           : new Rect2(x - 4 + (i - 3) * (narrow + 8), y + 34, narrow, 30);
             // Buttons are dimmed by the same gates the actions check: orbit change and guide need
             // a flyable plan, mission, tanker and fuel have their own reasons.
-            bool blocked = (i is 0 or 2) && adv != null || i == 1 && _missionWhy != null
+            bool blocked = (i is 0 or 2) && flyWhy != null || i == 1 && _missionWhy != null
                 || i == 3 && _tankerWhy != null || i == 4 && !_fuel.CanLoad;
             bool sel = Row == row;
             var fill = i == 1 && !blocked ? Gfx.Rgb(20, 44, 34) : Gfx.Rgb(20, 26, 44);
@@ -885,13 +885,13 @@ public partial class OrbitPlannerView : GlobeView
         // M shortcut only while the mission is possible.
         string why = Row switch
         {
-            RowFly => adv != null ? "orbit change: " + adv : "autopilot flies the burns to the new orbit, then hands back",
+            RowFly => flyWhy != null ? "orbit change: " + flyWhy : "autopilot flies the burns to the new orbit, then hands back",
             RowMission => _missionWhy == null && _stop != null
                 ? "autopilot: to the tanker, refuel, then land at " + sim.SiteName.Split(" - ")[0]
                 : _missionWhy != null ? "whole mission: " + _missionWhy
                 : "autopilot: " + (p is { Done: false } ? "orbit change, " : "")
                   + "wait for the pass, deorbit, land at " + sim.SiteName.Split(" - ")[0],
-            RowGuide => adv != null ? "guide me: " + adv : "you fly the burns, one maneuver node at a time",
+            RowGuide => flyWhy != null ? "guide me: " + flyWhy : "you fly the burns, one maneuver node at a time",
             RowTanker => _tankerWhy != null ? "tanker: " + _tankerWhy
                 : "a tanker drops into this orbit " + Fmt.F(20, 0) + "° ahead; the mission stops to refuel",
             RowFuel => _fuel.Problem != null ? "fuel override: " + _fuel.Problem
@@ -901,7 +901,7 @@ public partial class OrbitPlannerView : GlobeView
         };
         if (why != null)
             Text(_overlay, why, x, y, 12, (Row == RowMission && _missionWhy != null)
-                || ((Row is RowFly or RowGuide) && adv != null)
+                || ((Row is RowFly or RowGuide) && flyWhy != null)
                 || (Row is RowFuel && _fuel.Problem != null) || (Row is RowTanker && _tankerWhy != null) ? Warn : Dim);
         // The colour key sits 88 px above the bottom edge, with the control hints under it.
         float by = view.Y - 88;
