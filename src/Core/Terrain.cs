@@ -51,11 +51,11 @@ public sealed class Terrain
         foreach (var (_, a) in _octaves) totHill += a;
         foreach (var (wl, _, depth) in _craters)
         {
-            // Worst-case crater diameter: sigma at most 0.4 and a size factor at most 1.4, which
+            // Worst-case crater depth: sigma at most 0.4 and a size factor at most 1.4, which
             // gives the terrain height bounds.
-            double diam = depth * C.CraterRadiusMax * (Circumference / wl) * 1.4;
-            maxCrater += diam;
-            raiseMax += diam * C.CraterRimRatio;
+            double bowlDepth = depth * C.CraterRadiusMax * (Circumference / wl) * 1.4;
+            maxCrater += bowlDepth;
+            raiseMax += bowlDepth * C.CraterRimRatio;
         }
         MaxHeight = totHill + raiseMax;
         MinHeight = -(totHill + maxCrater);
@@ -111,11 +111,11 @@ public sealed class Terrain
                 double center = c + 0.15 + 0.7 * Rand(level, idx, 1);
                 double d = Math.Abs(x - center) / sigma;
                 if (d >= 2) continue;
-                double diam = depth * sigma * q * (0.6 + 0.8 * Rand(level, idx, 3));
-                double rimTop = diam * C.CraterRimRatio;
-                // Inside d < 1 the crater is a parabolic bowl down to −diam, meeting the rim
+                double bowlDepth = depth * sigma * q * (0.6 + 0.8 * Rand(level, idx, 3));
+                double rimTop = bowlDepth * C.CraterRimRatio;
+                // Inside d < 1 the crater is a parabolic bowl down to −bowlDepth, meeting the rim
                 // height rimTop at d = 1; from 1 to 2 the rim decays quadratically.
-                if (d < 1) h += rimTop - (diam + rimTop) * (1 - d * d);
+                if (d < 1) h += rimTop - (bowlDepth + rimTop) * (1 - d * d);
                 else
                 {
                     double g = M.Clamp(2 - d, 0, 1);
