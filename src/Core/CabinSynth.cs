@@ -112,7 +112,7 @@ public sealed class CabinSynth
         var engTarget = Math.Clamp(EngineLevel, 0, 1);
         var rcsTarget = Math.Clamp(RcsActivity, 0, 1);
         var mufA = Pole(380, Rate);
-        var noiseSlew = 1 - Math.Exp(-1 / (0.15 * Rate));
+        var mixSlew = 1 - Math.Exp(-1 / (0.15 * Rate));
         var mufTarget = Muffled ? 1.0 : 0.0;
         var structTarget = Math.Clamp(Structure, 0, 1);
         double mid1A = Pole(1400, Rate), mid2A = Pole(500, Rate);
@@ -123,8 +123,8 @@ public sealed class CabinSynth
         for (var f = 0; f < into.Length; f++)
         {
             _eng += (engTarget - _eng) * engAlpha;
-            _mufMix += (mufTarget - _mufMix) * noiseSlew;
-            _structure += (structTarget - _structure) * noiseSlew;
+            _mufMix += (mufTarget - _mufMix) * mixSlew;
+            _structure += (structTarget - _structure) * mixSlew;
             var structure = 0.0;
             // engine hum: muffled rumble at throttle-speed cutoff, an air
             // component that rolls off above it, and throttle-paced
