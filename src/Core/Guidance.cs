@@ -75,14 +75,14 @@ public static class Guidance
             // step's consumption.
             double m = p.DryMass + fuel - 0.5 * consumption * dt;
             var (ax, ay) = BrakingAccel(x, y, vx, vy, m, p.MaxThrust, mu, refRadius);
-            double r0 = x * x + y * y, gax = -mu / (r0 * Math.Sqrt(r0)) * x, gay = -mu / (r0 * Math.Sqrt(r0)) * y;
+            double r2 = x * x + y * y, gax = -mu / (r2 * Math.Sqrt(r2)) * x, gay = -mu / (r2 * Math.Sqrt(r2)) * y;
             // kick-drift-kick, gravity re-evaluated at the drifted position
             vx += (gax + ax) * 0.5 * dt;
             vy += (gay + ay) * 0.5 * dt;
             x += vx * dt;
             y += vy * dt;
-            double r = x * x + y * y;
-            double gg = -mu / (r * Math.Sqrt(r));
+            double r2New = x * x + y * y;
+            double gg = -mu / (r2New * Math.Sqrt(r2New));
             vx += (gg * x + ax) * 0.5 * dt;
             vy += (gg * y + ay) * 0.5 * dt;
             fuel -= consumption * dt;
