@@ -257,7 +257,7 @@ public sealed class PadState
 public sealed class PadHeld
 {
     public double Rotate;
-    public readonly List<(string Key, NodeField Field, double Units, double Proportion)> Node = new();
+    public readonly List<(string Key, NodeField Field, double Sign, double Amount)> Node = new();
     public double Throttle;
     public double PanX, PanY;     // free pan request in [-1,1] per axis
 }
