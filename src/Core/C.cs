@@ -74,9 +74,9 @@ public static class C
     /// <summary>Craft-frame contact points: footpads, body top corners, body bottom corners.</summary>
     public static readonly (double X, double Y)[] ContactPoints =
     {
-        (-4.2, -3.3), (4.2, -3.3),
-        (-2.2, 3.8), (2.2, 3.8),
-        (-2.2, -1.2), (2.2, -1.2),
+        (-FootpadHalfSpan, -FootpadDrop), (FootpadHalfSpan, -FootpadDrop),
+        (-BodyHalfWidth, BodyTop), (BodyHalfWidth, BodyTop),
+        (-BodyHalfWidth, -1.2), (BodyHalfWidth, -1.2),
     };
 
     // Time warp.
@@ -230,6 +230,6 @@ public static class C
         (2000, 3400),
         (20000, 34000),
         (60000, 400000),
-        (90000, 2171750),
+        (90000, WholeMoonView),
     };
 }
