@@ -111,9 +111,9 @@ public sealed class Autopilot : IController
         var index = 0;
         for (var i = 0; i < C.TimeWarpLevels.Length; i++)
         {
-            // Picks the highest level that still leaves at least five warp steps before the
+            // Picks the highest level that still leaves at least five real seconds before the
             // target; levels are assumed ascending.
-            if (delta / C.TimeWarpLevels[i] >= 5) index = i;
+            if (delta / C.TimeWarpLevels[i] >= C.ApWarpMinRealTime) index = i;
         }
         // Any warp above zero also requires the quick altitude check to pass.
         if (index != 0 && !sim.QuickAltitudeAboveLimit()) index = 0;    // physics insurance
