@@ -331,7 +331,7 @@ public sealed class GamepadMapper
                         return InputAction.Restart;
                     ctx.Guide.Toggle(sim);
                 }
-                if (P(PadButton.DUp)) cam.Zoom(1.25);
+                if (P(PadButton.DUp)) cam.Zoom(ControlLogic.ZoomStep);
                 if (P(PadButton.DDown)) cam.Zoom(0.8);
                 if (P(PadButton.RightStick))
                     cam.FocusShip();
