@@ -38,7 +38,7 @@ namespace LunarLander.Game
                     // in and one out restore the scale.
                     if (mb.ButtonIndex == MouseButton.WheelUp || mb.ButtonIndex == MouseButton.WheelDown)
                     {
-                        cam.Zoom(mb.ButtonIndex == MouseButton.WheelUp ? 1.25 : 0.8,
+                        cam.Zoom(mb.ButtonIndex == MouseButton.WheelUp ? ControlLogic.ZoomStep : 0.8,
                                  (mb.Position.X, mb.Position.Y));
                         return InputAction.None;
                     }
@@ -99,7 +99,7 @@ namespace LunarLander.Game
                 if (P(Controls.Restart)) return InputAction.Restart;
 
                 // --- Zoom ---
-                if (P(Controls.ZoomIn)) cam.Zoom(1.25);
+                if (P(Controls.ZoomIn)) cam.Zoom(ControlLogic.ZoomStep);
                 else if (P(Controls.ZoomOut)) cam.Zoom(0.8);
                 else if (P(Controls.FocusShip)) cam.FocusShip();
                 else if (P(Controls.FocusTarget))
