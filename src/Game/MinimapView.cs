@@ -84,9 +84,9 @@ public partial class MinimapView : Control
         if (pred is { Count: > 1 } && flying) DrawPolyline(TfMany(pred), Orbit, 2);
 
         // Target pin.
-        Terrain target = sim.Terrain;
-        double targetRadius = R + target.TargetHeight;
-        Vector2 tp = Tf(targetRadius * Math.Cos(target.TargetAngle), targetRadius * Math.Sin(target.TargetAngle));
+        Terrain terrain = sim.Terrain;
+        double targetRadius = R + terrain.TargetHeight;
+        Vector2 tp = Tf(targetRadius * Math.Cos(terrain.TargetAngle), targetRadius * Math.Sin(terrain.TargetAngle));
         DrawColoredPolygon(new[] { tp + Gfx.V(0, -5), tp + Gfx.V(4, 0), tp + Gfx.V(0, 5), tp + Gfx.V(-4, 0) }, Target, null);
 
         if (pred?.Impact is not null && flying)
