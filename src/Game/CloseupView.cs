@@ -43,9 +43,9 @@ public partial class CloseupView : Control
         }
         else
         {
-            float bg = (float)(side - 18);
-            DrawRect(new Rect2(0, bg, (float)side, 18), WorldView.MoonFill);
-            Gfx.TextCentered(this, $"ground {Fmt.N(alt, 0)} m below", cx, bg + 3, 11, Gfx.Rgb(20, 20, 24));
+            float stripTop = (float)(side - 18);
+            DrawRect(new Rect2(0, stripTop, (float)side, 18), WorldView.MoonFill);
+            Gfx.TextCentered(this, $"ground {Fmt.N(alt, 0)} m below", cx, stripTop + 3, 11, Gfx.Rgb(20, 20, 24));
         }
         // attitude limit lines
         foreach (int side2 in new[] { -1, 1 })

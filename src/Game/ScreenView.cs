@@ -17,8 +17,8 @@ public partial class ScreenView : Control
 
         Guide guide = Ctx.Guide;
         if (guide.Enabled && guide.Step is not null)
-            foreach (string path in guide.Step.Highlight)
-                if (Hud!.RowRects.TryGetValue(path, out Rect2 r))
+            foreach (string label in guide.Step.Highlight)
+                if (Hud!.RowRects.TryGetValue(label, out Rect2 r))
                 {
                     Rect2 hr = r.Grow(3);
                     // The box is grown 3 px on every side, then trimmed 2 px at the top and
