@@ -226,7 +226,7 @@ namespace LunarLander.Game
             var hint = new Label { Text = "Arrows / D-pad to choose, Enter / A to start", HorizontalAlignment = HorizontalAlignment.Center, Modulate = Gfx.Rgb(110, 120, 135, 255) };
             box.AddChild(hint);
             (_backFrom3D
-                ? (Control)play3
+                ? play3
                 : _backFromScores
                     ? scoresBtn
                     : play2).CallDeferred(Control.MethodName.GrabFocus);

@@ -329,14 +329,14 @@ namespace LunarLander.Game
                 double y = -ry * half + s.Y * 0.5;
                 // Pixels are snapped to whole coordinates so each star stays a single crisp pixel.
                 if (x >= 0 && x < s.X && y >= 0 && y < s.Y)
-                    DrawRect(new Rect2((float)(int)x, (float)(int)y, 1f, 1f), Gfx.Rgb(v, v, v));
+                    DrawRect(new Rect2((int)x, (int)y, 1f, 1f), Gfx.Rgb(v, v, v));
             }
         }
 
         // ---- terrain: one polygon per angular chunk at the display's detail ----
 
         /// <summary>How much of the planet fills the screen; Inside means the screen lies within the ground
-        /// (and for Arc, arcEnd = 1.1 × the limb extent).</summary>
+        /// (and for Arc, ArcEnd = 1.1 × the limb extent).</summary>
         private (Vis Vis, double ArcCentre, double ArcEnd) VisibleArc(Camera cam, Terrain terrain)
         {
             double dist = M.Hypot(cam.Cx, cam.Cy);
