@@ -30,8 +30,8 @@ public sealed class BrakingCue
         if (engineOn)
         {
             // While burning, a stop more than 1.5 km short means braking too hard for the target.
-            string late = err > 1500 ? "  - ease throttle" : "";
-            return new BrakingCue { Text = $"BRAKING: full-thrust stop {Fmt.N(Math.Abs(err) / 1000, 1)} km {(err >= 0 ? "short" : "PAST")}{late}", Err = err };
+            string ease = err > 1500 ? "  - ease throttle" : "";
+            return new BrakingCue { Text = $"BRAKING: full-thrust stop {Fmt.N(Math.Abs(err) / 1000, 1)} km {(err >= 0 ? "short" : "PAST")}{ease}", Err = err };
         }
         if (code == "crash")
             return new BrakingCue { Text = "BRAKING CUE: IGNITE NOW - braking may not stop above the ground", Now = true, Err = err };
