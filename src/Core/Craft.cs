@@ -103,8 +103,8 @@ public sealed class Craft
         if (f > 0)
         {
             // Using the mid-step mass approximates mass loss within the step.
-            double massNow = p.DryMass + Fuel - 0.5 * fuelUsed;  // mid-step mass
-            double a = f / massNow;
+            double massMid = p.DryMass + Fuel - 0.5 * fuelUsed;  // mid-step mass
+            double a = f / massMid;
             thrAx = a * Math.Cos(Theta);
             thrAy = a * Math.Sin(Theta);
         }
