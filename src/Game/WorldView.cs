@@ -452,10 +452,10 @@ namespace LunarLander.Game
             Gfx.PolylineClipped(this, Size, Pad, padX, padY, n, Math.Min(padWidth, 6), 50.0);
 
             (double cx, double cy) = cam.WorldToScreen(padR * Math.Cos(padAngle), padR * Math.Sin(padAngle));
-            double padM = 6.0 * cam.Scale;
+            double polePx = 6.0 * cam.Scale;
             // Beacon pole and blinking light only once the 6 m pole is over 12 pixels tall;
             // otherwise a fixed diamond marker.
-            if (padM > 12)
+            if (polePx > 12)
             {
                 double ox = Math.Cos(padAngle), oy = Math.Sin(padAngle);
                 (double ax, double ay) = cam.WorldToScreen(padR * ox + 6.0 * ox, padR * oy + 6.0 * oy);
