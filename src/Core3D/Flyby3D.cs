@@ -90,12 +90,12 @@ public static class Flyby3D
             var (rP, vP) = Maneuver3D.StateAt(sim, tPass);
             // The burn goes one half-turn (π of sweep) back from the pass, so the pass lands on
             // the opposite apsis, which the burn sets to the pass radius.
-            double dt = tPass - Orbit3D.TimeToSweep(rP, -vP, sim.Mu, System.Math.PI);
-            node = Maneuver3D.ApsisNodeAt(sim, dt, tg.PassRadius);
+            double tBurn = tPass - Orbit3D.TimeToSweep(rP, -vP, sim.Mu, System.Math.PI);
+            node = Maneuver3D.ApsisNodeAt(sim, tBurn, tg.PassRadius);
             var (r2, v2) = Maneuver3D.PostBurnState(sim, node);
             // The new pass is looked for within a quarter period either side of the old one, so a
             // neighbouring lap is never taken instead.
-            var p = PassFrom(sim, tg, r2, v2, dt, tPass - 0.25 * el.Period, tPass + 0.25 * el.Period);
+            var p = PassFrom(sim, tg, r2, v2, tBurn, tPass - 0.25 * el.Period, tPass + 0.25 * el.Period);
             // Stops once the pass time moves less than half a second; after six rounds the last
             // node is used as it stands.
             if (System.Math.Abs(p.Time - tPass) < 0.5) break;

@@ -238,12 +238,12 @@ public static class Maneuver3D
             var nWant = r0.Cross(site).Normalized();
             // Keeps the orbit turning the same way instead of reversing it.
             if (nWant.Dot(nNow) < 0) nWant = -nWant;
-            var inPlane = r0.Normalized();
-            double along = v0.Dot(inPlane);
-            double side = (v0 - inPlane * along).Length;
+            var outward = r0.Normalized();
+            double along = v0.Dot(outward);
+            double side = (v0 - outward * along).Length;
             // Keeps radial speed and horizontal speed, only turning the horizontal part into the
             // new plane.
-            var v1 = inPlane * along + nWant.Cross(inPlane) * side;
+            var v1 = outward * along + nWant.Cross(outward) * side;
             var dv = v1 - v0;
             var (pro, normal, radial) = BurnFrame(r0, v0);
             node = new ManeuverNode3D(tW, dv.Dot(pro), dv.Dot(normal), dv.Dot(radial));
