@@ -266,7 +266,7 @@ public sealed class LandingBudget
         budget.HasSite = sim.HasSite;
         double siteH = sim.HasSite ? sim.SiteHeight : 0;
         // The periapsis the deorbit burn aims for, 15 km above the site.
-        double rPe = rm + siteH + 15_000, rApo = el.Apoapsis;
+        double rPe = rm + siteH + C.DeorbitPeriapsisAlt, rApo = el.Apoapsis;
         double aT;
 
         // An orbit whose periapsis is already within the standoff needs
@@ -309,7 +309,7 @@ public sealed class LandingBudget
         // The passes are scanned from half a transfer orbit and the 250 km
         // lead (if there is a deorbit) plus 60 s on, one orbit at a time, over a day.
         double hoh = Math.PI * Math.Sqrt(aT * aT * aT / mu);
-        double minT0 = t + (budget.NoDeorbit ? 60 : hoh + 250_000 / vPe + 60), per = el.Period;
+        double minT0 = t + (budget.NoDeorbit ? 60 : hoh + C.DeorbitPeriapsisLead / vPe + 60), per = el.Period;
         int bestN = Math.Max(1, (int)Math.Ceiling(86_400 / per));
         SitePass best = default;
         int bestOrbit = -1;
@@ -335,7 +335,7 @@ public sealed class LandingBudget
         // The deorbit burn falls half a transfer orbit plus 250 km of
         // travel at periapsis speed before the pass; touchdown is taken
         // as 200 s after it.
-        budget.DeorbitTime = budget.NoDeorbit ? best.Time : best.Time - hoh - 250_000 / vPe;
+        budget.DeorbitTime = budget.NoDeorbit ? best.Time : best.Time - hoh - C.DeorbitPeriapsisLead / vPe;
         budget.TouchdownTime = best.Time + 200;
         return budget;
     }

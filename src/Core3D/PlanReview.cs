@@ -252,8 +252,8 @@ public static class PlanReview
             // mission time, never "in 202 min" (Duration is for gaps between two instants).
             line($"{n++}. Deorbit: {Fmt.N(b.DeorbitDv, 1)} m/s retrograde"
                + $" at mission time {Fmt.Time(b.DeorbitTime)}, {Over(burnFixed, catalog)}, half a"
-               + $" lap before the site. It drops the far side to {Fmt.Dist(15000)}"
-               + $" above the site, {Fmt.Dist(250000)}"
+               + $" lap before the site. It drops the far side to {Fmt.Dist(C.DeorbitPeriapsisAlt)}"
+               + $" above the site, {Fmt.Dist(C.DeorbitPeriapsisLead)}"
                + $" before it. DEORBIT (program 5) plans and flies it.", ReviewTone.Burn);
         }
         line($"{n++}. Powered descent: about {Fmt.N(b.DescentDv, 0)} m/s, from the low point down to the ground"
