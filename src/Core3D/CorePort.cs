@@ -512,7 +512,7 @@ public sealed class TargetOrbit
     public static bool Westward(double inc) => inc > Math.PI / 2 + 1e-9;
 
     public string Describe()
-        => $"{Fmt.Dist(Altitude)}, tilt {Fmt.F(Tilt(Inclination) / (Math.PI / 180), 0)}° {(Westward(Inclination) ? "westward" : "eastward")}";
+        => $"{Fmt.Dist(Altitude)}, tilt {Fmt.F(Tilt(Inclination) / MoonFrame.Deg, 0)}° {(Westward(Inclination) ? "westward" : "eastward")}";
 
     /// point on the orbit at argument of latitude u (from the ascending node, prograde)
     public Vec3d PointAt(double u)
@@ -537,7 +537,7 @@ public sealed class TransferStep
 
     public string Title => Kind switch
     {
-        TransferKind.Plane => $"PLANE CHANGE  {Fmt.F(Amount / (Math.PI / 180), 1)}°",
+        TransferKind.Plane => $"PLANE CHANGE  {Fmt.F(Amount / MoonFrame.Deg, 1)}°",
         TransferKind.Raise => $"RAISE the far side to {Fmt.Dist(Amount)}",
         TransferKind.Lower => $"LOWER the far side to {Fmt.Dist(Amount)}",
         TransferKind.Phase => Node.Prograde < 0
