@@ -30,13 +30,13 @@ public sealed class Sim3D
     public double Accumulator;
     public double Throttle;             // commanded 0..1
 
-    // manual inputs: same fields as Sim, so the 3D flight mode can use the same input code
+    // manual inputs: same fields as Simulation, so the 3D flight mode can use the same input code
     public Vec3d RotateCmd;             // normalized body command, [-1,1] per axis
     public Vec3d? RateCmd;          // held body-rate target: cruise turns
     public bool Sas;                     // body rates actively damped to zero each step
     public bool ZeroingRotation;         // like a turn button released under SAS: damped to zero, then the buttons work again
 
-    // the flight plan and the closed-loop controller, as in Sim
+    // the flight plan and the closed-loop controller, as in Simulation
     public ManeuverNode3D? Node;
     public IController3D? Controller;
     public Vec3d? ApTarget;
