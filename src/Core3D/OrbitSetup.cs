@@ -271,14 +271,14 @@ public sealed class LandingBudget
 
         // An orbit whose periapsis is already within the standoff needs
         // no deorbit burn.
-        double rRing = el.Periapsis;
+        double rPeNow = el.Periapsis;
         // Within 2 km of the standoff counts as already there, which avoids a tiny deorbit burn.
-        if (rRing <= rPe + 2000)
+        if (rPeNow <= rPe + 2000)
         {
             budget.NoDeorbit = true;
             // The periapsis used is floored at 1 km above the site so the descent speed is never
             // taken from below the surface.
-            rPe = Math.Max(rRing, rm + siteH + 1000);
+            rPe = Math.Max(rPeNow, rm + siteH + 1000);
             aT = el.A;
         }
         else
@@ -310,10 +310,10 @@ public sealed class LandingBudget
         // lead (if there is a deorbit) plus 60 s on, one orbit at a time, over a day.
         double hoh = Math.PI * Math.Sqrt(aT * aT * aT / mu);
         double minT0 = t + (budget.NoDeorbit ? 60 : hoh + C.DeorbitPeriapsisLead / vPe + 60), per = el.Period;
-        int bestN = Math.Max(1, (int)Math.Ceiling(86_400 / per));
+        int orbits = Math.Max(1, (int)Math.Ceiling(86_400 / per));
         SitePass best = default;
         int bestOrbit = -1;
-        for (int n = 0; n < bestN; n++)
+        for (int n = 0; n < orbits; n++)
         {
             var pass = Maneuver3D.ClosestPass(sim, r, v, t, minT0 + n * per, minT0 + (n + 1) * per);
             // The first pass is always taken so best is set even if every crossrange is large.

@@ -116,9 +116,9 @@ public static class Rendezvous3D
         var here = Math.Atan2(rBase.Dot(yAxis), rBase.Dot(dir));
         // The tanker's arrival is set up to 30 minutes before the base time, but never in the
         // past.
-        var tc = Math.Max(sim.Time, tBase - 1800);
+        var arriveTime = Math.Max(sim.Time, tBase - 1800);
 
-        sim.Tanker = Tanker3D.OnOrbit(tg, here + ArrivalLead, tBase, sim.Mu, tc);
+        sim.Tanker = Tanker3D.OnOrbit(tg, here + ArrivalLead, tBase, sim.Mu, arriveTime);
         sim.Tanker.Update(sim.Time);
         sim.Message = $"Tanker on its way to {tg.Describe()}: it drops in {Fmt.F(20, 0)}° ahead of you"
                       + (transfer.Done ? "" : " after your orbit change");

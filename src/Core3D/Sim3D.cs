@@ -161,13 +161,13 @@ public sealed class Sim3D
     /// </summary>
     public double GroundSlopeAt(Vec3d dirFixed, double span = 8)
     {
-        var (a, c) = MoonFrame.Tangents(dirFixed);
+        var (east, north) = MoonFrame.Tangents(dirFixed);
         // Turns the span in meters into an offset on the unit sphere. Small-angle approximation.
         double d = span / MoonFrame.Radius;
         double H(Vec3d off) => Heights.Height((dirFixed + off * d).Normalized());
         // Central differences across 2·span. For example, a 1 m rise over 16 m gives a gradient of
         // 0.0625, which is about 3.6°.
-        double gu = (H(a) - H(-a)) / (2 * span), gv = (H(c) - H(-c)) / (2 * span);
+        double gu = (H(east) - H(-east)) / (2 * span), gv = (H(north) - H(-north)) / (2 * span);
         return Math.Atan(Math.Sqrt(gu * gu + gv * gv)) / MoonFrame.Deg;
     }
 
@@ -194,7 +194,7 @@ public sealed class Sim3D
         // The rock search covers maxDist plus the footprint radius, so the farthest candidates
         // still see every rock that could reach their footprint.
         var rocks = RocksNear(d0, maxDist + FootprintRadius);
-        var (a, c) = MoonFrame.Tangents(d0);
+        var (east, north) = MoonFrame.Tangents(d0);
         int n = (int)Math.Ceiling(maxDist / step);
         var cands = new List<(double Dist, int I, int J)>();
         for (int i = -n; i <= n; i++)
@@ -211,7 +211,7 @@ public sealed class Sim3D
         {
             // Tangent-plane offset in meters divided by the radius, then normalized back onto the
             // sphere. This is accurate for offsets much smaller than the Moon.
-            var p = (d0 + (a * (i * step) + c * (j * step)) / MoonFrame.Radius).Normalized();
+            var p = (d0 + (east * (i * step) + north * (j * step)) / MoonFrame.Radius).Normalized();
             if (ClearToLand(p, rocks)) return p;
         }
         return null;
@@ -314,7 +314,7 @@ public sealed class Sim3D
             return;
         }
         double groundRadius = MoonFrame.Radius;
-        double startAlt = groundRadius + 100_000;
+        double startRadius = groundRadius + 100_000;
 
         double ang;                 // angle of travel from the start to the site (rad)
         double radius;              // the craft's distance from the center (m)
@@ -328,7 +328,7 @@ public sealed class Sim3D
             case "orbit":
             case "custom":
                 ang = 4 * Math.PI / 3;                                  // 240° before the site
-                radius = startAlt;
+                radius = startRadius;
                 tangSpeed = Math.Sqrt(Mu / radius);                     // circular
                 radialSpeed = 0;
                 heading = 90;
@@ -343,7 +343,7 @@ public sealed class Sim3D
                 radius = pdiRadius;
                 // Vis-viva speed at periapsis of the ellipse from 100 km down to 15 km: v =
                 // sqrt(Mu·2·ra / (rp·(ra + rp))), with rp the PDI radius and ra the 100 km radius.
-                tangSpeed = Math.Sqrt(Mu * 2 * startAlt / (pdiRadius * (startAlt + pdiRadius)));
+                tangSpeed = Math.Sqrt(Mu * 2 * startRadius / (pdiRadius * (startRadius + pdiRadius)));
                 radialSpeed = 0;
                 heading = 90;
                 PlannedArrival = 600;                                   // arrival in 10 min

@@ -31,11 +31,11 @@ public sealed class Touchdown3D : Program3D
         if (!_holdPosition && sim.HasSite && !sim.AimChecked
             && sim.DistanceToSite() < AimCheckDistance && sim.AltitudeTerrain() < AimCheckAltitude)
         {
-            double conflict = sim.CheckAim();
+            double moved = sim.CheckAim();
             // A shift of 1 m or less is treated as no move and not reported.
-            if (conflict > 1.0)
+            if (moved > 1.0)
                 sim.Message = "AUTO-LAND: rocks or a slope at the site, landing on clear ground "
-                              + Fmt.Dist(conflict) + " away";
+                              + Fmt.Dist(moved) + " away";
         }
 
         Phase = Guidance3D.LandingPhase(sim, Phase, _holdPosition);
