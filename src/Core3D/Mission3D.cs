@@ -105,8 +105,8 @@ public sealed class Mission3D : Program3D
 
         // the orbit the descent starts from, and the transfer to it when there is one
         double transfer = 0;
-        Vec3d gr = craft.Pos, gv = craft.Vel;
-        double gt = sim.Time;
+        Vec3d r = craft.Pos, v = craft.Vel;
+        double t = sim.Time;
         if (tg != null)
         {
             // the transfer to the target orbit, unless already in it
@@ -122,12 +122,12 @@ public sealed class Mission3D : Program3D
                 transfer = tr.TotalDv;
                 // the descent budget is worked from the state where the transfer ends, not from
                 // where the craft is now
-                gv = tr.VEnd; gr = tr.REnd; gt = tr.TEnd;
+                v = tr.VEnd; r = tr.REnd; t = tr.TEnd;
             }
         }
 
         // what the descent needs from that orbit, and what the fuel has to cover
-        var budget = LandingBudget.From(sim, gr, gv, gt)
+        var budget = LandingBudget.From(sim, r, v, t)
             ?? throw new ProgramRefused("no landing from this orbit");
         // the transfer and the landing together must fit in the fuel on board, with nothing kept
         // in reserve here

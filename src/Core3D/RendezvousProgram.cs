@@ -190,8 +190,8 @@ public sealed class Rendezvous3DProgram : Program3D
         if (sim.Tanker == null) return "no tanker";
         if (Phase is "approach" or "docking")
         {
-            var d0 = sim.Dock();
-            return $"{Phase}: {Fmt.Dist(d0.Range)}, closing {Fmt.F(d0.Closing, 2)} m/s, {Fmt.F(d0.Lateral.Length, 2)} m off the axis";
+            var dock = sim.Dock();
+            return $"{Phase}: {Fmt.Dist(dock.Range)}, closing {Fmt.F(dock.Closing, 2)} m/s, {Fmt.F(dock.Lateral.Length, 2)} m off the axis";
         }
         return Phase switch
         {
