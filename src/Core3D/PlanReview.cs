@@ -180,12 +180,12 @@ public static class PlanReview
             var rocks = sim.RocksNear(sim.SiteDir, 130, 0);
             int cleared = 0;
             foreach (Rock r in rocks)
-                if (r.DistanceTo(sim.SiteDir) < 30 && r.Visible > 0.30) cleared++;
+                if (r.DistanceTo(sim.SiteDir) < 30 && r.Visible > Sim3D.HazardRockHeight) cleared++;
             double tallest = Boulders.TallestWithin(rocks, sim.SiteDir, Sim3D.FootprintRadius);
             if (sim.ClearToLand(sim.SiteDir, rocks))
                 line($"{(cleared == 0 ? "No boulders worth the name within 30 m: clear ground."
                     : $"Clear under the LM's footprint; {cleared} boulder{(cleared == 1 ? "" : "s")}"
-                      + $" over {Fmt.F(0.3, 1)} m tall within 30 m.")}",
+                      + $" over {Fmt.F(Sim3D.HazardRockHeight, 1)} m tall within 30 m.")}",
                     ReviewTone.Text);
             else
             {
@@ -336,7 +336,7 @@ public static class PlanReview
             line($"{n++}. Phasing: the tanker is ahead (or behind) along the orbit. A {Fmt.N(ph.Dv, 1)} m/s"
                  + $" {(brake ? "retrograde" : "prograde")} burn at mission time {Fmt.Time(ph.Node.Time)}"
                  + $" {(brake ? "drops" : "raises")} the far side by {Fmt.Dist(ph.Amount)}: a {(brake ? "shorter" : "longer")} lap,"
-                 + $" so after {(int)ph.Laps} lap{(ph.Laps == 1 ? "" : "s")} the LM is back where it started, {Fmt.Dist(1000)} behind the tanker."
+                 + $" so after {(int)ph.Laps} lap{(ph.Laps == 1 ? "" : "s")} the LM is back where it started, {Fmt.Dist(Rendezvous3D.Standoff)} behind the tanker."
                  + " To catch up with something ahead, you first slow down.", ReviewTone.Burn, 0);
             line($"{n++}. Phasing end: {Fmt.N(rp.PhaseEnd!.Dv, 1)} m/s at mission time {Fmt.Time(rp.PhaseEnd.Node.Time)},"
                  + " back into the tanker's orbit (the same size of orbit: no more drift).", ReviewTone.Burn, 0);
