@@ -308,9 +308,8 @@ public static class PlanReview
         // nothing to rendezvous from.
         if (tk == null || sim.Status != FlightStatus.Flying) return;
         head("THE TANKER");
-        OrbitElements3D to = tk.Elements;
         line("A tanker with " + Fmt.N(tk.Fuel, 0) + " kg of fuel, in a round orbit at "
-             + Fmt.Dist(to.A - MoonFrame.Radius) + (tk.Here(sim.Time) ? "."
+             + Fmt.Dist(tk.Elements.A - MoonFrame.Radius) + (tk.Here(sim.Time) ? "."
                  : "; it drops in at mission time " + Fmt.Time(tk.ArriveTime) + "."), ReviewTone.Target, 0);
         if (sim.Docked)
         {
