@@ -48,7 +48,7 @@ public sealed class RendezvousPlan
 /// phasing laps, approach budget) and the translation commands for the final approach.</summary>
 public static class Rendezvous3D
 {
-    /// <summary>How far in front of the tanker (m along its orbit) the phasing aims to put the craft.</summary>
+    /// <summary>How far behind the tanker (m along its orbit) the phasing aims to put the craft.</summary>
     public const double Standoff = 1000;
 
     /// <summary>How far ahead of you a sent tanker drops in: 20°.</summary>
@@ -185,10 +185,10 @@ public static class Rendezvous3D
         double tr = Orbit3D.Elements(rt, vt, mu).A;
         var period = 2 * Math.PI * Math.Sqrt(tr * tr * tr / mu);
 
-        // How far the craft has to drop back or move up to end up Standoff ahead of the tanker.
+        // How far the craft has to drop back or move up to end up Standoff behind the tanker.
         double front = AngleAhead(r, rt, normal);
-        // The angle the craft has to gain so that it ends up Standoff (as an arc of 1000/tr rad)
-        // ahead; wrapped, so both signs stay small.
+        // The angle the tanker has to gain so that the craft ends up Standoff (as an arc of 1000/tr rad)
+        // behind it; wrapped, so both signs stay small.
         var aheadAngle = M.Wrap(Standoff / tr - front);
         // Below 3 km of arc error no phasing is planned.
         if (Math.Abs(aheadAngle) * tr < CloseEnough) return (null, null, null);
